@@ -1,0 +1,10 @@
+using HeimKit.Core.Diagnostics;
+
+namespace HeimKit.Features.DoorKeeper {
+/// <summary>
+/// Holds the log topic named "doors".
+/// </summary>
+public static class DoorKeeperLogTopics {
+  public static readonly LogTopic Doors = new LogTopic("doors");
+}
+}

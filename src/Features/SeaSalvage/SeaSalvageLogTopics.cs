@@ -1,0 +1,12 @@
+// Requirement owner: SS-001.
+namespace HeimKit.Features.SeaSalvage;
+
+using HeimKit.Core.Diagnostics;
+
+public static class SeaSalvageLogTopics
+{
+    /// <summary>
+    /// One topic tag shared by all salvage diagnostics.
+    /// </summary>
+    public static readonly LogTopic Salvage = new("salvage");
+}

@@ -1,0 +1,26 @@
+namespace HeimKit.Features.SharedMap.Models;
+
+/// <summary>
+/// Immutable named marker; Identity defaults to empty when the caller supplies none.
+/// </summary>
+public sealed class MapMarker
+{
+    public string Name { get; }
+
+    public float X { get; }
+
+    public float Y { get; }
+
+    public float Z { get; }
+
+    public string Identity { get; }
+
+    public MapMarker(string name, float x, float y, float z, string identity = "")
+    {
+        Name = name;
+        X = x;
+        Y = y;
+        Z = z;
+        Identity = identity;
+    }
+}

@@ -1,0 +1,1 @@
+using UnityEngine;namespace HeimKit.Features.ForestRenewal.Models;internal sealed class RenewalRecord{public ZDOID Source;public Vector3 Position;public int Sapling;public long DueTicks,DecisionTicks;public byte State;}
