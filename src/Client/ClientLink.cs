@@ -113,7 +113,7 @@ internal sealed class ClientLink : IDisposable
             Reset(role switch
             {
                 WorldSessionRole.RemoteClient => LinkState.Checking,
-                WorldSessionRole.SinglePlayerOwner or WorldSessionRole.ListenHost => LinkState.LocalHostedWorld,
+                WorldSessionRole.PrivateLocalHost or WorldSessionRole.NetworkHost => LinkState.LocalHostedWorld,
                 _ => LinkState.ClientOnly
             });
             _game = game; _net = net; _sessionWorld = ZNet.World; _rpc = rpc; _peer = server != null ? server.m_uid : 0;

@@ -689,11 +689,11 @@ public sealed partial class ControlPanelView : MonoBehaviour {
         }
         var master = row.Entry;
         var status = master == null ? SwitchStatus.Unavailable : master.Value.Status;
-        // An entry that is unavailable for a security-file or failure-protection reason counts as
+        // An entry that is unavailable for a failure-protection reason counts as
         // locked and reads "Disabled after error". Other unavailable states, including a missing
         // master, read "Unavailable".
         var locked = status == SwitchStatus.Unavailable &&
-            master?.Reason is UnavailableReason.SecurityFile or
+            master?.Reason is
                 UnavailableReason.FailureProtection;
         var value = status switch {
             SwitchStatus.On => "On",

@@ -126,7 +126,7 @@ static class ControlProtocol
         return true;
     }
 
-    internal static bool TryReadHello(ZPackage package, out (int Version, string Server) hello)
+    internal static bool TryReadHello(ZPackage package, out (int Protocol, string Version) hello)
         => TryRead(package, reader => (reader.ReadInt32(), ReadString(reader, 32)), out hello);
 
     internal static bool TryReadSet(ZPackage package, out (int Id, string Module, string Key, bool Value) request)

@@ -92,7 +92,7 @@ public static class DiagnosticLog
             default, level);
 
     public static void Write(ManualLogSource logger, string feature, LogTopic topic, string message,
-        LogFields fields = default, LogLevel level = LogLevel.Info, bool verbose = false, Exception? error = null)
+        LogFields fields = default, LogLevel level = LogLevel.Info, bool verbose = false, Exception? exception = null)
     {
         // DebugAvailable only checks. The slot is spent by Reserve, and only when every other gate
         // has passed.
@@ -100,7 +100,7 @@ public static class DiagnosticLog
                 !Budget(logger, feature).Reserve((float)Clock.Elapsed.TotalSeconds, "optional",
                     OptionalInitialSlots, false)))
             return;
-        Deliver(logger, feature, topic, message, fields, level, verbose, error);
+        Deliver(logger, feature, topic, message, fields, level, verbose, exception);
     }
 
     /// <summary>
@@ -129,6 +129,16 @@ public static class DiagnosticLog
         Deliver(logger, "PlayerActivity", new LogTopic("player_context"),
             "Observed player performance context", fields, LogLevel.Debug, false, null);
         return true;
+    }
+
+    /// <summary>
+    /// A feature's debug observation: written only while its policy is enabled, within the
+    /// feature's debug budget like any other debug line.
+    /// </summary>
+    internal static void WriteObservation(ManualLogSource logger, string feature,
+        DebugLoggingPolicy policy, LogTopic topic, string message)
+    {
+        if (policy.Enabled) Write(logger, feature, topic, message, default, LogLevel.Debug);
     }
 
     internal static bool ArrivalAvailable(ManualLogSource logger,

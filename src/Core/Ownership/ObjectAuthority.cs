@@ -63,8 +63,8 @@ internal sealed class ObjectAuthority : IDisposable {
     _commands = [.. commands.Select(s => s.GetStableHashCode())];
     if (Consumers.Count == 0) {
       try {
-        _data = IncomingPackets.RegisterData(DataPacket, needed: Protected, failed: DataFailed, ownershipAware: true, active: HasDataRecords);
-        _routed = IncomingPackets.RegisterRouted(RoutedPacket, failed: RoutedFailed, ownershipAware: true);
+        _data = IncomingPackets.RegisterData<byte>(DataPacket, retained: Protected, failed: DataFailed, affectsOriginal: true, filtering: HasDataRecords);
+        _routed = IncomingPackets.RegisterRouted<byte>(RoutedPacket, failed: RoutedFailed, affectsOriginal: true);
         foreach (var patch in NativePatches()) Hooks.Patch(patch.L, new(typeof(ObjectAuthority), patch.P));
       } catch {
         try { _data?.Dispose(); } finally { _data = null; _routed?.Dispose(); _routed = null; Hooks.UnpatchSelf(); }

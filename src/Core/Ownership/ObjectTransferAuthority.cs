@@ -86,9 +86,9 @@ internal sealed class ObjectTransferAuthority : IDisposable {
             Patch(typeof(ZDO), "SetOwner", nameof(Owner), typeof(long));
             _data = IncomingPackets.RegisterData<List<(OwnershipLease Lease, bool Source, uint Revision)>>(
                 DataPacket, DataApplied, null, Retained, PacketFailed,
-                sequence: true, active: HasDataLeases);
+                affectsOriginal: true, filtering: HasDataLeases);
             _routed = IncomingPackets.RegisterRouted<byte>(
-                RoutedPacket, null, failed: PacketFailed, active: true);
+                RoutedPacket, null, failed: PacketFailed, affectsOriginal: true);
             Patch(typeof(Game), "RPC_Pong", nameof(Pong), typeof(long), typeof(float));
             Patch(typeof(ZNetScene), "CreateObjects", nameof(Instances), typeof(List<ZDO>), typeof(List<ZDO>));
             Patch(typeof(ZNetScene), "RemoveObjects", nameof(Instances), typeof(List<ZDO>), typeof(List<ZDO>));

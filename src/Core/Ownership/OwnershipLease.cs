@@ -15,6 +15,7 @@ abstract class OwnershipLease
     public long PreviousOwner;
     public ZNetPeer PreviousPeer;
 
+    public const int Draining = 0, Destination = 3, FollowRunning = 5, FollowPaused = 6;
     public int Phase;
     public float Barrier;
 

@@ -1,4 +1,5 @@
 using BepInEx.Logging;
+using HeimKit.Core.Diagnostics;
 using HeimKit.Core.Players.Models;
 using System;
 using System.Collections.Generic;

@@ -58,7 +58,7 @@ namespace HeimKit.Core.Players
             Warn(now,"Activity observation unavailable; native eligibility retained and idle inference reset.");
             // Only the first failure of a key carries the exception; later reports give just the
             // type and the suppressed count.
-            DiagnosticLog.Write(_logger,_logName,CoreLogTopics.Lifecycle,notify?"Activity observation failed":"Activity observation still unavailable",(LogFields)new (string,object)[]{("operation",operation),("error_type",error.GetType().FullName),("repeats_suppressed",incident.Suppressed)},LogLevel.Error,error:notify?error:null);
+            DiagnosticLog.Write(_logger,_logName,CoreLogTopics.Lifecycle,notify?"Activity observation failed":"Activity observation still unavailable",(LogFields)new (string,object)[]{("operation",operation),("error_type",error.GetType().FullName),("repeats_suppressed",incident.Suppressed)},LogLevel.Error,exception:notify?error:null);
         }
         private readonly PlayerActivityDiagnostics _diagnostics;
         private readonly PlayerActivityNotices _notices;

@@ -149,7 +149,7 @@ internal sealed class PlayerJoinHistory
             _retry = now + 60f;
             DiagnosticLog.Write(_log, "HeimKit", CoreLogTopics.Control,
                 "Player history storage is unavailable. Retrying in one minute.",
-                level: LogLevel.Warning, ex: ex);
+                level: LogLevel.Warning, exception: ex);
         }
     }
 

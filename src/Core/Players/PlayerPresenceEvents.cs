@@ -110,7 +110,7 @@ public sealed class PlayerPresenceEvents : IDisposable
             {
                 DiagnosticLog.Write(_logger, "PlayerPresence", CoreLogTopics.Lifecycle,
                     "Consumer failure handling failed; other subscribers continue.",
-                    level: LogLevel.Error, ex: failureEx);
+                    level: LogLevel.Error, exception: failureEx);
             }
         }
     }

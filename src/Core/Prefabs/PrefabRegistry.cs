@@ -1,4 +1,6 @@
+using HeimKit.Core.Diagnostics;
 using HeimKit.Core.Native;
+using UnityEngine;
 
 namespace HeimKit.Core.Prefabs;
 

@@ -165,12 +165,12 @@ sealed class CandidateSubscription : IDisposable
         if (_failure != null) throw new InvalidOperationException(Owner + " candidate classification failed.", _failure);
         // A broad NearbyOnly query sends distant results into a scratch list, which is then
         // discarded.
-        if (Broad && Kind == ScanKind.NearbyOnly) _ignored.Clear();
+        if (Broad && Kind == ScanKind.Nearby) _ignored.Clear();
         _records.Clear();
         // The lists may already hold entries, so Records copies only what this call appends.
         var before = near.Count;
         var distantBefore = distant?.Count ?? 0;
-        if (Broad) _provider.Query(sector, distance, near, Kind == ScanKind.NearbyOnly ? _ignored : distant);
+        if (Broad) _provider.Query(sector, distance, near, Kind == ScanKind.Nearby ? _ignored : distant);
         else _provider.QueryCandidates(this, sector, distance, near, distant);
         // Checked again because classification that runs during the query can record a failure.
         if (_failure != null) throw new InvalidOperationException(Owner + " candidate classification failed.", _failure);

@@ -39,6 +39,11 @@ internal sealed class WorldCandidateIndex : IDisposable
         if (_changes.Count < Capacity || _changes.Contains(id)) _changes.Add(id); else _overflow = true; }
     private void Destroyed(ZDO record) => Enqueue(record.m_uid);
     internal void Invalidate() => _overflow = true;
+    internal int AreaCount => _areaOrder.Count;
+    /// <summary>Drops the least recently used cached area; false when none is cached.</summary>
+    internal bool EvictOldestArea()
+    { if (_areaOrder.Count == 0) return false;
+        var old = _areaOrder.RemoveOldest(); _evictCell?.Invoke(new Vector2s(old.X, old.Y)); return true; }
     internal void Read(Vector3 center, int radius, List<ZDO> result, bool classic = false, bool includeDistant = true)
     { result.Clear(); RefreshChanges(); if (!ReferenceEquals(_world, ZDOMan.instance)) return;
         ReadArea(center, radius, result, classic, includeDistant); }

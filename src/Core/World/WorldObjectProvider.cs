@@ -602,7 +602,7 @@ internal sealed class WorldObjectProvider : IDisposable
         _cell.Clear();
         Index.Read(ZoneSystem.GetZonePos(cell), 0, _cell, true, true);
         if (nearCell) selection.AppendCell(cell, true, near);
-        else if (distantCell && selection.Kind != ScanKind.NearOnly) selection.AppendCell(cell, false, distant ?? near);
+        else if (distantCell && selection.Kind != ScanKind.Nearby) selection.AppendCell(cell, false, distant ?? near);
       }
   }
 

@@ -194,7 +194,7 @@ public sealed class AFKRaidWatch : IServerModule, IModuleSwitches
         ModuleFailureProtection.Record(Name, error,
             "controller/native callback or runtime processing");
         DiagnosticLog.Write(_logger, Name, CoreLogTopics.Lifecycle,
-            "Disabled after a runtime failure.", level: LogLevel.Error, error: error);
+            "Disabled after a runtime failure.", level: LogLevel.Error, exception: error);
         Shutdown();
     }
 

@@ -179,7 +179,7 @@ namespace HeimKit.Features.ForestRenewal
             if (!IsActive) return;
             ModuleFailureProtection.Record(Name, error, "controller/native callback or runtime processing");
             DiagnosticLog.Write(_logger, Name, CoreLogTopics.Lifecycle,
-                "Disabled after a runtime failure.", default, LogLevel.Error, error: error);
+                "Disabled after a runtime failure.", default, LogLevel.Error, exception: error);
             Shutdown();
         }
 

@@ -366,7 +366,7 @@ public sealed class SharedMap : IServerModule, IModuleSwitches, IModuleNumericSe
         if (!IsActive) return;
         ModuleFailureProtection.Record(Name, error, "controller/native callback or runtime processing");
         DiagnosticLog.Write(_logger, Name, CoreLogTopics.Lifecycle,
-            "Disabled after a runtime failure.", level: LogLevel.Error, details: error);
+            "Disabled after a runtime failure.", level: LogLevel.Error, exception: error);
         Shutdown();
     }
 

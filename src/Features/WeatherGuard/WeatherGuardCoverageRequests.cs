@@ -43,6 +43,6 @@ public sealed class WeatherGuardCoverageRequests {
       return;
     }
     // A report failure is logged every time and does not restore the request file.
-    try { report(); } catch (Exception e) { DiagnosticLog.Write(_logger, "WeatherGuard", CoreLogTopics.Lifecycle, "Coverage request consumed but report failed; processing state unchanged", fields: default, level: LogLevel.Error, once: false, exception: e); }
+    try { report(); } catch (Exception e) { DiagnosticLog.Write(_logger, "WeatherGuard", CoreLogTopics.Lifecycle, "Coverage request consumed but report failed; processing state unchanged", fields: default, level: LogLevel.Error, exception: e); }
   }
 }

@@ -452,7 +452,7 @@ namespace HeimKit.Core.Control.Server
                 // Permission is checked again when the held change finally applies, because access
                 // may have been removed while it waited.
                 var denied = change.Client.IsLocal
-                    ? (_localAccess?.Invoke() == true ? SetResult.None : SetResult.PermissionDenied)
+                    ? (_localAccess?.Invoke() == true ? SetResult.None : SetResult.NotAdmin)
                     : ControlRequestRules.Authorize(_settings.AllowAdminChanges.Value,
                         Ready(change.Client.Peer!) && IsAdmin(change.Client.Peer!));
                 if (denied != SetResult.None) return denied;
@@ -509,9 +509,9 @@ namespace HeimKit.Core.Control.Server
                     {
                         status = module.Active && module.Allowed ? SwitchStatus.On : SwitchStatus.Unavailable;
                         if (status == SwitchStatus.Unavailable)
-                            reason = !module.Allowed ? UnavailableReason.Safety
-                                : !_compatibility.Supports(_gameVersion) ? UnavailableReason.NotVerified
-                                : UnavailableReason.Load;
+                            reason = !module.Allowed ? UnavailableReason.FailureProtection
+                                : !_compatibility.Supports(_gameVersion) ? UnavailableReason.UnsupportedGameVersion
+                                : UnavailableReason.StoppedAfterError;
                     }
                     var hold = module.Change;
                     rows.Add(new SwitchState(entry.Definition, entry.Value,
@@ -707,7 +707,7 @@ namespace HeimKit.Core.Control.Server
         private sealed class Entry
         {
             internal SwitchBinding Binding = null!;
-            internal SwitchDefinition Definition = null!;
+            internal SwitchDefinition Definition;
             internal bool Value;
         }
         private sealed class NumericEntry

@@ -40,7 +40,7 @@ internal sealed class ServerDiagnosticsControls
 				? verbosity.Value == DebugVerbosity.Verbose
 				: ((ConfigEntry<bool>)entry).Value;
 			switches.Add(new SwitchState(definition, enabled, null,
-				enabled ? SwitchStatus.Enabled : SwitchStatus.Disabled,
+				enabled ? SwitchStatus.On : SwitchStatus.Off,
 				UnavailableReason.None));
 		}
 	}

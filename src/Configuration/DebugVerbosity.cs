@@ -1,0 +1,7 @@
+namespace HeimKit.Configuration;
+
+public enum DebugVerbosity
+{
+    Normal,
+    Verbose
+}
