@@ -73,6 +73,29 @@ namespace HeimKit.Core.Players
             finally { packet.SetPos(position); }
         }
 
+        private static readonly int Targeted = "OnTargeted".GetStableHashCode();
+
+        /// <summary>
+        /// Reads an OnTargeted call: the targeted character and the sensed and alerted flags that
+        /// make up its parameters. The packet's read position is left where it was.
+        /// </summary>
+        public static bool TryReadTargeted(ZPackage packet, long authenticatedPeer,
+            out ZDOID target, out bool sensed, out bool alerted)
+        {
+            sensed = alerted = false;
+            if (!TryReadParameters(packet, authenticatedPeer, out target, out var method, out var parameters) ||
+                method != Targeted) { return false; }
+            try
+            {
+                sensed = parameters.ReadBool();
+                alerted = parameters.ReadBool();
+                // The two flags must fill the parameter package exactly.
+                if (parameters.GetPos() != parameters.Size()) { sensed = alerted = false; return false; }
+                return true;
+            }
+            catch (Exception) { sensed = alerted = false; return false; }
+        }
+
         public static string ActivityName(int method)
         {
             foreach (var name in Names)

@@ -118,8 +118,9 @@ namespace HeimKit.Core.Scheduling
         internal int PeakSample{get;private set;}
         internal void Register(object owner){_consumers.Add(owner);}
         internal void Unregister(object owner){_consumers.Remove(owner);}
-        internal void Update(float now,string evidence,int observed)
+        internal void Update(float now,string evidence,int observed,bool raid)
         {
+            if(raid)evidence="native_raid";
             // Time moving backwards means a restarted clock, so all state resets.
             if(now<_lastEvidence)Reset();
             if(Requested&&evidence!=null)
