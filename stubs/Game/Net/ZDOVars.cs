@@ -1,0 +1,62 @@
+// Stand-in for the game's ZDOVars: the hashes of the ZDO value names the project reads and writes.
+// Each hash is the stable hash of the name without the s_ prefix (and without a trailing "Hash").
+public static class ZDOVars
+{
+    public static readonly int s_TCData = "TCData".GetStableHashCode();
+    public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();
+    public static readonly int s_alert = "alert".GetStableHashCode();
+    public static readonly int s_ammo = "ammo".GetStableHashCode();
+    public static readonly int s_ammoType = "ammoType".GetStableHashCode();
+    public static readonly int s_bodyAVelHash = "bodyAVel".GetStableHashCode();
+    public static readonly int s_bodyVelHash = "bodyVel".GetStableHashCode();
+    public static readonly int s_cheatedQueued = "cheatedQueued".GetStableHashCode();
+    public static readonly int s_chestItem = "chestItem".GetStableHashCode();
+    public static readonly int s_content = "content".GetStableHashCode();
+    public static readonly int s_creator = "creator".GetStableHashCode();
+    public static readonly int s_creatorIndex = "creatorIndex".GetStableHashCode();
+    public static readonly int s_data = "data".GetStableHashCode();
+    public static readonly int s_dead = "dead".GetStableHashCode();
+    public static readonly int s_emote = "emote".GetStableHashCode();
+    public static readonly int s_emoteID = "emoteID".GetStableHashCode();
+    public static readonly int s_enabled = "enabled".GetStableHashCode();
+    public static readonly int s_follow = "follow".GetStableHashCode();
+    public static readonly int s_fuel = "fuel".GetStableHashCode();
+    public static readonly int s_haveTargetHash = "haveTarget".GetStableHashCode();
+    public static readonly int s_health = "health".GetStableHashCode();
+    public static readonly int s_helmetItem = "helmetItem".GetStableHashCode();
+    public static readonly int s_inBed = "inBed".GetStableHashCode();
+    public static readonly int s_inUse = "inUse".GetStableHashCode();
+    public static readonly int s_itemData = "itemData".GetStableHashCode();
+    public static readonly int s_items = "items".GetStableHashCode();
+    public static readonly int s_leftBackItem = "leftBackItem".GetStableHashCode();
+    public static readonly int s_leftItem = "leftItem".GetStableHashCode();
+    public static readonly int s_legItem = "legItem".GetStableHashCode();
+    public static readonly int s_level = "level".GetStableHashCode();
+    public static readonly int s_location = "location".GetStableHashCode();
+    public static readonly int s_maxInstances = "maxInstances".GetStableHashCode();
+    public static readonly int s_patrol = "patrol".GetStableHashCode();
+    public static readonly int s_patrolPoint = "patrolPoint".GetStableHashCode();
+    public static readonly int s_permitted = "permitted".GetStableHashCode();
+    public static readonly int s_picked = "picked".GetStableHashCode();
+    public static readonly int s_piece = "piece".GetStableHashCode();
+    public static readonly int s_plantTime = "plantTime".GetStableHashCode();
+    public static readonly int s_playerID = "playerID".GetStableHashCode();
+    public static readonly int s_playerName = "playerName".GetStableHashCode();
+    public static readonly int s_queued = "queued".GetStableHashCode();
+    public static readonly int s_rightBackItem = "rightBackItem".GetStableHashCode();
+    public static readonly int s_rightItem = "rightItem".GetStableHashCode();
+    public static readonly int s_roomData = "roomData".GetStableHashCode();
+    public static readonly int s_scaleHash = "scale".GetStableHashCode();
+    public static readonly int s_scaleScalarHash = "scaleScalar".GetStableHashCode();
+    public static readonly int s_shoulderItem = "shoulderItem".GetStableHashCode();
+    public static readonly int s_spawnAmount = "spawnAmount".GetStableHashCode();
+    public static readonly int s_spawnPoint = "spawnPoint".GetStableHashCode();
+    public static readonly int s_startTime = "startTime".GetStableHashCode();
+    public static readonly int s_state = "state".GetStableHashCode();
+    public static readonly int s_tag = "tag".GetStableHashCode();
+    public static readonly int s_tamed = "tamed".GetStableHashCode();
+    public static readonly int s_targets = "targets".GetStableHashCode();
+    public static readonly int s_user = "user".GetStableHashCode();
+    public static readonly int s_utilityItem = "utilityItem".GetStableHashCode();
+    public static readonly int s_velHash = "vel".GetStableHashCode();
+}
