@@ -1,5 +1,5 @@
-// Stand-in for the game's string hashing helpers: StringExtensionMethods.GetStableHashCode (a hash
-// that is the same in every process, unlike string.GetHashCode) and ZSyncAnimation.GetHash.
+// Stand-in for the game's string hashing helpers (StringExtensionMethods.GetStableHashCode, ZSyncAnimation.GetHash).
+// GetStableHashCode gives the same value in every process, unlike string.GetHashCode.
 using UnityEngine;
 
 public static class StringExtensionMethods

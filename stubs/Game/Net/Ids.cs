@@ -1,9 +1,10 @@
-// Stand-in for the game's small network value types: ZDOID (the id of a world record), Vector2s (a
-// sector/zone coordinate) and SimulationDistance (the near and distant area sizes, in sectors).
+// Stand-in for the game's small network value types: ZDOID, Vector2s and SimulationDistance.
+// ZDOID is the id of a world record, Vector2s a sector (zone) coordinate, SimulationDistance
+// the near and distant area sizes in sectors.
 using System;
 
 /// <summary>A world record id: the session id of the peer that made it and a running number.</summary>
-public readonly struct ZDOID : IEquatable<ZDOID>, IComparable<ZDOID>
+public readonly struct ZDOID : IEquatable<ZDOID>
 {
     public static readonly ZDOID None = new ZDOID(0L, 0U);
 
@@ -16,7 +17,6 @@ public readonly struct ZDOID : IEquatable<ZDOID>, IComparable<ZDOID>
     public bool Equals(ZDOID other) => UserID == other.UserID && ID == other.ID;
     public override bool Equals(object obj) => obj is ZDOID other && Equals(other);
     public override int GetHashCode() => UserID.GetHashCode() ^ (int)(ID * 2654435761U);
-    public int CompareTo(ZDOID other) { int c = UserID.CompareTo(other.UserID); return c != 0 ? c : ID.CompareTo(other.ID); }
     public static bool operator ==(ZDOID a, ZDOID b) => a.Equals(b);
     public static bool operator !=(ZDOID a, ZDOID b) => !a.Equals(b);
     public override string ToString() => UserID + ":" + ID;
@@ -27,7 +27,6 @@ public struct Vector2s : IEquatable<Vector2s>
 {
     public int x;
     public int y;
-    public static readonly Vector2s zero = new Vector2s(0, 0);
     public Vector2s(int x, int y) { this.x = x; this.y = y; }
     public bool Equals(Vector2s other) => x == other.x && y == other.y;
     public override bool Equals(object obj) => obj is Vector2s other && Equals(other);

@@ -1,7 +1,8 @@
-// Part of the network stand-in (not a game type): an in-memory client peer for tests. It speaks
-// the client side of the protocol in ZNet.cs over a LoopbackSocket - the handshake, "CharacterID",
-// "RefPos", ZDO data both ways and routed calls - with its own ZDOMan and ZRoutedRpc that are not
-// the process's singletons (so the server's hooks on the receive methods do not see its traffic).
+// Stand-in for a game client connected in memory (a test helper of the network stand-in, not a game type).
+// It speaks the client side of the protocol in ZNet.cs over a LoopbackSocket - the handshake,
+// "CharacterID", "RefPos", ZDO data both ways and routed calls - with its own ZDOMan and
+// ZRoutedRpc that are not the process's singletons (so the server's hooks on the receive methods
+// do not see its traffic).
 using System;
 using System.Collections.Generic;
 using UnityEngine;

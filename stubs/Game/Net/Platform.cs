@@ -1,5 +1,5 @@
-// Stand-in for the game's platform layer (Splatform): the distribution platform and its signed-in
-// local user. A host option; null where no platform is available (a dedicated server by default).
+// Stand-in for the game's platform layer (Splatform): the distribution platform and its local user.
+// A host option; null where no platform is available (a dedicated server by default).
 namespace Splatform
 {
     public static class PlatformManager
@@ -9,16 +9,14 @@ namespace Splatform
 
     public sealed class DistributionPlatform
     {
-        public DistributionPlatform(string name, LocalUser localUser) { Name = name; LocalUser = localUser; }
-        public string Name { get; }
+        public DistributionPlatform(LocalUser localUser) { LocalUser = localUser; }
         public LocalUser LocalUser { get; }
     }
 
     public sealed class LocalUser
     {
-        public LocalUser(PlatformUserID platformUserID, string displayName = "") { PlatformUserID = platformUserID; DisplayName = displayName; }
+        public LocalUser(PlatformUserID platformUserID) { PlatformUserID = platformUserID; }
         public PlatformUserID PlatformUserID { get; }
-        public string DisplayName { get; }
     }
 
     /// <summary>An account id on a platform, written "Platform_id" (for example "Steam_76561190000000001").</summary>
@@ -27,7 +25,6 @@ namespace Splatform
         public PlatformUserID(string platform, string userID) { m_platform = platform ?? ""; m_userID = userID ?? ""; }
         public readonly string m_platform;
         public readonly string m_userID;
-        public bool IsValid => !string.IsNullOrEmpty(m_platform) && !string.IsNullOrEmpty(m_userID);
         public bool Equals(PlatformUserID other) => m_platform == other.m_platform && m_userID == other.m_userID;
         public override bool Equals(object obj) => obj is PlatformUserID other && Equals(other);
         public override int GetHashCode() => (m_platform ?? "").GetHashCode() ^ (m_userID ?? "").GetHashCode();

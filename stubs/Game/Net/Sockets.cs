@@ -1,9 +1,9 @@
-// Stand-in for the game's network sockets: the ISocket interface that ZRpc sends framed packages
-// over, an in-memory socket pair (tests), a TCP socket and listener on 127.0.0.1 (the host example),
-// and ZPlayFabSocket (a platform relay socket; here it wraps another socket and keeps its
-// connection state). The remote end's host name (its account id, which the server's admin and ban
-// lists hold) is learnt from the connection itself: given when an in-memory pair is made, and sent
-// as the first frame of a TCP connection.
+// Stand-in for the game's network sockets: ISocket, an in-memory pair, TCP on 127.0.0.1, ZPlayFabSocket.
+// ZRpc sends framed packages over an ISocket. The in-memory pair serves tests, the TCP socket and
+// listener on 127.0.0.1 the host example; ZPlayFabSocket (a platform relay socket) wraps another
+// socket and keeps its connection state. The remote end's host name (its account id, which the
+// server's admin and ban lists hold) is learnt from the connection itself: given when an in-memory
+// pair is made, and sent as the first frame of a TCP connection.
 using System;
 using System.Collections.Concurrent;
 using System.IO;
@@ -18,12 +18,8 @@ public interface ISocket : IDisposable
     void Send(ZPackage pkg);
     /// <summary>The next received frame, or null when none is waiting.</summary>
     ZPackage Recv();
-    bool GotNewData();
     /// <summary>The remote end's host name (its account id).</summary>
     string GetHostName();
-    string GetEndPointString();
-    int GetSendQueueSize();
-    bool IsHost();
     void Close();
 }
 
@@ -32,17 +28,16 @@ public sealed class LoopbackSocket : ISocket
 {
     private readonly ConcurrentQueue<byte[]> m_inbox = new ConcurrentQueue<byte[]>();
     private readonly string m_remoteHostName;
-    private readonly bool m_host;
     private LoopbackSocket m_other;
     private volatile bool m_connected = true;
 
-    private LoopbackSocket(string remoteHostName, bool host) { m_remoteHostName = remoteHostName ?? ""; m_host = host; }
+    private LoopbackSocket(string remoteHostName) { m_remoteHostName = remoteHostName ?? ""; }
 
     /// <summary>A connected pair: the client's end, and the server's end (whose host name is <paramref name="clientHostName"/>).</summary>
     public static (LoopbackSocket client, LoopbackSocket server) CreatePair(string clientHostName, string serverHostName = "server")
     {
-        var client = new LoopbackSocket(serverHostName, false);
-        var server = new LoopbackSocket(clientHostName, true);
+        var client = new LoopbackSocket(serverHostName);
+        var server = new LoopbackSocket(clientHostName);
         client.m_other = server; server.m_other = client;
         return (client, server);
     }
@@ -54,11 +49,7 @@ public sealed class LoopbackSocket : ISocket
         m_other.m_inbox.Enqueue(pkg.GetArray());
     }
     public ZPackage Recv() => m_inbox.TryDequeue(out byte[] data) ? new ZPackage(data) : null;
-    public bool GotNewData() => !m_inbox.IsEmpty;
     public string GetHostName() => m_remoteHostName;
-    public string GetEndPointString() => "loopback:" + m_remoteHostName;
-    public int GetSendQueueSize() => 0;
-    public bool IsHost() => m_host;
     public void Close() { m_connected = false; if (m_other != null) m_other.m_connected = false; }
     public void Dispose() => Close();
 }
@@ -71,18 +62,14 @@ public sealed class TcpLoopbackSocket : ISocket
     private readonly NetworkStream m_stream;
     private readonly ConcurrentQueue<byte[]> m_inbox = new ConcurrentQueue<byte[]>();
     private readonly object m_sendLock = new object();
-    private readonly bool m_host;
-    private readonly string m_endPoint;
     private volatile string m_remoteHostName;
     private volatile bool m_connected = true;
-    private int m_queued;
 
-    private TcpLoopbackSocket(TcpClient client, bool host, string remoteHostName)
+    private TcpLoopbackSocket(TcpClient client, string remoteHostName)
     {
-        m_client = client; m_host = host; m_remoteHostName = remoteHostName;
+        m_client = client; m_remoteHostName = remoteHostName;
         m_client.NoDelay = true;
         m_stream = client.GetStream();
-        m_endPoint = client.Client.RemoteEndPoint?.ToString() ?? "";
         new Thread(ReadLoop) { IsBackground = true, Name = "TcpLoopbackSocket" }.Start();
     }
 
@@ -91,13 +78,13 @@ public sealed class TcpLoopbackSocket : ISocket
     {
         var client = new TcpClient();
         client.Connect(IPAddress.Loopback, port);
-        var socket = new TcpLoopbackSocket(client, false, "127.0.0.1:" + port);
+        var socket = new TcpLoopbackSocket(client, "127.0.0.1:" + port);
         var hello = new ZPackage(); hello.Write(hostName ?? "");
         socket.Send(hello);
         return socket;
     }
 
-    internal static TcpLoopbackSocket Accepted(TcpClient client) => new TcpLoopbackSocket(client, true, null);
+    internal static TcpLoopbackSocket Accepted(TcpClient client) => new TcpLoopbackSocket(client, null);
 
     private void ReadLoop()
     {
@@ -139,7 +126,6 @@ public sealed class TcpLoopbackSocket : ISocket
         byte[] data = pkg.GetArray();
         try
         {
-            Interlocked.Add(ref m_queued, data.Length);
             lock (m_sendLock)
             {
                 m_stream.Write(BitConverter.GetBytes(data.Length), 0, 4);
@@ -147,16 +133,11 @@ public sealed class TcpLoopbackSocket : ISocket
             }
         }
         catch (Exception) { Close(); }
-        finally { Interlocked.Add(ref m_queued, -data.Length); }
     }
 
     /// <summary>Frames only count once the remote end has named itself.</summary>
     public ZPackage Recv() => m_inbox.TryDequeue(out byte[] data) ? new ZPackage(data) : null;
-    public bool GotNewData() => !m_inbox.IsEmpty;
     public string GetHostName() => m_remoteHostName ?? "";
-    public string GetEndPointString() => m_endPoint;
-    public int GetSendQueueSize() => Volatile.Read(ref m_queued);
-    public bool IsHost() => m_host;
     public void Close()
     {
         m_connected = false;
@@ -212,11 +193,7 @@ public sealed class ZPlayFabSocket : ISocket
         if (m_partyResetInProgress) m_held.Enqueue(new ZPackage(pkg.GetArray())); else m_inner.Send(pkg);
     }
     public ZPackage Recv() { Refresh(); return m_state == State.CLOSED ? null : m_inner.Recv(); }
-    public bool GotNewData() => m_inner.GotNewData();
     public string GetHostName() => m_inner.GetHostName();
-    public string GetEndPointString() => m_inner.GetEndPointString();
-    public int GetSendQueueSize() { int held = 0; foreach (ZPackage p in m_held) held += p.Size(); return held + m_inner.GetSendQueueSize(); }
-    public bool IsHost() => m_inner.IsHost();
     public void Close() { m_state = State.CLOSED; m_inner.Close(); }
     public void Dispose() => Close();
 }

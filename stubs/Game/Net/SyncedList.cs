@@ -1,5 +1,5 @@
-// Stand-in for the game's SyncedList: a list of strings (admin ids, banned ids) kept in a text file,
-// one entry per line; lines starting with // are comments. Every change is written back at once.
+// Stand-in for the game's SyncedList: a list of account ids kept in a text file.
+// One entry per line; lines starting with // are comments. Every change is written back at once.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -27,7 +27,6 @@ public class SyncedList
         }
     }
 
-    public int Count() => m_list.Count;
     public List<string> GetList() => new List<string>(m_list);
     public bool Contains(string s) => m_list.Contains(s);
 

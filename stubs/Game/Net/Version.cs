@@ -1,5 +1,5 @@
-// Stand-in for the game's version information: Version.CurrentVersion (a host option, 1.0.32 by
-// default) and the format enums that tag saved items and world data.
+// Stand-in for the game's version information: Version.CurrentVersion (a host option) and the format enums.
+// CurrentVersion is 1.0.32 unless the host sets another; the enums tag saved items and world data.
 using System;
 
 public static class Version
@@ -14,7 +14,7 @@ public static class Version
     public enum World { }
 }
 
-public readonly struct GameVersion : IEquatable<GameVersion>, IComparable<GameVersion>
+public readonly struct GameVersion : IEquatable<GameVersion>
 {
     public readonly int m_major;
     public readonly int m_minor;
@@ -39,12 +39,6 @@ public readonly struct GameVersion : IEquatable<GameVersion>, IComparable<GameVe
     public bool Equals(GameVersion other) => m_major == other.m_major && m_minor == other.m_minor && m_patch == other.m_patch;
     public override bool Equals(object obj) => obj is GameVersion other && Equals(other);
     public override int GetHashCode() => (m_major * 1000 + m_minor) * 1000 + m_patch;
-    public int CompareTo(GameVersion other)
-    {
-        int c = m_major.CompareTo(other.m_major);
-        if (c == 0) c = m_minor.CompareTo(other.m_minor);
-        return c != 0 ? c : m_patch.CompareTo(other.m_patch);
-    }
     public static bool operator ==(GameVersion a, GameVersion b) => a.Equals(b);
     public static bool operator !=(GameVersion a, GameVersion b) => !a.Equals(b);
     public override string ToString() => m_major + "." + m_minor + "." + m_patch;

@@ -1,7 +1,7 @@
-// Stand-in for the game's World (the selected world: name, uid, where its save lives) and
-// FileHelpers.FileSource. Saves are real files under World.SaveRoot: either the older layout of two
-// files (<name>.db with the world data and <name>.fwl with its metadata) or a chunked layout, one
-// directory <name>/ holding _main.<n>.db and _main.<n>.fwl2 for save number n.
+// Stand-in for the game's World (the selected world and its save files) and FileHelpers.FileSource.
+// Saves are real files under World.SaveRoot: either the older layout of two files (<name>.db with
+// the world data and <name>.fwl with its metadata) or a chunked layout, one directory <name>/
+// holding _main.<n>.db and _main.<n>.fwl2 for save number n.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,7 +19,6 @@ public class World
 
     public string m_name;
     public long m_uid;
-    public string m_seedName;
     public FileHelpers.FileSource m_fileSource = FileHelpers.FileSource.Local;
     private readonly bool m_chunked;
     private uint m_saveNumber;
@@ -27,7 +26,7 @@ public class World
     public World(string name, long uid, bool chunked = false, FileHelpers.FileSource fileSource = FileHelpers.FileSource.Local)
     {
         if (string.IsNullOrWhiteSpace(name) || name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0) throw new ArgumentException("Invalid world name: " + name, nameof(name));
-        m_name = name; m_uid = uid; m_seedName = name; m_chunked = chunked; m_fileSource = fileSource;
+        m_name = name; m_uid = uid; m_chunked = chunked; m_fileSource = fileSource;
         if (chunked) m_saveNumber = FindSaveNumber();
     }
 
@@ -40,7 +39,6 @@ public class World
         var pkg = new ZPackage(File.ReadAllBytes(meta));
         string savedName = pkg.ReadString();
         probe.m_uid = pkg.ReadLong();
-        probe.m_seedName = pkg.ReadString();
         if (savedName != name) throw new InvalidDataException("World metadata names another world: " + savedName);
         return probe;
     }
@@ -80,7 +78,7 @@ public class World
         string db = GetDBPath(), meta = GetSaveFWLPath();
         Directory.CreateDirectory(Path.GetDirectoryName(db));
         var pkg = new ZPackage();
-        pkg.Write(m_name); pkg.Write(m_uid); pkg.Write(m_seedName ?? "");
+        pkg.Write(m_name); pkg.Write(m_uid);
         WriteAtomic(db, data);
         WriteAtomic(meta, pkg.GetArray());
         if (m_chunked && previous != 0)

@@ -1,7 +1,7 @@
-// Stand-in for the game's ZDO (and ZDOExtraData): one replicated world record. It keeps typed values by name hash,
-// its prefab, position, rotation, sector, owner and flags, and counts revisions: every change of
-// data raises DataRevision, every change of owner raises OwnerRevision, which is what ZDOMan
-// compares to decide what a peer still has to receive.
+// Stand-in for the game's ZDO (one replicated world record) and ZDOExtraData.
+// A record keeps typed values by name hash, its prefab, position, rotation, sector, owner and
+// flags, and counts revisions: every change of data raises DataRevision, every change of owner
+// raises OwnerRevision, which is what ZDOMan compares to decide what a peer still has to receive.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -154,24 +154,16 @@ public class ZDO
         IncreaseDataRevision();
     }
 
-    public void SetType(ObjectType type) => Type = type;
-
     // ---- getters ----
 
     public float GetFloat(int hash, float defaultValue = 0f) => m_floats != null && m_floats.TryGetValue(hash, out float v) ? v : defaultValue;
-    public float GetFloat(string name, float defaultValue = 0f) => GetFloat(name.GetStableHashCode(), defaultValue);
     public bool GetFloat(int hash, out float value) { value = 0f; return m_floats != null && m_floats.TryGetValue(hash, out value); }
-    public bool GetFloat(string name, out float value) => GetFloat(name.GetStableHashCode(), out value);
 
     public Vector3 GetVec3(int hash, Vector3 defaultValue) => m_vec3 != null && m_vec3.TryGetValue(hash, out Vector3 v) ? v : defaultValue;
-    public Vector3 GetVec3(string name, Vector3 defaultValue) => GetVec3(name.GetStableHashCode(), defaultValue);
-    public bool GetVec3(int hash, out Vector3 value) { value = default; return m_vec3 != null && m_vec3.TryGetValue(hash, out value); }
 
     public Quaternion GetQuaternion(int hash, Quaternion defaultValue) => m_quats != null && m_quats.TryGetValue(hash, out Quaternion v) ? v : defaultValue;
-    public Quaternion GetQuaternion(string name, Quaternion defaultValue) => GetQuaternion(name.GetStableHashCode(), defaultValue);
 
     public int GetInt(int hash, int defaultValue = 0) => m_ints != null && m_ints.TryGetValue(hash, out int v) ? v : defaultValue;
-    public int GetInt(string name, int defaultValue = 0) => GetInt(name.GetStableHashCode(), defaultValue);
     public bool GetInt(int hash, out int value) { value = 0; return m_ints != null && m_ints.TryGetValue(hash, out value); }
 
     /// <summary>Booleans are kept as ints (non-zero is true).</summary>
@@ -179,14 +171,12 @@ public class ZDO
     public bool GetBool(string name, bool defaultValue = false) => GetBool(name.GetStableHashCode(), defaultValue);
 
     public long GetLong(int hash, long defaultValue = 0L) => m_longs != null && m_longs.TryGetValue(hash, out long v) ? v : defaultValue;
-    public long GetLong(string name, long defaultValue = 0L) => GetLong(name.GetStableHashCode(), defaultValue);
 
     public string GetString(int hash, string defaultValue = "") => m_strings != null && m_strings.TryGetValue(hash, out string v) ? v : defaultValue;
     public string GetString(string name, string defaultValue = "") => GetString(name.GetStableHashCode(), defaultValue);
 
     /// <summary>The stored array itself (callers must not change it).</summary>
     public byte[] GetByteArray(int hash, byte[] defaultValue = null) => m_byteArrays != null && m_byteArrays.TryGetValue(hash, out byte[] v) ? v : defaultValue;
-    public byte[] GetByteArray(string name, byte[] defaultValue = null) => GetByteArray(name.GetStableHashCode(), defaultValue);
 
     /// <summary>The record this one is linked to by <paramref name="type"/> (a portal's target), or None.</summary>
     public ZDOID GetConnectionZDOID(ZDOExtraData.ConnectionType type) =>
@@ -225,14 +215,9 @@ public class ZDO
         IncreaseDataRevision();
     }
 
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Quaternion value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
     public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, byte[] bytes) => Set(name.GetStableHashCode(), bytes);
 
     internal void SetLongInternal(int hash, long value) => Put(ref m_longs, hash, value);
 

@@ -1,5 +1,4 @@
-// Stand-in for the game's ZDOMan: the store of world records (ZDOs) by id and by sector, their
-// replication to peers and their save data.
+// Stand-in for the game's ZDOMan: world records by id and sector, their replication to peers, their saving.
 //
 // Replication: for every peer the manager remembers which revisions the peer has (m_zdos). Every
 // send interval it sends the peer, in one "ZDOData" call, the records within the peer's area whose
@@ -81,8 +80,6 @@ public class ZDOMan
 
     public static Vector2s GetSector(Vector3 point) =>
         new Vector2s(Mathf.FloorToInt((point.x + SectorSize / 2f) / SectorSize), Mathf.FloorToInt((point.z + SectorSize / 2f) / SectorSize));
-
-    public static Vector3 GetSectorCenter(Vector2s sector) => new Vector3(sector.x * SectorSize, 0f, sector.y * SectorSize);
 
     /// <summary>The index into m_objectsBySector, or -1 for a sector outside the indexed square.</summary>
     public static int SectorToIndex(Vector2s sector)
@@ -630,6 +627,4 @@ public class ZDOMan
         int dead = pkg.ReadInt();
         for (int i = 0; i < dead; i++) m_deadZDOs[pkg.ReadZDOID()] = DateTime.UtcNow.Ticks;
     }
-
-    internal IEnumerable<ZDO> AllZDOs() => m_objectsByID.Values;
 }

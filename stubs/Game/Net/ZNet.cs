@@ -1,5 +1,4 @@
-// Stand-in for the game's ZNet and ZNetPeer: the network session of this process, either a server
-// (dedicated, or hosted by a player) that listens for connections, or a client connected to one.
+// Stand-in for the game's ZNet and ZNetPeer: this process's network session (a server or a client).
 //
 // A session is a component on a "_ZNet" object, so the engine's frame loop (Engine.Frame) runs
 // its Update: receive every connection's calls, tend the peers, then let ZDOMan send.
@@ -254,7 +253,6 @@ public class ZNet : MonoBehaviour
     /// <summary>This process's player position: the centre of what a client sends and receives.</summary>
     public void SetReferencePosition(Vector3 pos) => m_referencePosition = pos;
     public void SetPublicReferencePosition(bool pub) => m_publicReferencePosition = pub;
-    public ZDOID GetCharacterID() => m_characterID;
 
     // ---- admins and bans ----
 
@@ -429,9 +427,6 @@ public class ZNet : MonoBehaviour
         GetServerPeer()?.m_rpc.Invoke("CharacterID", id);
     }
 
-    /// <summary>Client: asks the server to save the world (an admin's request is granted).</summary>
-    public void RequestSave() => GetServerPeer()?.m_rpc.Invoke("Save");
-
     // ---- world load and save ----
 
     /// <summary>Server start: reads the world's save (the network time and the records), if there is one.</summary>
@@ -468,7 +463,10 @@ public class ZNet : MonoBehaviour
     public void SaveWorld(bool sync)
     {
         if (!m_isServer || m_world == null) return;
-        if (HardSaveBlock()) { if (!sync) return; m_saveTask.Wait(); }
+        if (HardSaveBlock() && !sync) return;
+        // Writes never overlap: a save waits for the one still being written.
+        try { m_saveTask?.Wait(); } catch (AggregateException error) { Debug.LogError("World save failed: " + error.GetBaseException()); }
+        m_saveTask = null;
         m_zdoMan.PrepareSave();
         var pkg = new ZPackage();
         pkg.Write(1);

@@ -1,6 +1,7 @@
-// Stand-in for the game's ZPackage: a binary package on a memory stream, written and read with the
-// little-endian encoding of BinaryWriter/BinaryReader (strings carry a 7-bit length prefix; byte
-// arrays and nested packages an int length prefix). Reads and writes share one position.
+// Stand-in for the game's ZPackage: a binary package that is really written and read.
+// A memory stream written and read with the little-endian encoding of BinaryWriter/BinaryReader
+// (strings carry a 7-bit length prefix; byte arrays and nested packages an int length prefix).
+// Reads and writes share one position.
 using System;
 using System.IO;
 using System.Text;
@@ -21,9 +22,6 @@ public class ZPackage
     /// <summary>A package holding a copy of <paramref name="data"/>, positioned at its start.</summary>
     public ZPackage(byte[] data) : this() { Load(data); }
 
-    /// <summary>A package holding the bytes of a base64 string (see <see cref="GetBase64"/>).</summary>
-    public ZPackage(string base64) : this() { if (!string.IsNullOrEmpty(base64)) Load(Convert.FromBase64String(base64)); }
-
     public void Load(byte[] data)
     {
         Clear();
@@ -35,7 +33,6 @@ public class ZPackage
 
     /// <summary>Every byte of the package, independent of the position.</summary>
     public byte[] GetArray() { m_writer.Flush(); return m_stream.ToArray(); }
-    public string GetBase64() => Convert.ToBase64String(GetArray());
     public int GetPos() => (int)m_stream.Position;
     public void SetPos(int pos) => m_stream.Position = pos;
     public int Size() { m_writer.Flush(); return (int)m_stream.Length; }
@@ -43,12 +40,8 @@ public class ZPackage
     public void Write(int data) => m_writer.Write(data);
     public void Write(uint data) => m_writer.Write(data);
     public void Write(long data) => m_writer.Write(data);
-    public void Write(ulong data) => m_writer.Write(data);
-    public void Write(short data) => m_writer.Write(data);
     public void Write(ushort data) => m_writer.Write(data);
     public void Write(byte data) => m_writer.Write(data);
-    public void Write(sbyte data) => m_writer.Write(data);
-    public void Write(char data) => m_writer.Write(data);
     public void Write(bool data) => m_writer.Write(data);
     public void Write(float data) => m_writer.Write(data);
     public void Write(double data) => m_writer.Write(data);
@@ -56,7 +49,6 @@ public class ZPackage
     /// <summary>An int length, then the bytes.</summary>
     public void Write(byte[] array) { array = array ?? Array.Empty<byte>(); m_writer.Write(array.Length); m_writer.Write(array); }
     public void Write(Vector3 v3) { m_writer.Write(v3.x); m_writer.Write(v3.y); m_writer.Write(v3.z); }
-    public void Write(Vector2s v2) { m_writer.Write(v2.x); m_writer.Write(v2.y); }
     public void Write(Quaternion q) { m_writer.Write(q.x); m_writer.Write(q.y); m_writer.Write(q.z); m_writer.Write(q.w); }
     /// <summary>The user id (long), then the id (uint).</summary>
     public void Write(ZDOID id) { m_writer.Write(id.UserID); m_writer.Write(id.ID); }
@@ -66,18 +58,13 @@ public class ZPackage
     public int ReadInt() => m_reader.ReadInt32();
     public uint ReadUInt() => m_reader.ReadUInt32();
     public long ReadLong() => m_reader.ReadInt64();
-    public ulong ReadULong() => m_reader.ReadUInt64();
-    public short ReadShort() => m_reader.ReadInt16();
     public ushort ReadUShort() => m_reader.ReadUInt16();
     public byte ReadByte() => m_reader.ReadByte();
-    public sbyte ReadSByte() => m_reader.ReadSByte();
-    public char ReadChar() => m_reader.ReadChar();
     public bool ReadBool() => m_reader.ReadBoolean();
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public string ReadString() => m_reader.ReadString();
     public Vector3 ReadVector3() { float x = ReadSingle(), y = ReadSingle(), z = ReadSingle(); return new Vector3(x, y, z); }
-    public Vector2s ReadVector2s() { int x = ReadInt(), y = ReadInt(); return new Vector2s(x, y); }
     public Quaternion ReadQuaternion() { float x = ReadSingle(), y = ReadSingle(), z = ReadSingle(), w = ReadSingle(); return new Quaternion(x, y, z, w); }
     public ZDOID ReadZDOID() { long user = ReadLong(); uint id = ReadUInt(); return new ZDOID(user, id); }
 
@@ -93,5 +80,4 @@ public class ZPackage
     }
     /// <summary>A nested package written by <see cref="Write(ZPackage)"/>.</summary>
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
-    public void ReadPackage(ref ZPackage pkg) { byte[] data = ReadByteArray(); (pkg ??= new ZPackage()).Load(data); }
 }

@@ -1,8 +1,9 @@
-// Stand-in for the game's ZRoutedRpc: calls addressed to a peer id (or to everybody), optionally
-// to one world object, that travel through the server. A client sends every call to the server;
-// the server handles calls addressed to itself or to everybody and forwards the rest (a call to
-// everybody goes to every peer but the sender). On the wire a call is the ZRpc call "RoutedRPC"
-// carrying a package of RoutedRPCData, received by RPC_RoutedRPC.
+// Stand-in for the game's ZRoutedRpc: calls to a peer or to everybody, routed through the server.
+// A call is addressed to a peer id (or to everybody), optionally to one world object. A client
+// sends every call to the server; the server handles calls addressed to itself or to everybody
+// and forwards the rest (a call to everybody goes to every peer but the sender). On the wire a
+// call is the ZRpc call "RoutedRPC" carrying a package of RoutedRPCData, received by
+// RPC_RoutedRPC.
 using System;
 using System.Collections.Generic;
 using System.Reflection;

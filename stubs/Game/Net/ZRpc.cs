@@ -1,6 +1,7 @@
-// Stand-in for the game's ZRpc: remote calls over one socket. Invoke writes a frame (int hash of
-// the method name, then each argument) and sends it; Update takes the received frames and calls
-// the handler registered under that hash with the arguments read back by type.
+// Stand-in for the game's ZRpc: remote calls over one socket, dispatched to registered handlers.
+// Invoke writes a frame (int hash of the method name, then each argument) and sends it; Update
+// takes the received frames and calls the handler registered under that hash with the arguments
+// read back by type.
 using System;
 using System.Collections.Generic;
 using System.Reflection;
@@ -94,12 +95,8 @@ public class ZRpc : IDisposable
             case int v: pkg.Write(v); break;
             case uint v: pkg.Write(v); break;
             case long v: pkg.Write(v); break;
-            case ulong v: pkg.Write(v); break;
-            case short v: pkg.Write(v); break;
             case ushort v: pkg.Write(v); break;
             case byte v: pkg.Write(v); break;
-            case sbyte v: pkg.Write(v); break;
-            case char v: pkg.Write(v); break;
             case bool v: pkg.Write(v); break;
             case float v: pkg.Write(v); break;
             case double v: pkg.Write(v); break;
@@ -109,10 +106,8 @@ public class ZRpc : IDisposable
             case Vector3 v: pkg.Write(v); break;
             case Quaternion v: pkg.Write(v); break;
             case ZDOID v: pkg.Write(v); break;
-            case Vector2s v: pkg.Write(v); break;
             case Enum v: pkg.Write(Convert.ToInt32(v)); break;
             case IList<string> v: pkg.Write(v.Count); foreach (string s in v) pkg.Write(s); break;
-            case IList<ZDOID> v: pkg.Write(v.Count); foreach (ZDOID id in v) pkg.Write(id); break;
             default:
                 MethodInfo serialize = value.GetType().GetMethod("Serialize", BindingFlags.Public | BindingFlags.Instance, null, new[] { typeof(ZPackage) }, null)
                     ?? throw new NotSupportedException("A remote call cannot carry " + value.GetType().Name + ".");
@@ -122,9 +117,9 @@ public class ZRpc : IDisposable
     }
 
     /// <summary>
-    /// Reads one argument of <paramref name="type"/>: the integer and floating types, bool, char,
-    /// string, byte[], ZPackage, Vector3, Quaternion, ZDOID, Vector2s, enums (as int), lists or
-    /// arrays of strings or ZDOIDs, and any type with a public Serialize(ZPackage) and either a
+    /// Reads one argument of <paramref name="type"/>: int, uint, long, ushort, byte, bool, float,
+    /// double, string, byte[], ZPackage, Vector3, Quaternion, ZDOID, enums (as int), a list or array
+    /// of strings, and any type with a public Serialize(ZPackage) and either a
     /// public static T Deserialize(ZPackage) or a parameterless constructor and a public instance
     /// Deserialize(ZPackage).
     /// </summary>
@@ -133,12 +128,8 @@ public class ZRpc : IDisposable
         if (type == typeof(int)) return pkg.ReadInt();
         if (type == typeof(uint)) return pkg.ReadUInt();
         if (type == typeof(long)) return pkg.ReadLong();
-        if (type == typeof(ulong)) return pkg.ReadULong();
-        if (type == typeof(short)) return pkg.ReadShort();
         if (type == typeof(ushort)) return pkg.ReadUShort();
         if (type == typeof(byte)) return pkg.ReadByte();
-        if (type == typeof(sbyte)) return pkg.ReadSByte();
-        if (type == typeof(char)) return pkg.ReadChar();
         if (type == typeof(bool)) return pkg.ReadBool();
         if (type == typeof(float)) return pkg.ReadSingle();
         if (type == typeof(double)) return pkg.ReadDouble();
@@ -148,18 +139,11 @@ public class ZRpc : IDisposable
         if (type == typeof(Vector3)) return pkg.ReadVector3();
         if (type == typeof(Quaternion)) return pkg.ReadQuaternion();
         if (type == typeof(ZDOID)) return pkg.ReadZDOID();
-        if (type == typeof(Vector2s)) return pkg.ReadVector2s();
         if (type.IsEnum) return Enum.ToObject(type, pkg.ReadInt());
         if (type == typeof(List<string>) || type == typeof(string[]))
         {
             int n = ReadCount(pkg); var list = new List<string>(n);
             for (int i = 0; i < n; i++) list.Add(pkg.ReadString());
-            return type.IsArray ? (object)list.ToArray() : list;
-        }
-        if (type == typeof(List<ZDOID>) || type == typeof(ZDOID[]))
-        {
-            int n = ReadCount(pkg); var list = new List<ZDOID>(n);
-            for (int i = 0; i < n; i++) list.Add(pkg.ReadZDOID());
             return type.IsArray ? (object)list.ToArray() : list;
         }
         MethodInfo factory = type.GetMethod("Deserialize", BindingFlags.Public | BindingFlags.Static, null, new[] { typeof(ZPackage) }, null);
