@@ -8,6 +8,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Runtime.ExceptionServices;
 using UnityEngine;
 
 public class ZRoutedRpc
@@ -143,14 +144,14 @@ public class ZRoutedRpc
     {
         if (data.m_targetZDO.IsNone())
         {
+            // A handler's exception (or a malformed argument) leaves through the receive method,
+            // as it would from the game's; ZRpc logs it and goes on with the next call.
             if (m_functions.TryGetValue(data.m_methodHash, out Method method))
             {
                 data.m_parameters.SetPos(0);
-                object[] args;
-                try { args = ZRpc.Deserialize(data.m_senderPeerID, method.Types, data.m_parameters); }
-                catch (Exception error) { Debug.LogWarning("Malformed routed call of " + method.Name + ": " + error.Message); return; }
+                object[] args = ZRpc.Deserialize(data.m_senderPeerID, method.Types, data.m_parameters);
                 try { method.Function.DynamicInvoke(args); }
-                catch (TargetInvocationException error) { Debug.LogException(error.InnerException ?? error); }
+                catch (TargetInvocationException error) when (error.InnerException != null) { ExceptionDispatchInfo.Capture(error.InnerException).Throw(); }
             }
         }
         else
@@ -159,8 +160,7 @@ public class ZRoutedRpc
             if (deliver != null)
             {
                 data.m_parameters.SetPos(0);
-                try { deliver(data); }
-                catch (Exception error) { Debug.LogException(error); }
+                deliver(data);
             }
         }
         data.m_parameters.SetPos(0);
