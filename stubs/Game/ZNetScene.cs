@@ -34,7 +34,10 @@ public class ZNetScene : MonoBehaviour
         instance = this;
         GameLayers.Ensure();
         foreach (GameObject prefab in m_prefabs.ToArray()) AddPrefab(prefab);
-        AddPrefab(CreatePrefab("Player", typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncTransform), typeof(Player)));
+        GameObject player = CreatePrefab("Player", typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncTransform), typeof(Player));
+        // A player's character lasts as long as his session.
+        player.GetComponent<ZNetView>().m_persistent = false;
+        AddPrefab(player);
         AddPrefab(CreatePrefab(TerrainComp.PrefabName, typeof(TerrainComp)));
     }
 

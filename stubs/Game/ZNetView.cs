@@ -37,6 +37,7 @@ public class ZNetView : MonoBehaviour
         if (ZDOMan.instance == null || ZNetScene.instance == null) return;
         int prefab = Utils.GetPrefabName(gameObject).GetStableHashCode();
         m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, prefab);
+        if (m_zdo.GetOwner() == 0) m_zdo.SetOwner(ZDOMan.GetSessionID());
         m_zdo.SetPrefab(prefab);
         m_zdo.SetRotation(transform.rotation);
         m_zdo.Persistent = m_persistent;
