@@ -12,7 +12,7 @@ public class Game : MonoBehaviour
     public string m_playerName = "Player";
 
     /// <summary>Hashes of the portal prefabs (objects that carry players between places).</summary>
-    public HashSet<int> PortalPrefabHash { get; } = new HashSet<int>();
+    public HashSet<int> PortalPrefabHash => ZDOMan.PortalPrefabs;
 
     /// <summary>Round-trip seconds of the last ping answered, by peer.</summary>
     public readonly Dictionary<long, float> m_pingTimes = new Dictionary<long, float>();

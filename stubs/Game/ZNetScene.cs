@@ -32,6 +32,7 @@ public class ZNetScene : MonoBehaviour
     {
         if (!gameObject.activeInHierarchy) return;
         instance = this;
+        ZRoutedRpc.ObjectRpcHandler = Deliver;
         GameLayers.Ensure();
         foreach (GameObject prefab in m_prefabs.ToArray()) AddPrefab(prefab);
         GameObject player = CreatePrefab("Player", typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncTransform), typeof(Player));
@@ -43,7 +44,17 @@ public class ZNetScene : MonoBehaviour
 
     void OnDestroy()
     {
-        if (instance == this) instance = null;
+        if (instance != this) return;
+        instance = null;
+        ZRoutedRpc.ObjectRpcHandler = null;
+    }
+
+    /// <summary>Hands a routed call aimed at an object to that object's instance, if it has one here.</summary>
+    void Deliver(ZRoutedRpc.RoutedRPCData data)
+    {
+        ZDO zdo = ZDOMan.instance?.GetZDO(data.m_targetZDO);
+        ZNetView view = zdo == null ? null : FindInstance(zdo);
+        if (view != null) view.HandleRoutedRPC(data);
     }
 
     // ---- prefabs ----

@@ -122,7 +122,7 @@ public class ZNetView : MonoBehaviour
             return;
         }
         object[] arguments;
-        try { arguments = RpcParameters.Read(rpcData.m_parameters, method.Parameters); }
+        try { arguments = Array.ConvertAll(method.Parameters, type => ZRpc.Read(rpcData.m_parameters, type)); }
         catch (Exception e) { Debug.LogWarning("ZNetView: bad parameters for " + method.Name + " on " + name + ": " + e.Message); return; }
         method.Invoke(rpcData.m_senderPeerID, arguments);
     }

@@ -108,12 +108,12 @@ public class ZoneSystem : MonoBehaviour
     /// <summary>Centre of a zone at height 0.</summary>
     public static Vector3 GetZonePos(Vector2s id) => new Vector3(id.x * c_ZoneSize, 0f, id.y * c_ZoneSize);
 
-    /// <summary>Index of a sector in per-sector tables (row-major from the world's south-west corner), or -1 outside the world.</summary>
-    public static (int Sector, bool Inside) SectorToIndex(Vector2s sector)
+    /// <summary>Index of a sector in per-sector tables (row-major from the world's south-west corner); uint.MaxValue outside the world.</summary>
+    public static (uint Sector, bool Inside) SectorToIndex(Vector2s sector)
     {
         int x = sector.x + c_SectorsPerSide / 2, y = sector.y + c_SectorsPerSide / 2;
         bool inside = x >= 0 && y >= 0 && x < c_SectorsPerSide && y < c_SectorsPerSide;
-        return (inside ? y * c_SectorsPerSide + x : -1, inside);
+        return (inside ? (uint)(y * c_SectorsPerSide + x) : uint.MaxValue, inside);
     }
 
     /// <summary>

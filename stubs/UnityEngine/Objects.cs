@@ -80,7 +80,6 @@ namespace UnityEngine
         public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
-        public Scene scene => default;
         public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -218,8 +217,6 @@ namespace UnityEngine
     public class YieldInstruction { }
     public sealed class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float seconds) => Seconds = seconds; }
     public sealed class WaitForEndOfFrame : YieldInstruction { }
-
-    public struct Scene { public string name => "main"; public bool IsValid() => true; }
 
     public class Transform : Component, IEnumerable
     {
@@ -449,5 +446,16 @@ namespace UnityEngine
         public Rect rect => new Rect(-sizeDelta.x * pivot.x, -sizeDelta.y * pivot.y, sizeDelta.x, sizeDelta.y);
         public enum Axis { Horizontal, Vertical }
         public void SetSizeWithCurrentAnchors(Axis axis, float size) => sizeDelta = axis == Axis.Horizontal ? new Vector2(size, sizeDelta.y) : new Vector2(sizeDelta.x, size);
+    }
+}
+
+namespace UnityEngine.SceneManagement
+{
+    /// <summary>The single scene the engine stand-in runs.</summary>
+    public struct Scene { public string name => "main"; public bool IsValid() => true; }
+
+    public static class SceneManager
+    {
+        public static Scene GetActiveScene() => default;
     }
 }

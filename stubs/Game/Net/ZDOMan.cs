@@ -9,8 +9,8 @@
 // record only when its revision is newer than the local one. Destroyed records are announced with
 // the routed call "DestroyZDO" (a package of int count and ZDOIDs) to everybody.
 //
-// Sectors are SectorSize (64 m) squares centred on multiples of 64 (sector 0,0 spans -32..32); the
-// SectorWidth x SectorWidth sectors around the origin are held in m_objectsBySector at
+// Sectors are the zones of ZoneSystem (64 m squares centred on multiples of 64; sector 0,0 spans
+// -32..32); the sectors of the world are held in m_objectsBySector at ZoneSystem's
 // SectorToIndex(sector), the rest by coordinate.
 //
 // On the server the manager also hands out ownership once a second: a record in the near area of a
@@ -24,8 +24,6 @@ using UnityEngine;
 
 public class ZDOMan
 {
-    public const float SectorSize = 64f;
-    public const int SectorWidth = 256;
     private const float SendInterval = 0.05f;
     private const float AreaInterval = 1f;
     private const int SaveFormat = 2;
@@ -39,7 +37,7 @@ public class ZDOMan
     private readonly ZRoutedRpc m_routedRpc;
     private uint m_nextUid = 1;
     private readonly Dictionary<ZDOID, ZDO> m_objectsByID = new Dictionary<ZDOID, ZDO>();
-    private readonly List<ZDO>[] m_objectsBySector = new List<ZDO>[SectorWidth * SectorWidth];
+    private readonly List<ZDO>[] m_objectsBySector = new List<ZDO>[ZoneSystem.c_SectorCount];
     private readonly Dictionary<Vector2s, List<ZDO>> m_objectsByOutsideSector = new Dictionary<Vector2s, List<ZDO>>();
     private readonly List<ZDOPeer> m_peers = new List<ZDOPeer>();
     private readonly Dictionary<ZDOID, long> m_deadZDOs = new Dictionary<ZDOID, long>();
@@ -78,15 +76,11 @@ public class ZDOMan
 
     // ---- sectors ----
 
-    public static Vector2s GetSector(Vector3 point) =>
-        new Vector2s(Mathf.FloorToInt((point.x + SectorSize / 2f) / SectorSize), Mathf.FloorToInt((point.z + SectorSize / 2f) / SectorSize));
+    public static Vector2s GetSector(Vector3 point) => ZoneSystem.GetZone(point);
 
     /// <summary>The index into m_objectsBySector, or -1 for a sector outside the indexed square.</summary>
     public static int SectorToIndex(Vector2s sector)
-    {
-        int x = sector.x + SectorWidth / 2, y = sector.y + SectorWidth / 2;
-        return x < 0 || y < 0 || x >= SectorWidth || y >= SectorWidth ? -1 : y * SectorWidth + x;
-    }
+        => ZoneSystem.SectorToIndex(sector) is (var index, true) ? (int)index : -1;
 
     /// <summary>True when the centre of <paramref name="sector"/> lies within radius + ½ sectors of the centre of <paramref name="center"/>.</summary>
     public static bool SectorsWithinRadius(Vector2s center, Vector2s sector, int radius)

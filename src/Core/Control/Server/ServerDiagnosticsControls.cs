@@ -75,7 +75,7 @@ internal sealed class ServerDiagnosticsControls
 				entry.BoxedValue = previous;
 				DiagnosticLog.Write(log, "HeimKit",
 					CoreLogTopics.Control,
-					$"{actor} could not save Diagnostics.{key}.", null,
+					$"{actor} could not save Diagnostics.{key}.", default,
 					LogLevel.Error, false, exception);
 				return SetResult.Failed;
 			}
@@ -86,11 +86,11 @@ internal sealed class ServerDiagnosticsControls
 			catch (Exception exception)
 			{
 				DiagnosticLog.Write(log, "HeimKit", CoreLogTopics.Config,
-					"Could not organize saved configuration sections.", null,
+					"Could not organize saved configuration sections.", default,
 					LogLevel.Warning, false, exception);
 			}
 			DiagnosticLog.Write(log, "HeimKit", CoreLogTopics.Control,
-				$"{actor} set Diagnostics.{key} to {entry.BoxedValue}.", null,
+				$"{actor} set Diagnostics.{key} to {entry.BoxedValue}.", default,
 				LogLevel.Info, false, null);
 			return SetResult.Applied;
 		}
