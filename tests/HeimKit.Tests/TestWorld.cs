@@ -1,0 +1,136 @@
+using BepInEx;
+using BepInEx.Configuration;
+using BepInEx.Logging;
+using HeimKit.Configuration;
+using HeimKit.Core.Players;
+using HeimKit.Core.Scheduling;
+using HeimKit.Core.World;
+using UnityEngine;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace HeimKit.Tests;
+
+/// <summary>
+/// A dedicated server on the game stand-in with the core joined as Plugin joins it: the
+/// configuration load callback builds the player services, the world provider and the modules,
+/// and each frame runs the stages of Plugin.Update.
+/// </summary>
+sealed class TestWorld : IDisposable
+{
+    public readonly string Root = Directory.CreateTempSubdirectory("heimkit-world").FullName;
+    public readonly ManualLogSource Log = new("HeimKit");
+    public readonly List<string> Lines = [];
+    public ConfigFile Config = null!;
+    public PlayerServices Players = null!;
+    public ModuleHost Host = null!;
+    public WorldObjectProvider World = null!;
+    public ZNet Net = null!;
+    public string GameVersion = "1.0.32";
+
+    public TestWorld(string worldName = "test", bool start = true)
+    {
+        Engine.Reset();
+        Paths.Initialize(Path.Combine(Root, "BepInEx"), "valheim_server");
+        global::World.SaveRoot = Path.Combine(Root, "worlds");
+        Log.LogEvent += (_, e) => Lines.Add(e.Level + " " + e.Data);
+        if (start) StartServer(worldName);
+    }
+
+    public string ConfigPath => Path.Combine(Paths.ConfigPath, "heimkit.cfg");
+
+    public void StartServer(string worldName = "test")
+    {
+        GameVersionParse(GameVersion);
+        var scene = new GameObject("_Scene");
+        scene.AddComponent<ZNetScene>();
+        scene.AddComponent<ZoneSystem>();
+        scene.AddComponent<Game>();
+        Net = ZNet.StartServer(worldName);
+    }
+
+    static void GameVersionParse(string text)
+    {
+        global::GameVersion.TryParse(text, out var version);
+        global::Version.CurrentVersion = version;
+    }
+
+    /// <summary>Loads heimkit.cfg and builds the core; <paramref name="register"/> adds modules as GameplayModules does.</summary>
+    public void StartCore(Action<ModuleHost, ConfigFile, ManualLogSource, PlayerServices>? register = null, bool initialize = true)
+    {
+        Host = new ModuleHost(Log);
+        Config = ConfigurationLoader.Load(Paths.ConfigPath, Log, loaded =>
+        {
+            GameVersionCompatibility.Resolve(loaded, Log);
+            Players = new PlayerServices(loaded, Log);
+            Host.AttachPresence(Players.Events);
+            World = new WorldObjectProvider(Players.Presence, null, null, true, Log);
+            register?.Invoke(Host, loaded, Log, Players);
+            return loaded;
+        });
+        if (initialize) Host.Initialize(GameVersion);
+    }
+
+    /// <summary>One engine frame, then the core's stages in Plugin.Update's order.</summary>
+    public void Frame(float seconds = 0.1f)
+    {
+        Engine.Frame(seconds);
+        if (Host == null) return;
+        var now = Time.unscaledTime;
+        ModuleScheduler.Current.BeginFrame(now);
+        WorldServices.Refresh();
+        Players.Tick(now);
+        World.Tick(now);
+        Host.Tick(now, Players.Presence.HasJoinedPlayers, beginFrame: false);
+        Players.Events.ReportProcessing();
+        Players.Context.Tick(now);
+    }
+
+    public void Run(float seconds, float step = 0.1f)
+    {
+        for (float t = 0; t < seconds; t += step) Frame(step);
+    }
+
+    /// <summary>Runs frames until the condition holds (at most the given game time).</summary>
+    public bool RunUntil(Func<bool> condition, float seconds = 30f, float step = 0.1f)
+    {
+        for (float t = 0; t < seconds; t += step)
+        {
+            if (condition()) return true;
+            Frame(step);
+        }
+        return condition();
+    }
+
+    /// <summary>Connects a player over an in-memory socket and spawns his character at the position.</summary>
+    public LoopbackClient Join(string name, Vector3 position, string? account = null)
+    {
+        var client = Net.ConnectLocal(name, account ?? "Steam_" + (76561197960265728L + Lines.Count + name.GetHashCode() % 1000));
+        client.Position = position;
+        Assert.True(RunUntil(() => client.IsReady), "the client did not become ready");
+        var character = client.CreateZDO(position, "Player".GetStableHashCode());
+        character.Set(ZDOVars.s_playerName, name);
+        character.Persistent = false;
+        client.SetCharacterID(character.m_uid);
+        Assert.True(RunUntil(() => ZDOMan.instance.GetZDO(character.m_uid) != null), "the character did not reach the server");
+        return client;
+    }
+
+    /// <summary>Moves a joined player's character (and his reference position).</summary>
+    public static void Move(LoopbackClient client, Vector3 position)
+    {
+        client.Position = position;
+        client.GetZDO(client.CharacterID).SetPosition(position);
+    }
+
+    public bool Logged(string text) => Lines.Any(l => l.Contains(text));
+
+    public void Dispose()
+    {
+        Host?.Dispose();
+        World?.Dispose();
+        Players?.Dispose();
+        if (ZNet.instance != null) ZNet.instance.Shutdown();
+        Engine.Reset();
+    }
+}
