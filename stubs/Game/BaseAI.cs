@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class BaseAI : MonoBehaviour
+public partial class BaseAI : MonoBehaviour
 {
     static readonly List<BaseAI> s_instances = new List<BaseAI>();
 

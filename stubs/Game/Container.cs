@@ -1,7 +1,7 @@
 // Stand-in for the game's Container: an inventory kept in its ZDO; a player asks the owner to open it (or take all, or stack into it) and gets ownership while it is in use.
 using UnityEngine;
 
-public class Container : MonoBehaviour
+public partial class Container : MonoBehaviour
 {
     static readonly int s_items = "items".GetStableHashCode();
 

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 [Serializable]
-public class EnvSetup
+public partial class EnvSetup
 {
     public string m_name = "";
     public bool m_isWet;
@@ -18,7 +18,7 @@ public class EnvSetup
     }
 }
 
-public class EnvMan : MonoBehaviour
+public partial class EnvMan : MonoBehaviour
 {
     public static EnvMan instance;
 

@@ -2,7 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Fermenter : MonoBehaviour
+public partial class Fermenter : MonoBehaviour
 {
     public enum Status { Empty, Fermenting, Ready }
 

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Game : MonoBehaviour
+public partial class Game : MonoBehaviour
 {
     public static Game instance;
 

@@ -1,7 +1,7 @@
 // Stand-in for the game's project layer settings: the names of the layers the game's objects use.
 using UnityEngine;
 
-internal static class GameLayers
+internal static partial class GameLayers
 {
     internal const int Character = 9, Piece = 10, Terrain = 11, Item = 12;
     static bool s_named;

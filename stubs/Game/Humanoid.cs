@@ -2,7 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Humanoid : Character
+public partial class Humanoid : Character
 {
     public int m_inventoryWidth = 8;
     public int m_inventoryHeight = 4;

@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Inventory
+public partial class Inventory
 {
     public const int CurrentVersion = 110;
 

@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class ItemDrop : MonoBehaviour
+public partial class ItemDrop : MonoBehaviour
 {
     static readonly int s_itemRecord = "itemRecord".GetStableHashCode();
 
@@ -52,7 +52,7 @@ public class ItemDrop : MonoBehaviour
 
     /// <summary>The item kind's shared settings (one instance per prefab).</summary>
     [Serializable]
-    public class SharedData
+    public partial class SharedData
     {
         public string m_name = "";
         public int m_maxStackSize = 1;
@@ -62,7 +62,7 @@ public class ItemDrop : MonoBehaviour
     }
 
     [Serializable]
-    public class ItemData
+    public partial class ItemData
     {
         const byte FlagEquipped = 1, FlagCheated = 2, FlagVariant = 4, FlagStacked = 8;
 

@@ -2,7 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class MonsterAI : BaseAI
+public partial class MonsterAI : BaseAI
 {
     public float m_attackDamage = 5f;
     public float m_attackRange = 2f;

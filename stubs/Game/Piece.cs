@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class Piece : StaticTarget
+public partial class Piece : StaticTarget
 {
     static readonly int s_creator = "creator".GetStableHashCode();
     static readonly List<Piece> s_allPieces = new List<Piece>();

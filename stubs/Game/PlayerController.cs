@@ -1,7 +1,7 @@
 // Stand-in for the game's PlayerController: the local player's input, handed to Player.SetControls every physics step (set the fields to "press keys").
 using UnityEngine;
 
-public class PlayerController : MonoBehaviour
+public partial class PlayerController : MonoBehaviour
 {
     public Vector3 m_moveDir;
     public bool m_run, m_crouch, m_autoRun, m_block, m_blockHold, m_attackHold, m_secondaryAttackHold;

@@ -2,7 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Procreation : MonoBehaviour
+public partial class Procreation : MonoBehaviour
 {
     static readonly int s_lovePoints = "lovePoints".GetStableHashCode();
     static readonly int s_pregnantLeft = "pregnantLeft".GetStableHashCode();

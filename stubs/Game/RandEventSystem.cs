@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using UnityEngine;
 
 [Serializable]
-public class RandomEvent
+public partial class RandomEvent
 {
     public string m_name = "";
     public bool m_enabled = true;
@@ -23,7 +23,7 @@ public class RandomEvent
     public float GetTime() => m_time;
 }
 
-public class RandEventSystem : MonoBehaviour
+public partial class RandEventSystem : MonoBehaviour
 {
     public static RandEventSystem instance;
 

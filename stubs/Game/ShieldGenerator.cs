@@ -2,7 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ShieldGenerator : MonoBehaviour
+public partial class ShieldGenerator : MonoBehaviour
 {
     static readonly int s_fuel = "fuel".GetStableHashCode();
 

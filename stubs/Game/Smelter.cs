@@ -2,7 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Smelter : MonoBehaviour
+public partial class Smelter : MonoBehaviour
 {
     static readonly int s_fuel = "fuel".GetStableHashCode();
     static readonly int s_queued = "queued".GetStableHashCode();

@@ -8,9 +8,9 @@ namespace SoftReferenceableAssets
     public enum LoadResult { Success, Failed }
 
     /// <summary>The assets that can be loaded by name, with their load state and holders.</summary>
-    public static class AssetRegistry
+    public static partial class AssetRegistry
     {
-        internal sealed class Entry { public UnityEngine.Object Asset; public int Holders; public int ReadyFrame = -1; }
+        internal sealed partial class Entry { public UnityEngine.Object Asset; public int Holders; public int ReadyFrame = -1; }
         static readonly Dictionary<string, Entry> s_entries = new Dictionary<string, Entry>();
 
         /// <summary>Makes an asset loadable under a name.</summary>
@@ -20,7 +20,7 @@ namespace SoftReferenceableAssets
         internal static Entry Get(string name) => name != null && s_entries.TryGetValue(name, out Entry entry) ? entry : null;
     }
 
-    public struct SoftReference<T> : IEquatable<SoftReference<T>> where T : UnityEngine.Object
+    public partial struct SoftReference<T> : IEquatable<SoftReference<T>> where T : UnityEngine.Object
     {
         readonly string m_name;
 

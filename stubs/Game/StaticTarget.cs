@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class StaticTarget : MonoBehaviour
+public partial class StaticTarget : MonoBehaviour
 {
     static readonly List<StaticTarget> s_targets = new List<StaticTarget>();
 

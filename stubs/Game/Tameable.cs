@@ -2,7 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class Tameable : MonoBehaviour
+public partial class Tameable : MonoBehaviour
 {
     static readonly int s_tameTimeLeft = "TameTimeLeft".GetStableHashCode();
     static readonly int s_fedTimeLeft = "FedTimeLeft".GetStableHashCode();

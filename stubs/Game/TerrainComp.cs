@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class TerrainComp : MonoBehaviour
+public partial class TerrainComp : MonoBehaviour
 {
     public const string PrefabName = "_TerrainCompiler";
     static readonly int s_dataHash = "TCData".GetStableHashCode();

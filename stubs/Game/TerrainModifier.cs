@@ -2,7 +2,7 @@
 using System.Collections.Generic;
 using UnityEngine;
 
-public class TerrainModifier : MonoBehaviour
+public partial class TerrainModifier : MonoBehaviour
 {
     static readonly List<TerrainModifier> s_instances = new List<TerrainModifier>();
 

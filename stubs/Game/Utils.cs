@@ -1,7 +1,7 @@
 // Stand-in for the game's Utils helpers: plain distance and prefab-name functions.
 using UnityEngine;
 
-public static class Utils
+public static partial class Utils
 {
     public static float DistanceXZ(Vector3 v0, Vector3 v1)
     {

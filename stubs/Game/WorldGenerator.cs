@@ -2,7 +2,7 @@
 using System;
 using UnityEngine;
 
-public class WorldGenerator
+public partial class WorldGenerator
 {
     public const float WaterLevel = 30f;
     public const float WorldRadius = 10000f;

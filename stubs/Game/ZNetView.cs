@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ZNetView : MonoBehaviour
+public partial class ZNetView : MonoBehaviour
 {
     /// <summary>While true, waking views stay unbound (used when building objects that are not world objects).</summary>
     public static bool m_forceDisableInit;
@@ -127,7 +127,7 @@ public class ZNetView : MonoBehaviour
         method.Invoke(rpcData.m_senderPeerID, arguments);
     }
 
-    sealed class RoutedMethod
+    sealed partial class RoutedMethod
     {
         public readonly string Name;
         public readonly Delegate Target;

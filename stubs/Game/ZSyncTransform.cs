@@ -2,7 +2,7 @@
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ZSyncTransform : MonoBehaviour
+public partial class ZSyncTransform : MonoBehaviour
 {
     static readonly int s_velocityHash = "vel".GetStableHashCode();
 

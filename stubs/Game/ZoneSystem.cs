@@ -3,7 +3,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public class ZoneSystem : MonoBehaviour
+public partial class ZoneSystem : MonoBehaviour
 {
     /// <summary>Edge of a zone (and of a ZDO sector) in metres. Zone (0,0) spans -32..32 on x and z.</summary>
     public const float c_ZoneSize = 64f;
@@ -25,7 +25,7 @@ public class ZoneSystem : MonoBehaviour
 
     public bool LocationsGenerated { get; private set; }
 
-    sealed class Zone { public GameObject Root; public Heightmap Heightmap; public float LastUsed; }
+    sealed partial class Zone { public GameObject Root; public Heightmap Heightmap; public float LastUsed; }
     readonly Dictionary<Vector2s, Zone> m_zones = new Dictionary<Vector2s, Zone>();
     readonly List<Vector3> m_tempPositions = new List<Vector3>();
     readonly List<Vector2s> m_tempExpired = new List<Vector2s>();

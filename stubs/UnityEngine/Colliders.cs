@@ -6,7 +6,7 @@ namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-    public struct Ray
+    public partial struct Ray
     {
         Vector3 m_direction;
         public Vector3 origin;
@@ -16,7 +16,7 @@ namespace UnityEngine
         public override string ToString() => $"Origin: {origin}, Dir: {m_direction}";
     }
 
-    public struct RaycastHit
+    public partial struct RaycastHit
     {
         public Vector3 point { get; set; }
         public Vector3 normal { get; set; }
@@ -27,7 +27,7 @@ namespace UnityEngine
     }
 
     /// <summary>A collision shape. Queries read the transform as it is now (there is no separate physics scene).</summary>
-    public abstract class Collider : Component
+    public abstract partial class Collider : Component
     {
         bool m_enabled = true;
         public bool enabled { get => m_enabled; set => m_enabled = value; }
@@ -100,7 +100,7 @@ namespace UnityEngine
         }
     }
 
-    public class BoxCollider : Collider
+    public partial class BoxCollider : Collider
     {
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
@@ -137,7 +137,7 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider
+    public partial class SphereCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
@@ -159,7 +159,7 @@ namespace UnityEngine
         }
     }
 
-    public class CapsuleCollider : Collider
+    public partial class CapsuleCollider : Collider
     {
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
@@ -229,7 +229,7 @@ namespace UnityEngine
         }
     }
 
-    public class Mesh : Object
+    public partial class Mesh : Object
     {
         Vector3[] m_vertices = Array.Empty<Vector3>();
         int[] m_triangles = Array.Empty<int>();
@@ -252,7 +252,7 @@ namespace UnityEngine
     }
 
     /// <summary>A collider made of a mesh's triangles (surface only: a point inside a closed mesh is not "in" it).</summary>
-    public class MeshCollider : Collider
+    public partial class MeshCollider : Collider
     {
         public Mesh sharedMesh { get; set; }
         public bool convex { get; set; }

@@ -9,7 +9,7 @@ namespace UnityEngine
 {
     public enum HideFlags { None = 0, HideInHierarchy = 1, DontSave = 52, HideAndDontSave = 61 }
 
-    public class Object
+    public partial class Object
     {
         internal bool m_destroyed;
         public string name { get; set; } = "";
@@ -61,7 +61,7 @@ namespace UnityEngine
         }
     }
 
-    public class GameObject : Object
+    public partial class GameObject : Object
     {
         internal readonly List<Component> Components = new List<Component>();
         bool _activeSelf = true;
@@ -158,7 +158,7 @@ namespace UnityEngine
         public static GameObject Find(string name) { foreach (GameObject go in Engine.Objects) if (go.name == name) return go; return null; }
     }
 
-    public class Component : Object
+    public partial class Component : Object
     {
         public GameObject gameObject { get; internal set; }
         public Transform transform => gameObject?.transform;
@@ -175,7 +175,7 @@ namespace UnityEngine
         public T GetComponentInParent<T>() => gameObject.GetComponentInParent<T>();
     }
 
-    public class Behaviour : Component
+    public partial class Behaviour : Component
     {
         bool _enabled = true;
         public bool enabled { get => _enabled; set { if (_enabled == value) return; _enabled = value; ActiveChanged(); } }
@@ -183,7 +183,7 @@ namespace UnityEngine
         internal virtual void ActiveChanged() { }
     }
 
-    public class MonoBehaviour : Behaviour
+    public partial class MonoBehaviour : Behaviour
     {
         internal bool m_awoken, m_started, m_onEnabled;
         public Coroutine StartCoroutine(IEnumerator routine) { var c = new Coroutine(routine, this); Engine.Coroutines.Add(c); return c; }
@@ -206,7 +206,7 @@ namespace UnityEngine
         }
     }
 
-    public sealed class Coroutine
+    public sealed partial class Coroutine
     {
         internal readonly Stack<IEnumerator> Routines = new Stack<IEnumerator>();
         internal readonly MonoBehaviour Owner;
@@ -214,11 +214,11 @@ namespace UnityEngine
         internal Coroutine(IEnumerator routine, MonoBehaviour owner) { Routines.Push(routine); Owner = owner; }
     }
 
-    public class YieldInstruction { }
-    public sealed class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float seconds) => Seconds = seconds; }
-    public sealed class WaitForEndOfFrame : YieldInstruction { }
+    public partial class YieldInstruction { }
+    public sealed partial class WaitForSeconds : YieldInstruction { internal readonly float Seconds; public WaitForSeconds(float seconds) => Seconds = seconds; }
+    public sealed partial class WaitForEndOfFrame : YieldInstruction { }
 
-    public class Transform : Component, IEnumerable
+    public partial class Transform : Component, IEnumerable
     {
         internal readonly List<Transform> Children = new List<Transform>();
         Transform _parent;
@@ -288,7 +288,7 @@ namespace UnityEngine
         public void Rotate(float x, float y, float z) => _localRotation = _localRotation * Quaternion.Euler(x, y, z);
     }
 
-    public static class Time
+    public static partial class Time
     {
         public static float time { get; internal set; }
         public static float unscaledTime { get; internal set; }
@@ -301,7 +301,7 @@ namespace UnityEngine
         public static double timeAsDouble => time;
     }
 
-    public static class Debug
+    public static partial class Debug
     {
         public static void Log(object message) => Console.WriteLine(message);
         public static void LogWarning(object message) => Console.WriteLine(message);
@@ -309,7 +309,7 @@ namespace UnityEngine
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
     }
 
-    public static class Application
+    public static partial class Application
     {
         public static bool isFocused { get; set; } = true;
         public static bool isBatchMode { get; set; }
@@ -320,7 +320,7 @@ namespace UnityEngine
     }
 
     /// <summary>The engine stand-in's frame loop: advances the clock and runs Start/Update/LateUpdate.</summary>
-    public static class Engine
+    public static partial class Engine
     {
         internal static readonly List<GameObject> Objects = new List<GameObject>();
         internal static readonly List<Coroutine> Coroutines = new List<Coroutine>();
@@ -434,7 +434,7 @@ namespace UnityEngine
         }
     }
 
-    public class RectTransform : Transform
+    public partial class RectTransform : Transform
     {
         public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
         public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
@@ -452,9 +452,9 @@ namespace UnityEngine
 namespace UnityEngine.SceneManagement
 {
     /// <summary>The single scene the engine stand-in runs.</summary>
-    public struct Scene { public string name => "main"; public bool IsValid() => true; }
+    public partial struct Scene { public string name => "main"; public bool IsValid() => true; }
 
-    public static class SceneManager
+    public static partial class SceneManager
     {
         public static Scene GetActiveScene() => default;
     }

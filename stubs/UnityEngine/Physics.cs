@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public struct LayerMask
+    public partial struct LayerMask
     {
         static readonly string[] s_names = new string[32];
         static LayerMask() { s_names[0] = "Default"; s_names[1] = "TransparentFX"; s_names[2] = "Ignore Raycast"; s_names[4] = "Water"; s_names[5] = "UI"; }
@@ -36,7 +36,7 @@ namespace UnityEngine
         }
     }
 
-    public static class Physics
+    public static partial class Physics
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = ~0;

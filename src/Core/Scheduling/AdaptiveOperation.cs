@@ -46,7 +46,7 @@ namespace HeimKit.Core.Scheduling
         }
 
         /// <summary>Whether cooldown, frame deferral or initial placement permits work now.</summary>
-        internal bool Due(object owner,float now,float interval)
+        internal bool Due(object owner,float now,float interval=0)
         {
             var sched=_scheduler;
             // Cooldown or a blocked frame counts as a cooldown wait and starts the pending timer.

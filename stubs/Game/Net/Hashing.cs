@@ -2,7 +2,7 @@
 // GetStableHashCode gives the same value in every process, unlike string.GetHashCode.
 using UnityEngine;
 
-public static class StringExtensionMethods
+public static partial class StringExtensionMethods
 {
     /// <summary>32-bit FNV-1a over the UTF-16 code units of the string.</summary>
     public static int GetStableHashCode(this string str)

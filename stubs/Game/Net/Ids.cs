@@ -4,7 +4,7 @@
 using System;
 
 /// <summary>A world record id: the session id of the peer that made it and a running number.</summary>
-public readonly struct ZDOID : IEquatable<ZDOID>
+public readonly partial struct ZDOID : IEquatable<ZDOID>
 {
     public static readonly ZDOID None = new ZDOID(0L, 0U);
 
@@ -23,7 +23,7 @@ public readonly struct ZDOID : IEquatable<ZDOID>
 }
 
 /// <summary>A sector (zone) coordinate.</summary>
-public struct Vector2s : IEquatable<Vector2s>
+public partial struct Vector2s : IEquatable<Vector2s>
 {
     public int x;
     public int y;
@@ -43,7 +43,7 @@ public struct Vector2s : IEquatable<Vector2s>
 /// rings; otherwise sectors count when their centres are within the radius (see
 /// <see cref="ZDOMan.SectorsWithinRadius"/>).
 /// </summary>
-public readonly struct SimulationDistance : IEquatable<SimulationDistance>
+public readonly partial struct SimulationDistance : IEquatable<SimulationDistance>
 {
     public SimulationDistance(int nearSimulationDistance, int distantSimulationDistance, bool isClassic = false)
     {

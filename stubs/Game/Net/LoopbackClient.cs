@@ -7,7 +7,7 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 
-public sealed class LoopbackClient : IDisposable
+public sealed partial class LoopbackClient : IDisposable
 {
     private Vector3 m_lastSentPosition = new Vector3(float.NaN, 0f, 0f);
     private float m_refPosTimer;

@@ -2,25 +2,25 @@
 // A host option; null where no platform is available (a dedicated server by default).
 namespace Splatform
 {
-    public static class PlatformManager
+    public static partial class PlatformManager
     {
         public static DistributionPlatform DistributionPlatform { get; set; }
     }
 
-    public sealed class DistributionPlatform
+    public sealed partial class DistributionPlatform
     {
         public DistributionPlatform(LocalUser localUser) { LocalUser = localUser; }
         public LocalUser LocalUser { get; }
     }
 
-    public sealed class LocalUser
+    public sealed partial class LocalUser
     {
         public LocalUser(PlatformUserID platformUserID) { PlatformUserID = platformUserID; }
         public PlatformUserID PlatformUserID { get; }
     }
 
     /// <summary>An account id on a platform, written "Platform_id" (for example "Steam_76561190000000001").</summary>
-    public readonly struct PlatformUserID : System.IEquatable<PlatformUserID>
+    public readonly partial struct PlatformUserID : System.IEquatable<PlatformUserID>
     {
         public PlatformUserID(string platform, string userID) { m_platform = platform ?? ""; m_userID = userID ?? ""; }
         public readonly string m_platform;

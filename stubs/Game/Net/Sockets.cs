@@ -11,7 +11,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 
-public interface ISocket : IDisposable
+public partial interface ISocket : IDisposable
 {
     bool IsConnected();
     /// <summary>Sends every byte of <paramref name="pkg"/> as one frame.</summary>
@@ -24,7 +24,7 @@ public interface ISocket : IDisposable
 }
 
 /// <summary>One end of an in-memory connection; frames are copied into the other end's queue.</summary>
-public sealed class LoopbackSocket : ISocket
+public sealed partial class LoopbackSocket : ISocket
 {
     private readonly ConcurrentQueue<byte[]> m_inbox = new ConcurrentQueue<byte[]>();
     private readonly string m_remoteHostName;
@@ -55,7 +55,7 @@ public sealed class LoopbackSocket : ISocket
 }
 
 /// <summary>A TCP connection on 127.0.0.1; each frame is an int length and the bytes.</summary>
-public sealed class TcpLoopbackSocket : ISocket
+public sealed partial class TcpLoopbackSocket : ISocket
 {
     private const int MaxFrame = 64 * 1024 * 1024;
     private readonly TcpClient m_client;
@@ -147,7 +147,7 @@ public sealed class TcpLoopbackSocket : ISocket
 }
 
 /// <summary>Listens on 127.0.0.1 and hands out accepted connections without blocking.</summary>
-public sealed class TcpLoopbackListener : IDisposable
+public sealed partial class TcpLoopbackListener : IDisposable
 {
     private readonly TcpListener m_listener;
 
@@ -167,7 +167,7 @@ public sealed class TcpLoopbackListener : IDisposable
 }
 
 /// <summary>A platform relay socket: it carries frames over an inner socket and tracks its state.</summary>
-public sealed class ZPlayFabSocket : ISocket
+public sealed partial class ZPlayFabSocket : ISocket
 {
     private enum State { CONNECTING, CONNECTED, CLOSED }
 

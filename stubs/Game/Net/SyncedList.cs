@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 
-public class SyncedList
+public partial class SyncedList
 {
     private readonly string m_path;
     private readonly List<string> m_list = new List<string>();

@@ -2,7 +2,7 @@
 // CurrentVersion is 1.0.32 unless the host sets another; the enums tag saved items and world data.
 using System;
 
-public static class Version
+public static partial class Version
 {
     /// <summary>The running game's version. The host may set another one (1.0.30 for example).</summary>
     public static GameVersion CurrentVersion { get; set; } = new GameVersion(1, 0, 32);
@@ -14,7 +14,7 @@ public static class Version
     public enum World { }
 }
 
-public readonly struct GameVersion : IEquatable<GameVersion>
+public readonly partial struct GameVersion : IEquatable<GameVersion>
 {
     public readonly int m_major;
     public readonly int m_minor;

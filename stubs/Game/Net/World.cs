@@ -7,12 +7,12 @@ using System.Collections.Generic;
 using System.IO;
 using UnityEngine;
 
-public static class FileHelpers
+public static partial class FileHelpers
 {
     public enum FileSource { Local, Cloud }
 }
 
-public class World
+public partial class World
 {
     /// <summary>The root of the world saves; a host option (the default is under the engine's persistent data path).</summary>
     public static string SaveRoot { get; set; } = Path.Combine(Application.persistentDataPath, "HeimGame", "worlds");

@@ -8,7 +8,7 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ZDO
+public partial class ZDO
 {
     public enum ObjectType : byte { Default, Prioritized, Solid, Terrain }
 
@@ -367,7 +367,7 @@ public class ZDO
 }
 
 /// <summary>Access to the values of this process's records by id, and the kinds of link between records.</summary>
-public static class ZDOExtraData
+public static partial class ZDOExtraData
 {
     public enum ConnectionType : byte { None = 0, Portal = 1 }
 

@@ -22,7 +22,7 @@ using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
-public class ZDOMan
+public partial class ZDOMan
 {
     private const float SendInterval = 0.05f;
     private const float AreaInterval = 1f;
@@ -320,7 +320,7 @@ public class ZDOMan
         return null;
     }
 
-    private sealed class ZDOPeer
+    private sealed partial class ZDOPeer
     {
         public ZNetPeer m_peer;
         /// <summary>The revisions this peer has of each record it has been sent or has sent.</summary>
@@ -335,7 +335,7 @@ public class ZDOMan
         public bool ShouldSend(ZDO zdo) =>
             !m_zdos.TryGetValue(zdo.m_uid, out PeerZDOInfo info) || zdo.DataRevision > info.m_dataRevision || zdo.OwnerRevision > info.m_ownerRevision;
 
-        public struct PeerZDOInfo
+        public partial struct PeerZDOInfo
         {
             public PeerZDOInfo(uint dataRevision, ushort ownerRevision, float syncTime)
             {
@@ -501,7 +501,7 @@ public class ZDOMan
         foreach (ZDO zdo in gone) { foreach (ZDOPeer peer in m_peers) peer.Forget(zdo.m_uid); RemoveZDO(zdo); }
     }
 
-    private struct Candidate { public long Uid; public Vector3 Position; public SimulationDistance Distance; }
+    private partial struct Candidate { public long Uid; public Vector3 Position; public SimulationDistance Distance; }
 
     private void DistributeOwnership()
     {

@@ -1,6 +1,6 @@
 // Stand-in for the game's ZDOVars: the hashes of the ZDO value names the project reads and writes.
 // Each hash is the stable hash of the name without the s_ prefix (and without a trailing "Hash").
-public static class ZDOVars
+public static partial class ZDOVars
 {
     public static readonly int s_TCData = "TCData".GetStableHashCode();
     public static readonly int s_addedDefaultItems = "addedDefaultItems".GetStableHashCode();

@@ -19,7 +19,7 @@ using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using UnityEngine;
 
-public class ZNetPeer : IDisposable
+public partial class ZNetPeer : IDisposable
 {
     public ZRpc m_rpc;
     public ISocket m_socket;
@@ -46,11 +46,11 @@ public class ZNetPeer : IDisposable
     public void Dispose() => m_rpc.Dispose();
 }
 
-public class ZNet : MonoBehaviour
+public partial class ZNet : MonoBehaviour
 {
     public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorBanned, ErrorAlreadyConnected, ErrorDisconnected }
 
-    public struct PlayerInfo
+    public partial struct PlayerInfo
     {
         public string m_name;
         public string m_host;

@@ -7,7 +7,7 @@ using System.IO;
 using System.Text;
 using UnityEngine;
 
-public class ZPackage
+public partial class ZPackage
 {
     private readonly MemoryStream m_stream = new MemoryStream();
     private readonly BinaryWriter m_writer;

@@ -11,7 +11,7 @@ using System.Runtime.CompilerServices;
 using System.Runtime.ExceptionServices;
 using UnityEngine;
 
-public class ZRoutedRpc
+public partial class ZRoutedRpc
 {
     public const long Everybody = 0L;
 
@@ -167,7 +167,7 @@ public class ZRoutedRpc
         Handled?.Invoke(data);
     }
 
-    private sealed class Method
+    private sealed partial class Method
     {
         internal readonly string Name; internal readonly Delegate Function; internal readonly Type[] Types;
         internal Method(string name, Delegate function, Type[] types) { Name = name; Function = function; Types = types; }
@@ -177,7 +177,7 @@ public class ZRoutedRpc
     /// One routed call: long message id, long sender, long target peer, ZDOID target object, int
     /// method hash, then the arguments as a nested package (int length and bytes).
     /// </summary>
-    public class RoutedRPCData
+    public partial class RoutedRPCData
     {
         public long m_msgID;
         public long m_senderPeerID;

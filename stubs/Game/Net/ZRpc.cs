@@ -7,7 +7,7 @@ using System.Collections.Generic;
 using System.Reflection;
 using UnityEngine;
 
-public class ZRpc : IDisposable
+public partial class ZRpc : IDisposable
 {
     private readonly ISocket m_socket;
     private readonly Dictionary<int, Handler> m_functions = new Dictionary<int, Handler>();
@@ -63,7 +63,7 @@ public class ZRpc : IDisposable
 
     public void Dispose() => m_socket?.Dispose();
 
-    private sealed class Handler
+    private sealed partial class Handler
     {
         internal readonly string Name; internal readonly Delegate Function; internal readonly Type[] Types;
         internal Handler(string name, Delegate function, Type[] types) { Name = name; Function = function; Types = types; }
