@@ -33,12 +33,12 @@ public sealed class InfiniteTorches : IServerModule, IModuleSwitches, IModuleNum
     /// Built once on first access; only the debug switch notifies the module.
     /// </summary>
     IReadOnlyList<SwitchBinding> IModuleSwitches.Switches => _switches ??= [
-        new("Enabled", _settings.Enabled, notifiesModule: false),
-        new("Debug logging", _settings.DebugMode, notifiesModule: true),
-        new("Include fireplaces", _settings.IncludeFireplaces, notifiesModule: false),
-        new("Campfires", _settings.Campfires, notifiesModule: false),
-        new("Hearths", _settings.Hearths, notifiesModule: false),
-        new("Bonfires", _settings.Bonfires, notifiesModule: false)];
+        new("Enabled", _settings.Enabled, applyLive: false),
+        new("Debug logging", _settings.DebugMode, applyLive: true),
+        new("Include fireplaces", _settings.IncludeFireplaces, applyLive: false),
+        new("Campfires", _settings.Campfires, applyLive: false),
+        new("Hearths", _settings.Hearths, applyLive: false),
+        new("Bonfires", _settings.Bonfires, applyLive: false)];
     SwitchApplyMode IModuleSwitches.ApplyMode => SwitchApplyMode.Reinitialize;
     IReadOnlyList<NumericSettingBinding> IModuleNumericSettings.NumericSettings => [
         NumericSettingBinding.Create("Refill interval (seconds)", _settings.IntervalSeconds,

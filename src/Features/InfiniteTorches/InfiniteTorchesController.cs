@@ -96,13 +96,12 @@ internal sealed class InfiniteTorchesController : IDisposable
             }
 
             // With no scan in progress, a new pass starts only when the processing interval is
-            // due; immediateFirst lets the first tick start one.
+            // due; the first one waits only the scheduler's short stagger.
             if (_scan == null && !ModuleScheduler.Current.Due(
                     this,
                     "processing",
                     now,
-                    _settings.IntervalSeconds.Value,
-                    immediateFirst: true))
+                    _settings.IntervalSeconds.Value))
             {
                 return;
             }
@@ -113,8 +112,7 @@ internal sealed class InfiniteTorchesController : IDisposable
                     this,
                     "scan_slice",
                     now,
-                    0.03f,
-                    immediateFirst: true))
+                    0.03f))
             {
                 return;
             }

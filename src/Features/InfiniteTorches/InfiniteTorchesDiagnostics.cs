@@ -229,7 +229,7 @@ public sealed class InfiniteTorchesDiagnostics : FeatureDiagnostics
     /// </summary>
     public void Report(float now, Func<string> describe)
     {
-        if (!IsDebugEnabled || !_budget.Reserve(now, "summary", 1, replenish: false))
+        if (!IsDebugEnabled || !_budget.Reserve(now, "summary", 1, countOmitted: false))
         {
             return;
         }
