@@ -4,7 +4,7 @@ using UnityEngine;
 
 public partial class ItemDrop : MonoBehaviour
 {
-    static readonly int s_itemRecord = "itemRecord".GetStableHashCode();
+    static readonly int s_itemRecord = ZDOVars.s_itemData;
 
     public ItemData m_itemData = new ItemData();
 
@@ -20,7 +20,7 @@ public partial class ItemDrop : MonoBehaviour
         byte[] record = m_nview.GetZDO().GetByteArray(s_itemRecord, null);
         if (record != null && record.Length > 0)
         {
-            ItemData loaded = ItemData.Load(new ZPackage(record), (Version.Item)Inventory.CurrentVersion).Item2;
+            var pkg = new ZPackage(record); ItemData loaded = ItemData.Load(pkg, (Version.Item)pkg.ReadByte()).Item2;
             loaded.m_shared = m_itemData.m_shared;
             loaded.m_dropPrefab = m_itemData.m_dropPrefab;
             m_itemData = loaded;
@@ -31,6 +31,7 @@ public partial class ItemDrop : MonoBehaviour
     void Save()
     {
         var pkg = new ZPackage();
+        pkg.Write((byte)Inventory.CurrentVersion);
         m_itemData.Save(pkg);
         m_nview.GetZDO().Set(s_itemRecord, pkg.GetArray());
     }
@@ -64,7 +65,7 @@ public partial class ItemDrop : MonoBehaviour
     [Serializable]
     public partial class ItemData
     {
-        const byte FlagEquipped = 1, FlagCheated = 2, FlagVariant = 4, FlagStacked = 8;
+        const byte FlagEquipped = 1, FlagCheated = 2, FlagVariant = 4, FlagStacked = 8, FlagDurable = 64;
 
         public int m_stack = 1;
         public float m_durability = 100f;
@@ -83,12 +84,12 @@ public partial class ItemDrop : MonoBehaviour
 
         /// <summary>
         /// Writes the item's record: int prefab hash, byte grid x, byte grid y, byte quality, byte flags
-        /// (1 equipped, 2 cheated, 4 variant follows, 8 stack count follows), [ushort variant], [ushort stack],
-        /// float durability, long crafter id.
+        /// (1 equipped, 2 cheated, 4 variant follows, 8 stack count follows, 64 durability and crafter follow),
+        /// [ushort variant], [ushort stack], [float durability, long crafter id].
         /// </summary>
         public void Save(ZPackage pkg)
         {
-            byte flags = (byte)((m_equipped ? FlagEquipped : 0) | (m_cheated ? FlagCheated : 0) | (m_variant != 0 ? FlagVariant : 0) | (m_stack != 1 ? FlagStacked : 0));
+            byte flags = (byte)((m_equipped ? FlagEquipped : 0) | (m_cheated ? FlagCheated : 0) | (m_variant != 0 ? FlagVariant : 0) | (m_stack != 1 ? FlagStacked : 0) | FlagDurable);
             pkg.Write(PrefabHash);
             pkg.Write((byte)Mathf.Clamp(m_gridPos.x, 0, 255));
             pkg.Write((byte)Mathf.Clamp(m_gridPos.y, 0, 255));
@@ -113,8 +114,7 @@ public partial class ItemDrop : MonoBehaviour
             item.m_cheated = (flags & FlagCheated) != 0;
             item.m_variant = (flags & FlagVariant) != 0 ? pkg.ReadUShort() : 0;
             item.m_stack = (flags & FlagStacked) != 0 ? pkg.ReadUShort() : 1;
-            item.m_durability = pkg.ReadSingle();
-            item.m_crafterID = pkg.ReadLong();
+            if ((flags & FlagDurable) != 0) { item.m_durability = pkg.ReadSingle(); item.m_crafterID = pkg.ReadLong(); }
             GameObject dropPrefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
             ItemDrop drop = dropPrefab != null ? dropPrefab.GetComponent<ItemDrop>() : null;
             if (drop != null) { item.m_shared = drop.m_itemData.m_shared; item.m_dropPrefab = dropPrefab; }

@@ -13,8 +13,15 @@ namespace HeimKit.Features.SeaSalvage;
 /// <summary>
 /// Runs the salvage controller only while players are present and world services are ready.
 /// </summary>
-public sealed class SeaSalvage : IServerModule
+public sealed class SeaSalvage : IServerModule, IModuleSwitches, IModuleIdle
 {
+    private SwitchBinding[] _switches;
+    IReadOnlyList<SwitchBinding> IModuleSwitches.Switches => _switches ??= [new("Enabled", _settings.Enabled), new("Debug logging", _settings.DebugMode, true)];
+    SwitchApplyMode IModuleSwitches.ApplyMode => SwitchApplyMode.Reinitialize;
+    /// <summary>A held panel change waits until no retained source is left; a hold also reaches a controller started later.</summary>
+    private bool _holdNewWork;
+    bool IModuleIdle.Idle => _controller?.Idle ?? true;
+    void IModuleIdle.HoldNewWork(bool hold) { _holdNewWork = hold; if (_controller != null) _controller.HoldNewWork = hold; }
     private readonly SeaSalvageSettings _settings;
     private readonly ManualLogSource _logger;
     private readonly GameVersionCompatibility _compatibility;
@@ -120,7 +127,7 @@ public sealed class SeaSalvage : IServerModule
     private void StartController()
     {
         if (!_settings.Enabled.Value || _controller != null) return;
-        _controller = new(this, _settings, _logger, _players, _directory);
+        _controller = new(this, _settings, _logger, _players, _directory) { HoldNewWork = _holdNewWork };
         _processing.Ready();
     }
 

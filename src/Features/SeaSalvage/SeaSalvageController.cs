@@ -37,7 +37,7 @@ internal sealed class SeaSalvageController : System.IDisposable
             throw new System.InvalidOperationException("Native floating four-slot CargoCrate is unavailable.");
         // The constructor never reaches Dispose, so the terrain context is released here if
         // authority setup throws.
-        _terrain = new TerrainContext(); try { _authority = new ObjectAuthority(module.Fail, log, players.Presence); } catch { _terrain.Dispose(); throw; }
+        _terrain = new TerrainContext(); try { _authority = new ObjectAuthority(module.Fail, log, players.Presence, false); } catch { _terrain.Dispose(); throw; }
         try { _scope.Index(z => Definition(z.GetPrefab()) != null); } catch { Dispose(); throw; }
     }
     private ItemDrop? Definition(int hash)
@@ -70,7 +70,7 @@ internal sealed class SeaSalvageController : System.IDisposable
         {
             if (!_discovery.Due(this, now)) return;
             using AdaptiveOperation operation = _discovery.Begin(now);
-            bool complete = WorkSlice.Advance(_scan, 2d, 64, operation: operation);
+            bool complete = WorkSlice.Advance(_scan, 2d, 64, adaptive: operation);
             // An oversized candidate list aborts the pass and forgets all settling state rather
             // than evaluating part of it.
             if (_ids.Count > 8192) { CancelPass(); _settling.Clear(); _terrain.Clear(); return; }
@@ -84,7 +84,7 @@ internal sealed class SeaSalvageController : System.IDisposable
             using (_diagnostics.OptionalEnabled ? _diagnostics.Measure(now, () => _ids.Count) : null)
             {
                 using AdaptiveOperation operation = _evaluation.Begin(now);
-                if (WorkSlice.Advance(_pass!, 2d, 64, operation: operation)) { _pass!.Dispose(); _pass = null; ModuleScheduler.Current.Postpone(this, "processing", now, _settings.IntervalSeconds.Value); }
+                if (WorkSlice.Advance(_pass!, 2d, 64, adaptive: operation)) { _pass!.Dispose(); _pass = null; ModuleScheduler.Current.Postpone(this, "processing", now, _settings.IntervalSeconds.Value); }
             }
         }
     }
@@ -198,7 +198,7 @@ internal sealed class SeaSalvageController : System.IDisposable
         ZDO? cargo = null; bool handed = false;
         try
         {
-            foreach (var source in group) { _ = _authority.Retain(source.Record); _held.Add(source.Identity); }
+            foreach (var source in group) { _authority.Retain(source.Record); _held.Add(source.Identity); }
             cargo = NativeWorldObject.Create(_crate, first, Quaternion.identity);
             cargo.Set(ZDOVars.s_addedDefaultItems, true); cargo.Set(ZDOVars.s_items, itemData);
             foreach (var source in group) { source.Record.Set(ZDOVars.s_itemData, source.Empty); source.Record.Set(Consumed, true); }
