@@ -99,7 +99,7 @@ public partial class TerrainComp : MonoBehaviour
         if (prefab == null) return null;
         Vector3 center = ZoneSystem.GetZonePos(ZoneSystem.GetZone(point));
         if (ZoneSystem.instance != null) center.y = ZoneSystem.instance.GetGroundHeight(center);
-        GameObject made = Instantiate(prefab, center, Quaternion.identity);
+        GameObject made = ZNetScene.SpawnObject(prefab, center, Quaternion.identity);
         return made.GetComponent<TerrainComp>();
     }
 

@@ -51,6 +51,11 @@ namespace HeimKit.Features.ForestRenewal
         private Models.RenewalPlacement _placement;
         private float _scopeAt = -1000f;
 
+        /// <summary>While held, no new standing stump is registered and no due record is staged; a staged placement and a ledger write still finish.</summary>
+        internal bool HoldNewWork { get; set; }
+        /// <summary>Idle when no placement is staged and no ledger write is in flight.</summary>
+        internal bool Idle => _placement == null && _write == null;
+
         public ForestRenewalController(ForestRenewal module, ForestRenewalSettings settings, ManualLogSource log, PlayerServices players, string directory)
         {
             _module = module;
@@ -177,6 +182,7 @@ namespace HeimKit.Features.ForestRenewal
             int indexed = 0;
             foreach (ZDO zdo in _scope.Records)
             {
+                if (HoldNewWork) break;
                 if (!zdo.IsValid()) continue;
                 if (!_mappings.TryGetValue(zdo.GetPrefab(), out int sapling)) continue;
                 if (_store.Records.ContainsKey(zdo.m_uid)) continue;
@@ -198,7 +204,7 @@ namespace HeimKit.Features.ForestRenewal
             due.Clear();
             // Due records are gathered each tick; the cursor rotates the start so a record that
             // keeps failing its checks cannot starve the others.
-            if (!committing) foreach (Models.RenewalRecord record in _pending) if (record.DueTicks <= ticks) due.Add(record);
+            if (!committing && !HoldNewWork) foreach (Models.RenewalRecord record in _pending) if (record.DueTicks <= ticks) due.Add(record);
             int start = due.Count == 0 ? 0 : _pendingCursor % due.Count;
             for (int attempt = 0; !committing && attempt < due.Count; attempt++)
             {
