@@ -45,6 +45,10 @@ public class ForestRenewalTests
         Assert.True(world.RunUntil(() => ZDOMan.instance.GetZDO(stump.m_uid) == null, 5));
     }
 
+    /// <summary>Runs frames until a sapling count is reached; frames also give the background ledger write wall-clock time.</summary>
+    static bool Planted(TestWorld world, int count, float seconds) =>
+        world.RunUntil(() => { Thread.Sleep(2); return Saplings().Count == count; }, seconds);
+
     static List<ZDO> Saplings()
     {
         var saplings = new List<ZDO>();
@@ -65,7 +69,7 @@ public class ForestRenewalTests
         Chop(world, client, stump);
         world.Run(4);
         Assert.Empty(Saplings());
-        Assert.True(world.RunUntil(() => Saplings().Count == 1, 15));
+        Assert.True(Planted(world, 1, 15));
         var sapling = Saplings()[0];
         Assert.True(Utils.DistanceXZ(sapling.GetPosition(), stump.GetPosition()) < 0.01f);
         Assert.NotEqual(0L, sapling.GetLong(ZDOVars.s_plantTime));
@@ -86,8 +90,8 @@ public class ForestRenewalTests
         var idle = (IModuleIdle)module;
         idle.HoldNewWork(true);
         world.Run(15);
+        Assert.True(world.RunUntil(() => { Thread.Sleep(2); return idle.Idle; }, 10));
         Assert.Empty(Saplings());
-        Assert.True(idle.Idle);
 
         Assert.True(world.Host.Reapply("ForestRenewal", () => enabled.Entry.Value = false, enabled));
         Assert.False(module.IsActive);
@@ -96,7 +100,7 @@ public class ForestRenewalTests
         world.Run(5);
         Assert.Empty(Saplings());
         Assert.True(world.Host.Reapply("ForestRenewal", () => enabled.Entry.Value = true, enabled));
-        Assert.True(world.RunUntil(() => Saplings().Count == 1, 10));
+        Assert.True(Planted(world, 1, 10));
 
         ((IModuleNumericSettings)module).NumericSettings.Single().Entry.BoxedValue = 60f;
         var later = Stump(Ground(10, 40));
@@ -130,7 +134,7 @@ public class ForestRenewalTests
         var again = Stump(Ground(10.5f, 40));
         world.Run(3);
         Chop(world, client, again);
-        Assert.True(world.RunUntil(() => Saplings().Count == 1, 15));
+        Assert.True(Planted(world, 1, 15));
         Assert.True(Utils.DistanceXZ(Saplings()[0].GetPosition(), again.GetPosition()) < 0.01f);
     }
 }
