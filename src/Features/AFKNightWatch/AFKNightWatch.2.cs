@@ -201,7 +201,7 @@ namespace HeimKit.Features.AFKNightWatch
    }
    if(!_summary.Changed)
    {
-    Write(CoreLogTopics.Scope,"Relevant observations remain unchanged.",new(("observation_age_s",status.VoteAge),("omitted_messages",_budget.TakeOmitted())));
+    Write(CoreLogTopics.Scope,"Relevant observations remain unchanged.",new (string,object?)[]{("observation_age_s",status.VoteAge),("omitted_messages",_budget.TakeOmitted())});
     return;
    }
    Write(
@@ -210,7 +210,7 @@ namespace HeimKit.Features.AFKNightWatch
     :vote.Met?"Sleep quorum met; native time checks still apply"
     :"Sleep quorum not met",
 
-    new(
+    new (string,object?)[]{
      ("majority_enabled",status.MajorityEnabled),
      ("afk_sleep_exclusion_enabled",status.ExclusionEnabled),
      ("participants_last_vote",vote.Participants),
@@ -219,11 +219,11 @@ namespace HeimKit.Features.AFKNightWatch
      ("excluded_idle_last_vote",vote.ExcludedIdle),
      ("quorum_met_last_vote",vote.Met),
      ("delay_remaining_s",vote.DelayRemaining)
-    )
+    }
    );
    if(VerboseEnabled)
    {
-    Write(CoreLogTopics.Scope,"Sleep vote evidence for the last minute.",new(
+    Write(CoreLogTopics.Scope,"Sleep vote evidence for the last minute.",new (string,object?)[]{
      ("allowed_after_delay",vote.AllowedAfterDelay),
      ("native_vote_fallback",vote.Unknown&&vote.Sleepers>0),
      ("lifetime_votes_observed",status.Votes),
@@ -233,16 +233,16 @@ namespace HeimKit.Features.AFKNightWatch
      ("native_probe_age_s",status.Sleep!=null?Math.Max(0,now-status.Sleep.ObservedAt):null),
      ("unchanged_native_samples",TakeUnchangedNative()),
      ("omitted_messages",_budget.TakeOmitted())
-    ),verbose:true);
+    },verbose:true);
    }
    if(_budget.Reserve(now,"hook_activity",1,false))
-    Write(AFKNightWatchLogTopics.Sleep,"Observed sleep-hook activity in the last minute.",new(("lifetime_sleep_hook_counts",status.Hooks?.Format()??"not_observed")));
+    Write(AFKNightWatchLogTopics.Sleep,"Observed sleep-hook activity in the last minute.",new (string,object?)[]{("lifetime_sleep_hook_counts",status.Hooks?.Format()??"not_observed")});
   }
 
   public void SleepStarted(SleepDecision vote,AFKNightWatchSettings settings)
   {
    if(!Enabled)return;
-   Write(AFKNightWatchLogTopics.Sleep,"Configured sleep rules permitted the observed sleep start.",new(
+   Write(AFKNightWatchLogTopics.Sleep,"Configured sleep rules permitted the observed sleep start.",new (string,object?)[]{
     ("majority_enabled",settings.MajoritySleepEnabled.Value),
     ("required_sleeping_percent",settings.RequiredSleepingPercent.Value),
     ("require_more_than_percent",settings.RequireMoreThanPercent.Value),
@@ -251,8 +251,8 @@ namespace HeimKit.Features.AFKNightWatch
     ("delay_remaining_s",vote.DelayRemaining),
     ("joined_players",vote.Participants+vote.ExcludedIdle),
     ("participants",vote.Participants)
-   ));
-   if(VerboseEnabled)Write(AFKNightWatchLogTopics.Sleep,"Sleep start evidence for the observed vote.",new(("sleepers",vote.Sleepers),("required_sleepers",vote.Required),("excluded_afk",vote.ExcludedIdle),("quorum_met",vote.Met)),verbose:true);
+   });
+   if(VerboseEnabled)Write(AFKNightWatchLogTopics.Sleep,"Sleep start evidence for the observed vote.",new (string,object?)[]{("sleepers",vote.Sleepers),("required_sleepers",vote.Required),("excluded_afk",vote.ExcludedIdle),("quorum_met",vote.Met)},verbose:true);
   }
 
   public void Warning(float now,Exception error)
@@ -276,7 +276,7 @@ namespace HeimKit.Features.AFKNightWatch
    // again on the next matching observation.
    if(!_budget.Reserve(evidence.ObservedAt,"native_sleep",6,true))return;
    _lastNativeKey=key;
-   Write(AFKNightWatchLogTopics.Sleep,"Observed the native sleep update outcome.",new(
+   Write(AFKNightWatchLogTopics.Sleep,"Observed the native sleep update outcome.",new (string,object?)[]{
     ("gate",evidence.Gate),
     ("outcome",evidence.Outcome),
     ("server",evidence.Server),
@@ -285,8 +285,8 @@ namespace HeimKit.Features.AFKNightWatch
     ("server_game_time_before_s",evidence.GameTimeBefore),
     ("server_game_time_after_s",evidence.GameTimeAfter),
     ("skipping_before",evidence.SkippingBefore)
-   ));
-   if(VerboseEnabled)Write(AFKNightWatchLogTopics.Sleep,"Native sleep update evidence for outcome "+evidence.Outcome+".",new(
+   });
+   if(VerboseEnabled)Write(AFKNightWatchLogTopics.Sleep,"Native sleep update evidence for outcome "+evidence.Outcome+".",new (string,object?)[]{
     ("skipping_after",evidence.SkippingAfter),
     ("afternoon",evidence.Afternoon),
     ("night",evidence.Night),
@@ -294,7 +294,7 @@ namespace HeimKit.Features.AFKNightWatch
     ("native_exception",evidence.Failed),
     ("cause","unknown"),
     ("clients_acknowledged","unobservable")
-   ),verbose:true);
+   },verbose:true);
   }
  }
 
@@ -342,7 +342,7 @@ namespace HeimKit.Features.AFKNightWatch
     throw;
    }
    if(_diagnostics.Enabled&&DiagnosticLog.DebugAvailable(logger,module.Name))
-    DiagnosticLog.Write(logger,module.Name,AFKNightWatchLogTopics.Sleep,"Registered native processing hooks.",new(("sleep_hooks",_sleepVote==null?"none":AFKNightWatchSleepVoteCoordinator.RegisteredHooks),("registered",true),("log_schema",1)),LogLevel.Debug,false,null);
+    DiagnosticLog.Write(logger,module.Name,AFKNightWatchLogTopics.Sleep,"Registered native processing hooks.",new (string,object?)[]{("sleep_hooks",_sleepVote==null?"none":AFKNightWatchSleepVoteCoordinator.RegisteredHooks),("registered",true),("log_schema",1)},LogLevel.Debug,false,null);
   }
 
   private void ObserveVote(SleepDecision vote)

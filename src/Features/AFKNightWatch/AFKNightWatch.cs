@@ -31,11 +31,11 @@ namespace HeimKit.Features.AFKNightWatch
         /// </summary>
         IReadOnlyList<SwitchBinding> IModuleSwitches.Switches => _switches ?? (_switches = new[]
         {
-            new SwitchBinding("Enabled", _settings.Enabled, controlsLifecycle: false),
+            new SwitchBinding("Enabled", _settings.Enabled, applyLive: false),
             new SwitchBinding("Debug logging", _settings.DebugMode, true),
-            new SwitchBinding("Majority sleep", _settings.MajoritySleepEnabled, controlsLifecycle: false),
-            new SwitchBinding("Exclude AFK players", _settings.ExcludeAFKFromSleep, controlsLifecycle: false),
-            new SwitchBinding("Exceed the sleep threshold", _settings.RequireMoreThanPercent, controlsLifecycle: false)
+            new SwitchBinding("Majority sleep", _settings.MajoritySleepEnabled, applyLive: false),
+            new SwitchBinding("Exclude AFK players", _settings.ExcludeAFKFromSleep, applyLive: false),
+            new SwitchBinding("Exceed the sleep threshold", _settings.RequireMoreThanPercent, applyLive: false)
         });
         /// <summary>
         /// Switch changes reinitialize the whole module.
