@@ -51,7 +51,7 @@ public partial class ZoneSystem : MonoBehaviour
         if (instance == this) instance = null;
     }
 
-    void Update()
+    public void Update()
     {
         if (WorldGenerator.instance == null) return;
         ZNetScene.CollectReferencePositions(m_tempPositions);

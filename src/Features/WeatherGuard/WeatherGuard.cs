@@ -45,7 +45,7 @@ namespace HeimKit.Features.WeatherGuard
         IReadOnlyList<SwitchBinding> IModuleSwitches.Switches => _switches ??= new[]
         {
             new SwitchBinding("Enabled", _settings.Enabled),
-            new SwitchBinding("Debug logging", _settings.DebugMode, debug: true),
+            new SwitchBinding("Debug logging", _settings.DebugMode, applyLive: true),
             new SwitchBinding("Rain protection", _settings.ProtectRain,
                 applyInPlace: ApplyProtectionInPlace),
             new SwitchBinding("Underwater protection", _settings.ProtectUnderwater,
@@ -72,9 +72,9 @@ namespace HeimKit.Features.WeatherGuard
                 Path.GetDirectoryName(_configPath), logger);
             _adminDiagnostics = new WeatherGuardDiagnostics(
                 logger,
-                detailedLogs: false,
-                debugLevel: DebugLogLevel.Detailed,
-                verboseRepeatPatterns: true);
+                false,
+                DebugLogLevel.Detailed,
+                true);
         }
 
         /// <summary>

@@ -7,10 +7,10 @@ internal sealed class WeatherGuardDebugLogLevelValues : AcceptableValueBase {
   public WeatherGuardDebugLogLevelValues() : base(typeof(DebugLogLevel)) { }
 
   /// <summary>
-  /// Only Off and Detailed pass; other enum values, null and non-enum objects fail.
+  /// Only Medium and Detailed pass; other enum values, null and non-enum objects fail.
   /// </summary>
   public override bool IsValid(object? value)
-    => value is DebugLogLevel level && (level == DebugLogLevel.Off || level == DebugLogLevel.Detailed);
+    => value is DebugLogLevel level && (level == DebugLogLevel.Medium || level == DebugLogLevel.Detailed);
 
   /// <summary>
   /// Any rejected value, including null, becomes Detailed.

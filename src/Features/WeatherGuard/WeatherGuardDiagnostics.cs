@@ -83,7 +83,7 @@ public sealed class WeatherGuardDiagnostics : FeatureDiagnostics, IDisposable
             values.Take(essential),
             level,
             verbose: false,
-            error: error);
+            exception: error);
 
         if (VerboseEnabled &&
             fields.Count > essential)
@@ -382,9 +382,9 @@ public sealed class WeatherGuardDiagnostics : FeatureDiagnostics, IDisposable
                 verbose: true);
         }
 
-        // In minimal mode, rain evidence is not processed and _reported is left as it was, yet the
+        // In Medium mode, rain evidence is not processed and _reported is left as it was, yet the
         // baseline still advances.
-        if (_level == DebugLogLevel.Minimal)
+        if (_level == DebugLogLevel.Medium)
         {
             _previous = status;
             _lastSummary = now;

@@ -56,12 +56,12 @@ internal sealed class WeatherGuardPatches : IDisposable
         Patch(typeof(ZDO), nameof(ZDO.SetOwner), nameof(Owner), null);
         _data = IncomingPackets.RegisterData<byte>(
             DataPacket,
-            identity: ProtectedId,
-            end: PacketFailed,
-            running: DataRunning);
+            retained: ProtectedId,
+            failed: PacketFailed,
+            filtering: DataRunning);
         _routed = IncomingPackets.RegisterRouted<byte>(
             RoutedPacket,
-            end: PacketFailed);
+            failed: PacketFailed);
         MethodInfo wearSweep = AccessTools.Method(typeof(WearNTearUpdater), nameof(WearNTearUpdater.UpdateWearNTear), [typeof(float), typeof(float)])!;
         // A renamed game member stops the install here instead of leaving the sweep unpatched.
         if (wearSweep is null || WearIndex is null)
@@ -79,7 +79,7 @@ internal sealed class WeatherGuardPatches : IDisposable
         _harmony.Patch(update,
             prefix: Method(nameof(Wear)),
             transpiler: Method(nameof(WeatherDamage)),
-            postfix: Method(nameof(RestoreWear)));
+            finalizer: Method(nameof(RestoreWear)));
         MethodInfo activeArea = AccessTools.Method(typeof(ZNetScene), "OutsideActiveArea", [typeof(Vector3)])!
             ?? throw new MissingMethodException($"{nameof(ZNetScene)}.OutsideActiveArea");
         _harmony.Patch(activeArea, prefix: Method(nameof(ActiveArea)));
