@@ -75,7 +75,7 @@ public partial class WearNTear : MonoBehaviour
         }
         else m_rainTimer = 0f;
         if (weather > 0f && CanBeRemoved() && (ZoneSystem.instance == null || !ZoneSystem.instance.GetGlobalKey(GlobalKeys.NoBuildingFall)))
-            ApplyDamage(m_health * weather / 100f);
+            ApplyDamage(MaxHealth() * weather / 100f);
         UpdateSupport();
     }
 
@@ -99,16 +99,20 @@ public partial class WearNTear : MonoBehaviour
 
     bool CanBeRemoved() => m_nview != null && m_nview.IsValid();
 
+    /// <summary>Full health at the world's level: each level adds the game's share of the base health.</summary>
+    float MaxHealth() => Game.m_worldLevel > 0 && Game.instance != null ? m_health + Game.m_worldLevel * Game.instance.m_worldLevelPieceHPMultiplier * m_health : m_health;
+
     public float GetHealthPercentage()
     {
-        if (m_nview == null || !m_nview.IsValid() || m_health <= 0f) return 1f;
-        return Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, m_health) / m_health);
+        float max = MaxHealth();
+        if (m_nview == null || !m_nview.IsValid() || max <= 0f) return 1f;
+        return Mathf.Clamp01(m_nview.GetZDO().GetFloat(ZDOVars.s_health, max) / max);
     }
 
     void ApplyDamage(float damage)
     {
         ZDO zdo = m_nview.GetZDO();
-        float health = zdo.GetFloat(ZDOVars.s_health, m_health) - damage;
+        float health = zdo.GetFloat(ZDOVars.s_health, MaxHealth()) - damage;
         if (health > 0f) { zdo.Set(ZDOVars.s_health, health); return; }
         ZNetScene.instance.Destroy(gameObject);
     }
@@ -125,7 +129,7 @@ public partial class WearNTear : MonoBehaviour
     public void RPC_Repair(long sender)
     {
         if (m_nview == null || !m_nview.IsOwner()) return;
-        m_nview.GetZDO().Set(ZDOVars.s_health, m_health);
+        m_nview.GetZDO().Set(ZDOVars.s_health, MaxHealth());
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
