@@ -18,7 +18,7 @@ namespace HeimKit.Tests;
 /// </summary>
 sealed class TestWorld : IDisposable
 {
-    public readonly string Root = Directory.CreateTempSubdirectory("heimkit-world").FullName;
+    public readonly string Root;
     public readonly ManualLogSource Log = new("HeimKit");
     public readonly List<string> Lines = [];
     public ConfigFile Config = null!;
@@ -28,8 +28,10 @@ sealed class TestWorld : IDisposable
     public ZNet Net = null!;
     public string GameVersion = "1.0.32";
 
-    public TestWorld(string worldName = "test", bool start = true)
+    /// <summary>A new world; pass the root of an earlier one to restart on its files.</summary>
+    public TestWorld(string worldName = "test", bool start = true, string? root = null)
     {
+        Root = root ?? Directory.CreateTempSubdirectory("heimkit-world").FullName;
         Engine.Reset();
         Paths.Initialize(Path.Combine(Root, "BepInEx"), "valheim_server");
         global::World.SaveRoot = Path.Combine(Root, "worlds");
@@ -110,6 +112,7 @@ sealed class TestWorld : IDisposable
         Assert.True(RunUntil(() => client.IsReady), "the client did not become ready");
         var character = client.CreateZDO(position, "Player".GetStableHashCode());
         character.Set(ZDOVars.s_playerName, name);
+        character.Set(ZDOVars.s_health, 100f);
         character.Persistent = false;
         client.SetCharacterID(character.m_uid);
         Assert.True(RunUntil(() => ZDOMan.instance.GetZDO(character.m_uid) != null), "the character did not reach the server");
