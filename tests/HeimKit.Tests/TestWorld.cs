@@ -2,6 +2,7 @@ using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
 using HeimKit.Configuration;
+using HeimKit.Core.Lifecycle;
 using HeimKit.Core.Players;
 using HeimKit.Core.Scheduling;
 using HeimKit.Core.World;
@@ -26,7 +27,10 @@ sealed class TestWorld : IDisposable
     public ModuleHost Host = null!;
     public WorldObjectProvider World = null!;
     public ZNet Net = null!;
+    public ModuleFailureProtection? Protection;
+    public UpgradeStartup? Startup;
     public string GameVersion = "1.0.32";
+    bool _initialized;
 
     /// <summary>A new world; pass the root of an earlier one to restart on its files.</summary>
     public TestWorld(string worldName = "test", bool start = true, string? root = null)
@@ -57,10 +61,16 @@ sealed class TestWorld : IDisposable
         global::Version.CurrentVersion = version;
     }
 
-    /// <summary>Loads heimkit.cfg and builds the core; <paramref name="register"/> adds modules as GameplayModules does.</summary>
-    public void StartCore(Action<ModuleHost, ConfigFile, ManualLogSource, PlayerServices>? register = null, bool initialize = true)
+    /// <summary>
+    /// Loads heimkit.cfg and builds the core; <paramref name="register"/> adds modules as
+    /// GameplayModules does. With <paramref name="startup"/> the modules start as Plugin starts
+    /// them: behind the upgrade backup and with persistent failure protection, once the world is
+    /// loaded (start the server afterwards).
+    /// </summary>
+    public void StartCore(Action<ModuleHost, ConfigFile, ManualLogSource, PlayerServices>? register = null, bool initialize = true, bool startup = false)
     {
         Host = new ModuleHost(Log);
+        if (startup) Protection = new ModuleFailureProtection(Log);
         Config = ConfigurationLoader.Load(Paths.ConfigPath, Log, loaded =>
         {
             GameVersionCompatibility.Resolve(loaded, Log);
@@ -70,14 +80,29 @@ sealed class TestWorld : IDisposable
             register?.Invoke(Host, loaded, Log, Players);
             return loaded;
         });
-        if (initialize) Host.Initialize(GameVersion);
+        if (startup)
+        {
+            Startup = new UpgradeStartup(GameVersionCompatibility.Resolve(Config, Log), GameVersion, Paths.ConfigPath, Log);
+            Startup.Initialize();
+        }
+        else if (initialize) { Host.Initialize(GameVersion); _initialized = true; }
+    }
+
+    bool InitializeModulesIfReady()
+    {
+        if (_initialized) return true;
+        if (Startup?.Ready != true || !Startup.PrepareFailureProtection(Protection!)) return false;
+        Startup.Dispose();
+        Host.Initialize(GameVersion);
+        _initialized = true;
+        return true;
     }
 
     /// <summary>One engine frame, then the core's stages in Plugin.Update's order.</summary>
     public void Frame(float seconds = 0.1f)
     {
         Engine.Frame(seconds);
-        if (Host == null) return;
+        if (Host == null || Startup != null && !InitializeModulesIfReady()) return;
         var now = Time.unscaledTime;
         ModuleScheduler.Current.BeginFrame(now);
         WorldServices.Refresh();
@@ -133,6 +158,8 @@ sealed class TestWorld : IDisposable
         Host?.Dispose();
         World?.Dispose();
         Players?.Dispose();
+        Startup?.Dispose();
+        Protection?.Dispose();
         if (ZNet.instance != null) ZNet.instance.Shutdown();
         Engine.Reset();
     }

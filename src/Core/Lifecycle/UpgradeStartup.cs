@@ -45,7 +45,7 @@ internal sealed class UpgradeStartup : IDisposable
             _hooks.Patch(load, prefix: new HarmonyMethod(typeof(UpgradeStartup), nameof(BeforeWorldLoad)));
             // A non-int result means the two versions could not be ordered.
             var order = GameVersionCompatibility.CompareToAudited(_gameVersion) is int ? "is newer than" : "cannot be ordered against";
-            DiagnosticLog.Write(_logger, "HeimKit", $"Valheim {_gameVersion} {order} the tested baseline 1.0.30; checking the persistent world upgrade backup record before enabling features.", LogLevel.Info);
+            DiagnosticLog.Write(_logger, "HeimKit", $"Valheim {_gameVersion} {order} the tested baseline {GameVersionCompatibility.AuditedVersion}; checking the persistent world upgrade backup record before enabling features.", LogLevel.Info);
         }
         catch (Exception error) { Block(error); Dispose(); }
     }
@@ -116,7 +116,7 @@ internal sealed class UpgradeStartup : IDisposable
         if (world.m_fileSource != FileHelpers.FileSource.Local) throw new NotSupportedException("Persistent feature protection requires local dedicated-server world storage.");
         var build = typeof(UpgradeStartup).Assembly.GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion;
         if (build == null) throw new InvalidOperationException("HeimKit build identity is unavailable for persistent feature protection.");
-        return new WorldUpgradeBackup.Identity(world.m_uid, world.GetSaveDirectory(FileHelpers.FileSource.Local), build, _gameVersion, "1.0.30");
+        return new WorldUpgradeBackup.Identity(world.m_uid, world.GetSaveDirectory(FileHelpers.FileSource.Local), build, _gameVersion, GameVersionCompatibility.AuditedVersion);
     }
 
     internal bool PrepareFailureProtection(ModuleFailureProtection protection)

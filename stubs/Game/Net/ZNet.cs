@@ -193,6 +193,8 @@ public partial class ZNet : MonoBehaviour
 
     private void OnDestroy()
     {
+        // A server that is stopped saves its world first.
+        if (m_isServer && m_world != null && m_zdoMan != null) SaveWorld(true);
         foreach (ZNetPeer peer in m_peers.ToArray()) Disconnect(peer);
         foreach (LoopbackClient client in m_loopbackClients.ToArray()) client.Dispose();
         m_loopbackClients.Clear();
