@@ -1,0 +1,61 @@
+// The host example: does the host's part for the plug-in. It starts the game stand-in as a
+// dedicated server, as a game client that connects to a server, or as a game client that hosts its
+// own world; the loader stand-in loads the plug-in (Awake), the engine stand-in runs frames
+// (Update) until the program is stopped or its time runs out, and OnDestroy runs at the end.
+using BepInEx;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+var options = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+string mode = args.Length > 0 ? args[0] : "";
+for (int i = 1; i + 1 < args.Length; i += 2) options[args[i].TrimStart('-')] = args[i + 1];
+string Option(string name, string fallback) => options.TryGetValue(name, out var value) ? value : fallback;
+if (mode is not ("server" or "client" or "hosted"))
+{
+    Console.Error.WriteLine("usage: HeimHost server|client|hosted [--root DIR] [--world NAME] [--port N] [--name PLAYER] [--account ID] [--version 1.0.32] [--seconds N]");
+    return 2;
+}
+
+string root = Path.GetFullPath(Option("root", Path.Combine(Environment.CurrentDirectory, "heimhost-" + mode)));
+int port = int.Parse(Option("port", "2456"));
+float seconds = float.Parse(Option("seconds", "0"), System.Globalization.CultureInfo.InvariantCulture);
+if (!GameVersion.TryParse(Option("version", "1.0.32"), out var version)) { Console.Error.WriteLine("bad --version"); return 2; }
+Version.CurrentVersion = version;
+World.SaveRoot = Path.Combine(root, "worlds");
+// The game's executables name the process, and the plug-in picks its role from that name.
+Paths.Initialize(Path.Combine(root, "BepInEx"), mode == "server" ? "valheim_server" : "valheim");
+Chainloader.Initialize();
+
+var game = new GameObject("_GameMain");
+game.AddComponent<ZNetScene>();
+game.AddComponent<ZoneSystem>();
+game.AddComponent<Game>();
+game.AddComponent<EnvMan>();
+var plugin = Chainloader.Load<HeimKit.Plugin>(new GameObject("BepInEx_Manager"));
+
+string name = Option("name", "Player");
+switch (mode)
+{
+    case "server": ZNet.StartServer(Option("world", "Dedicated"), dedicated: true, port: port); break;
+    case "client": ZNet.ConnectClient(port, name, Option("account", "Steam_" + Environment.ProcessId)); break;
+    case "hosted": ZNet.StartServer(Option("world", "Hosted"), dedicated: false, port: -1, hostPlayerName: name); break;
+}
+Console.WriteLine($"{mode} started; root {root}" + (mode == "hosted" ? "" : $", port {port}") + ". Ctrl+C stops.");
+
+var stop = false;
+Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
+var clock = System.Diagnostics.Stopwatch.StartNew();
+const float step = 0.02f;
+while (!stop && !Engine.Stopping && (seconds <= 0 || Time.unscaledTime < seconds))
+{
+    Engine.Frame(step);
+    // A client spawns its player once the world is there.
+    if (mode != "server" && Player.m_localPlayer == null && ZNet.instance != null && (ZNet.instance.IsServer() || ZNet.instance.GetServerPeer()?.IsReady() == true))
+        Game.instance.SpawnPlayer(new Vector3(0, 0, 0));
+    var ahead = Time.unscaledTime - (float)clock.Elapsed.TotalSeconds;
+    if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
+}
+if (plugin != null) UnityEngine.Object.Destroy(plugin);
+if (ZNet.instance != null) ZNet.instance.Shutdown();
+Console.WriteLine(mode + " stopped.");
+return 0;
