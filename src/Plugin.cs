@@ -235,7 +235,7 @@ namespace HeimKit
                 _failureProtection?.ThrowIfFailed();
                 using (PerformanceStages.Measure("HeimKit", "feature_dispatch"))
                 {
-                    _host?.Tick(now, _players?.Presence.HasJoinedPlayers);
+                    _host?.Tick(now, _players?.Presence.HasJoinedPlayers, beginFrame: false);
                 }
                 _failureProtection?.ThrowIfFailed();
                 _control?.Tick(now);

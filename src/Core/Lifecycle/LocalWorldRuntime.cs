@@ -136,7 +136,7 @@ internal sealed class LocalWorldRuntime : IDisposable
         var compatibility = GameVersionCompatibility.Resolve(config, _log);
         // _players and controls are assigned inside the load callback, so they must be set once
         // Load returns.
-        _world = new(_players!.Presence, nativePosition: true, log: _log);
+        _world = new(_players!.Presence, observe: true, logger: _log);
         _host.Initialize(gameVersion);
         ModuleScheduler.Current.FrameBudgetMilliseconds = HostedFrameBudgetMilliseconds;
         _protection.ThrowIfFailed();

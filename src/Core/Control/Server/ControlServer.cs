@@ -41,6 +41,7 @@ namespace HeimKit.Core.Control.Server
         private readonly List<Module> _modules = new();
         private readonly WarningIncident _malformed = new();
         private readonly WarningIncident _denied = new();
+        private readonly ServerDiagnosticsControls _diagnostics;
         private IDisposable? _lease;
         private ZDOMan? _world; private ZNet? _net; private long _worldUid; private float _next;
         private string[] _bans = Array.Empty<string>(); private long _historyRevision = -1;
@@ -116,6 +117,7 @@ namespace HeimKit.Core.Control.Server
             // admin.
             if (localAccess is not null)
                 _localClient = new Client { IsLocal = true, Admin = true };
+            _diagnostics = new ServerDiagnosticsControls(settings.Enabled.ConfigFile);
             foreach (var module in host.Modules)
             {
                 if (module is not IModuleSwitches switches) continue;
@@ -365,6 +367,12 @@ namespace HeimKit.Core.Control.Server
                 denied = SetResult.RateLimited;
             if (denied != SetResult.None)
             { Reply(client, request.Id, denied); return; }
+            if (request.Module == "Server Diagnostics" && request.Number is null)
+            {
+                Reply(client, request.Id, _diagnostics.Set(request.Key!, request.Value, DescribeAdmin(client), _log), request.Module, request.Key);
+                _dirty = true;
+                return;
+            }
             var module = _modules.Find(m => m.Server.Name == request.Module);
             if (request.Number is double number)
             {
@@ -517,6 +525,7 @@ namespace HeimKit.Core.Control.Server
                     rows.Add(new SwitchState(entry.Definition, entry.Value,
                         ReferenceEquals(hold?.Entry, entry) ? hold!.Value : null, status, reason));
                 }
+            _diagnostics.AddSnapshot(rows);
             return rows.ToArray();
         }
 
