@@ -50,21 +50,21 @@ public partial class ItemDrop : MonoBehaviour
         return drop;
     }
 
-    /// <summary>The item kind's shared settings (one instance per prefab).</summary>
-    [Serializable]
-    public partial class SharedData
-    {
-        public string m_name = "";
-        public int m_maxStackSize = 1;
-        public int m_maxQuality = 1;
-        public float m_maxDurability = 100f;
-        public float m_weight = 1f;
-    }
-
     [Serializable]
     public partial class ItemData
     {
         const byte FlagEquipped = 1, FlagCheated = 2, FlagVariant = 4, FlagStacked = 8;
+
+        /// <summary>The item kind's shared settings (one instance per prefab).</summary>
+        [Serializable]
+        public partial class SharedData
+        {
+            public string m_name = "";
+            public int m_maxStackSize = 1;
+            public int m_maxQuality = 1;
+            public float m_maxDurability = 100f;
+            public float m_weight = 1f;
+        }
 
         public int m_stack = 1;
         public float m_durability = 100f;

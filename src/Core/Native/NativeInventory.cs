@@ -372,6 +372,107 @@ internal static class NativeInventory
         catch (IndexOutOfRangeException) { return null; }
     }
 
+    /// <summary>
+    /// Adds items in order, each as InsertOne would (onto the first matching stack below its
+    /// maximumStacks entry, else into the first free cell), and stops at the first that does not
+    /// fit. accepted is how many were placed; nothing placed returns null with the reason.
+    /// </summary>
+    internal static byte[] InsertMany(byte[] original, int width, int height,
+        IReadOnlyList<InventoryWithdrawal> items, int[] maximumStacks, out int accepted,
+        out InventoryReadEvidence evidence)
+    {
+        accepted = 0;
+        evidence = new InventoryReadEvidence { Status = "invalid_inventory" };
+        if (original == null || original.Length < 6 || original.Length > 1048576 || width < 1 || height < 1 ||
+            width > 256 || height > 256 || width * height > 512 || items == null || maximumStacks == null ||
+            items.Count < 1 || maximumStacks.Length != items.Count) return null;
+        try
+        {
+            // Every item must be a valid one-count record, as InsertOne requires.
+            for (int i = 0; i < items.Count; i++)
+            {
+                if (maximumStacks[i] < 1 || maximumStacks[i] > 65535 || items[i].ItemBytes.Length < 13) return null;
+                var single = new ZPackage(items[i].ItemBytes);
+                var (prefab, loadedItem) = ItemDrop.ItemData.Load(single, (Version.Item)Format);
+                if (prefab != items[i].Prefab || loadedItem.m_stack != 1 || single.GetPos() != single.Size()) return null;
+            }
+            var p = new ZPackage(original);
+            if (p.ReadInt() != Format) { evidence.Status = "unsupported_inventory_format"; return null; }
+            int n = p.ReadUShort();
+            if (n > width * height) return null;
+            evidence.Stacks = n;
+            Span<bool> occupied = stackalloc bool[width * height];
+            occupied.Clear();
+            var stacks = new List<InsertionStack>(n + items.Count);
+            for (int i = 0; i < n; i++)
+            {
+                int start = p.GetPos();
+                var (prefabId, itemData) = ItemDrop.ItemData.Load(p, (Version.Item)Format);
+                int end = p.GetPos();
+                if (end - start < 13 || prefabId == 0 || itemData.m_stack < 1 || itemData.m_quality < 1 ||
+                    itemData.m_gridPos.x < 0 || itemData.m_gridPos.y < 0 || itemData.m_gridPos.x >= width || itemData.m_gridPos.y >= height)
+                    return null;
+                int slot = itemData.m_gridPos.y * width + itemData.m_gridPos.x;
+                if (occupied[slot]) return null; occupied[slot] = true;
+                stacks.Add(new InsertionStack { Bytes = original, Start = start, End = end, Count = itemData.m_stack, Prefab = prefabId, Slot = slot });
+            }
+            if (p.GetPos() != p.Size()) return null;
+            // Length tracks the size of the result: a stack gains two bytes when it first gets a
+            // count field, and a new stack adds its record.
+            long length = original.Length;
+            evidence.Status = "inventory_full";
+            for (; accepted < items.Count; accepted++)
+            {
+                var item = items[accepted];
+                int match = -1;
+                for (int s = 0; s < stacks.Count; s++)
+                    if (stacks[s].Prefab == item.Prefab && stacks[s].Count < maximumStacks[accepted] &&
+                        SameItem(stacks[s].Bytes, stacks[s].Start, stacks[s].End, item.ItemBytes)) { match = s; break; }
+                if (match >= 0)
+                {
+                    var stack = stacks[match];
+                    int grow = (stack.Bytes[stack.Start + 7] & 8) == 0 && stack.Count == 1 ? 2 : 0;
+                    if (length + grow > 1048576) { evidence.Status = "inventory_size_limit"; break; }
+                    length += grow; stack.Count++; stacks[match] = stack;
+                    continue;
+                }
+                int free = -1; for (int i = 0; i < occupied.Length; i++) if (!occupied[i]) { free = i; break; }
+                if (free < 0) { evidence.Status = "inventory_full"; break; }
+                if (length + item.ItemBytes.Length > 1048576) { evidence.Status = "inventory_size_limit"; break; }
+                length += item.ItemBytes.Length; occupied[free] = true;
+                stacks.Add(new InsertionStack { Bytes = item.ItemBytes, Start = 0, End = item.ItemBytes.Length, Count = 1, Prefab = item.Prefab, Slot = free });
+            }
+            if (accepted == 0) return null;
+            // Records keep their order, new ones follow the last original stack. Each gets its
+            // cell and count written; a count above one on a record without the count field
+            // inserts the two bytes and sets flag bit 8.
+            var next = new byte[length];
+            Buffer.BlockCopy(original, 0, next, 0, 6);
+            next[4] = (byte)stacks.Count; next[5] = (byte)(stacks.Count >> 8);
+            int at = 6;
+            foreach (var stack in stacks)
+            {
+                byte flags = stack.Bytes[stack.Start + 7];
+                int offset = 8 + ((flags & 4) != 0 ? 2 : 0);
+                bool add = (flags & 8) == 0 && stack.Count > 1;
+                if (add)
+                {
+                    Buffer.BlockCopy(stack.Bytes, stack.Start, next, at, offset);
+                    Buffer.BlockCopy(stack.Bytes, stack.Start + offset, next, at + offset + 2, stack.End - stack.Start - offset);
+                    next[at + 7] |= 8;
+                }
+                else Buffer.BlockCopy(stack.Bytes, stack.Start, next, at, stack.End - stack.Start);
+                next[at + 4] = (byte)(stack.Slot % width); next[at + 5] = (byte)(stack.Slot / width);
+                if ((next[at + 7] & 8) != 0) { next[at + offset] = (byte)stack.Count; next[at + offset + 1] = (byte)(stack.Count >> 8); }
+                at += stack.End - stack.Start + (add ? 2 : 0);
+            }
+            evidence.Status = "items_inserted"; return next;
+        }
+        catch (IOException) { return null; }
+        catch (ArgumentException) { return null; }
+        catch (IndexOutOfRangeException) { return null; }
+    }
+
     private struct InsertionStack
     {
         internal byte[] Bytes;

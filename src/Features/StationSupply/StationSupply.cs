@@ -16,7 +16,6 @@ using HeimKit.Core.Ownership;
 using HeimKit.Core.Players;
 using HeimKit.Core.Scheduling;
 using HeimKit.Core.World;
-using HeimKit.Features.Common;
 using HeimKit.Features.StationSupply.Models;
 using System;
 using System.Collections.Generic;
@@ -49,7 +48,7 @@ public sealed class StationSupply : IServerModule,IModuleSwitches,IModuleNumeric
     /// The switch list is built on first use and then cached.
     /// </summary>
     IReadOnlyList<SwitchBinding> IModuleSwitches.Switches=>_switches??=new SwitchBinding[]{
-        new("Enabled",_settings.Enabled),new("Debug logging",_settings.DebugMode,critical:true),
+        new("Enabled",_settings.Enabled),new("Debug logging",_settings.DebugMode,applyLive:true),
         new("Smelters",_settings.Smelters),new("Charcoal kilns",_settings.CharcoalKilns),new("Blast furnaces",_settings.BlastFurnaces),
         new("Windmills",_settings.Windmills),new("Spinning wheels",_settings.SpinningWheels),new("Eitr refineries",_settings.EitrRefineries),
         new("Frigid Kilns",_settings.FrigidKilns),new("Shield generators",_settings.ShieldGenerators),

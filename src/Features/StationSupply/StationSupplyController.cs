@@ -287,7 +287,7 @@ internal sealed class StationSupplyController : IDisposable
     remaining=0;if(!Room(station,intake)){if(intake.Kind==SupplyKind.Obliterator)_manual.Observe(station.m_uid,now);return intake.Kind==SupplyKind.Obliterator?"obliterator_open":"station_has_no_room";}
     if(intake.Kind!=SupplyKind.Obliterator)return null;
     if(!_manual.Available(station.m_uid,now,out remaining))return"obliterator_manual_grace";
-    if(_settings.ObliteratorCategories.Value==ObliteratorCategory.None)return"obliterator_no_categories_selected";
+    if(_settings.ObliteratorCategories.Value==ObliteratorCategories.None)return"obliterator_no_categories_selected";
     if(_obliterator==null)return"obliterator_observer_unavailable";
     if(!_obliterator.Quiet(station.m_uid,now,out var reason,out remaining))return reason;
     if(Open(station)){_manual.Observe(station.m_uid,now);return"obliterator_open";}
@@ -298,9 +298,9 @@ internal sealed class StationSupplyController : IDisposable
   {
     if(intake.Kind==SupplyKind.Fuel)return StationSupplyRules.FuelRoom(station.GetFloat(ZDOVars.s_fuel,intake.DefaultFuel),intake.Capacity);
     if(intake.Kind==SupplyKind.Obliterator)return!Open(station);
-    if(intake.Kind==SupplyKind.Fermenter)return StationSupplyRules.QueueRoom(station.GetInt(ZDOVars.s_queued,0),intake.Capacity);
-    // Other intake kinds accept a visit only while their content value is zero.
-    return station.GetInt(ZDOVars.s_content,0)==0;
+    // A fermenter accepts a visit only while its content value is zero; other kinds need queue room.
+    if(intake.Kind==SupplyKind.Fermenter)return station.GetInt(ZDOVars.s_content,0)==0;
+    return StationSupplyRules.QueueRoom(station.GetInt(ZDOVars.s_queued,0),intake.Capacity);
   }
   private bool Drained(SupplyLease lease,float now,out string reason)
   {

@@ -376,10 +376,12 @@ public partial class ZDOMan
             Vector3 position = pkg.ReadVector3();
             ZPackage data = pkg.ReadPackage();
             peer.m_zdos[id] = new ZDOPeer.PeerZDOInfo(dataRevision, ownerRevision, time);
+            // A client takes a record the server sends after a destroy (the server keeps the world).
+            if (!m_isServer) m_deadZDOs.Remove(id);
             if (m_deadZDOs.ContainsKey(id))
             {
                 // The sender still has a record that is gone: tell everybody again.
-                if (m_isServer && !m_destroySendList.Contains(id)) m_destroySendList.Add(id);
+                if (!m_destroySendList.Contains(id)) m_destroySendList.Add(id);
                 continue;
             }
             ZDO zdo = GetZDO(id);

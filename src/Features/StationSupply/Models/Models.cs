@@ -57,6 +57,7 @@ internal sealed class SupplyIntake
     internal UnityEngine.Vector3 LocalPoint;
     internal int Capacity, InventoryWidth, InventoryHeight;
     internal float QuietSeconds, DefaultFuel;
+    internal bool AllowChestOnAnySide;
     internal int[] MaximumStacks = Array.Empty<int>();
     internal int[] Items = Array.Empty<int>();
     internal string[] ItemNames = Array.Empty<string>();
@@ -107,6 +108,6 @@ internal sealed class SupplyTransaction
     internal InventoryReadEvidence Inventory;
     internal byte[]? SourceInventory;
     internal uint SourceRevision;
-    internal readonly List<(ZNetPeer Peer, float At)> Echoes = new();
+    internal readonly List<(ZNetPeer Peer, float Barrier)> Echoes = new();
     internal readonly List<long> PendingPeers = new();
 }

@@ -1,0 +1,7 @@
+// Stand-in for the game's sleep time skip: whether the world clock is being skipped forward (nothing in the stand-in skips it).
+public partial class EnvMan
+{
+    private bool m_skipTime;
+
+    public bool IsTimeSkipping() => m_skipTime;
+}

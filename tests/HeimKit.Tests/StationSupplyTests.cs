@@ -1,0 +1,128 @@
+using HeimKit.Features.StationSupply;
+using UnityEngine;
+
+namespace HeimKit.Tests;
+
+public class StationSupplyTests
+{
+    const long Builder = 4242;
+    static readonly string[] SmelterNames = { "smelter", "charcoal_kiln", "blastfurnace", "windmill", "piece_spinningwheel", "eitrrefinery", "piece_FrostKiln" };
+
+    /// <summary>A dedicated server with the station, chest, ward and item prefabs, StationSupply joined and one player near the origin.</summary>
+    sealed class Site : IDisposable
+    {
+        public readonly TestWorld World = new();
+        public LoopbackClient Client = null!;
+
+        public Site(string config = "", bool privateChest = false)
+        {
+            new GameObject("_Env").AddComponent<EnvMan>();
+            var ore = Item("CopperOre", 30); var coal = Item("Coal", 50); var copper = Item("Copper", 30);
+            Item("Wood", 50); Item("Resin", 50); Item("HoneyMead", 10, ItemDrop.ItemData.ItemType.Consumable);
+            Item("TrophyBoar", 20, ItemDrop.ItemData.ItemType.Trophy); Item("AxeBronze", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes);
+            foreach (var name in SmelterNames)
+            {
+                var prefab = Prefab(name, typeof(Piece), typeof(Smelter));
+                var smelter = prefab.GetComponent<Smelter>();
+                smelter.m_addOreSwitch = Switch(prefab, new Vector3(0, 1, 1.5f));
+                smelter.m_addWoodSwitch = Switch(prefab, new Vector3(1.5f, 1, 0));
+                smelter.m_fuelItem = coal.GetComponent<ItemDrop>();
+                smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore.GetComponent<ItemDrop>(), m_to = copper.GetComponent<ItemDrop>() });
+            }
+            var shield = Prefab("piece_shieldgenerator", typeof(Piece), typeof(ShieldGenerator)).GetComponent<ShieldGenerator>();
+            shield.m_addFuelSwitch = Switch(shield.gameObject, new Vector3(0, 1, 1.5f));
+            shield.m_fuelItems.Add(Item("Bones", 50).GetComponent<ItemDrop>());
+            var fermenter = Prefab("fermenter", typeof(Piece), typeof(BoxCollider), typeof(Fermenter)).GetComponent<Fermenter>();
+            fermenter.m_addSwitch = Switch(fermenter.gameObject, new Vector3(0, 1, 1.5f));
+            fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = Item("MeadBase", 10).GetComponent<ItemDrop>(), m_to = ZNetScene.instance.GetPrefab("HoneyMead").GetComponent<ItemDrop>() });
+            var incinerator = Prefab("incinerator", typeof(Piece), typeof(Container), typeof(Incinerator)).GetComponent<Incinerator>();
+            incinerator.m_container = incinerator.GetComponent<Container>();
+            incinerator.m_container.m_rootObjectOverride = incinerator.GetComponent<ZNetView>();
+            incinerator.m_container.m_width = 5; incinerator.m_container.m_height = 4;
+            incinerator.m_incinerateSwitch = Switch(incinerator.gameObject, new Vector3(0, 1, -1));
+            Prefab("piece_chest_wood", typeof(Piece), typeof(Container)).GetComponent<Container>().m_width = 5;
+            Prefab("piece_chest_blackmetal", typeof(Piece), typeof(Container)).GetComponent<Container>().m_privacy = privateChest ? Container.PrivacySetting.Private : Container.PrivacySetting.Public;
+            Prefab("guard_stone", typeof(Piece), typeof(PrivateArea));
+            if (config.Length != 0) { Directory.CreateDirectory(Path.GetDirectoryName(World.ConfigPath)!); File.WriteAllText(World.ConfigPath, "[StationSupply]\n" + config + "\n"); }
+            World.StartCore((host, cfg, log, players) => host.Register(() => new StationSupply(cfg, log, players), "StationSupply", true));
+            Client = World.Join("Astrid", new Vector3(3, 0, 3));
+            // A game client answers the server's pings.
+            Client.RoutedRpc.Register<float>("RPC_Ping", (sender, time) => Client.RoutedRpc.InvokeRoutedRPC(sender, "RPC_Pong", time));
+        }
+
+        static GameObject Prefab(string name, params Type[] components)
+        {
+            var prefab = ZNetScene.CreatePrefab(name, components);
+            ZNetScene.instance.AddPrefab(prefab);
+            return prefab;
+        }
+
+        static GameObject Item(string name, int stack, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material, Skills.SkillType skill = Skills.SkillType.None)
+        {
+            var prefab = ZNetScene.CreatePrefab(name, typeof(ItemDrop));
+            var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
+            shared.m_name = name; shared.m_maxStackSize = stack; shared.m_itemType = type; shared.m_skillType = skill;
+            ZNetScene.instance.AddPrefab(prefab);
+            return prefab;
+        }
+
+        static Switch Switch(GameObject parent, Vector3 local)
+        {
+            var go = new GameObject("switch");
+            go.transform.SetParent(parent.transform, false);
+            go.transform.localPosition = local;
+            return go.AddComponent<Switch>();
+        }
+
+        /// <summary>A player-built piece at the position (world-space, no rotation).</summary>
+        public ZDO Build(string prefab, Vector3 position, long creator = Builder)
+        {
+            var zdo = ZDOMan.instance.CreateNewZDO(position, prefab.GetStableHashCode());
+            zdo.Persistent = true;
+            zdo.Set(ZDOVars.s_creator, creator);
+            return zdo;
+        }
+
+        public ZDO Chest(Vector3 position, string prefab = "piece_chest_wood", params (string Item, int Count)[] items)
+        {
+            var chest = Build(prefab, position);
+            var container = ZNetScene.instance.GetPrefab(prefab).GetComponent<Container>();
+            var inventory = new Inventory("chest", container.m_width, container.m_height);
+            foreach (var (item, count) in items) Assert.True(inventory.AddItem(ZNetScene.instance.GetPrefab(item), count));
+            var package = new ZPackage();
+            inventory.Save(package);
+            chest.Set(ZDOVars.s_items, package.GetArray());
+            return chest;
+        }
+
+        public void Dispose() => World.Dispose();
+    }
+
+    /// <summary>How many of each item the saved inventory bytes of a record hold.</summary>
+    static int Count(ZDO record, string item)
+    {
+        var bytes = record.GetByteArray(ZDOVars.s_items, null);
+        if (bytes == null) return 0;
+        var inventory = new Inventory("read", 16, 32);
+        inventory.Load(new ZPackage(bytes));
+        return inventory.CountItems(item);
+    }
+
+    [Fact]
+    public void SmelterIsFedOreAndFuelFromTheNearestPublicChestInRange()
+    {
+        using var site = new Site(privateChest: true);
+        var smelter = site.Build("smelter", Vector3.zero);
+        var chest = site.Chest(new Vector3(1.5f, 0, 1.5f), items: new[] { ("CopperOre", 25), ("Coal", 7) });
+        var locked = site.Chest(new Vector3(0.5f, 0, 1.8f), "piece_chest_blackmetal", ("CopperOre", 20), ("Coal", 20));
+        var farther = site.Chest(new Vector3(-0.5f, 0, 3f), "piece_chest_wood", ("CopperOre", 20), ("Coal", 20));
+        var far = site.Chest(new Vector3(0, 0, 5f), "piece_chest_wood", ("CopperOre", 20), ("Coal", 20));
+
+        Assert.True(site.World.RunUntil(() => smelter.GetInt(ZDOVars.s_queued) == 10 && smelter.GetFloat(ZDOVars.s_fuel) == 7f, 60));
+        Assert.Equal(15, Count(chest, "CopperOre"));
+        Assert.Equal(0, Count(chest, "Coal"));
+        Assert.Equal("CopperOre", smelter.GetString("item9"));
+        Assert.Equal((20, 20), (Count(locked, "CopperOre"), Count(locked, "Coal")));
+        foreach (var other in new[] { farther, far }) Assert.Equal((20, 20), (Count(other, "CopperOre"), Count(other, "Coal")));
+    }
+}
