@@ -125,4 +125,73 @@ public class StationSupplyTests
         Assert.Equal((20, 20), (Count(locked, "CopperOre"), Count(locked, "Coal")));
         foreach (var other in new[] { farther, far }) Assert.Equal((20, 20), (Count(other, "CopperOre"), Count(other, "Coal")));
     }
+
+    [Fact]
+    public void ShieldGeneratorIsFueledAndAnEmptyFermenterGetsOneItem()
+    {
+        using var site = new Site("DebugMode = true\nFermenters = true");
+        var shield = site.Build("piece_shieldgenerator", new Vector3(-6, 0, 0));
+        var bones = site.Chest(new Vector3(-6, 0, 2.5f), items: new[] { ("Bones", 4) });
+        var fermenter = site.Build("fermenter", new Vector3(6, 0, 0));
+        var roof = new GameObject("roof"); roof.transform.position = new Vector3(6, 4, 0); roof.AddComponent<BoxCollider>().size = new Vector3(8, 0.2f, 8);
+        var mead = site.Chest(new Vector3(6, 0, 2.5f), items: new[] { ("MeadBase", 3) });
+
+        Assert.True(site.World.RunUntil(() => shield.GetFloat(ZDOVars.s_fuel) == 4f && fermenter.GetInt(ZDOVars.s_content) != 0, 60));
+        Assert.Equal(0, Count(bones, "Bones"));
+        Assert.Equal("MeadBase".GetStableHashCode(), fermenter.GetInt(ZDOVars.s_content));
+        site.World.Run(10);
+        Assert.Equal(2, Count(mead, "MeadBase"));
+    }
+
+    [Fact]
+    public void ObliteratorChestGetsOnlyItemsOfTheEnabledCategories()
+    {
+        using var site = new Site("DebugMode = true\nObliterators = true\nObliteratorCategories = Trophies, FoodAndMead");
+        var obliterator = site.Build("incinerator", Vector3.zero);
+        var chest = site.Chest(new Vector3(0, 0, 1.5f), items: new[] { ("CopperOre", 5), ("TrophyBoar", 5), ("AxeBronze", 1), ("HoneyMead", 2) });
+
+        Assert.True(site.World.RunUntil(() => Count(obliterator, "TrophyBoar") == 5 && Count(obliterator, "HoneyMead") == 2, 60));
+        site.World.Run(15);
+        Assert.Equal((0, 0), (Count(chest, "TrophyBoar"), Count(chest, "HoneyMead")));
+        Assert.Equal((5, 1), (Count(chest, "CopperOre"), Count(chest, "AxeBronze")));
+        Assert.Equal((0, 0), (Count(obliterator, "CopperOre"), Count(obliterator, "AxeBronze")));
+    }
+
+    [Fact]
+    public void ChestRequestDuringATransferWaitsForItsEndAndTheChestThenRestsForTheGraceTime()
+    {
+        using var site = new Site("DebugMode = true");
+        var smelter = site.Build("smelter", Vector3.zero);
+        var chest = site.Chest(new Vector3(1.5f, 0, 1.5f), items: new[] { ("CopperOre", 25), ("Coal", 30) });
+        var delivered = new List<(float At, ZRoutedRpc.RoutedRPCData Call)>();
+        site.Client.RoutedRpc.m_objectRpcHandler = call => delivered.Add((Time.unscaledTime, call));
+
+        Assert.True(site.World.RunUntil(() => Count(chest, "CopperOre") == 15, 30));
+        site.Client.InvokeRoutedRPC(chest.GetOwner(), chest.m_uid, "RPC_RequestOpen", site.Client.UID);
+        site.World.Run(0.3f);
+        Assert.Empty(delivered);
+        Assert.Equal(ZDOMan.GetSessionID(), chest.GetOwner());
+        Assert.True(site.World.RunUntil(() => delivered.Count != 0, 15));
+        var (answered, call) = delivered[0];
+        Assert.Equal(("RPC_RequestOpen".GetStableHashCode(), chest.m_uid, site.Client.UID), (call.m_methodHash, call.m_targetZDO, call.m_senderPeerID));
+
+        Assert.True(site.World.RunUntil(() => Count(chest, "Coal") < 30, 30));
+        Assert.InRange(Time.unscaledTime - answered, 10f, 14f);
+    }
+
+    [Fact]
+    public void FullStationOrEmptyChestYieldsNoTransfer()
+    {
+        using var site = new Site();
+        var full = site.Build("smelter", Vector3.zero);
+        full.Set(ZDOVars.s_queued, 10); full.Set(ZDOVars.s_fuel, 20f);
+        var stocked = site.Chest(new Vector3(1.5f, 0, 1.5f), items: new[] { ("CopperOre", 5), ("Coal", 5) });
+        var idle = site.Build("smelter", new Vector3(8, 0, 0));
+        var empty = site.Chest(new Vector3(9.5f, 0, 1.5f));
+        var before = (stocked.GetByteArray(ZDOVars.s_items, null), stocked.DataRevision, full.DataRevision, empty.DataRevision, idle.DataRevision);
+
+        site.World.Run(20);
+        Assert.Equal(before, (stocked.GetByteArray(ZDOVars.s_items, null), stocked.DataRevision, full.DataRevision, empty.DataRevision, idle.DataRevision));
+        Assert.DoesNotContain(site.World.Lines, l => l.StartsWith("Warning") || l.StartsWith("Error"));
+    }
 }
