@@ -194,4 +194,95 @@ public class StationSupplyTests
         Assert.Equal(before, (stocked.GetByteArray(ZDOVars.s_items, null), stocked.DataRevision, full.DataRevision, empty.DataRevision, idle.DataRevision));
         Assert.DoesNotContain(site.World.Lines, l => l.StartsWith("Warning") || l.StartsWith("Error"));
     }
+
+    [Fact]
+    public void ChestBehindTheIntakeOrAboveTheHeightToleranceIsNotUsed()
+    {
+        using var site = new Site();
+        var smelter = site.Build("smelter", Vector3.zero);
+        var behind = site.Chest(new Vector3(0, 0, 0.9f), items: new[] { ("CopperOre", 5), ("Coal", 5) });
+        var high = site.Chest(new Vector3(0.5f, 2f, 2f), items: new[] { ("CopperOre", 5), ("Coal", 5) });
+
+        site.World.Run(10);
+        Assert.Equal((0, 0f), (smelter.GetInt(ZDOVars.s_queued), smelter.GetFloat(ZDOVars.s_fuel)));
+        site.Chest(new Vector3(0.5f, 1f, 2f), items: new[] { ("CopperOre", 5) });
+        Assert.True(site.World.RunUntil(() => smelter.GetInt(ZDOVars.s_queued) == 5, 20));
+        Assert.Equal((5, 5), (Count(behind, "CopperOre"), Count(high, "CopperOre")));
+    }
+
+    [Fact]
+    public void WardOfAnotherPlayerBlocksSupplyUnlessItPermitsTheBuilder()
+    {
+        using var site = new Site();
+        var guarded = site.Build("smelter", Vector3.zero);
+        site.Chest(new Vector3(1.5f, 0, 1.5f), items: new[] { ("CopperOre", 5) });
+        var trusted = site.Build("smelter", new Vector3(24, 0, 0));
+        site.Chest(new Vector3(25.5f, 0, 1.5f), items: new[] { ("CopperOre", 5) });
+        foreach (var (at, permitted) in new[] { (new Vector3(-3, 0, 0), 0L), (new Vector3(27, 0, 0), Builder) })
+        {
+            var ward = site.Build("guard_stone", at, creator: 777);
+            ward.Set(ZDOVars.s_enabled, true);
+            ward.Set(ZDOVars.s_permitted, permitted == 0 ? 0 : 1);
+            ward.Set("pu_id0", permitted);
+        }
+        TestWorld.Move(site.Client, new Vector3(12, 0, 3));
+
+        Assert.True(site.World.RunUntil(() => trusted.GetInt(ZDOVars.s_queued) == 5, 30));
+        site.World.Run(5);
+        Assert.Equal(0, guarded.GetInt(ZDOVars.s_queued));
+    }
+
+    [Fact]
+    public void EmptyFermenterWithoutRoofIsNotFed()
+    {
+        using var site = new Site("Fermenters = true");
+        var fermenter = site.Build("fermenter", Vector3.zero);
+        var chest = site.Chest(new Vector3(0, 0, 2.5f), items: new[] { ("MeadBase", 3) });
+
+        site.World.Run(15);
+        Assert.Equal(0, fermenter.GetInt(ZDOVars.s_content));
+        Assert.Equal(3, Count(chest, "MeadBase"));
+    }
+
+    [Fact]
+    public void ObliteratorTakesWhatFitsAndAFullOneTakesNothing()
+    {
+        using var site = new Site("Obliterators = true");
+        var obliterator = site.Build("incinerator", Vector3.zero);
+        var held = new Inventory("held", 5, 4);
+        held.AddItem(ZNetScene.instance.GetPrefab("Resin"), 19 * 50);
+        held.AddItem(ZNetScene.instance.GetPrefab("TrophyBoar"), 18);
+        var package = new ZPackage(); held.Save(package);
+        obliterator.Set(ZDOVars.s_items, package.GetArray());
+        var chest = site.Chest(new Vector3(0, 0, 1.5f), items: new[] { ("TrophyBoar", 5) });
+
+        Assert.True(site.World.RunUntil(() => Count(chest, "TrophyBoar") == 3, 40));
+        var full = obliterator.GetByteArray(ZDOVars.s_items, null);
+        site.World.Run(15);
+        Assert.Equal((20, 3), (Count(obliterator, "TrophyBoar"), Count(chest, "TrophyBoar")));
+        Assert.Equal(full, obliterator.GetByteArray(ZDOVars.s_items, null));
+        var reread = new Inventory("reread", 5, 4);
+        reread.Load(new ZPackage(full));
+        Assert.Equal(20, reread.GetAllItems().Select(i => i.m_gridPos).Distinct().Count());
+    }
+
+    [Fact]
+    public void RequestDuringAStalledDrainIsRefusedWhenTheTransferTimesOut()
+    {
+        using var site = new Site();
+        site.Client.RoutedRpc.Register<float>("RPC_Ping", (_, _) => { });
+        var delivered = new List<ZRoutedRpc.RoutedRPCData>();
+        site.Client.RoutedRpc.m_objectRpcHandler = delivered.Add;
+        site.Build("smelter", Vector3.zero);
+        var chest = site.Chest(new Vector3(1.5f, 0, 1.5f), items: new[] { ("CopperOre", 5) });
+        var items = chest.GetByteArray(ZDOVars.s_items, null);
+
+        Assert.True(site.World.RunUntil(() => chest.GetOwner() == site.Client.UID, 20));
+        Assert.True(site.World.RunUntil(() => chest.GetOwner() == ZDOMan.GetSessionID(), 20));
+        site.Client.InvokeRoutedRPC(chest.GetOwner(), chest.m_uid, "RPC_RequestTakeAll", site.Client.UID);
+        Assert.True(site.World.RunUntil(() => delivered.Count != 0, 15));
+        Assert.Equal("RPC_TakeAllResponse".GetStableHashCode(), delivered[0].m_methodHash);
+        Assert.False(delivered[0].m_parameters.ReadBool());
+        Assert.Equal(items, chest.GetByteArray(ZDOVars.s_items, null));
+    }
 }
