@@ -206,7 +206,7 @@ namespace HeimKit.Core.Players
                     DiagnosticLog.FieldAlways("owner_at_sample", _world?.GetZDO(key.Item2)?.GetOwner()),
                     ("attempts", p.Attempts), DiagnosticLog.FieldAlways("since_first_ms", (long)((now - p.First) * 1000f)),
                     DiagnosticLog.FieldAlways("since_last_ms", (long)((now - p.Last) * 1000f))
-                ]);
+                ], LogLevel.Debug);
         }
 
         private void Fail(Exception error)
