@@ -108,10 +108,7 @@ internal sealed class ClientInteractionDiagnostics : IDisposable
             // to the local session ID, and a null responder prints as empty. local_ms example:
             // 12.3456 s gives 12345.
             active._writer.Write(FormattableString.Invariant(
-                $"{DateTime.Now:HH:mm:ss.fff} [HeimKit] [interaction] client {stage} " +
-                $"object={zdo.m_uid} requester={requester ?? local} local_peer={local} " +
-                $"responder={responder} owner={zdo.GetOwner()} " +
-                $"in_use={zdo.GetInt(ZDOVars.s_inUse, 0)} local_ms={(long)(now * 1000)}"));
+                $"{DateTime.Now:HH:mm:ss.fff} [HeimKit] [interaction] client {stage} object={zdo.m_uid} requester={requester ?? local} local_peer={local} responder={responder} owner={zdo.GetOwner()} in_use={zdo.GetInt(ZDOVars.s_inUse, 0)} local_ms={(long)(now * 1000)}"));
         }
         catch (Exception error)
         {

@@ -239,7 +239,7 @@ internal sealed class ClientLink : IDisposable
             }
             return;
         }
-        AcceptSnapshot(snapshot, snapshot.Protocol == 2 ? LinkState.Connected : LinkState.LegacyServer);
+        AcceptSnapshot(snapshot, snapshot.Protocol == 2 ? LinkState.Connected : LinkState.VersionMismatch);
     }
 
     private void AcceptSnapshot(ControlSnapshot snapshot, LinkState state)

@@ -590,7 +590,7 @@ internal sealed class ControlPanel : System.IDisposable
         }
         finally
         {
-            Object.Destroy(_view);
+            UnityEngine.Object.Destroy(_view);
         }
     }
 }

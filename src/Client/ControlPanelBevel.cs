@@ -9,7 +9,7 @@ namespace HeimKit.Client
 {
     public sealed class ControlPanelBevel : MaskableGraphic
     {
-        internal enum Finish { Steel, Bronze, Recess, Gold, Hammered }
+        internal enum Finish { Steel, Bronze, Recess, Gold, Hammered, Button, GoldButton }
         private Finish _finish;
         internal Finish Surface { set { _finish = value; SetVerticesDirty(); } }
         protected override void OnPopulateMesh(VertexHelper mesh)
@@ -20,9 +20,9 @@ namespace HeimKit.Client
             // 56% of the height, so AddRing never divides by zero.
             if (r.width <= 0f || r.height <= 0f) return;
             // Tuple order is outer top, outer bottom, inner top, inner bottom. Steel is the
-            // default.
+            // default and also the plain Button; GoldButton is Bronze.
             var colors = _finish switch {
-                Finish.Bronze => (new Color32(255,209,88,255), new Color32(204,106,15,255), new Color32(109,49,16,255), new Color32(41,20,11,255)),
+                Finish.Bronze or Finish.GoldButton => (new Color32(255,209,88,255), new Color32(204,106,15,255), new Color32(109,49,16,255), new Color32(41,20,11,255)),
                 Finish.Hammered => (new Color32(255,219,143,255), new Color32(194,82,13,255), new Color32(182,93,26,255), new Color32(101,40,11,255)),
                 Finish.Gold => (new Color32(255,238,169,255), new Color32(189,87,15,255), new Color32(255,186,57,255), new Color32(217,112,22,255)),
                 Finish.Recess => (new Color32(213,161,96,255), new Color32(89,58,38,255), new Color32(7,15,24,255), new Color32(18,34,48,255)),

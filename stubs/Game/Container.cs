@@ -107,13 +107,13 @@ public partial class Container : MonoBehaviour
         return true;
     }
 
-    void RPC_RequestOpen(long uid, long playerID)
+    public void RPC_RequestOpen(long uid, long playerID)
     {
         if (!m_nview.IsOwner()) return;
         m_nview.InvokeRPC(uid, "RPC_OpenResponse", Grant(uid));
     }
 
-    void RPC_OpenResponse(long uid, bool granted)
+    public void RPC_OpenResponse(long uid, bool granted)
     {
         if (granted) m_localOpen = true;
     }

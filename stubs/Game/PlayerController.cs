@@ -15,6 +15,7 @@ public partial class PlayerController : MonoBehaviour
     void FixedUpdate()
     {
         if (m_character == null || m_character != Player.m_localPlayer) return;
+        if (!TakeInput(false)) { m_character.SetControls(Vector3.zero, false, false, false, false, false, false, false, false, false, false, false); m_attack = m_secondaryAttack = m_jump = m_dodge = false; return; }
         m_character.SetControls(m_moveDir, m_attack, m_attackHold, m_secondaryAttack, m_secondaryAttackHold, m_block, m_blockHold, m_jump, m_crouch, m_run, m_autoRun, m_dodge);
         m_attack = m_secondaryAttack = m_jump = m_dodge = false;
     }
