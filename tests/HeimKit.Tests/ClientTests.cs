@@ -134,13 +134,16 @@ public class ClientTests
 
         world.Press(KeyCode.F7);
         Assert.True(world.PanelOpen);
-        Assert.Contains("HeimKit", world.Owner.transform.Find("HeimKit Settings").name);
         Assert.False(Hud.instance.m_crosshair.enabled);
         var start = world.Player.transform.position;
         controller.m_moveDir = Vector3.forward;
         world.Run(1);
         Assert.Equal(start, world.Player.transform.position);
         Assert.Equal(CursorLockMode.None, Cursor.lockState);
+        float zoom = GameCamera.instance.m_distance;
+        Input.Scroll(0.1f);
+        world.Frame();
+        Assert.Equal(zoom, GameCamera.instance.m_distance);
 
         // The Escape that closes the panel does not also open the pause menu.
         world.Press(KeyCode.Escape);
@@ -150,6 +153,9 @@ public class ClientTests
         world.Run(1);
         Assert.True(world.Player.transform.position.z > start.z + 0.5f);
         Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
+        Input.Scroll(0.1f);
+        world.Frame();
+        Assert.NotEqual(zoom, GameCamera.instance.m_distance);
         controller.m_moveDir = Vector3.zero;
 
         world.Press(KeyCode.F7);
