@@ -6,7 +6,6 @@ public partial class Fermenter : MonoBehaviour
 {
     public enum Status { Empty, Fermenting, Ready }
 
-    static readonly int s_content = "Content".GetStableHashCode();
     static readonly int s_fermented = "fermented".GetStableHashCode();
     /// <summary>Seconds between slow updates.</summary>
     public const float SlowUpdateInterval = 2f;
@@ -44,11 +43,12 @@ public partial class Fermenter : MonoBehaviour
         zdo.Set(s_fermented, Mathf.Min(m_fermentationDuration, zdo.GetFloat(s_fermented, 0f) + SlowUpdateInterval));
     }
 
-    public string GetContent() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(s_content, "") : "";
+    /// <summary>The prefab hash of the item fermenting (0 when empty).</summary>
+    public int GetContent() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_content, 0) : 0;
 
     public Status GetStatus()
     {
-        if (GetContent().Length == 0) return Status.Empty;
+        if (GetContent() == 0) return Status.Empty;
         return m_nview.GetZDO().GetFloat(s_fermented, 0f) >= m_fermentationDuration ? Status.Ready : Status.Fermenting;
     }
 
@@ -58,14 +58,14 @@ public partial class Fermenter : MonoBehaviour
     void RPC_AddItem(long sender, string content)
     {
         if (!m_nview.IsOwner() || GetStatus() != Status.Empty || string.IsNullOrEmpty(content)) return;
-        m_nview.GetZDO().Set(s_content, content);
+        m_nview.GetZDO().Set(ZDOVars.s_content, content.GetStableHashCode());
         m_nview.GetZDO().Set(s_fermented, 0f);
     }
 
     void RPC_Tap(long sender)
     {
         if (!m_nview.IsOwner() || GetStatus() != Status.Ready) return;
-        m_nview.GetZDO().Set(s_content, "");
+        m_nview.GetZDO().Set(ZDOVars.s_content, 0);
         m_nview.GetZDO().Set(s_fermented, 0f);
     }
 }
