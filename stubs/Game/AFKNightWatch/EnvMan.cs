@@ -1,4 +1,4 @@
-// Stand-in for the game's day cycle (EnvMan): the time of day from the server's clock, and the skip to morning that moves the day on.
+// Stand-in for the game's day cycle (EnvMan): the time of day from the server's clock, and the skip to morning that moves the day on (it raises the time-skip state that IsTimeSkipping reports).
 using System;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -10,7 +10,6 @@ public partial class EnvMan
     /// <summary>Real seconds a skip to morning takes to run the clock forward.</summary>
     public float m_skipDuration = 2f;
 
-    bool m_skipTime;
     double m_skipStart;
     double m_skipTarget;
     float m_skipTimer;
@@ -37,8 +36,6 @@ public partial class EnvMan
         float fraction = GetDayFraction();
         return fraction > 0.5f && fraction < 0.75f;
     }
-
-    public bool IsTimeSkipping() => m_skipTime;
 
     /// <summary>Runs the server's clock forward to the next morning over m_skipDuration real seconds.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
