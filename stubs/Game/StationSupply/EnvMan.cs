@@ -1,4 +1,4 @@
-// Stand-in for the game's sleep time skip: whether the world clock is being skipped forward (nothing in the stand-in skips it).
+// Stand-in for the game's sleep time skip: whether the world clock is being skipped forward to morning.
 public partial class EnvMan
 {
     private bool m_skipTime;
