@@ -114,6 +114,23 @@ internal sealed class WorldObjectProvider : IDisposable
   internal static IReadOnlyList<ZDO> BorrowSector(ZDOMan world, Vector2s sector) =>
       NativeSectors.Read(world)[ZoneSystem.SectorToIndex(sector).Sector];
 
+  private static readonly List<ZDO> PortalSector = [];
+
+  /// <summary>
+  /// The portals (Game.PortalPrefabHash) among one sector's records, in a list shared by all
+  /// callers that is valid until the next call. Null for a sector outside the grid or without records.
+  /// </summary>
+  internal static IReadOnlyList<ZDO>? BorrowPortalSector(ZDOMan world, Vector2s sector)
+  {
+    var (index, inside) = ZoneSystem.SectorToIndex(sector);
+    var objects = inside ? NativeSectors.Read(world)[index] : null;
+    if (objects == null) return null;
+    PortalSector.Clear();
+    var portals = Game.instance.PortalPrefabHash;
+    foreach (var record in objects) if (portals.Contains(record.GetPrefab())) PortalSector.Add(record);
+    return PortalSector;
+  }
+
   /// <summary>
   /// Resumable scan. sector and offset are a cursor kept by the caller. Each call reads at most 256
   /// records over at most 512 sectors. It returns true once every sector has been passed, so

@@ -13,7 +13,6 @@ using HeimKit.Core.Scheduling;
 using HeimKit.Core.World;
 using HeimKit.Features;
 using HeimKit.Features.SharedMap.Models;
-using HeimKit.Features.SharedMap.Scanners;
 using UnityEngine;
 using Logger = BepInEx.Logging.Logger;
 
@@ -250,7 +249,7 @@ public sealed class SharedMap : IServerModule, IModuleSwitches, IModuleNumericSe
                     resources = new SharedMapResourceStore(_storeDirectory, worldUid);
                     bool hadResources = resources.Load();
                     resourceRefresh = new SharedMapMarkerRefresh(_storeDirectory, worldUid,
-                        _diagnostics.ResourcePublished, null, allowRemoveMissing: true);
+                        _diagnostics.ResourcePublished, null, resourcePins: true);
                     bool hadResourceRefresh = resourceRefresh.Load();
                     _diagnostics.ResourceStateOpened(hadResources, hadResourceRefresh, resources.Deposits.Count);
                 }
@@ -265,9 +264,9 @@ public sealed class SharedMap : IServerModule, IModuleSwitches, IModuleNumericSe
                 }
                 _dungeons = dungeons;
                 _runestones = _settings.RunestoneMarkerSync.Value
-                    ? new(_storeDirectory, worldUid) : null;
+                    ? new(_storeDirectory, worldUid, false) : null;
                 _spawners = _settings.SpawnerMarkerSync.Value
-                    ? new(_storeDirectory, worldUid, spawner: true) : null;
+                    ? new(_storeDirectory, worldUid, spawners: true) : null;
                 _structures = _settings.StructureMarkersEnabled
                     ? new(_storeDirectory, worldUid, ".structures", 2,
                         _settings.StructurePublicationFilter()) : null;

@@ -397,7 +397,7 @@ internal sealed class SharedMapController : IDisposable
   internal static bool TryCharacter(ZNetPeer peer, out Vector3 position, bool allowInterior = false)
   {
     position = default;
-    return peer.IsReady() && !peer.m_characterID.IsNone() && TryCharacter(new(peer.m_uid, peer.m_characterID), out position, allowInterior);
+    return peer.IsReady() && !peer.m_characterID.IsNone() && TryCharacter(new WorldActor(peer.m_uid, peer.m_characterID), out position, allowInterior);
   }
 
   /// <summary>

@@ -30,12 +30,12 @@ sealed class SharedMapDungeonPrefab
     public string Label { get; }
     public IReadOnlyList<DungeonGateway> Gateways { get; }
     public float MaximumOffset { get; }
-    public (int ItemHash, Vector3 Offset, string Key)[] Pickups { get; }
+    public (int Hash, Vector3 Position, string Item)[] Pickups { get; }
     public int[] Generators { get; }
-    public (int GeneratorHash, Vector3 Offset)[] GeneratorPoints { get; }
+    public (int Hash, Vector3 Position)[] GeneratorPoints { get; }
     public bool CustomInterior { get; }
     public Vector3 CustomInteriorShift { get; }
-    public (int ItemHash, Vector3 Offset, string Key)[] CustomPickups { get; }
+    public (int Hash, Vector3 Position, string Item)[] CustomPickups { get; }
 
     /// <summary>
     /// Throws InvalidDataException for an unlisted prefab, a missing interior, a bad gateway

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using Splatform;
 using UnityEngine;
-using HeimKit.Config;
 using HeimKit.Core.Diagnostics;
 using HeimKit.Core.Prefabs;
 using HeimKit.Core.Scheduling;

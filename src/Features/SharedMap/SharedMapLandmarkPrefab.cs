@@ -64,7 +64,7 @@ internal sealed class SharedMapLandmarkPrefab {
     return SourceLabels.ContainsKey(name);
   }
   public string Name { get; }
-  public (string Path, string Label, Vector3 Position)[] Points { get; }
+  public (string Path, string Label, Vector3 Point)[] Points { get; }
   public float MaximumOffset { get; }
   public Vector3 Scale { get; private set; } = Vector3.one;
   public bool SyncScale { get; private set; }

@@ -44,6 +44,10 @@ public sealed class SharedMapLandmarkStore
     }
     public bool Retired(string identity) => _retired.Contains(identity);
     /// <summary>
+    /// The identities of retired spawners.
+    /// </summary>
+    public IReadOnlyCollection<string> RetiredIds => _retired;
+    /// <summary>
     /// The 128-byte label limit matches the 1..128 length check in Load and keeps the label length
     /// inside a ushort.
     /// </summary>
@@ -137,7 +141,7 @@ public sealed class SharedMapLandmarkStore
     internal SnapshotPreparation? Preparation { get; set; }
     public bool SaveIfDue(float now, float interval)
     {
-        bool done = Persistence.Poll(force: false); if (done) _savedRevision = Persistence.CompletedGeneration;
+        bool done = Persistence.Poll(wait: false); if (done) _savedRevision = Persistence.CompletedGeneration;
         // No new snapshot is queued while a write is still in flight.
         if (Persistence.Pending) return done;
         bool due = Preparation?.Ready(_nextSave, now, interval, _revision != _savedRevision) ?? (interval <= 0f || _nextSave.Ready(now));
@@ -150,7 +154,7 @@ public sealed class SharedMapLandmarkStore
     }
     public bool Save()
     {
-        bool completed = Persistence.Poll(force: true); if (completed) _savedRevision = Persistence.CompletedGeneration;
+        bool completed = Persistence.Poll(wait: true); if (completed) _savedRevision = Persistence.CompletedGeneration;
         if (_revision == _savedRevision) return completed;
         long generation = _revision; Persistence.Write(Snapshot()); _savedRevision = generation; return true;
     }

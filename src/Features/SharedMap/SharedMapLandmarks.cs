@@ -112,7 +112,7 @@ internal sealed class SharedMapLandmarks : IDisposable
     var cacheKey=(data.Name,p,r,scale);if(_pointCache.TryGetValue(zdo.m_uid,out var cached)&&cached.Item1.Equals(cacheKey))return cached.Item2;var points=_pointScratch;points.Clear();
     // Identity uses the source position, not the point's position. Points that fall inside
     // interiors are dropped one by one.
-    foreach(var point in data.Points){var world=p+r*Vector3.Scale(point.Offset,scale);if(!SharedMapDungeonPrefab.Finite(world)||Character.InInterior(world))continue;var identity=SharedMapLandmarkStore.SourceIdentity(data.Name,p.x,p.y,p.z,point.Qualifier,kind==Kind.Spawner);points.Add((new MapMarker(point.Identifier,world.x,world.y,world.z,identity),kind));}
+    foreach(var point in data.Points){var world=p+r*Vector3.Scale(point.Point,scale);if(!SharedMapDungeonPrefab.Finite(world)||Character.InInterior(world))continue;var identity=SharedMapLandmarkStore.SourceIdentity(data.Name,p.x,p.y,p.z,point.Path,kind==Kind.Spawner);points.Add((new MapMarker(point.Label,world.x,world.y,world.z,identity),kind));}
     // At the cap, replacing an existing entry is still allowed.
     if(_pointCache.Count>=65536&&!_pointCache.ContainsKey(zdo.m_uid))throw new InvalidOperationException("Landmark placed-source cache limit exceeded.");var result=new (MapMarker,Kind)[points.Count];points.CopyTo(result);_pointCache[zdo.m_uid]=(cacheKey,result);return result;}
     /// <summary>

@@ -117,7 +117,7 @@ namespace HeimKit.Features.SharedMap
         {
             // Peer bookkeeping runs only when the scheduler marks the "connections" slot due, not
             // on every call.
-            if (ModuleScheduler.Current.Due(this, "connections", now))
+            if (ModuleScheduler.Current.Due(this, "connections", now, 1f))
             {
                 // ToArray collects stale keys first, because removing from _peers while
                 // enumerating its Keys would throw.

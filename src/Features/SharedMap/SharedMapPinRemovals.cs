@@ -45,6 +45,8 @@ public sealed class SharedMapPinRemovals
     public bool Contains(MapPin pin)=>_ids.Count>0&&_ids.Contains(Identity(pin));
     /// <summary>Reports a match for one identity.</summary>
     public bool Contains(string id)=>_ids.Contains(id);
+    /// <summary>Gets the current rule identities.</summary>
+    public IEnumerable<string> Ids=>_ids;
     /// <summary>Loads and verifies the primary rule file.</summary>
     public void Load()
     {

@@ -103,6 +103,11 @@ public sealed class SharedMapPinState
         }
     }
     /// <summary>
+    /// The state keys issued for pins with this identity (source or published); none when unknown.
+    /// </summary>
+    public IEnumerable<string> IssuedKeys(string rule)
+        => _issued.TryGetValue(rule, out HashSet<string>? keys) ? keys : Enumerable.Empty<string>();
+    /// <summary>
     /// Adoption wins, then a unique issued key. An identity shared by several keys gives null
     /// rather than a guess. An unknown unmanaged pin keys by its own identity, while an unknown
     /// managed pin gives null.

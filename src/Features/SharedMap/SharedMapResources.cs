@@ -19,11 +19,11 @@ internal sealed class SharedMapResources : IDisposable
     /// once mined (null when nothing does). Tick reads one entry per call, and names that fail to
     /// read are reported only after the last entry.
     /// </summary>
-    private static readonly (
-        string PrefabName,
+    internal static readonly (
+        string Prefab,
         ResourceKind Kind,
-        string CompletedItem,
-        string ExhaustedPrefabName
+        string Debit,
+        string Sap
     )[] Catalog =
     [
         ( "rock4_copper", ResourceKind.Copper, "CopperOre", "rock4_copper_frac" ),
@@ -80,6 +80,11 @@ internal sealed class SharedMapResources : IDisposable
     private float                        _distance       = -1f;
     private readonly ScheduleToken             _nextRetro = new();
     private IReadOnlyList<MapMarker>          _markers   = [];
+    /// <summary>
+    /// Maps each clustered deposit's client source id (its kind and position, as the client's local
+    /// discovery keys it) to the server cluster id. Replaced only when the mapping changes.
+    /// </summary>
+    internal Dictionary<string, string>       Aliases { get; private set; } = new Dictionary<string, string>();
     private readonly List<string>                         _unsupported =        [];
     private readonly Dictionary<ZDOID, (ZDO Record, SharedMapResourcePrefab Prefab, uint Revision, MiningProgress? Progress)> _progressCache = [];
 
@@ -215,7 +220,7 @@ internal sealed class SharedMapResources : IDisposable
         var progress = SharedMapResourceHealth.TracksProgress( prefab.Kind ) ? handoff ?? Progress( zdo, prefab ) : null;
         var exhausted = progress.HasValue ? progress.Value.RemainingSections == 0 : Depleted( zdo, prefab );
         var deposit = _store.Observe( prefab.Kind, position.x, position.y, position.z, exhausted,
-            progress: progress, sap: prefab.SapPercentage( zdo ), discoverSilver: discoverSilver );
+            progress: progress, allowNew: true, sapPercent: prefab.SapPercentage( zdo ), silverDiscovered: discoverSilver );
         // Skull bounds are recorded once per deposit and never overwritten.
         if ( deposit is not null
             && deposit.Skull.HasValue is false && prefab.SkullBounds( zdo ) is { } skull )
@@ -394,11 +399,11 @@ internal sealed class SharedMapResources : IDisposable
         {
             batch?.Count( 1, 0 );
             var definition = Catalog[_catalogCursor++];
-            var prefab = SharedMapResourcePrefab.Read( definition.PrefabName, definition.Kind,
-                definition.CompletedItem, definition.ExhaustedPrefabName );
+            var prefab = SharedMapResourcePrefab.Read( definition.Prefab, definition.Kind,
+                definition.Debit, definition.Sap );
             if ( prefab == null )
             {
-                _unsupported.Add( definition.PrefabName );
+                _unsupported.Add( definition.Prefab );
             }
             else
             {
@@ -476,11 +481,16 @@ internal sealed class SharedMapResources : IDisposable
             || _removeDepleted != _settings.ResourceRemoveDepleted.Value )
         {
             var sw = Stopwatch.GetTimestamp();
+            var aliases = new Dictionary<string, string>();
             var proposed = SharedMapResourceClusters.Group( _store.Deposits,
                 _settings.ResourceClusterDistanceMeters.Value,
                 _settings.ResourceRemoveDepleted.Value,
-                _diagnostics.TissueAssociation, _pillars.Verified );
+                _diagnostics.TissueAssociation, _pillars.Verified,
+                ( deposit, cluster ) => aliases[ SharedMapPortalIdentity.Create( (int)deposit.Kind, deposit.X,
+                    deposit.Kind == ResourceKind.FlametalPillar ? 0f : deposit.Y, deposit.Z ) ] =
+                    cluster.ToString( System.Globalization.CultureInfo.InvariantCulture ) );
             _markers = _refresh.Apply( proposed );
+            if ( !SharedMapPersonalMarkers.SameAliases( Aliases, aliases ) ) Aliases = aliases;
             _markerPillarRevision = _pillars.Revision;
             _diagnostics.ResourceRefresh( sw, _store.Deposits.Count, _markers.Count );
             _markerRevision    = _store.Revision;

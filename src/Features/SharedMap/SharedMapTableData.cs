@@ -537,7 +537,7 @@ public static class SharedMapTableData
                     yield return true;
                 var pin = new MapPin(owner == PortalOwner
                     ? PortalPinOwner(marker) : owner, marker.Name, marker.X, marker.Y,
-                    marker.Z, icon, Checked: false);
+                    marker.Z, icon, isChecked: false);
                 // removePin is checked on the raw pin here and again on the published pin. A pin
                 // is dropped if either check rejects it.
                 if (removePin?.Invoke(pin) == true)

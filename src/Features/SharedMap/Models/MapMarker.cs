@@ -15,12 +15,18 @@ public sealed class MapMarker
 
     public string Identity { get; }
 
-    public MapMarker(string name, float x, float y, float z, string identity = "")
+    /// <summary>
+    /// True for a portal marker whose portal has no link.
+    /// </summary>
+    public bool UnconnectedPortal { get; }
+
+    public MapMarker(string name, float x, float y, float z, string identity = "", bool unconnectedPortal = false)
     {
         Name = name;
         X = x;
         Y = y;
         Z = z;
         Identity = identity;
+        UnconnectedPortal = unconnectedPortal;
     }
 }

@@ -25,7 +25,22 @@ public sealed class ResourceDeposit
     /// </summary>
     public MiningProgress? Progress { get; internal set; }
 
-    public ResourceDeposit(int identity, ResourceKind kind, float x, float y, float z, bool depleted = false, MiningProgress? progress = null, bool silverDiscovered = false)
+    /// <summary>
+    /// An Ancient Root's remaining sap (0 to 100); null when unknown.
+    /// </summary>
+    public int? SapPercent { get; internal set; }
+
+    /// <summary>
+    /// Where a Black Marble deposit's buried skull lies; null when none is recorded.
+    /// </summary>
+    public SkullBounds? Skull { get; internal set; }
+
+    /// <summary>
+    /// The world object a Flametal pillar deposit is bound to; None while unbound.
+    /// </summary>
+    public ZDOID PillarBinding { get; internal set; } = ZDOID.None;
+
+    public ResourceDeposit(int identity, ResourceKind kind, float x, float y, float z, bool depleted = false, MiningProgress? progress = null, bool silverDiscovered = false, int? sapPercent = null)
     {
         Identity = identity;
         Kind = kind;
@@ -35,5 +50,6 @@ public sealed class ResourceDeposit
         Depleted = depleted;
         Progress = progress;
         SilverDiscovered = silverDiscovered;
+        SapPercent = sapPercent;
     }
 }

@@ -12,5 +12,9 @@ public enum ResourceKind
     Tin,
     Silver,
     Obsidian,
-    Flametal
+    Flametal,
+    BlackMarble,
+    AncientRoot,
+    SoftTissue,
+    FlametalPillar
 }

@@ -22,6 +22,13 @@ internal sealed class TableMapSnapshot
 
     public byte[] Expected { get; set; }
 
+    /// <summary>
+    /// The table's generated-pin keys before the write, and the keys of the normalized data.
+    /// </summary>
+    public byte[] PreviousKeys { get; set; }
+
+    public byte[] SourceKeys { get; set; }
+
     public TableMapSnapshot(SharedMapController controller, byte[] previous)
     {
         Controller = controller;
