@@ -19,7 +19,17 @@ public partial class ZoneSystem
     public List<ZoneLocation> m_locations = new List<ZoneLocation>();
 
     /// <summary>The networked object that stands for a generated place (its ZDO's s_location is the place's name hash).</summary>
-    public GameObject m_locationProxyPrefab;
+    public GameObject m_locationProxyPrefab = LocationProxyPrefab();
+
+    /// <summary>The scene's "LocationProxy" prefab (persistent), made and registered once per scene.</summary>
+    static GameObject LocationProxyPrefab()
+    {
+        GameObject prefab = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab("LocationProxy") : null;
+        if (prefab != null) return prefab;
+        prefab = ZNetScene.CreatePrefab("LocationProxy", typeof(LocationProxy));
+        if (ZNetScene.instance != null) ZNetScene.instance.AddPrefab(prefab);
+        return prefab;
+    }
 }
 
 public partial class Location : MonoBehaviour
