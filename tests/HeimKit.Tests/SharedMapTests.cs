@@ -1,6 +1,7 @@
 using System.IO.Compression;
 using HeimKit.Features.SharedMap;
 using HeimKit.Features.SharedMap.Models;
+using HeimKit.Core.Scheduling;
 using UnityEngine;
 
 namespace HeimKit.Tests;
@@ -60,5 +61,99 @@ public class SharedMapTests
         world.Host.Reapply("SharedMap", () => { });
         var second = Table(new Vector3(-600, 10, -620));
         Assert.True(world.RunUntil(() => Explored(second.GetByteArray(ZDOVars.s_data)).IsExplored(300, 300), 30), string.Join("\n", world.Lines));
+    }
+
+    /// <summary>A table's data as a player's map writes it: version 3, no explored cells, the given pins.</summary>
+    static byte[] TableData(params MapPin[] pins)
+    {
+        using var output = new MemoryStream();
+        using (var gzip = new GZipStream(output, CompressionLevel.Fastest, true))
+        using (var writer = new BinaryWriter(gzip))
+        {
+            writer.Write(3); writer.Write(Size * Size); writer.Write(new byte[Size * Size]);
+            writer.Write(pins.Length);
+            foreach (var pin in pins)
+            {
+                writer.Write(pin.Owner); writer.Write(pin.Name); writer.Write(pin.X); writer.Write(pin.Y); writer.Write(pin.Z);
+                writer.Write(pin.Icon); writer.Write(pin.Checked); writer.Write(pin.Author);
+            }
+        }
+        return output.ToArray();
+    }
+
+    static IReadOnlyList<MapPin> Pins(ZDO table) => SharedMapTableData.ReadPins(Size, table.GetByteArray(ZDOVars.s_data));
+
+    static bool HasPin(ZDO table, string name) => Pins(table).Any(p => p.Name == name);
+
+    static ZDO Portal(Vector3 position, string tag)
+    {
+        var portal = ZDOMan.instance.CreateNewZDO(position, "portal_wood".GetStableHashCode());
+        portal.Set(ZDOVars.s_creator, 42L);
+        portal.Set(ZDOVars.s_tag, tag);
+        return portal;
+    }
+
+    static TestWorld Ready(string settings = "")
+    {
+        var world = Start(settings);
+        Assert.True(world.RunUntil(() => File.Exists(Store(world, ".map")), 120), "the first-run import did not finish");
+        return world;
+    }
+
+    [Fact]
+    public void TablesGetThePinsAndLoseDeathPins()
+    {
+        using var world = Ready();
+        Join(world, "Astrid", new Vector3(300, 10, 300));
+        var table = Table(new Vector3(300, 10, 320));
+        table.Set(ZDOVars.s_data, TableData(new MapPin(7, "Home", 310, 10, 310, 0), new MapPin(7, "Death", 320, 10, 320, 4)));
+        Portal(new Vector3(300, 10, 380), "Lost");
+        Assert.True(world.RunUntil(() => HasPin(table, "Lost (Unconnected)"), 30), string.Join(", ", Pins(table).Select(p => p.Name)));
+        Assert.True(HasPin(table, "Home"));
+        Assert.DoesNotContain(SharedMapTableData.ReadPins(Size, table.GetByteArray(ZDOVars.s_data), true), p => p.Icon == 4);
+    }
+
+    [Fact]
+    public void PortalsAreGroupedAtTheGroupingDistance()
+    {
+        using var world = Ready();
+        Join(world, "Astrid", new Vector3(300, 10, 300));
+        var table = Table(new Vector3(300, 10, 320));
+        var a = Portal(new Vector3(310, 10, 300), "Home");
+        var b = Portal(new Vector3(330, 10, 300), "Home");
+        a.SetConnection(ZDOExtraData.ConnectionType.Portal, b.m_uid);
+        b.SetConnection(ZDOExtraData.ConnectionType.Portal, a.m_uid);
+        Assert.True(world.RunUntil(() => HasPin(table, "Multi Portals (2)"), 30), string.Join(", ", Pins(table).Select(p => p.Name)));
+        Assert.DoesNotContain(Pins(table), p => p.Name.Contains("Unconnected"));
+        // The settings panel sets the grouping distance to zero: each portal gets its own marker.
+        var module = world.Host.Modules.Single(m => m.Name == "SharedMap");
+        ((IModuleNumericSettings)module).NumericSettings.Single().Entry.BoxedValue = 0f;
+        Assert.True(world.RunUntil(() => Pins(table).Count(p => p.Name == "Home") == 2, 30), string.Join(", ", Pins(table).Select(p => p.Name)));
+        // The "Portal markers" switch turns the portal markers off.
+        var portals = ((IModuleSwitches)module).Switches.Single(s => s.Label == "Portal markers");
+        Assert.True(world.Host.Reapply("SharedMap", () => portals.Entry.Value = false, portals));
+        Assert.True(world.RunUntil(() => !HasPin(table, "Home"), 30), string.Join(", ", Pins(table).Select(p => p.Name)));
+    }
+
+    [Fact]
+    public void PlayerUploadsAreRefusedWhenMapWritesAreOff()
+    {
+        using var world = Ready();
+        var client = Join(world, "Astrid", new Vector3(300, 10, 300));
+        var table = client.CreateZDO(new Vector3(300, 10, 320), "piece_cartographytable".GetStableHashCode());
+        Assert.True(world.RunUntil(() => ZDOMan.instance.GetZDO(table.m_uid)?.GetByteArray(ZDOVars.s_data) != null, 30));
+        var server = ZDOMan.instance.GetZDO(table.m_uid);
+        table.Set(ZDOVars.s_data, TableData(new MapPin(7, "Mine", 310, 10, 310, 0)));
+        Assert.True(world.RunUntil(() => HasPin(server, "Mine"), 10));
+        Assert.True(Explored(server.GetByteArray(ZDOVars.s_data)).IsExplored(300, 300), "the upload was not merged with the shared map");
+        // The "Allow player map writes" switch goes off in place; the next upload is refused.
+        var module = world.Host.Modules.Single(m => m.Name == "SharedMap");
+        var writes = ((IModuleSwitches)module).Switches.Single(s => s.Label == "Allow player map writes");
+        Assert.True(world.Host.Reapply("SharedMap", () => writes.Entry.Value = false, writes));
+        Assert.True(module.IsActive);
+        table.Set(ZDOVars.s_data, TableData(new MapPin(7, "Other", 330, 10, 330, 0)));
+        world.Run(3);
+        Assert.False(HasPin(server, "Other"));
+        Assert.True(HasPin(server, "Mine"));
     }
 }
