@@ -64,13 +64,15 @@ public class SharedMapTests
     }
 
     /// <summary>A table's data as a player's map writes it: version 3, no explored cells, the given pins.</summary>
-    static byte[] TableData(params MapPin[] pins)
+    static byte[] TableData(params MapPin[] pins) => TableData(null, pins);
+
+    static byte[] TableData(SharedMapExploration? explored, params MapPin[] pins)
     {
         using var output = new MemoryStream();
         using (var gzip = new GZipStream(output, CompressionLevel.Fastest, true))
         using (var writer = new BinaryWriter(gzip))
         {
-            writer.Write(3); writer.Write(Size * Size); writer.Write(new byte[Size * Size]);
+            writer.Write(3); writer.Write(Size * Size); writer.Write(explored?.Pixels ?? new byte[Size * Size]);
             writer.Write(pins.Length);
             foreach (var pin in pins)
             {
@@ -155,5 +157,89 @@ public class SharedMapTests
         world.Run(3);
         Assert.False(HasPin(server, "Other"));
         Assert.True(HasPin(server, "Mine"));
+    }
+
+    [Fact]
+    public void FirstRunImportsTheExistingTables()
+    {
+        var old = new SharedMapExploration(Size, 12f, 100f, 0.5f);
+        old.Reveal(-600, -600);
+        using var world = Start(before: _ => Table(new Vector3(-600, 10, -600)).Set(ZDOVars.s_data, TableData(old)));
+        Assert.True(world.RunUntil(() => File.Exists(Store(world, ".map")), 120), "the first-run import did not finish");
+        Assert.True(world.Logged("from 1 of 1 existing cartography tables"), string.Join("\n", world.Lines));
+        Join(world, "Astrid", new Vector3(300, 10, 300));
+        var table = Table(new Vector3(300, 10, 320));
+        Assert.True(world.RunUntil(() => Explored(table.GetByteArray(ZDOVars.s_data)).IsExplored(-600, -600), 30));
+    }
+
+    /// <summary>A place's prefab (an asset loaded on demand) under an inactive holder, listed among the world's locations.</summary>
+    static GameObject Location(string name, Action<GameObject> build)
+    {
+        var holder = new GameObject("_Assets"); holder.SetActive(false);
+        var root = new GameObject(name);
+        root.transform.SetParent(holder.transform, false);
+        root.AddComponent<Location>();
+        build(root);
+        SoftReferenceableAssets.AssetRegistry.Register(name, root);
+        ZoneSystem.instance.m_locations.Add(new ZoneSystem.ZoneLocation { m_name = name, m_prefab = new(name) });
+        return root;
+    }
+
+    static GameObject Child(GameObject parent, string name, Vector3 local)
+    {
+        var child = new GameObject(name);
+        child.transform.SetParent(parent.transform, false);
+        child.transform.localPosition = local;
+        return child;
+    }
+
+    static ZDO Proxy(string location, Vector3 position)
+    {
+        var proxy = ZDOMan.instance.CreateNewZDO(position, "LocationProxy".GetStableHashCode());
+        proxy.Persistent = true;
+        proxy.Set(ZDOVars.s_location, location.GetStableHashCode());
+        return proxy;
+    }
+
+    static void Places(TestWorld world)
+    {
+        var copper = ZNetScene.CreatePrefab("MineRock_Copper", typeof(MineRock));
+        Child(copper, "section", Vector3.zero).AddComponent<BoxCollider>();
+        copper.GetComponent<MineRock>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = new GameObject("CopperOre") });
+        ZNetScene.instance.AddPrefab(copper);
+        Location("Crypt2", root =>
+        {
+            root.GetComponent<Location>().m_hasInterior = true;
+            var enter = Child(root, "Entrance", new Vector3(0, 0, 5)).AddComponent<Teleport>();
+            var exit = Child(Child(root, "Interior", new Vector3(0, 5000, 0)), "Exit", Vector3.zero).AddComponent<Teleport>();
+            enter.m_hoverText = "$location_enter"; exit.m_hoverText = "$location_exit";
+            enter.m_targetPoint = exit; exit.m_targetPoint = enter;
+        });
+        Location("Runestone_Boars", root =>
+        {
+            var stone = Child(root, "Stone", new Vector3(0, 1, 0));
+            stone.AddComponent<RuneStone>(); stone.AddComponent<LodFadeInOut>(); stone.AddComponent<StaticPhysics>();
+        });
+    }
+
+    [Fact]
+    public void DepositsDungeonsAndRunestonesBecomePins()
+    {
+        using var world = Start(before: Places);
+        Assert.True(world.RunUntil(() => File.Exists(Store(world, ".map")), 120), "the first-run import did not finish");
+        var deposit = ZDOMan.instance.CreateNewZDO(new Vector3(280, 10, 300), "MineRock_Copper".GetStableHashCode());
+        deposit.Persistent = true;
+        Proxy("Crypt2", new Vector3(340, 10, 300));
+        Proxy("Runestone_Boars", new Vector3(300, 10, 250));
+        Join(world, "Astrid", new Vector3(300, 10, 300));
+        var table = Table(new Vector3(300, 10, 350));
+        string names() => string.Join(", ", Pins(table).Select(p => p.Name + "@" + p.X + "," + p.Z));
+        Assert.True(world.RunUntil(() => HasPin(table, "Burial Chamber") && HasPin(table, "Boar Runestone")
+            && Pins(table).Any(p => p.Name.StartsWith("Copper")), 60), names() + "\n" + string.Join("\n", world.Lines));
+        Assert.Contains(Pins(table), p => p.Name == "Burial Chamber" && p.X == 340 && p.Z == 305);
+        // Mined out: the deposit's only section has no health left, and its pin goes.
+        deposit.Set("Health0".GetStableHashCode(), 0f);
+        Assert.True(world.RunUntil(() => !Pins(table).Any(p => p.Name.StartsWith("Copper")), 60), names());
+        Assert.True(HasPin(table, "Burial Chamber"));
     }
 }
