@@ -242,4 +242,66 @@ public class SharedMapTests
         Assert.True(world.RunUntil(() => !Pins(table).Any(p => p.Name.StartsWith("Copper")), 60), names());
         Assert.True(HasPin(table, "Burial Chamber"));
     }
+
+    [Fact]
+    public void PinAdministrationFindsRemovesAndAllows()
+    {
+        using var world = Ready();
+        Join(world, "Astrid", new Vector3(300, 10, 300));
+        var table = Table(new Vector3(300, 10, 320));
+        var camp = new MapPin(7, "Camp", 310, 10, 310, 0);
+        table.Set(ZDOVars.s_data, TableData(camp, new MapPin(7, "Home", 330, 10, 330, 0)));
+        var id = SharedMapPinRemovals.Identity(camp);
+        var request = Store(world, ".pin-admin.request");
+        void Command(string text, string logged)
+        {
+            File.WriteAllText(request, text);
+            Assert.True(world.RunUntil(() => world.Logged(logged), 120), string.Join("\n", world.Lines));
+            Assert.False(File.Exists(request));
+        }
+        Command("find Camp", "Table pin " + id + ": \"Camp\"");
+        Command("remove " + id, "Selected-pin cleanup sweep completed");
+        Assert.False(HasPin(table, "Camp"));
+        Assert.True(HasPin(table, "Home"));
+        Assert.Equal("HKRM"u8.ToArray(), File.ReadAllBytes(Store(world, ".pin-removals")).Take(4).ToArray());
+        // A removed pin is stripped from an upload too, until it is allowed again.
+        table.Set(ZDOVars.s_data, TableData(camp));
+        Assert.False(HasPin(table, "Camp"));
+        Command("allow " + id, "Future uploads allowed for pin " + id + ".");
+        table.Set(ZDOVars.s_data, TableData(camp));
+        Assert.True(HasPin(table, "Camp"));
+        // A malformed request stays on disk and is warned about.
+        File.WriteAllText(request, "remove Camp");
+        Assert.True(world.RunUntil(() => world.Logged("Could not process pin-administration request"), 10));
+        Assert.True(File.Exists(request));
+    }
+
+    [Fact]
+    public void NearbyMarkersAndThePolicyAreDelivered()
+    {
+        using var world = Ready();
+        var client = Join(world, "Astrid", new Vector3(300, 10, 300));
+        client.GetZDO(client.CharacterID).Set(ZDOVars.s_playerID, 77L);
+        Portal(new Vector3(300, 10, 380), "Lost");
+        Portal(new Vector3(900, 10, 900), "Far");
+        Join(world, "Bjorn", new Vector3(900, 10, 880));
+        var far = Table(new Vector3(900, 10, 860));
+        Assert.True(world.RunUntil(() => HasPin(far, "Far (Unconnected)"), 30), "the far portal is no published marker");
+        byte[]? markers = null, policy = null;
+        client.Rpc.Register<ZPackage>("HeimKit_MapMarkers1", (_, pkg) => markers = pkg.GetArray());
+        client.Rpc.Register<ZPackage>("HeimKit_MapPolicy2", (_, pkg) => policy = pkg.GetArray());
+        List<SharedMapPersonalMarker> rows = [];
+        Vector3 centre = default;
+        Assert.True(world.RunUntil(() =>
+        {
+            client.Rpc.Invoke("HeimKit_MapNearby1", 3);
+            client.Rpc.Invoke("HeimKit_MapPolicyQuery2", 0);
+            if (markers != null) rows = SharedMapPersonalMarkers.Decode(markers, ZNet.instance.GetWorldUID(), 77L, 3, out centre, out _);
+            return rows.Any(r => r.Pin.Name == "Lost (Unconnected)") && policy != null;
+        }, 60), string.Join("\n", world.Lines));
+        Assert.Equal(300f, centre.x);
+        Assert.DoesNotContain(rows, r => r.Pin.Name.StartsWith("Far"));
+        Assert.Equal(ZNet.instance.GetWorldUID(), BitConverter.ToInt64(policy!, 0));
+        Assert.Equal(SharedMapPersonalMarkers.Category("PortalMarkerSync"), BitConverter.ToInt32(policy!, 12) & SharedMapPersonalMarkers.Category("PortalMarkerSync"));
+    }
 }
