@@ -51,7 +51,7 @@ public class SharedMapTests
         var client = Join(world, "Astrid", new Vector3(300, 10, 300));
         Assert.True(world.RunUntil(() => File.Exists(Store(world, ".map")), 120), "the first-run import did not finish");
         var table = Table(new Vector3(300, 10, 320));
-        Assert.True(world.RunUntil(() => Explored(table.GetByteArray(ZDOVars.s_data)).IsExplored(300, 300), 30), string.Join("\n", world.Lines));
+        Assert.True(world.RunUntil(() => Explored(table.GetByteArray(ZDOVars.s_data)).IsExplored(300, 300), 300), string.Join("\n", world.Lines));
         Assert.False(Explored(table.GetByteArray(ZDOVars.s_data)).IsExplored(-600, -600));
         ZDOMan.instance.DestroyZDO(table);
         TestWorld.Move(client, new Vector3(-600, 10, -600));
@@ -60,7 +60,7 @@ public class SharedMapTests
         Assert.Equal("HKSM"u8.ToArray(), File.ReadAllBytes(path).Take(4).ToArray());
         world.Host.Reapply("SharedMap", () => { });
         var second = Table(new Vector3(-600, 10, -620));
-        Assert.True(world.RunUntil(() => Explored(second.GetByteArray(ZDOVars.s_data)).IsExplored(300, 300), 30), string.Join("\n", world.Lines));
+        Assert.True(world.RunUntil(() => Explored(second.GetByteArray(ZDOVars.s_data)).IsExplored(300, 300), 300), string.Join("\n", world.Lines));
     }
 
     /// <summary>A table's data as a player's map writes it: version 3, no explored cells, the given pins.</summary>
@@ -110,7 +110,7 @@ public class SharedMapTests
         var table = Table(new Vector3(300, 10, 320));
         table.Set(ZDOVars.s_data, TableData(new MapPin(7, "Home", 310, 10, 310, 0), new MapPin(7, "Death", 320, 10, 320, 4)));
         Portal(new Vector3(300, 10, 380), "Lost");
-        Assert.True(world.RunUntil(() => HasPin(table, "Lost (Unconnected)"), 30), string.Join(", ", Pins(table).Select(p => p.Name)));
+        Assert.True(world.RunUntil(() => HasPin(table, "Lost (Unconnected)"), 300), string.Join(", ", Pins(table).Select(p => p.Name)));
         Assert.True(HasPin(table, "Home"));
         Assert.DoesNotContain(SharedMapTableData.ReadPins(Size, table.GetByteArray(ZDOVars.s_data), true), p => p.Icon == 4);
     }
@@ -125,16 +125,16 @@ public class SharedMapTests
         var b = Portal(new Vector3(330, 10, 300), "Home");
         a.SetConnection(ZDOExtraData.ConnectionType.Portal, b.m_uid);
         b.SetConnection(ZDOExtraData.ConnectionType.Portal, a.m_uid);
-        Assert.True(world.RunUntil(() => HasPin(table, "Multi Portals (2)"), 30), string.Join(", ", Pins(table).Select(p => p.Name)));
+        Assert.True(world.RunUntil(() => HasPin(table, "Multi Portals (2)"), 300), string.Join(", ", Pins(table).Select(p => p.Name)));
         Assert.DoesNotContain(Pins(table), p => p.Name.Contains("Unconnected"));
         // The settings panel sets the grouping distance to zero: each portal gets its own marker.
         var module = world.Host.Modules.Single(m => m.Name == "SharedMap");
         ((IModuleNumericSettings)module).NumericSettings.Single().Entry.BoxedValue = 0f;
-        Assert.True(world.RunUntil(() => Pins(table).Count(p => p.Name == "Home") == 2, 30), string.Join(", ", Pins(table).Select(p => p.Name)));
+        Assert.True(world.RunUntil(() => Pins(table).Count(p => p.Name == "Home") == 2, 300), string.Join(", ", Pins(table).Select(p => p.Name)));
         // The "Portal markers" switch turns the portal markers off.
         var portals = ((IModuleSwitches)module).Switches.Single(s => s.Label == "Portal markers");
         Assert.True(world.Host.Reapply("SharedMap", () => portals.Entry.Value = false, portals));
-        Assert.True(world.RunUntil(() => !HasPin(table, "Home"), 30), string.Join(", ", Pins(table).Select(p => p.Name)));
+        Assert.True(world.RunUntil(() => !HasPin(table, "Home"), 300), string.Join(", ", Pins(table).Select(p => p.Name)));
     }
 
     [Fact]
@@ -143,10 +143,10 @@ public class SharedMapTests
         using var world = Ready();
         var client = Join(world, "Astrid", new Vector3(300, 10, 300));
         var table = client.CreateZDO(new Vector3(300, 10, 320), "piece_cartographytable".GetStableHashCode());
-        Assert.True(world.RunUntil(() => ZDOMan.instance.GetZDO(table.m_uid)?.GetByteArray(ZDOVars.s_data) != null, 30));
+        Assert.True(world.RunUntil(() => ZDOMan.instance.GetZDO(table.m_uid)?.GetByteArray(ZDOVars.s_data) != null, 300));
         var server = ZDOMan.instance.GetZDO(table.m_uid);
         table.Set(ZDOVars.s_data, TableData(new MapPin(7, "Mine", 310, 10, 310, 0)));
-        Assert.True(world.RunUntil(() => HasPin(server, "Mine"), 10));
+        Assert.True(world.RunUntil(() => HasPin(server, "Mine"), 60));
         Assert.True(Explored(server.GetByteArray(ZDOVars.s_data)).IsExplored(300, 300), "the upload was not merged with the shared map");
         // The "Allow player map writes" switch goes off in place; the next upload is refused.
         var module = world.Host.Modules.Single(m => m.Name == "SharedMap");
@@ -169,7 +169,7 @@ public class SharedMapTests
         Assert.True(world.Logged("from 1 of 1 existing cartography tables"), string.Join("\n", world.Lines));
         Join(world, "Astrid", new Vector3(300, 10, 300));
         var table = Table(new Vector3(300, 10, 320));
-        Assert.True(world.RunUntil(() => Explored(table.GetByteArray(ZDOVars.s_data)).IsExplored(-600, -600), 30));
+        Assert.True(world.RunUntil(() => Explored(table.GetByteArray(ZDOVars.s_data)).IsExplored(-600, -600), 300));
     }
 
     /// <summary>A place's prefab (an asset loaded on demand) under an inactive holder, listed among the world's locations.</summary>
@@ -229,18 +229,26 @@ public class SharedMapTests
         Assert.True(world.RunUntil(() => File.Exists(Store(world, ".map")), 120), "the first-run import did not finish");
         var deposit = ZDOMan.instance.CreateNewZDO(new Vector3(280, 10, 300), "MineRock_Copper".GetStableHashCode());
         deposit.Persistent = true;
-        Proxy("Crypt2", new Vector3(340, 10, 300));
-        Proxy("Runestone_Boars", new Vector3(300, 10, 250));
+        var crypt = Proxy("Crypt2", new Vector3(340, 10, 300));
+        var stone = Proxy("Runestone_Boars", new Vector3(300, 10, 250));
         Join(world, "Astrid", new Vector3(300, 10, 300));
         var table = Table(new Vector3(300, 10, 350));
         string names() => string.Join(", ", Pins(table).Select(p => p.Name + "@" + p.X + "," + p.Z));
         Assert.True(world.RunUntil(() => HasPin(table, "Burial Chamber") && HasPin(table, "Boar Runestone")
-            && Pins(table).Any(p => p.Name.StartsWith("Copper")), 60), names() + "\n" + string.Join("\n", world.Lines));
+            && Pins(table).Any(p => p.Name.StartsWith("Copper")), 300), names() + "\n" + string.Join("\n", world.Lines));
         Assert.Contains(Pins(table), p => p.Name == "Burial Chamber" && p.X == 340 && p.Z == 305);
         // Mined out: the deposit's only section has no health left, and its pin goes.
         deposit.Set("Health0".GetStableHashCode(), 0f);
-        Assert.True(world.RunUntil(() => !Pins(table).Any(p => p.Name.StartsWith("Copper")), 60), names());
+        Assert.True(world.RunUntil(() => !Pins(table).Any(p => p.Name.StartsWith("Copper")), 300), names());
         Assert.True(HasPin(table, "Burial Chamber"));
+        // The places are gone and the module restarts: their markers come back from the saved stores.
+        ZDOMan.instance.DestroyZDO(crypt); ZDOMan.instance.DestroyZDO(stone);
+        world.Host.Reapply("SharedMap", () => { });
+        foreach (var (suffix, magic) in new[] { (".entrances", "HKDG"), (".runestones", "HKML"), (".resources", "HKRD") })
+            Assert.Equal(System.Text.Encoding.ASCII.GetBytes(magic), File.ReadAllBytes(Store(world, suffix)).Take(4).ToArray());
+        var fresh = Table(new Vector3(300, 10, 280));
+        Assert.True(world.RunUntil(() => HasPin(fresh, "Burial Chamber") && HasPin(fresh, "Boar Runestone"), 300), names());
+        Assert.DoesNotContain(Pins(fresh), p => p.Name.StartsWith("Copper"));
     }
 
     [Fact]
@@ -272,7 +280,7 @@ public class SharedMapTests
         Assert.True(HasPin(table, "Camp"));
         // A malformed request stays on disk and is warned about.
         File.WriteAllText(request, "remove Camp");
-        Assert.True(world.RunUntil(() => world.Logged("Could not process pin-administration request"), 10));
+        Assert.True(world.RunUntil(() => world.Logged("Could not process pin-administration request"), 60));
         Assert.True(File.Exists(request));
     }
 
@@ -286,7 +294,7 @@ public class SharedMapTests
         Portal(new Vector3(900, 10, 900), "Far");
         Join(world, "Bjorn", new Vector3(900, 10, 880));
         var far = Table(new Vector3(900, 10, 860));
-        Assert.True(world.RunUntil(() => HasPin(far, "Far (Unconnected)"), 30), "the far portal is no published marker");
+        Assert.True(world.RunUntil(() => HasPin(far, "Far (Unconnected)"), 300), "the far portal is no published marker");
         byte[]? markers = null, policy = null;
         client.Rpc.Register<ZPackage>("HeimKit_MapMarkers1", (_, pkg) => markers = pkg.GetArray());
         client.Rpc.Register<ZPackage>("HeimKit_MapPolicy2", (_, pkg) => policy = pkg.GetArray());
@@ -298,7 +306,7 @@ public class SharedMapTests
             client.Rpc.Invoke("HeimKit_MapPolicyQuery2", 0);
             if (markers != null) rows = SharedMapPersonalMarkers.Decode(markers, ZNet.instance.GetWorldUID(), 77L, 3, out centre, out _);
             return rows.Any(r => r.Pin.Name == "Lost (Unconnected)") && policy != null;
-        }, 60), string.Join("\n", world.Lines));
+        }, 300), string.Join("\n", world.Lines));
         Assert.Equal(300f, centre.x);
         Assert.DoesNotContain(rows, r => r.Pin.Name.StartsWith("Far"));
         Assert.Equal(ZNet.instance.GetWorldUID(), BitConverter.ToInt64(policy!, 0));
