@@ -113,6 +113,9 @@ public class SharedMapTests
         Assert.True(world.RunUntil(() => HasPin(table, "Lost (Unconnected)"), 300), string.Join(", ", Pins(table).Select(p => p.Name)));
         Assert.True(HasPin(table, "Home"));
         Assert.DoesNotContain(SharedMapTableData.ReadPins(Size, table.GetByteArray(ZDOVars.s_data), true), p => p.Icon == 4);
+        // One key per generated pin rides beside the data, for the clients to match their pins.
+        var generated = Pins(table).Where(p => SharedMapTableData.ManagedOwner(p.Owner)).ToList();
+        Assert.Equal(generated.Count * 32, table.GetByteArray(SharedMapTableKeys.Field)?.Length);
     }
 
     [Fact]
@@ -287,9 +290,15 @@ public class SharedMapTests
     [Fact]
     public void NearbyMarkersAndThePolicyAreDelivered()
     {
-        using var world = Ready();
+        using var world = Start(before: Places);
+        Assert.True(world.RunUntil(() => File.Exists(Store(world, ".map")), 120), "the first-run import did not finish");
+        ZDOMan.instance.CreateNewZDO(new Vector3(280, 10, 300), "MineRock_Copper".GetStableHashCode()).Persistent = true;
         var client = Join(world, "Astrid", new Vector3(300, 10, 300));
         client.GetZDO(client.CharacterID).Set(ZDOVars.s_playerID, 77L);
+        // The policy maps the deposit's client-side id (kind and position) to the server's cluster id.
+        var alias = new byte[64];
+        SharedMapTableKeys.Encode(SharedMapPinState.MarkerKey(long.MinValue + 1, SharedMapPortalIdentity.Create((int)ResourceKind.Copper, 280, 10, 300)), alias, 0);
+        SharedMapTableKeys.Encode(SharedMapPinState.MarkerKey(long.MinValue + 1, "1"), alias, 32);
         Portal(new Vector3(300, 10, 380), "Lost");
         Portal(new Vector3(900, 10, 900), "Far");
         Join(world, "Bjorn", new Vector3(900, 10, 880));
@@ -303,9 +312,9 @@ public class SharedMapTests
         Assert.True(world.RunUntil(() =>
         {
             client.Rpc.Invoke("HeimKit_MapNearby1", 3);
-            client.Rpc.Invoke("HeimKit_MapPolicyQuery2", 0);
+            client.Rpc.Invoke("HeimKit_MapPolicyQuery2", policy == null ? 0 : BitConverter.ToInt32(policy, 8));
             if (markers != null) rows = SharedMapPersonalMarkers.Decode(markers, ZNet.instance.GetWorldUID(), 77L, 3, out centre, out _);
-            return rows.Any(r => r.Pin.Name == "Lost (Unconnected)") && policy != null;
+            return rows.Any(r => r.Pin.Name == "Lost (Unconnected)") && policy != null && policy.AsSpan(20).IndexOf(alias) >= 0;
         }, 300), string.Join("\n", world.Lines));
         Assert.Equal(300f, centre.x);
         Assert.DoesNotContain(rows, r => r.Pin.Name.StartsWith("Far"));
