@@ -1,11 +1,6 @@
-// Stand-in for the game's Switch (an interaction point on a piece), MessageHud (the local player's on-screen messages) and Character.Message (a message to a character, shown when he is the local player).
+// Stand-in for the game's MessageHud (the local player's on-screen messages) and Character.Message (a message to a character, shown when he is the local player).
 using System.Collections.Generic;
 using UnityEngine;
-
-public partial class Switch : MonoBehaviour
-{
-    public string m_name = "";
-}
 
 public partial class MessageHud : MonoBehaviour
 {

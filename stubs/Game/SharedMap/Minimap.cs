@@ -7,8 +7,6 @@ using UnityEngine;
 
 public partial class Minimap : MonoBehaviour
 {
-    public static Minimap instance;
-
     /// <summary>Cells per side of the explored map.</summary>
     public int m_textureSize = 2048;
     /// <summary>World metres per cell.</summary>
@@ -20,17 +18,6 @@ public partial class Minimap : MonoBehaviour
 
     bool[] m_explored;
     float m_exploreTimer;
-
-    void Awake()
-    {
-        if (!gameObject.activeInHierarchy) return;
-        instance = this;
-    }
-
-    void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 
     /// <summary>The local player's explorations, one every interval.</summary>
     void Update()

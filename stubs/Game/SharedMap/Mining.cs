@@ -1,4 +1,4 @@
-// Stand-in for the game's mineable and breakable world objects and their drops: MineRock (health per section collider, "Health"+index on the ZDO), MineRock5 (its sections' health in one encoded string), Destructible (one health, may leave a successor), DropOnDestroyed, DropTable, ResourceRoot (a sap source), Leviathan (a diving rock that leaves once its rock is mined out), HitData (a hit as sent in a damage call), Skills and an item's attack.
+// Stand-in for the game's mineable and breakable world objects and their drops: MineRock (health per section collider, "Health"+index on the ZDO), MineRock5 (its sections' health in one encoded string), Destructible (one health, may leave a successor), DropOnDestroyed, DropTable, ResourceRoot (a sap source), Leviathan (a diving rock that leaves once its rock is mined out), HitData (a hit as sent in a damage call) and an item's attack.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -95,11 +95,6 @@ public partial class Leviathan : MonoBehaviour
     }
 }
 
-public partial class Skills : MonoBehaviour
-{
-    public enum SkillType { None, Swords, Knives, Clubs, Polearms, Spears, Blocking, Axes, Bows, Unarmed, Pickaxes }
-}
-
 public partial class Attack
 {
     /// <summary>The animation trigger the attack plays.</summary>
@@ -108,10 +103,12 @@ public partial class Attack
 
 public partial class ItemDrop
 {
-    public partial class SharedData
+    public partial class ItemData
     {
-        public Skills.SkillType m_skillType = Skills.SkillType.None;
-        public Attack m_attack = new Attack();
+        public partial class SharedData
+        {
+            public Attack m_attack = new Attack();
+        }
     }
 }
 

@@ -1,4 +1,4 @@
-// Stand-in for the game's generated places as the map reads them: ZoneSystem's location list (each with its prefab as a soft reference) and location-proxy prefab, Location (a place's root, with an optional interior), LocationProxy, DungeonGenerator and its saved rooms (DungeonDB), Teleport (an entrance/exit pair), and the marker-worthy parts of places: RuneStone, Vegvisir, spawners (SpawnArea, CreatureSpawner), Pickable, Fish, and the placement behaviours that move parts at random (RandomSpawn, RandomObject, SnapToGround) or only draw them (LodFadeInOut, StaticPhysics).
+// Stand-in for the game's generated places as the map reads them: ZoneSystem's location list (each with its prefab as a soft reference) and location-proxy prefab, Location (a place's root, with an optional interior), LocationProxy, DungeonGenerator and its saved rooms (DungeonDB), Teleport's hover text (which marks an entrance or an exit), and the marker-worthy parts of places: RuneStone, Vegvisir, spawners (SpawnArea, CreatureSpawner), Pickable, Fish, and the placement behaviours that move parts at random (RandomSpawn, RandomObject, SnapToGround) or only draw them (LodFadeInOut, StaticPhysics).
 using System;
 using System.Collections.Generic;
 using SoftReferenceableAssets;
@@ -74,10 +74,8 @@ public partial class DungeonDB : MonoBehaviour
     public RoomData GetRoom(int hash) => m_rooms.TryGetValue(hash, out RoomData room) ? room : null;
 }
 
-public partial class Teleport : MonoBehaviour
+public partial class Teleport
 {
-    /// <summary>The doorway on the other side.</summary>
-    public Teleport m_targetPoint;
     public string m_hoverText = "";
 }
 
