@@ -84,7 +84,7 @@ public partial class Heightmap : MonoBehaviour
     }
 
     /// <summary>Surface height at the point (bilinear between grid vertices). False outside this heightmap or before it is built.</summary>
-    public bool GetHeight(Vector3 worldPos, out float height)
+    public bool GetWorldHeight(Vector3 worldPos, out float height)
     {
         height = 0f;
         if (m_heights == null || !IsPointInside(worldPos)) return false;

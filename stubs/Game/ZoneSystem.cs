@@ -132,7 +132,7 @@ public partial class ZoneSystem : MonoBehaviour
     public float GetGroundHeight(Vector3 point)
     {
         Heightmap heightmap = Heightmap.FindHeightmap(point);
-        if (heightmap != null && heightmap.GetHeight(point, out float height)) return height;
+        if (heightmap != null && heightmap.GetWorldHeight(point, out float height)) return height;
         return WorldGenerator.instance != null ? WorldGenerator.instance.GetHeight(point.x, point.z) : 0f;
     }
 

@@ -87,7 +87,7 @@ internal sealed class TameTravelCommands
         }
         // Actor identity is checked here only for the chat paths; the command path checks it
         // inside ObserveNativeToggle.
-        if (_rules.ActorRejection(peer, out _, validateIdentity: true) is not null) return;
+        if (_rules.ActorRejection(peer, out _, true) is not null) return;
         if (method != "Say".GetStableHashCode() && method != "ChatMessage".GetStableHashCode()) return;
         // Say must be addressed to the sender's own character, and ChatMessage must be
         // unaddressed; anything else is ignored.

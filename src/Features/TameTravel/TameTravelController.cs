@@ -55,6 +55,9 @@ internal sealed class TameTravelController:IDisposable
    GuestSummons=new(settings,_rules,_authority,_commands,_following,log,module.Fail);
    if(players.PlayerHosted)_localActions=new(this,settings,module.Fail);
    _messages=players.RoutedMessages.Subscribe(Observe,module.Fail);
+   // The tame commands read these hooks: pets go through this controller's commands, reserved and
+   // owner-changing animals are busy, and confirmed follow bindings name their follower.
+   TameOrders.TravelPet=_commands.Pet;TameOrders.TravelBusy=id=>_reserved.Contains(id)||_following.ChangingOwners(id);TameOrders.TravelFollower=(animal,character)=>_commands.Bindings.TryGetValue(animal,out var b)&&!b.Pending&&b.Order==TameOrder.Follow&&b.Character==character;TameOrders.HostFollowStopMeters=settings.FollowStopDistanceMeters.Value;
   }
   catch
   {
@@ -238,7 +241,7 @@ internal sealed class TameTravelController:IDisposable
    // Waiting animals skip the follow-authorization check because BeginJourney removed their
    // binding when it reserved them.
    if(rejection==null&&!waiting&&!_commands.FollowingAuthorized(id,journey.Traveller,journey.Character,journey.Name))rejection="follow_authorization_ended";
-   if(rejection==null&&!TameTravelCommandRules.ConsentValid(waiting?TameOrder.Wait:TameOrder.None,record.GetString(ZDOVars.s_follow),journey.Name))rejection="follow_state_changed";
+   if(rejection==null&&!TameTravelCommandRules.ConsentValid(waiting?TameOrder.Wait:TameOrder.Follow,record.GetString(ZDOVars.s_follow),journey.Name))rejection="follow_state_changed";
    // A reserved animal that wandered beyond follower range of the source portal is dropped.
    if(rejection==null&&(record.GetPosition()-journey.SourcePosition).sqrMagnitude>_settings.FollowerRangeMeters.Value*_settings.FollowerRangeMeters.Value)rejection="animal_left_source_range";
    if(rejection!=null)
@@ -537,7 +540,7 @@ internal sealed class TameTravelController:IDisposable
   else if(!ReferenceEquals(ZDOMan.instance.GetZDO(t.Id),t.Record)||t.Record.m_uid!=t.Id)reason="animal_record_replaced";
   else if(_rules.AnimalRejection(t.Record,false) is {} rejection)reason=rejection;
   else if(!t.Waiting&&!_commands.FollowingAuthorized(t.Id,t.Journey.Traveller,t.Journey.Character,t.Journey.Name))reason="follow_authorization_ended";
-  else if(!TameTravelCommandRules.ConsentValid(t.Waiting?TameOrder.Wait:TameOrder.None,t.Record.GetString(ZDOVars.s_follow),t.Journey.Name))reason="follow_changed";
+  else if(!TameTravelCommandRules.ConsentValid(t.Waiting?TameOrder.Wait:TameOrder.Follow,t.Record.GetString(ZDOVars.s_follow),t.Journey.Name))reason="follow_changed";
   else if(TameTravelTraversalRules.PhaseExpired(t.Phase,t.PlacementStarted,now-t.PhaseTime))reason="phase_timeout";
   if(reason!=null){FinishTransfer(t,false,reason);return;}
   if(t.Phase==SourceBarrierPhase)
@@ -588,7 +591,7 @@ internal sealed class TameTravelController:IDisposable
    }
    TameTravelPlacement.Move(t,destination);t.Placement=destination;t.Moved=true;t.Journey.Moved++;
    if(_settings.DebugLogging.Enabled)
-    HeimKit.Core.Diagnostics.DiagnosticLog.Write(_log,"TameTravel",TameTravelLogTopics.Travel,$"Outdoor tame relocated character={t.Journey.Character} animal={t.Id} order={(t.Waiting?TameOrder.Wait:TameOrder.None)} source={t.Source} destination={destination}.",default,LogLevel.Debug);
+    HeimKit.Core.Diagnostics.DiagnosticLog.Write(_log,"TameTravel",TameTravelLogTopics.Travel,$"Outdoor tame relocated character={t.Journey.Character} animal={t.Id} order={(t.Waiting?TameOrder.Wait:TameOrder.Follow)} source={t.Source} destination={destination}.",default,LogLevel.Debug);
    t.Phase=DestinationBarrierPhase;
    t.PhaseTime=now;
    // The moved record is pushed out at once. A local traveller needs no barrier, so the transfer
@@ -852,7 +855,7 @@ internal sealed class TameTravelController:IDisposable
   // Input sources (messages, packets, hooks) are unhooked first so nothing new arrives during
   // teardown. ClearJourneys runs before _following and _authority are disposed because cancelling
   // transfers calls Release on the authority.
-  Action[] actions=[()=>_messages.Dispose(),()=>_packets?.Dispose(),()=>_hooks.UnpatchSelf(),()=>_localActions?.Dispose(),()=>GuestSummons?.Dispose(),ClearJourneys,()=>_commands.ClearForShutdown(),()=>_stops.ClearPendingForShutdown(),()=>_following.Dispose(),()=>_authority.Dispose(),()=>_placement.Dispose()];
+  Action[] actions=[()=>{TameOrders.TravelPet=null;TameOrders.TravelBusy=null;TameOrders.TravelFollower=null;TameOrders.HostFollowStopMeters=0f;},()=>_messages.Dispose(),()=>_packets?.Dispose(),()=>_hooks.UnpatchSelf(),()=>_localActions?.Dispose(),()=>GuestSummons?.Dispose(),ClearJourneys,()=>_commands.ClearForShutdown(),()=>_stops.ClearPendingForShutdown(),()=>_following.Dispose(),()=>_authority.Dispose(),()=>_placement.Dispose()];
   foreach(var action in actions)try{action();}catch(Exception exception){failures.Add(exception);}
   if(ReferenceEquals(_current,this))_current=null;
   _samples.Clear();_commands.Bindings.Clear();_reserved.Clear();_messagesSeen.Clear();_transfers.Clear();

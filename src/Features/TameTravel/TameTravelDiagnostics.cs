@@ -21,7 +21,7 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
     private readonly DiagnosticBudget _commands = new();
     private readonly DiagnosticBudget _selection = new();
     private readonly DiagnosticBudget _traversal = new();
-    private readonly Dictionary<ZNetPeer, float> _sourcePollTimes = new();
+    private readonly Dictionary<long, float> _sourcePollTimes = new();
     private readonly Dictionary<(long Peer, string Stage, ZDOID Source, ZDOID Animal), (string Reason, float At)> _gates = new();
     private readonly Dictionary<long, string> _actorReasons = new();
     private readonly ScheduleToken _next = new();
@@ -65,7 +65,7 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
     private bool TravelSample(string stream = "traversal") =>
         DiagnosticsEnabled && _traversal.Reserve(_clock(), stream, 6, true);
     public bool SelectionEnabled => DiagnosticsEnabled;
-    public bool TraversalReady(ZNetPeer peer, string stage, string reason,
+    public bool TraversalReady(TameTravelActor peer, string stage, string reason,
         ZDOID? source = null, ZDOID? animal = null, bool transition = false)
     {
         if (!DiagnosticsEnabled) return false;
@@ -74,12 +74,12 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
         var sourceObservation = stage is "source_entry" or "source_observation" &&
             reason is "outside_trigger" or "no_portal_nearby" or "awaiting_owner_position" or
                 "source_sample_gap" or "cooldown";
-        var key = (peer.m_uid, stage, source ?? ZDOID.None, animal ?? ZDOID.None);
+        var key = (peer.Owner, stage, source ?? ZDOID.None, animal ?? ZDOID.None);
         var now = _clock();
         // Source polls are throttled per peer regardless of stage or reason: once one is logged,
         // any further source poll for that peer is dropped for 60 seconds. The now >= last check
         // lets a clock that moved backwards through instead of suppressing forever.
-        if (sourceObservation && _sourcePollTimes.TryGetValue(peer, out var last) &&
+        if (sourceObservation && _sourcePollTimes.TryGetValue(peer.Owner, out var last) &&
             now >= last && now - last < 60) return false;
         // Repeats of the same reason for the same peer, stage, source and animal are dropped for
         // 300 seconds. A transition bypasses this gate and also leaves the gate unchanged, so a
@@ -90,11 +90,11 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
         {
             // The map is capped at 64 peers by clearing it whole when a new peer would exceed the
             // cap, so every throttle restarts at once rather than evicting one entry.
-            if (_sourcePollTimes.Count >= 64 && !_sourcePollTimes.ContainsKey(peer))
+            if (_sourcePollTimes.Count >= 64 && !_sourcePollTimes.ContainsKey(peer.Owner))
                 _sourcePollTimes.Clear();
             // The poll time is recorded before the budget check, so a poll refused by the budget
             // still starts the 60 second quiet period.
-            _sourcePollTimes[peer] = now;
+            _sourcePollTimes[peer.Owner] = now;
             if (!_traversal.Reserve(now, "source_poll", 2, true)) return false;
         }
         else if (!TravelSample(stage == "placement" ? "placement_waits" : "traversal"))
@@ -109,7 +109,7 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
         return true;
     }
 
-    public void Traversal(ZNetPeer peer, string stage, string reason,
+    public void Traversal(TameTravelActor peer, string stage, string reason,
         ZDOID? source = null, ZDOID? animal = null,
         (string, object)[] fields = null, bool transition = false,
         bool ready = false, (string, object)[] verboseFields = null)
@@ -118,17 +118,17 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
         // not charged twice, as PortalPair does.
         if (!ready && !TraversalReady(peer, stage, reason, source, animal, transition)) return;
         var message = reason == "no_portal_nearby"
-            ? $"No portal near {peer.m_playerName}; travel not started."
-            : $"Portal travel for {peer.m_playerName}: {Reason(reason)}.";
+            ? $"No portal near {peer.Name}; travel not started."
+            : $"Portal travel for {peer.Name}: {Reason(reason)}.";
         DiagnosticLog.Write(_log, "TameTravel", TameTravelLogTopics.Travel, message, new (string, object)[]
         {
             ("pos", Evidence(fields, "pos")), ("followers", Evidence(fields, "followers")),
-            ("stage", stage), ("peer", peer.m_uid), ("source", source), ("animal", animal),
+            ("stage", stage), ("peer", peer.Owner), ("source", source), ("animal", animal),
             ("omitted", _traversal.TakeOmitted())
         }, LogLevel.Debug);
         if (VerboseEnabled && (verboseFields != null || fields != null))
             DiagnosticLog.Write(_log, "TameTravel", TameTravelLogTopics.Travel,
-                $"Travel evidence for {peer.m_playerName}.", verboseFields ?? fields,
+                $"Travel evidence for {peer.Name}.", verboseFields ?? fields,
                 LogLevel.Debug, verbose: true);
     }
 
@@ -150,7 +150,7 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
         _ => reason.Replace('_', ' ')
     };
 
-    public void PortalPair(ZNetPeer peer, ZDO source, ZDO destination, string reason)
+    public void PortalPair(TameTravelActor peer, ZDO source, ZDO destination, string reason)
     {
         if (!TraversalReady(peer, "portal_pair", reason, source.m_uid)) return;
         (string Key, object Value)[] fields = null;
@@ -177,15 +177,15 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
             verboseFields: fields);
     }
 
-    public void Command(ZNetPeer peer, string stage, string command,
+    public void Command(TameTravelActor peer, string stage, string command,
         string reason = null, int? counter = null, ZDOID? animal = null)
     {
         if (!DiagnosticsEnabled || !_commands.Reserve(_clock(), "commands", 32, true)) return;
-        var message = CommandMessage(peer.m_playerName, stage, command, reason);
+        var message = CommandMessage(peer.Name, stage, command, reason);
         DiagnosticLog.Write(_log, "TameTravel", TameTravelLogTopics.Command, message, new (string, object)[]
         {
-            ("peer", peer.m_uid),
-            ("character", peer.m_characterID), ("stage", stage), ("command", command),
+            ("peer", peer.Owner),
+            ("character", peer.Character), ("stage", stage), ("command", command),
             ("reason", reason), ("emote_counter", counter), ("animal", animal)
         }, LogLevel.Debug);
     }
@@ -205,42 +205,42 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
             : $"Received {player}'s {(string.IsNullOrEmpty(command) ? "animal" : command)} command.";
     }
 
-    public void ActorGate(ZNetPeer peer, string reason)
+    public void ActorGate(TameTravelActor peer, string reason)
     {
         if (!DiagnosticsEnabled) return;
         // Only a change of reason per peer is logged. With 64 peers tracked, new peers are ignored
         // entirely rather than clearing the map, so existing peers keep their change detection.
-        if (_actorReasons.TryGetValue(peer.m_uid, out var previous) && previous == reason) return;
-        if (_actorReasons.Count >= 64 && !_actorReasons.ContainsKey(peer.m_uid)) return;
-        _actorReasons[peer.m_uid] = reason;
+        if (_actorReasons.TryGetValue(peer.Owner, out var previous) && previous == reason) return;
+        if (_actorReasons.Count >= 64 && !_actorReasons.ContainsKey(peer.Owner)) return;
+        _actorReasons[peer.Owner] = reason;
         // A null reason means the character is ready; CommandMessage turns "ready" into the ready
         // message.
         Command(peer, "actor_gate", null, reason ?? "ready");
     }
 
-    public void Selection(ZNetPeer peer, TameOrder order, int records,
+    public void Selection(TameTravelActor peer, TameOrder order, int records,
         int supported, int eligible)
     {
         if (!DiagnosticsEnabled || !_selection.Reserve(_clock(), "selection", 8, true)) return;
         DiagnosticLog.Write(_log, "TameTravel", TameTravelLogTopics.Command,
-            $"Found {eligible} eligible animals for {peer.m_playerName}'s {order} command this pass.",
+            $"Found {eligible} eligible animals for {peer.Name}'s {order} command this pass.",
             new (string, object)[]
             {
-                ("peer", peer.m_uid), ("command", order), ("records", records),
+                ("peer", peer.Owner), ("command", order), ("records", records),
                 ("supported", supported), ("eligible", eligible)
             }, LogLevel.Debug);
     }
 
-    public void Candidate(ZNetPeer peer, TameOrder order, ZDO animal,
+    public void Candidate(TameTravelActor peer, TameOrder order, ZDO animal,
         float distance, float range, string reason)
     {
         if (!DiagnosticsEnabled || !_selection.Reserve(_clock(), "selection", 8, true)) return;
         var health = animal.GetFloat(ZDOVars.s_health, out var savedHealth);
         DiagnosticLog.Write(_log, "TameTravel", TameTravelLogTopics.Command,
-            $"Animal {animal.m_uid} for {peer.m_playerName}: {Reason(reason)}.",
+            $"Animal {animal.m_uid} for {peer.Name}: {Reason(reason)}.",
             new (string, object)[]
             {
-                ("peer", peer.m_uid), ("command", order), ("animal", animal.m_uid), ("prefab", animal.GetPrefab()),
+                ("peer", peer.Owner), ("command", order), ("animal", animal.m_uid), ("prefab", animal.GetPrefab()),
                 ("distance_m", distance), ("range_m", range), ("health", health ? savedHealth : null),
                 ("owner", animal.GetOwner())
             }, LogLevel.Debug);
@@ -339,7 +339,7 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
             }, LogLevel.Debug);
     }
 
-    public void Following(AnimalTransfer t, string state, float distance, float stop, float resume)
+    public void Following(AnimalTransfer t, string state, float distance = 0f, float stop = 0f, float resume = 0f)
     {
         if (!Sample()) return;
         // Owner is read only when the record is still valid and is the same animal as the
@@ -357,6 +357,17 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
             }, LogLevel.Debug);
     }
 
+    /// <summary>
+    /// A relocated Dead Raiser summon, logged only while debug logging is on.
+    /// </summary>
+    internal static void SummonMove(TameTravelSettings settings, ManualLogSource log, ZDOID character,
+        ZDOID animal, Vector3 point)
+    {
+        if (settings.DebugLogging.Enabled) DiagnosticLog.Write(log, "TameTravel", TameTravelLogTopics.Travel,
+            "Summon relocated character=" + character + " animal=" + animal + " position=" + point + ".",
+            level: LogLevel.Debug);
+    }
+
     public void FollowingEnded(AnimalTransfer t, string reason)
     {
         if (!TravelSample()) return;
@@ -366,7 +377,7 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
             new (string, object)[]
             {
                 ("animal", t.Id), ("reason", reason), ("phase", t.Phase),
-                ("peer", t.Journey.Peer.m_uid),
+                ("peer", t.Journey.Traveller.Owner),
                 ("owner", record ? (long?)t.Record.GetOwner() : null),
                 ("omitted", _traversal.TakeOmitted())
             }, LogLevel.Debug);

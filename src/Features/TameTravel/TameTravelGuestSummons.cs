@@ -322,7 +322,7 @@ namespace HeimKit.Features.TameTravel
                 var transfer = new AnimalTransfer { Id = z.m_uid, Record = z, PreemptOnInteraction = Preempt, Started = now,
                     Journey = new PortalJourney { Traveller = actor, Character = actor.Character, Name = actor.Name } };
                 if (!_context.Include(z, now)) { LogRelease(trip, transfer, "source_context_capacity"); continue; }
-                if (!_authority.Acquire(transfer, now, out var reason, allowWhileBlocked: false)) { LogRelease(trip, transfer, reason); continue; }
+                if (!_authority.Acquire(transfer, now, out var reason, false)) { LogRelease(trip, transfer, reason); continue; }
                 trip.Animals.Add(transfer);
                 if (trip.Animals.Count >= _settings.MaxFollowersPerTraversal.Value) break;
             }

@@ -67,11 +67,11 @@ internal sealed class TameTravelStops
       {
          if (_authority.Contains(animal.m_uid)) return false;
          lease = new StopLease { Id = animal.m_uid, Record = animal, FollowControl = true };
-         if (!_authority.Acquire(lease, now, exclusive: true)) return false;
+         if (!_authority.Acquire(lease, now, true)) return false;
       }
-      // AwaitingTakeoverInvariant is kept so Tick drains the previous owner before clearing follow
+      // Draining is kept so Tick drains the previous owner before clearing follow
       // state.
-      if (lease.Phase != OwnershipPhase.AwaitingTakeoverInvariant) lease.Phase = OwnershipPhase.ReservedBeforeContent;
+      if (lease.Phase != OwnershipLease.Draining) lease.Phase = 1;
       _stops.Add(animal.m_uid, new Stop { Lease = lease, Name = name, Started = now });
       return false;
    }
@@ -88,7 +88,7 @@ internal sealed class TameTravelStops
          if (!lease.Record.IsValid() || ZDOMan.instance.GetZDO(row.Key) != lease.Record) { _authority.Release(row.Key); _expired.Add(row.Key); continue; }
          // Twelve seconds from Started covers both the owner drain and the client refresh.
          if (now - stop.Started > 12f) { DiagnosticLog.Write(_log, "TameTravel", TameTravelLogTopics.Command, "Stay for " + stop.Name + " could not be confirmed; client refresh or ownership drain timed out.", new (string, object)[] { ("animal", row.Key), ("stage", stop.Reset ? "client_refresh" : "owner_drain") }, LogLevel.Warning, false, null); _authority.Release(row.Key); _expired.Add(row.Key); continue; }
-         if (lease.Phase == OwnershipPhase.AwaitingTakeoverInvariant)
+         if (lease.Phase == OwnershipLease.Draining)
          {
             // While the previous owner is still ready, wait for its barrier echo, then 2 seconds,
             // then keep requesting its state until observed. If that peer is gone, proceed at
@@ -102,7 +102,7 @@ internal sealed class TameTravelStops
                if (now - lease.SourceEchoTime < 2f) continue;
                _authority.RequestSourceState(lease, now); continue;
             }
-            lease.Phase = OwnershipPhase.ReservedBeforeContent;
+            lease.Phase = 1;
          }
          if (!stop.Reset)
          {
@@ -171,7 +171,7 @@ internal sealed class TameTravelStops
       // exclusive lease to reset clients, sends the record, and leaves it unowned.
       animal.SetOwner(ZDOMan.GetSessionID()); TameTravelFollowState.ClearLive(animal, true);
       StopLease shutdown = new() { Id = animal.m_uid, Record = animal, FollowControl = true };
-      if (_authority.Acquire(shutdown, Time.unscaledTime, exclusive: true))
+      if (_authority.Acquire(shutdown, Time.unscaledTime, true))
       {
          foreach (ZNetPeer peer in _presence.Peers) if (peer.IsReady() && peer.m_uid != ZDOMan.GetSessionID()) _authority.ResetClientInstance(peer, shutdown, Time.unscaledTime);
          _authority.Release(animal.m_uid);

@@ -80,6 +80,9 @@ internal sealed class TameTravelSummons
         finally { (spawn as IDisposable)?.Dispose(); }
     }
 
+    internal void Begin(Player player, Vector3 from, TameTravelSummonGate gate) =>
+        Begin(player, from, gate.Exit, gate.Rotation, gate.Valid);
+
     internal void Begin(Player player, Vector3 from, Vector3 exit,
         Quaternion rotation, Func<bool> pairValid)
     {
@@ -216,7 +219,7 @@ internal sealed class TameTravelSummons
                 if (!Landing(record, player.transform.position, _rotation,
                     _landings, out Vector3 targetLanding)) { continue; }
                 TameTravelPlacement.Move(record, targetLanding, _rotation, _character,
-                    suppressSnapshot: false);
+                    waiting: false);
                 ZDOMan.instance.ForceSendZDO(id);
                 // Recorded so later followers are not placed on top of this one.
                 _landings.Add(targetLanding);

@@ -16,6 +16,7 @@ internal sealed class FollowBinding
     /// A command counts as sent unless cleared.
     /// </summary>
     public bool CommandSent = true;
+    public bool FromPet;
     public TameOrder Order;
     public Vector3 WaitPosition;
     public string ReclaimName = "";

@@ -1,0 +1,65 @@
+// Stand-in for the game's ZoneSystem ground queries and location proxies: the ground (height, normal, heightmap) under a point, the floor found by a downward ray, and the prefab that stands for a generated location.
+using System.Collections.Generic;
+using UnityEngine;
+
+public partial class ZoneSystem
+{
+    static readonly string[] s_floorLayers = { "Default", "static_solid", "Default_small", "piece", "terrain" };
+
+    /// <summary>The networked object that stands for a generated location (its ZDO names the location by s_location).</summary>
+    public GameObject m_locationProxyPrefab;
+    /// <summary>The location prefabs a proxy can build, by their name's stable hash.</summary>
+    public readonly Dictionary<int, GameObject> m_locationPrefabs = new Dictionary<int, GameObject>();
+
+    /// <summary>Puts the point on the terrain and gives the terrain's normal, biome and heightmap there.</summary>
+    public void GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap)
+    {
+        hmap = Heightmap.FindHeightmap(p);
+        biome = GetBiome(p);
+        biomeArea = Heightmap.BiomeArea.Median;
+        p.y = GetGroundHeight(p);
+        const float step = 0.5f;
+        float east = GetGroundHeight(p + Vector3.right * step) - GetGroundHeight(p - Vector3.right * step);
+        float north = GetGroundHeight(p + Vector3.forward * step) - GetGroundHeight(p - Vector3.forward * step);
+        normal = new Vector3(-east, 2f * step, -north).normalized;
+    }
+
+    /// <summary>The height of the first solid surface below the point (from a metre above it).</summary>
+    public bool FindFloor(Vector3 p, out float height)
+    {
+        height = 0f;
+        if (!Physics.Raycast(p + Vector3.up, Vector3.down, out RaycastHit hit, 1000f, LayerMask.GetMask(s_floorLayers), QueryTriggerInteraction.Ignore)) return false;
+        height = hit.point.y;
+        return true;
+    }
+}
+
+public partial class Heightmap
+{
+    public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
+
+    /// <summary>The terrain height at a point, from the heightmap there.</summary>
+    public static bool GetHeight(Vector3 worldPos, out float height)
+    {
+        height = 0f;
+        Heightmap heightmap = FindHeightmap(worldPos);
+        return heightmap != null && heightmap.GetWorldHeight(worldPos, out height);
+    }
+
+    /// <summary>How much of the ground at the point is lava (0 to 1); this stand-in's terrain has none.</summary>
+    public float GetLava(Vector3 worldPos) => 0f;
+}
+
+public partial class LocationProxy
+{
+    /// <summary>Builds the location its ZDO names, as its child.</summary>
+    void Awake()
+    {
+        ZNetView view = GetComponent<ZNetView>();
+        ZDO zdo = view != null ? view.GetZDO() : null;
+        if (zdo == null || ZoneSystem.instance == null) return;
+        if (!ZoneSystem.instance.m_locationPrefabs.TryGetValue(zdo.GetInt(ZDOVars.s_location, 0), out GameObject prefab) || prefab == null) return;
+        GameObject location = Instantiate(prefab, transform.position, transform.rotation);
+        location.transform.SetParent(transform, true);
+    }
+}
