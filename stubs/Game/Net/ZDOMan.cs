@@ -379,8 +379,9 @@ public partial class ZDOMan
             if (m_deadZDOs.ContainsKey(id))
             {
                 // The sender still has a record that is gone: tell everybody again.
-                if (m_isServer && !m_destroySendList.Contains(id)) m_destroySendList.Add(id);
-                continue;
+                if (m_isServer) { if (!m_destroySendList.Contains(id)) m_destroySendList.Add(id); continue; }
+                // The server sends only records it has, so a client takes one back after dropping its copy (a cache reset).
+                m_deadZDOs.Remove(id);
             }
             ZDO zdo = GetZDO(id);
             if (zdo == null)

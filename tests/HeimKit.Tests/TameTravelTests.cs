@@ -1,0 +1,152 @@
+using HeimKit.Features.TameTravel;
+using UnityEngine;
+
+namespace HeimKit.Tests;
+
+public class TameTravelTests
+{
+    static readonly string[] Adults = { "Wolf", "Boar", "Lox", "Asksvin", "Hen", "Moose" };
+
+    /// <summary>
+    /// A dedicated server with the tame and portal prefabs and a path planner, TameTravel joined as
+    /// GameplayModules joins it; <paramref name="settings"/> are heimkit.cfg lines of [TameTravel].
+    /// </summary>
+    static TestWorld World(string settings = "")
+    {
+        var world = new TestWorld();
+        if (WorldGenerator.instance == null) WorldGenerator.Initialize(0);
+        foreach (var name in Adults)
+        {
+            var prefab = ZNetScene.CreatePrefab(name, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncTransform), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
+            var capsule = prefab.GetComponent<CapsuleCollider>();
+            capsule.center = Vector3.up; capsule.radius = name == "Lox" ? 1.2f : 0.5f; capsule.height = name == "Lox" ? 3f : 2f;
+            ZNetScene.instance.AddPrefab(prefab);
+        }
+        foreach (var name in new[] { "portal_wood", "portal_stone" })
+        {
+            var prefab = ZNetScene.CreatePrefab(name, typeof(TeleportWorld));
+            var trigger = new GameObject("trigger");
+            trigger.transform.SetParent(prefab.transform, false);
+            trigger.AddComponent<TeleportWorldTrigger>();
+            var box = trigger.AddComponent<BoxCollider>();
+            box.isTrigger = true; box.center = new Vector3(0f, 1.5f, 0f); box.size = new Vector3(2f, 3f, 0.5f);
+            ZNetScene.instance.AddPrefab(prefab);
+        }
+        new GameObject("_Pathfinding").AddComponent<Pathfinding>();
+        if (settings.Length > 0) File.WriteAllText(world.ConfigPath, "[TameTravel]\n" + settings + "\n");
+        world.StartCore((host, config, log, players) => host.Register(() => new TameTravel(config, log, players), "TameTravel", true));
+        return world;
+    }
+
+    static Vector3 Ground(float x, float z) => new(x, WorldGenerator.instance.GetHeight(x, z), z);
+
+    /// <summary>
+    /// A player's game as the server sees it: it answers pings, and for the tames it owns its AI keeps
+    /// the follow target in memory (taken from the record when it gains the animal, toggled by the
+    /// Command order), saves it into the record, and moves the animal (a following one toward its player).
+    /// </summary>
+    sealed class PlayerGame : MonoBehaviour
+    {
+        public LoopbackClient Client = null!;
+        readonly Dictionary<ZDOID, string> _follow = new();
+
+        public void Command(ZDOID animal)
+        {
+            var zdo = Client.GetZDO(animal);
+            if (zdo == null || !zdo.IsOwner()) return;
+            _follow[animal] = Follow(zdo) == Client.PlayerName ? "" : Client.PlayerName;
+            Update();
+        }
+
+        string Follow(ZDO zdo) => _follow.TryGetValue(zdo.m_uid, out var name) ? name : _follow[zdo.m_uid] = zdo.GetString(ZDOVars.s_follow);
+
+        void Update()
+        {
+            foreach (var id in _follow.Keys.ToList())
+                if (Client.GetZDO(id) is not { } zdo || !zdo.IsOwner()) _follow.Remove(id);
+            var near = new List<ZDO>();
+            Client.ZDOMan.FindSectorObjects(ZoneSystem.GetZone(Client.Position), new SimulationDistance(2, 0), near);
+            foreach (var zdo in near)
+            {
+                if (!zdo.IsOwner() || !Adults.Any(a => a.GetStableHashCode() == zdo.GetPrefab())) continue;
+                if (zdo.GetString(ZDOVars.s_follow) != Follow(zdo)) zdo.Set(ZDOVars.s_follow, Follow(zdo));
+                // The owner simulates the animal, so its record changes every frame (it turns while idle).
+                zdo.SetRotation(zdo.GetRotation() * Quaternion.Euler(0f, 5f, 0f));
+                var offset = Client.Position - zdo.GetPosition();
+                offset.y = 0f;
+                if (Follow(zdo) == Client.PlayerName && offset.magnitude > 3f) zdo.SetPosition(Ground(zdo.GetPosition().x + offset.normalized.x * 0.5f, zdo.GetPosition().z + offset.normalized.z * 0.5f));
+            }
+        }
+    }
+
+    static LoopbackClient Join(TestWorld world, string name, Vector3 at)
+    {
+        var client = world.Join(name, at);
+        var game = new GameObject("_Game " + name).AddComponent<PlayerGame>();
+        game.Client = client;
+        client.RoutedRpc.Register<float>("RPC_Ping", (sender, nonce) => client.InvokeRoutedRPC(sender, "RPC_Pong", nonce));
+        client.RoutedRpc.m_objectRpcHandler = data =>
+        {
+            if (data.m_methodHash == "Command".GetStableHashCode()) game.Command(data.m_targetZDO);
+        };
+        world.Run(1);
+        return client;
+    }
+
+    static ZDO Tame(string prefab, Vector3 at, string follow = "")
+    {
+        var zdo = ZDOMan.instance.CreateNewZDO(at, prefab.GetStableHashCode());
+        zdo.Persistent = true;
+        zdo.Set(ZDOVars.s_tamed, true);
+        if (follow.Length > 0) zdo.Set(ZDOVars.s_follow, follow);
+        return zdo;
+    }
+
+    static void Say(LoopbackClient client, string text) =>
+        client.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage", client.Position, 1, client.PlayerName, "1", text);
+
+    /// <summary>The TameTravel messages the player was sent.</summary>
+    static List<string> Messages(LoopbackClient client) => client.ReceivedRouted
+        .Where(d => d.m_methodHash == "Message".GetStableHashCode())
+        .Select(d => { var p = d.m_parameters; p.SetPos(0); p.ReadInt(); return p.ReadString(); }).ToList();
+
+    static bool Told(LoopbackClient client, string text) => Messages(client).Any(m => m.Contains(text));
+
+    static void Emote(LoopbackClient client, string emote)
+    {
+        var character = client.GetZDO(client.CharacterID);
+        character.Set(ZDOVars.s_emote, emote);
+        character.Set(ZDOVars.s_emoteID, character.GetInt(ZDOVars.s_emoteID) + 1);
+    }
+
+    static string Dump(TestWorld world, LoopbackClient client) => string.Join("\n", world.Lines.Concat(Messages(client)));
+
+    [Fact]
+    public void ChatCommandsAndEmotesFollowStayAndWait()
+    {
+        using var world = World();
+        var client = Join(world, "Astrid", Ground(10, 10));
+        var wolf = Tame("Wolf", Ground(13, 10));
+        world.Run(2);
+
+        Say(client, "!tame");
+        Assert.True(world.RunUntil(() => Told(client, "!follow: follow. !stay: stop/cancel."), 5), Dump(world, client));
+        world.Run(1.2f);
+        Say(client, "!follow");
+        Assert.True(world.RunUntil(() => wolf.GetString(ZDOVars.s_follow) == "Astrid" && Told(client, "Wolf is following"), 10), Dump(world, client));
+        world.Run(1.2f);
+        Say(client, "!stay");
+        Assert.True(world.RunUntil(() => Told(client, "Wolf is staying"), 15), Dump(world, client));
+        Assert.Equal("", wolf.GetString(ZDOVars.s_follow));
+        Assert.True(world.Logged("Cleared native following for Astrid."));
+
+        TestWorld.Move(client, Ground(wolf.GetPosition().x - 5f, wolf.GetPosition().z));
+        world.Run(1.2f);
+        Emote(client, "comehere");
+        Assert.True(world.RunUntil(() => wolf.GetString(ZDOVars.s_follow) == "Astrid" && Messages(client).Count(m => m.Contains("Wolf is following")) == 2, 10), Dump(world, client));
+        world.Run(1.2f);
+        Say(client, "!wait");
+        Assert.True(world.RunUntil(() => Told(client, "Wolf is waiting; one nearby portal trip authorized."), 15), Dump(world, client));
+        Assert.Equal("", wolf.GetString(ZDOVars.s_follow));
+    }
+}
