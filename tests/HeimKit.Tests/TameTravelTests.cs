@@ -149,4 +149,82 @@ public class TameTravelTests
         Assert.True(world.RunUntil(() => Told(client, "Wolf is waiting; one nearby portal trip authorized."), 15), Dump(world, client));
         Assert.Equal("", wolf.GetString(ZDOVars.s_follow));
     }
+
+    /// <summary>A player-built portal pair linked both ways under one tag: the source facing +z, the destination facing -x.</summary>
+    static (ZDO Source, ZDO Destination) Portals(Vector3 source, Vector3 destination)
+    {
+        var a = ZDOMan.instance.CreateNewZDO(source, "portal_wood".GetStableHashCode());
+        var b = ZDOMan.instance.CreateNewZDO(destination, "portal_wood".GetStableHashCode());
+        b.SetRotation(Quaternion.Euler(0f, -90f, 0f));
+        foreach (var portal in new[] { a, b })
+        {
+            portal.Persistent = true;
+            portal.Set(ZDOVars.s_creator, 1L);
+            portal.Set(ZDOVars.s_tag, "home");
+        }
+        a.SetConnection(ZDOExtraData.ConnectionType.Portal, b.m_uid);
+        b.SetConnection(ZDOExtraData.ConnectionType.Portal, a.m_uid);
+        return (a, b);
+    }
+
+    /// <summary>The player walks in steps of a metre from one point to another.</summary>
+    static void Walk(TestWorld world, LoopbackClient client, Vector3 from, Vector3 to)
+    {
+        var steps = Mathf.CeilToInt(Vector3.Distance(from, to));
+        for (var i = 0; i <= steps; i++)
+        {
+            var p = Vector3.Lerp(from, to, i / (float)steps);
+            TestWorld.Move(client, Ground(p.x, p.z));
+            world.Run(0.2f);
+        }
+    }
+
+    static Vector3 Exit(ZDO destination) => destination.GetPosition() + destination.GetRotation() * Vector3.forward + Vector3.up;
+
+    [Fact]
+    public void PortalTravelBringsFollowingTamesToTheExit()
+    {
+        using var world = World("DebugMode = true");
+        var client = Join(world, "Astrid", Ground(16, 4));
+        var wolf = Tame("Wolf", Ground(19, 4));
+        var (source, destination) = Portals(Ground(16, 10), Ground(80, 40));
+        world.Run(2);
+        Say(client, "!follow");
+        Assert.True(world.RunUntil(() => Told(client, "Wolf is following"), 10), Dump(world, client));
+
+        Walk(world, client, Ground(16, 5), Ground(16, 11));
+        Assert.True(world.RunUntil(() => Told(client, "Portal trip detected"), 5), Dump(world, client));
+        world.Run(2.5f);
+        TestWorld.Move(client, Exit(destination));
+        Assert.True(world.RunUntil(() => Told(client, "Portal arrival confirmed for 1 animal(s)."), 40), Dump(world, client));
+        Assert.True(Vector3.Distance(wolf.GetPosition(), Exit(destination)) < 16f);
+        Assert.Equal(client.UID, wolf.GetOwner());
+        Assert.Equal("Astrid", wolf.GetString(ZDOVars.s_follow));
+    }
+
+    [Fact]
+    public void ServerFollowerStopsAtTheStopDistanceAndResumesBeyondTheResumeDistance()
+    {
+        using var world = World();
+        var client = Join(world, "Astrid", Ground(10, 10));
+        var wolf = Tame("Wolf", Ground(13, 10));
+        world.Run(2);
+        Say(client, "!follow");
+        Assert.True(world.RunUntil(() => Told(client, "Follow spacing active: stop 4.0m, resume 5.0m."), 10), Dump(world, client));
+        Assert.Equal(ZDOMan.GetSessionID(), wolf.GetOwner());
+        float Distance() => Utils.DistanceXZ(wolf.GetPosition(), client.Position);
+
+        // Beyond the resume distance the server's animal walks up to the stop distance and halts there.
+        TestWorld.Move(client, Ground(25, 10));
+        Assert.True(world.RunUntil(() => Distance() <= 4f, 20), "distance " + Distance());
+        world.Run(2);
+        Assert.InRange(Distance(), 3f, 4f);
+        // Within the resume distance a stopped animal stays put; beyond it, it follows again.
+        var rest = wolf.GetPosition();
+        TestWorld.Move(client, Ground(client.Position.x + 0.8f, 10));
+        world.Run(2);
+        Assert.True(Vector3.Distance(rest, wolf.GetPosition()) < 0.05f);
+        TestWorld.Move(client, Ground(client.Position.x + 4f, 10));
+        Assert.True(world.RunUntil(() => Vector3.Distance(rest, wolf.GetPosition()) > 1f && Distance() <= 4f, 20), "distance " + Distance());
+    }
 }
