@@ -1,3 +1,4 @@
+using HeimKit.Core.Scheduling;
 using HeimKit.Features.TameTravel;
 using UnityEngine;
 
@@ -11,8 +12,11 @@ public class TameTravelTests
     /// A dedicated server with the tame and portal prefabs and a path planner, TameTravel joined as
     /// GameplayModules joins it; <paramref name="settings"/> are heimkit.cfg lines of [TameTravel].
     /// </summary>
-    static TestWorld World(string settings = "")
+    static TestWorld World(string settings = "") => World(out _, settings);
+
+    static TestWorld World(out TameTravel module, string settings = "")
     {
+        TameTravel? created = null;
         var world = new TestWorld();
         if (WorldGenerator.instance == null) WorldGenerator.Initialize(0);
         foreach (var name in Adults)
@@ -34,7 +38,8 @@ public class TameTravelTests
         }
         new GameObject("_Pathfinding").AddComponent<Pathfinding>();
         if (settings.Length > 0) File.WriteAllText(world.ConfigPath, "[TameTravel]\n" + settings + "\n");
-        world.StartCore((host, config, log, players) => host.Register(() => new TameTravel(config, log, players), "TameTravel", true));
+        world.StartCore((host, config, log, players) => host.Register(() => created = new TameTravel(config, log, players), "TameTravel", true));
+        module = created!;
         return world;
     }
 
@@ -227,4 +232,105 @@ public class TameTravelTests
         TestWorld.Move(client, Ground(client.Position.x + 4f, 10));
         Assert.True(world.RunUntil(() => Vector3.Distance(rest, wolf.GetPosition()) > 1f && Distance() <= 4f, 20), "distance " + Distance());
     }
+
+    [Fact]
+    public void FollowingSavedByAnEarlierSessionIsClearedWhenTheWorldLoads()
+    {
+        using var world = World();
+        var stale = Tame("Wolf", Ground(13, 10), "Bjorn");
+        stale.Set(TameTravelFollowState.OwnerKey, "Bjorn");
+        stale.Set(TameTravelFollowState.SessionKey, "an earlier session");
+        var current = Tame("Boar", Ground(14, 10), "Bjorn");
+        current.Set(TameTravelFollowState.OwnerKey, "Bjorn");
+        current.Set(TameTravelFollowState.SessionKey, TameTravelFollowState.Session);
+        world.Net.SaveWorld(true);
+        var scene = ZNetScene.instance.gameObject;
+        world.Net.Shutdown();
+        UnityEngine.Object.Destroy(scene);
+        world.Frame();
+
+        world.StartServer();
+        world.Run(1);
+        var wolf = ZDOMan.instance.GetZDO(stale.m_uid);
+        Assert.Equal("", wolf.GetString(ZDOVars.s_follow));
+        Assert.True(wolf.GetBool(ZDOVars.s_patrol));
+        Assert.Equal("Bjorn", ZDOMan.instance.GetZDO(current.m_uid).GetString(ZDOVars.s_follow));
+        Assert.True(world.Logged("Cleared stale following on 1 animal(s) loaded from disk."));
+    }
+
+    [Fact]
+    public void CompetingOrAdminTeleportCancelsTheTrip()
+    {
+        using var world = World();
+        var client = Join(world, "Astrid", Ground(16, 4));
+        var admin = Join(world, "Bjorn", Ground(30, 4));
+        var wolf = Tame("Wolf", Ground(19, 4));
+        var (_, destination) = Portals(Ground(16, 10), Ground(80, 40));
+        world.Run(2);
+        Say(client, "!follow");
+        Assert.True(world.RunUntil(() => Told(client, "Wolf is following"), 10), Dump(world, client));
+
+        Walk(world, client, Ground(16, 5), Ground(16, 11));
+        Assert.True(world.RunUntil(() => Told(client, "Portal trip detected"), 5), Dump(world, client));
+        Assert.True(TameTravelTestHooks.Busy(wolf));
+        admin.InvokeRoutedRPC(client.UID, "RPC_TeleportPlayer", Ground(200, 200), Quaternion.identity, true);
+        Assert.True(world.RunUntil(() => Told(client, "Portal attempt ended before animal relocation."), 5), Dump(world, client));
+        Assert.False(TameTravelTestHooks.Busy(wolf));
+        TestWorld.Move(client, Exit(destination));
+        world.Run(5);
+        Assert.True(Vector3.Distance(wolf.GetPosition(), Ground(16, 4)) < 8f);
+        Assert.Equal("Astrid", wolf.GetString(ZDOVars.s_follow));
+
+        // A teleport aimed at the traveller's character ends a new trip the same way.
+        Walk(world, client, Ground(16, 5), Ground(16, 11));
+        Assert.True(world.RunUntil(() => Messages(client).Count(m => m.Contains("Portal trip detected")) == 2, 10), Dump(world, client));
+        admin.InvokeRoutedRPC(client.UID, client.CharacterID, "RPC_TeleportTo", Ground(200, 200), Quaternion.identity, true);
+        Assert.True(world.RunUntil(() => Messages(client).Count(m => m.Contains("Portal attempt ended")) == 2, 5), Dump(world, client));
+    }
+
+    [Fact]
+    public void SettingsPanelSwitchesAndTripLimitApply()
+    {
+        using var world = World(out var module);
+        var switches = ((IModuleSwitches)module).Switches;
+        Assert.Equal(new[] { "Enabled", "Debug logging", "Dead Raiser summon travel", "Follow spacing" }, switches.Select(s => s.Label));
+        var limit = ((IModuleNumericSettings)module).NumericSettings.Single();
+        Assert.Equal("Maximum tames per portal trip", limit.Label);
+        limit.Entry.BoxedValue = limit.Box(1);
+        var spacing = switches[3];
+        Assert.True(world.Host.Reapply("TameTravel", () => spacing.Entry.Value = false, spacing));
+
+        var client = Join(world, "Astrid", Ground(16, 4));
+        var first = Tame("Wolf", Ground(19, 4));
+        var second = Tame("Wolf", Ground(12, 2));
+        var (_, destination) = Portals(Ground(16, 10), Ground(80, 40));
+        world.Run(2);
+        Say(client, "!follow");
+        Assert.True(world.RunUntil(() => Told(client, "Wolf is following"), 10), Dump(world, client));
+        TestWorld.Move(client, Ground(12.6f, 2));
+        world.Run(1.2f);
+        Say(client, "!follow");
+        Assert.True(world.RunUntil(() => Messages(client).Count(m => m.Contains("Wolf is following")) == 2, 10), Dump(world, client));
+        Assert.DoesNotContain(Messages(client), m => m.Contains("Follow spacing active"));
+        Assert.Equal(client.UID, first.GetOwner());
+
+        Walk(world, client, Ground(16, 5), Ground(16, 11));
+        Assert.True(world.RunUntil(() => Told(client, "Portal trip detected"), 5), Dump(world, client));
+        world.Run(2.5f);
+        TestWorld.Move(client, Exit(destination));
+        Assert.True(world.RunUntil(() => Told(client, "Portal arrival confirmed for 1 animal(s)."), 40), Dump(world, client));
+        Assert.Single(new[] { first, second }, w => Vector3.Distance(w.GetPosition(), Exit(destination)) < 16f);
+
+        var enabled = switches[0];
+        Assert.True(world.Host.Reapply("TameTravel", () => enabled.Entry.Value = false, enabled));
+        world.Run(1);
+        Assert.False(module.IsActive);
+        Assert.Null(HeimKit.Core.Native.TameOrders.TravelBusy);
+    }
+}
+
+static class TameTravelTestHooks
+{
+    /// <summary>Whether the tame commands see the animal as busy with travel (the hook TameTravel hands to TameOrders).</summary>
+    internal static bool Busy(ZDO animal) => HeimKit.Core.Native.TameOrders.TravelBusy?.Invoke(animal.m_uid) == true;
 }
