@@ -7,6 +7,7 @@ namespace HeimKit.Tests;
 public class TameTravelTests
 {
     static readonly string[] Adults = { "Wolf", "Boar", "Lox", "Asksvin", "Hen", "Moose" };
+    static readonly string[] Creatures = Adults.Append("Skeleton_Friendly").ToArray();
 
     /// <summary>
     /// A dedicated server with the tame and portal prefabs and a path planner, TameTravel joined as
@@ -19,7 +20,7 @@ public class TameTravelTests
         TameTravel? created = null;
         var world = new TestWorld();
         if (WorldGenerator.instance == null) WorldGenerator.Initialize(0);
-        foreach (var name in Adults)
+        foreach (var name in Creatures)
         {
             var prefab = ZNetScene.CreatePrefab(name, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncTransform), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
             var capsule = prefab.GetComponent<CapsuleCollider>();
@@ -73,7 +74,7 @@ public class TameTravelTests
             Client.ZDOMan.FindSectorObjects(ZoneSystem.GetZone(Client.Position), new SimulationDistance(2, 0), near);
             foreach (var zdo in near)
             {
-                if (!zdo.IsOwner() || !Adults.Any(a => a.GetStableHashCode() == zdo.GetPrefab())) continue;
+                if (!zdo.IsOwner() || !Creatures.Any(a => a.GetStableHashCode() == zdo.GetPrefab())) continue;
                 if (zdo.GetString(ZDOVars.s_follow) != Follow(zdo)) zdo.Set(ZDOVars.s_follow, Follow(zdo));
                 // The owner simulates the animal, so its record changes every frame (it turns while idle).
                 zdo.SetRotation(zdo.GetRotation() * Quaternion.Euler(0f, 5f, 0f));
@@ -87,6 +88,7 @@ public class TameTravelTests
     static LoopbackClient Join(TestWorld world, string name, Vector3 at)
     {
         var client = world.Join(name, at);
+        client.GetZDO(client.CharacterID).Set(ZDOVars.s_playerID, (long)name.GetStableHashCode());
         var game = new GameObject("_Game " + name).AddComponent<PlayerGame>();
         game.Client = client;
         client.RoutedRpc.Register<float>("RPC_Ping", (sender, nonce) => client.InvokeRoutedRPC(sender, "RPC_Pong", nonce));
@@ -326,6 +328,98 @@ public class TameTravelTests
         world.Run(1);
         Assert.False(module.IsActive);
         Assert.Null(HeimKit.Core.Native.TameOrders.TravelBusy);
+    }
+
+    [Fact]
+    public void SummonedSkeletonTravelsThroughAPortal()
+    {
+        using var world = World("DebugMode = true");
+        var client = Join(world, "Astrid", Ground(16, 4));
+        var (_, destination) = Portals(Ground(16, 10), Ground(80, 40));
+        // The player's staff summons a skeleton: his game makes its record, following him.
+        var skeleton = client.CreateZDO(Ground(18, 4), "Skeleton_Friendly".GetStableHashCode());
+        skeleton.Persistent = true;
+        skeleton.Set(ZDOVars.s_maxInstances, 3);
+        skeleton.Set(ZDOVars.s_tamed, true);
+        skeleton.Set(ZDOVars.s_follow, "Astrid");
+        world.Run(2);
+        var record = ZDOMan.instance.GetZDO(skeleton.m_uid);
+        Assert.Equal((long)"Astrid".GetStableHashCode(), record.GetLong(TameTravelSummons.Summoner));
+
+        Walk(world, client, Ground(16, 5), Ground(16, 11));
+        Assert.True(world.RunUntil(() => world.Logged("Reserved 1 follower(s) for Astrid"), 5), Dump(world, client));
+        world.Run(1);
+        TestWorld.Move(client, Exit(destination));
+        world.Run(0.5f);
+        Walk(world, client, Exit(destination), Exit(destination) + new Vector3(-2f, 0f, 0f));
+        Assert.True(world.RunUntil(() => world.Logged("Relocated 1 follower(s) for Astrid."), 30), Dump(world, client));
+        Assert.True(Vector3.Distance(record.GetPosition(), client.Position) < 4f);
+        Assert.Equal(client.UID, record.GetOwner());
+    }
+
+    /// <summary>
+    /// A generated location with a dungeon doorway: its proxy record (named by s_location) and, built
+    /// under the proxy's instance, the outside door and the inside door 5 m up from 5000 m with a floor.
+    /// Returns the point where a player arrives inside.
+    /// </summary>
+    static Vector3 Dungeon(TestWorld world, string location, Vector3 door)
+    {
+        var proxyPrefab = ZNetScene.CreatePrefab("LocationProxy", typeof(LocationProxy));
+        ZNetScene.instance.AddPrefab(proxyPrefab);
+        ZoneSystem.instance.m_locationProxyPrefab = proxyPrefab;
+        var proxy = ZDOMan.instance.CreateNewZDO(door, "LocationProxy".GetStableHashCode());
+        proxy.Persistent = true;
+        proxy.Set(ZDOVars.s_location, location.GetStableHashCode());
+        Assert.True(world.RunUntil(() => ZNetScene.instance.FindInstance(proxy) != null, 5));
+        var root = new GameObject(location);
+        root.AddComponent<Location>();
+        root.transform.SetParent(ZNetScene.instance.FindInstance(proxy).transform, false);
+        Teleport Door(Vector3 at, Quaternion facing)
+        {
+            var go = new GameObject("door");
+            go.transform.SetParent(root.transform, false);
+            go.transform.SetPositionAndRotation(at, facing);
+            return go.AddComponent<Teleport>();
+        }
+        var inside = new Vector3(door.x, 5001f, door.z + 5f);
+        var outer = Door(door + Vector3.up, Quaternion.Euler(0f, 180f, 0f));
+        var inner = Door(inside, Quaternion.identity);
+        outer.m_targetPoint = inner;
+        inner.m_targetPoint = outer;
+        var floor = new GameObject("floor");
+        floor.transform.SetParent(root.transform, false);
+        floor.transform.position = new Vector3(inside.x, 4999.5f, inside.z + 5f);
+        floor.AddComponent<BoxCollider>().size = new Vector3(24f, 1f, 24f);
+        return inside + Vector3.forward - Vector3.up;
+    }
+
+    [Fact]
+    public void BoundTamesFollowThroughADungeonDoorUnlessTheDungeonBarsThem()
+    {
+        using var world = World("DebugMode = true");
+        var client = Join(world, "Astrid", Ground(16, 4));
+        var wolf = Tame("Wolf", Ground(19, 4));
+        var lox = Tame("Lox", Ground(10, 4));
+        world.Run(2);
+        Say(client, "!follow");
+        Assert.True(world.RunUntil(() => Told(client, "Wolf is following"), 10), Dump(world, client));
+        TestWorld.Move(client, Ground(11.5f, 4));
+        world.Run(1.2f);
+        Say(client, "!follow");
+        Assert.True(world.RunUntil(() => Told(client, "Lox is following"), 10), Dump(world, client));
+        var arrival = Dungeon(world, "Mistlands_DvergrBossEntrance1", Ground(14, 10));
+
+        Walk(world, client, client.Position, Ground(14, 8));
+        Assert.True(world.RunUntil(() => world.Logged("Reserved 1 follower(s) for Astrid"), 5), Dump(world, client));
+        world.Run(1);
+        for (var step = 0; step <= 4; step++)
+        {
+            TestWorld.Move(client, arrival + new Vector3(-0.5f * step, 0f, 0f));
+            world.Run(0.3f);
+        }
+        Assert.True(world.RunUntil(() => world.Logged("Relocated 1 follower(s) for Astrid."), 30), Dump(world, client));
+        Assert.True(Character.InInterior(wolf.GetPosition()) && Vector3.Distance(wolf.GetPosition(), arrival) < 8f);
+        Assert.False(Character.InInterior(lox.GetPosition()));
     }
 }
 

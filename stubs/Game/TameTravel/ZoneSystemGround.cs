@@ -1,15 +1,12 @@
-// Stand-in for the game's ZoneSystem ground queries and location proxies: the ground (height, normal, heightmap) under a point, the floor found by a downward ray, and the prefab that stands for a generated location.
-using System.Collections.Generic;
+// Stand-in for the game's ZoneSystem ground queries: the ground (height, normal, heightmap) under a point, the floor found by a downward ray, and the prefab that stands for a generated location.
 using UnityEngine;
 
 public partial class ZoneSystem
 {
     static readonly string[] s_floorLayers = { "Default", "static_solid", "Default_small", "piece", "terrain" };
 
-    /// <summary>The networked object that stands for a generated location (its ZDO names the location by s_location).</summary>
+    /// <summary>The networked object that stands for a generated location (its ZDO names the location by s_location; the location is built under it).</summary>
     public GameObject m_locationProxyPrefab;
-    /// <summary>The location prefabs a proxy can build, by their name's stable hash.</summary>
-    public readonly Dictionary<int, GameObject> m_locationPrefabs = new Dictionary<int, GameObject>();
 
     /// <summary>Puts the point on the terrain and gives the terrain's normal, biome and heightmap there.</summary>
     public void GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap)
@@ -48,18 +45,4 @@ public partial class Heightmap
 
     /// <summary>How much of the ground at the point is lava (0 to 1); this stand-in's terrain has none.</summary>
     public float GetLava(Vector3 worldPos) => 0f;
-}
-
-public partial class LocationProxy
-{
-    /// <summary>Builds the location its ZDO names, as its child.</summary>
-    void Awake()
-    {
-        ZNetView view = GetComponent<ZNetView>();
-        ZDO zdo = view != null ? view.GetZDO() : null;
-        if (zdo == null || ZoneSystem.instance == null) return;
-        if (!ZoneSystem.instance.m_locationPrefabs.TryGetValue(zdo.GetInt(ZDOVars.s_location, 0), out GameObject prefab) || prefab == null) return;
-        GameObject location = Instantiate(prefab, transform.position, transform.rotation);
-        location.transform.SetParent(transform, true);
-    }
 }
