@@ -155,6 +155,17 @@ public class TameTravelTests
         Say(client, "!wait");
         Assert.True(world.RunUntil(() => Told(client, "Wolf is waiting; one nearby portal trip authorized."), 15), Dump(world, client));
         Assert.Equal("", wolf.GetString(ZDOVars.s_follow));
+
+        world.Run(1.2f);
+        Emote(client, "nonono");
+        Assert.True(world.RunUntil(() => Messages(client).Count(m => m.Contains("Wolf is staying")) == 2, 15), Dump(world, client));
+        TestWorld.Move(client, Ground(wolf.GetPosition().x - 5f, wolf.GetPosition().z));
+        world.Run(1.2f);
+        Emote(client, "comehere");
+        Assert.True(world.RunUntil(() => Messages(client).Count(m => m.Contains("Wolf is following")) == 3, 10), Dump(world, client));
+        world.Run(1.2f);
+        Emote(client, "wave");
+        Assert.True(world.RunUntil(() => Messages(client).Count(m => m.Contains("Wolf is waiting")) == 2, 15), Dump(world, client));
     }
 
     /// <summary>A player-built portal pair linked both ways under one tag: the source facing +z, the destination facing -x.</summary>
@@ -191,22 +202,36 @@ public class TameTravelTests
     [Fact]
     public void PortalTravelBringsFollowingTamesToTheExit()
     {
-        using var world = World("DebugMode = true");
+        using var world = World();
         var client = Join(world, "Astrid", Ground(16, 4));
         var wolf = Tame("Wolf", Ground(19, 4));
+        var boar = Tame("Boar", Ground(12, 4));
         var (source, destination) = Portals(Ground(16, 10), Ground(80, 40));
         world.Run(2);
         Say(client, "!follow");
         Assert.True(world.RunUntil(() => Told(client, "Wolf is following"), 10), Dump(world, client));
+        // The boar is told to wait: it comes along for one portal trip and then stays.
+        TestWorld.Move(client, Ground(12.6f, 4));
+        world.Run(1.2f);
+        Say(client, "!follow");
+        Assert.True(world.RunUntil(() => Told(client, "Boar is following"), 10), Dump(world, client));
+        world.Run(1.2f);
+        Say(client, "!wait");
+        Assert.True(world.RunUntil(() => Told(client, "Boar is waiting"), 15), Dump(world, client));
 
         Walk(world, client, Ground(16, 5), Ground(16, 11));
         Assert.True(world.RunUntil(() => Told(client, "Portal trip detected"), 5), Dump(world, client));
         world.Run(2.5f);
         TestWorld.Move(client, Exit(destination));
-        Assert.True(world.RunUntil(() => Told(client, "Portal arrival confirmed for 1 animal(s)."), 40), Dump(world, client));
+        Assert.True(world.RunUntil(() => Told(client, "Portal arrival confirmed for 2 animal(s)."), 40), Dump(world, client));
         Assert.True(Vector3.Distance(wolf.GetPosition(), Exit(destination)) < 16f);
-        Assert.Equal(client.UID, wolf.GetOwner());
+        Assert.True(Vector3.Distance(boar.GetPosition(), Exit(destination)) < 16f);
+        // Handed to the player; the wolf follows him again, the boar stays where it landed.
+        Assert.Equal(client.UID, boar.GetOwner());
         Assert.Equal("Astrid", wolf.GetString(ZDOVars.s_follow));
+        Assert.True(HeimKit.Core.Native.TameOrders.TravelFollower(wolf.m_uid, client.CharacterID));
+        Assert.Equal("", boar.GetString(ZDOVars.s_follow));
+        Assert.True(boar.GetBool(ZDOVars.s_patrol));
     }
 
     [Fact]
@@ -420,6 +445,36 @@ public class TameTravelTests
         Assert.True(world.RunUntil(() => world.Logged("Relocated 1 follower(s) for Astrid."), 30), Dump(world, client));
         Assert.True(Character.InInterior(wolf.GetPosition()) && Vector3.Distance(wolf.GetPosition(), arrival) < 8f);
         Assert.False(Character.InInterior(lox.GetPosition()));
+    }
+
+    [Fact]
+    public void AnUnlinkedOrDisabledPortalStartsNoTripUntilItCarriesTravellers()
+    {
+        using var world = World();
+        var client = Join(world, "Astrid", Ground(16, 4));
+        var wolf = Tame("Wolf", Ground(19, 4));
+        var (source, destination) = Portals(Ground(16, 10), Ground(80, 40));
+        world.Run(2);
+        Say(client, "!follow");
+        Assert.True(world.RunUntil(() => Told(client, "Wolf is following"), 10), Dump(world, client));
+
+        // Portals disabled world-wide: crossing starts nothing.
+        ZoneSystem.instance.SetGlobalKey(GlobalKeys.NoPortals);
+        Walk(world, client, Ground(16, 5), Ground(16, 11));
+        world.Run(2);
+        Assert.False(Told(client, "Portal trip detected"));
+        ZoneSystem.instance.RemoveGlobalKey(GlobalKeys.NoPortals);
+
+        // An unlinked portal is witnessed; the trip starts when its link appears while the player is still near.
+        source.SetConnection(ZDOExtraData.ConnectionType.Portal, ZDOID.None);
+        Walk(world, client, Ground(16, 8), Ground(16, 11));
+        world.Run(1);
+        Assert.False(Told(client, "Portal trip detected"));
+        Assert.False(TameTravelTestHooks.Busy(wolf));
+        source.SetConnection(ZDOExtraData.ConnectionType.Portal, destination.m_uid);
+        Walk(world, client, Ground(16, 11), Ground(18, 11));
+        Assert.True(world.RunUntil(() => Told(client, "Portal trip detected"), 5), Dump(world, client));
+        Assert.True(TameTravelTestHooks.Busy(wolf));
     }
 }
 
