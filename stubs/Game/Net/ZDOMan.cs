@@ -376,12 +376,13 @@ public partial class ZDOMan
             Vector3 position = pkg.ReadVector3();
             ZPackage data = pkg.ReadPackage();
             peer.m_zdos[id] = new ZDOPeer.PeerZDOInfo(dataRevision, ownerRevision, time);
+            // A client takes a record the server sends after a destroy (the server keeps the world).
+            if (!m_isServer) m_deadZDOs.Remove(id);
             if (m_deadZDOs.ContainsKey(id))
             {
                 // The sender still has a record that is gone: tell everybody again.
-                if (m_isServer) { if (!m_destroySendList.Contains(id)) m_destroySendList.Add(id); continue; }
-                // The server sends only records it has, so a client takes one back after dropping its copy (a cache reset).
-                m_deadZDOs.Remove(id);
+                if (!m_destroySendList.Contains(id)) m_destroySendList.Add(id);
+                continue;
             }
             ZDO zdo = GetZDO(id);
             if (zdo == null)

@@ -9,20 +9,7 @@ public partial class Talker : MonoBehaviour
 
 public partial class Chat : MonoBehaviour
 {
-    public static Chat instance;
-
     ZRoutedRpc m_registeredOn;
-
-    void Awake()
-    {
-        if (!gameObject.activeInHierarchy) return;
-        instance = this;
-    }
-
-    void OnDestroy()
-    {
-        if (instance == this) instance = null;
-    }
 
     void Update()
     {

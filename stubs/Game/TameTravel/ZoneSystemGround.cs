@@ -35,14 +35,6 @@ public partial class Heightmap
 {
     public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
 
-    /// <summary>The terrain height at a point, from the heightmap there.</summary>
-    public static bool GetHeight(Vector3 worldPos, out float height)
-    {
-        height = 0f;
-        Heightmap heightmap = FindHeightmap(worldPos);
-        return heightmap != null && heightmap.GetWorldHeight(worldPos, out height);
-    }
-
     /// <summary>How much of the ground at the point is lava (0 to 1); this stand-in's terrain has none.</summary>
     public float GetLava(Vector3 worldPos) => 0f;
 }

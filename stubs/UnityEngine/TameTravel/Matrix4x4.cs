@@ -65,11 +65,6 @@ namespace UnityEngine
             m00 * p.x + m01 * p.y + m02 * p.z + m03,
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
-
-        public Vector3 MultiplyVector(Vector3 v) => new Vector3(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
     }
 
     public partial class Transform
@@ -91,7 +86,6 @@ namespace UnityEngine
 
     public partial class Renderer : Component
     {
-        public bool enabled { get; set; } = true;
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
     }
 
