@@ -206,7 +206,7 @@ public class TameTravelTests
         var client = Join(world, "Astrid", Ground(16, 4));
         var wolf = Tame("Wolf", Ground(19, 4));
         var boar = Tame("Boar", Ground(12, 4));
-        var (source, destination) = Portals(Ground(16, 10), Ground(80, 40));
+        var (_, destination) = Portals(Ground(16, 10), Ground(80, 40));
         world.Run(2);
         Say(client, "!follow");
         Assert.True(world.RunUntil(() => Told(client, "Wolf is following"), 10), Dump(world, client));
