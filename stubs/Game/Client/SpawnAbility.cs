@@ -29,7 +29,8 @@ public partial class SpawnAbility : MonoBehaviour
         {
             if (prefab == null || m_owner == null) continue;
             Transform caster = m_owner.transform;
-            ZNetScene.SpawnObject(prefab, caster.position + caster.forward * m_spawnDistance, caster.rotation);
+            GameObject spawned = ZNetScene.SpawnObject(prefab, caster.position + caster.forward * m_spawnDistance, caster.rotation);
+            if (m_commandOnSpawn && m_owner is Humanoid humanoid && spawned.GetComponent<Tameable>() is Tameable tame) tame.Command(humanoid, false);
             yield return null;
         }
         Destroy(gameObject);

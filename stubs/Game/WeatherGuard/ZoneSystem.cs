@@ -1,7 +1,7 @@
 // Stand-in for the game's world-wide keys (ZoneSystem's global keys): switches set for the whole world.
 using System.Collections.Generic;
 
-public enum GlobalKeys { NoBuildingFall }
+public enum GlobalKeys { NoBuildingFall, NoPortals }
 
 public partial class ZoneSystem
 {
