@@ -1,12 +1,9 @@
-// Stand-in for the game's ZoneSystem ground queries: the ground (height, normal, heightmap) under a point, the floor found by a downward ray, and the prefab that stands for a generated location.
+// Stand-in for the game's ZoneSystem ground queries: the ground (height, normal, heightmap) under a point, the floor found by a downward ray.
 using UnityEngine;
 
 public partial class ZoneSystem
 {
     static readonly string[] s_floorLayers = { "Default", "static_solid", "Default_small", "piece", "terrain" };
-
-    /// <summary>The networked object that stands for a generated location (its ZDO names the location by s_location; the location is built under it).</summary>
-    public GameObject m_locationProxyPrefab;
 
     /// <summary>Puts the point on the terrain and gives the terrain's normal, biome and heightmap there.</summary>
     public void GetGroundData(ref Vector3 p, out Vector3 normal, out Heightmap.Biome biome, out Heightmap.BiomeArea biomeArea, out Heightmap hmap)
