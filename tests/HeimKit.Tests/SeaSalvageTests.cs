@@ -16,7 +16,7 @@ public class SeaSalvageTests
         foreach (var name in new[] { "Wood", "Stone" })
         {
             var prefab = ZNetScene.CreatePrefab(name, typeof(ItemDrop));
-            prefab.GetComponent<ItemDrop>().m_itemData.m_shared = new ItemDrop.SharedData { m_name = name, m_maxStackSize = 50 };
+            prefab.GetComponent<ItemDrop>().m_itemData.m_shared = new ItemDrop.ItemData.SharedData { m_name = name, m_maxStackSize = 50 };
             ZNetScene.instance.AddPrefab(prefab);
         }
         world.StartCore((host, config, log, players) =>

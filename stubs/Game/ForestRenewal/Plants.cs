@@ -1,4 +1,4 @@
-// Stand-in for the game's Plant, TreeBase and Destructible: a sapling that grows into one of its grown prefabs, a standing tree that leaves a stump prefab when felled, and an object that can be broken (a stump).
+// Stand-in for the game's Plant and TreeBase: a sapling that grows into one of its grown prefabs, and a standing tree that leaves a stump prefab when felled.
 using UnityEngine;
 
 public partial class Plant : MonoBehaviour
@@ -13,8 +13,4 @@ public partial class TreeBase : MonoBehaviour
 {
     /// <summary>The stump left when the tree is felled.</summary>
     public GameObject m_stubPrefab;
-}
-
-public partial class Destructible : MonoBehaviour
-{
 }

@@ -1,5 +1,4 @@
-// Stand-in for the game's container art and default contents, and DropTable: a list of items (with stack ranges) an object starts with or drops.
-using System.Collections.Generic;
+// Stand-in for the game's container art and default contents: the panel's background image and the items a container starts with.
 using UnityEngine;
 
 public partial class Container
@@ -16,18 +15,4 @@ public partial class Inventory
 
     /// <summary>The inventory panel's background image.</summary>
     public Sprite m_bkg;
-}
-
-[System.Serializable]
-public partial class DropTable
-{
-    public List<DropData> m_drops = new List<DropData>();
-
-    [System.Serializable]
-    public partial struct DropData
-    {
-        public GameObject m_item;
-        public int m_stackMin;
-        public int m_stackMax;
-    }
 }

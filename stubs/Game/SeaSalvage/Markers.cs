@@ -1,9 +1,5 @@
-// Stand-in for the game's Fish and TombStone: a fish swimming in the world, and a dead player's grave holding his items (only their type is asked for).
+// Stand-in for the game's TombStone: a dead player's grave holding his items (only its type is asked for).
 using UnityEngine;
-
-public partial class Fish : MonoBehaviour
-{
-}
 
 public partial class TombStone : MonoBehaviour
 {
