@@ -114,6 +114,7 @@ public partial class BaseAI : MonoBehaviour
     protected bool InRange(Vector3 point, float range) => (point - transform.position).sqrMagnitude <= range * range;
 
     /// <summary>The nearest living enemy within view range, or null.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     protected Character FindEnemy()
     {
         Character self = GetCharacter(), best = null;

@@ -24,7 +24,7 @@ public partial class MonsterAI : BaseAI
         Character self = GetCharacter();
         if (self == null || self.IsDead()) return false;
         if (m_attackTimer > 0f) m_attackTimer -= dt;
-        if (m_targetCreature == null) m_targetCreature = FindEnemy();
+        UpdateTarget(self as Humanoid, dt, out _, out _);
         if (m_targetCreature == null && m_targetStatic == null && m_attackPlayerObjects && !self.IsTamed()) m_targetStatic = FindStaticTarget();
         if (m_targetCreature != null)
         {

@@ -28,7 +28,8 @@ static class ControlProtocol
     internal static readonly IReadOnlyList<string> ModuleNames = Array.AsReadOnly(new[]
     {
         "InfiniteTorches", "WeatherGuard", "AFKNightWatch", "AFKRaidWatch", "SharedMap", "DoorKeeper",
-        "ForestRenewal", "SeaSalvage", "TameTravel", "HeimMender", "StationSupply"
+        "ForestRenewal", "SeaSalvage", "TameTravel", "HeimMender", "StationSupply", "HeimDefender",
+        "TameControls"
     });
 
     internal static ZPackage WriteHello(string version) => Write(writer =>

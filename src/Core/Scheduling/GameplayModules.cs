@@ -24,6 +24,8 @@ namespace HeimKit.Core.Scheduling
             host.Register(()=>new Features.TameTravel.TameTravel(config,logger,players),"TameTravel",true);
             host.Register(()=>new Features.HeimMender.HeimMender(config,logger,players),"HeimMender",true);
             host.Register(()=>new Features.StationSupply.StationSupply(config,logger,players),"StationSupply",true);
+            host.Register(()=>new Features.HeimDefender.HeimDefender(config,logger,players),"HeimDefender",true);
+            host.Register(()=>new Features.TameControls.TameControls(config,logger,players),"TameControls",true);
         }
     }
 }

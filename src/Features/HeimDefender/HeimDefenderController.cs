@@ -134,7 +134,7 @@ internal sealed class HeimDefenderController : IDisposable
             _applied = _restored = 0;
         }
         // _examined covers only this slice, because it is zeroed above.
-        PerformanceStages.Record("HeimDefender", "reconcile", ServerPerformance.Milliseconds(Stopwatch.GetTimestamp() - started), _examined, ready: -1);
+        PerformanceStages.Record("HeimDefender", "reconcile", ServerPerformance.Milliseconds(Stopwatch.GetTimestamp() - started), _examined);
     }
 
     private IEnumerable<bool> Scan()
@@ -142,7 +142,7 @@ internal sealed class HeimDefenderController : IDisposable
         // The first phase yields once per step reported by CollectIds, so collection itself is
         // spread across ticks.
         List<ZDOID> ids = new(); foreach (var owner in _owners.Values)
-            foreach (bool more in WorldObjectProvider.Current.CollectIds(_index, owner.Item1, owner.Item2, owner.Item3, ids, limit: 131072))
+            foreach (bool more in WorldObjectProvider.Current.CollectIds(_index, owner.Item1, owner.Item2, owner.Item3, ids, resultLimit: 131072))
             { _examined++; yield return more; }
         // The same id can be collected around several owners; seen ensures each ballista is
         // considered once per pass.

@@ -326,7 +326,7 @@ internal sealed class TameControlsClient : IDisposable
         // A standalone follower leaves the group, and the order clears when the last one leaves; a
         // host-assigned order is reported back instead.
         if (_ownedGroup.Remove(order.Animal)) { if (_ownedGroup.Count == 0) _active = 0; return; }
-        Send(new TameControlsWire(TameMessage.Ended, order.Number, order.Actor, order.Animal));
+        Send(new TameControlsWire(TameMessage.OwnerSkipped, order.Number, order.Actor, order.Animal));
     }
 
     private void HostPresent(ZRpc rpc, ZPackage payload)
@@ -360,7 +360,7 @@ internal sealed class TameControlsClient : IDisposable
         { _defensePlayers.Clear(); _requestedSnapshot = true; return; }
         if (message.Kind == TameMessage.DefensePreference && _identified && !message.Actor.IsNone())
         { if (message.Value == 1) _defensePlayers.Add(message.Actor); else _defensePlayers.Remove(message.Actor); return; }
-        if (message.Kind == TameMessage.PetConfirmed && message.Actor == _character)
+        if (message.Kind == TameMessage.PetRequest && message.Actor == _character)
         { Tameable? pet = ZNetScene.instance?.FindInstance(message.Animal)?.GetComponent<Tameable>();
             string name = pet != null ? pet.GetHoverName() : "Animal";
             Player.m_localPlayer?.Message(MessageHud.MessageType.Center, name + (message.Value == 1 ? " $hud_tamefollow" : " $hud_tamestay"));

@@ -75,7 +75,7 @@ internal sealed class TameControlsController : IDisposable
             player => _defensePlayers.Contains(player.GetZDOID()), TraceCombat);
         // Pet replies carry value 1 when the animal now follows and 0 otherwise.
         _pets = new TamePetCommands(Actor, Feedback,
-            (peer, actor, animal, following) => Reply(peer, new(TameMessage.Pet, 0,
+            (peer, actor, animal, following) => Reply(peer, new(TameMessage.PetRequest, 0,
                 actor, animal, default, following ? 1 : 0, 0)));
         Current = this;
     }
@@ -103,12 +103,14 @@ internal sealed class TameControlsController : IDisposable
             {
                 _clients.Add(peer.m_rpc, new() { Peer = peer });
                 peer.m_rpc.Register<ZPackage>("HeimKit_TameControls_Request1", Receive);
+                peer.m_rpc.Register<ZPackage>("HeimKit_GameplayProbe1", (rpc, _) => rpc.Invoke("HeimKit_GameplayHost1", new ZPackage()));
             }
         // Drops connections whose RPC no longer resolves to a ready peer. ToArray lets the
         // dictionary be modified inside the loop.
         foreach (var rpc in _clients.Keys.Where(r => PlayerPeerLookup.Ready(_players.Presence.Peers, r) == null).ToArray())
         {
             rpc.Unregister("HeimKit_TameControls_Request1");
+            rpc.Unregister("HeimKit_GameplayProbe1");
             _ = _clients.Remove(rpc);
         }
         RefreshDefensePlayers(now);
@@ -269,11 +271,11 @@ internal sealed class TameControlsController : IDisposable
             }
             // Everything past Hello needs a prior Hello and client support.
             if (!c.Capable || !_settings.ClientSupport.Value) return;
-            if (m.Kind is TameMessage.Accepted or TameMessage.Ended)
+            if (m.Kind is TameMessage.OwnerAccepted or TameMessage.OwnerSkipped)
             {
                 // The owner comes from the connection's peer, not the message, so a client can
                 // only answer for participants recorded under its own session.
-                OwnerResult(m.Actor, m.Number, m.Animal, c.Peer.m_uid, m.Kind == TameMessage.Accepted);
+                OwnerResult(m.Actor, m.Number, m.Animal, c.Peer.m_uid, m.Kind == TameMessage.OwnerAccepted);
                 return;
             }
             Request(c.Peer, m, ref c.Latest);
@@ -316,12 +318,12 @@ internal sealed class TameControlsController : IDisposable
         latest = m.Number;
         if (!TameOrders.TryStart(actor.m_uid, UnityEngine.Time.unscaledTime))
         {
-            if (m.Kind == TameMessage.Attack) Reply(peer, new(TameMessage.Result, m.Number, default, default,
+            if (m.Kind == TameMessage.Designate) Reply(peer, new(TameMessage.Result, m.Number, default, default,
                 default, 0, 0));
             return;
         }
-        if (m.Kind == TameMessage.Pet && _settings.Pet.Value) Pet(peer, actor, m.Animal);
-        if (m.Kind == TameMessage.Attack) Start(peer, actor, m);
+        if (m.Kind == TameMessage.PetRequest && _settings.Pet.Value) Pet(peer, actor, m.Animal);
+        if (m.Kind == TameMessage.Designate) Start(peer, actor, m);
     }
 
     /// <summary>
@@ -512,6 +514,7 @@ internal sealed class TameControlsController : IDisposable
         {
             if (c.Capable) Reply(c.Peer, new(TameMessage.Policy, 0, default, default, default, 0, 0));
             c.Peer.m_rpc.Unregister("HeimKit_TameControls_Request1");
+            c.Peer.m_rpc.Unregister("HeimKit_GameplayProbe1");
         }
         _clients.Clear();
         _pets.Dispose();

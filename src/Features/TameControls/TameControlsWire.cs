@@ -25,7 +25,7 @@ namespace HeimKit.Features.TameControls
         /// now and at most 10 ahead. With now=100, expiry 105 passes, while 99 and 111 fail.
         /// </summary>
         internal bool CanStart(ZDOID actor,int latest,double now)=>
-            Kind==TameMessage.Pet || Kind==TameMessage.Attack?Actor==actor && Number>latest && Expires>=now && Expires-now<=10:false;
+            Kind==TameMessage.PetRequest || Kind==TameMessage.Designate?Actor==actor && Number>latest && Expires>=now && Expires-now<=10:false;
         internal ZPackage Pack(){ZPackage p=new();p.Write((int)Kind);p.Write(Number);p.Write(Actor);p.Write(Animal);
             p.Write(Target);p.Write(Value);p.Write(Expires);return p;}
         internal static bool Read(ZPackage p,out TameControlsWire message)
