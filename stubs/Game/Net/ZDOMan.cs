@@ -376,6 +376,8 @@ public partial class ZDOMan
             Vector3 position = pkg.ReadVector3();
             ZPackage data = pkg.ReadPackage();
             peer.m_zdos[id] = new ZDOPeer.PeerZDOInfo(dataRevision, ownerRevision, time);
+            // A client takes what the server sends: a record sent after its copy was destroyed here is alive again.
+            if (!m_isServer) m_deadZDOs.Remove(id);
             if (m_deadZDOs.ContainsKey(id))
             {
                 // The sender still has a record that is gone: tell everybody again.

@@ -1,0 +1,81 @@
+using HeimKit.Features.HeimDefender;
+using UnityEngine;
+
+namespace HeimKit.Tests;
+
+public class HeimDefenderTests
+{
+    static readonly int TargetPlayers = "Turret.m_targetPlayers".GetStableHashCode();
+    static readonly int TargetTamed = "Turret.m_targetTamed".GetStableHashCode();
+    static readonly int Backup = "heimkit.ballista.original".GetStableHashCode();
+
+    static void Start(TestWorld world) => world.StartCore((host, config, log, players) =>
+        host.Register(() => new HeimDefender(config, log, players), "HeimDefender", true));
+
+    static void Set(TestWorld world, string key, object value) => world.Config["HeimDefender", key].BoxedValue = value;
+
+    /// <summary>Bolt prefabs and the player-built ballista that takes them (20 bolts, 1 s between shots).</summary>
+    static void Prefabs()
+    {
+        var bolts = new List<Turret.AmmoType>();
+        foreach (var name in new[] { "TurretBoltWood", "TurretBolt", "TurretBoltFlametal", "TurretBoltBloodgold" })
+        {
+            var bolt = ZNetScene.CreatePrefab(name, typeof(ItemDrop));
+            ZNetScene.instance.AddPrefab(bolt);
+            bolts.Add(new Turret.AmmoType { m_ammo = bolt.GetComponent<ItemDrop>() });
+        }
+        var prefab = ZNetScene.CreatePrefab("piece_turret", typeof(Piece), typeof(Turret));
+        var turret = prefab.GetComponent<Turret>();
+        turret.m_allowedAmmo = bolts; turret.m_maxAmmo = 20; turret.m_attackCooldown = 1f;
+        ZNetScene.instance.AddPrefab(prefab);
+    }
+
+    static ZDO Ballista(Vector3 position, long creator = 42L)
+    {
+        var zdo = ZDOMan.instance.CreateNewZDO(position, "piece_turret".GetStableHashCode());
+        zdo.Persistent = true;
+        zdo.Set(ZDOVars.s_creator, creator);
+        return zdo;
+    }
+
+    /// <summary>A player joined as the game client does it: he answers the server's pings.</summary>
+    static LoopbackClient Join(TestWorld world, string name, Vector3 position)
+    {
+        var client = world.Join(name, position);
+        client.RoutedRpc.Register<float>("RPC_Ping", (sender, time) => client.InvokeRoutedRPC(sender, "RPC_Pong", time));
+        return client;
+    }
+
+    static bool Spared(ZDO ballista) =>
+        ballista.GetBool(TargetPlayers, out var players) && !players && ballista.GetBool(TargetTamed, out var tamed) && !tamed;
+
+    [Fact]
+    public void BallistaSparesPlayersAndTamesIsRefilledAndRestoredWhenSwitchedOff()
+    {
+        using var world = new TestWorld();
+        Prefabs();
+        Start(world);
+        Set(world, "FreeWoodBolts", true); Set(world, "BoltType", 1); Set(world, "BoltsPerReload", 10);
+        var client = Join(world, "Astrid", new Vector3(10, 0, 10));
+        var ballista = Ballista(new Vector3(14, 0, 10));
+
+        Assert.True(world.RunUntil(() => Spared(ballista) && ballista.GetInt(ZDOVars.s_ammo) == 10));
+        Assert.Equal("TurretBolt", ballista.GetString(ZDOVars.s_ammoType));
+        var turret = ZNetScene.instance.FindInstance(ballista).GetComponent<Turret>();
+        Assert.False(turret.m_targetPlayers || turret.m_targetTamed);
+        float filled = Time.unscaledTime;
+
+        // The owner fires 7 bolts; the magazine is topped up to 10 again only after the cooldown (9 x 1 s).
+        Assert.True(world.RunUntil(() => client.GetZDO(ballista.m_uid)?.IsOwner() == true));
+        client.GetZDO(ballista.m_uid).Set(ZDOVars.s_ammo, 3);
+        Assert.True(world.RunUntil(() => ballista.GetInt(ZDOVars.s_ammo) == 3));
+        Assert.True(world.RunUntil(() => ballista.GetInt(ZDOVars.s_ammo) == 10));
+        Assert.True(Time.unscaledTime - filled >= 9f, $"refilled after {Time.unscaledTime - filled} s");
+
+        // Switched off in the panel: the ballista gets its own targeting back.
+        Assert.True(world.Host.Reapply("HeimDefender", () => Set(world, "Enabled", false)));
+        Assert.True(world.RunUntil(() => !ballista.GetBool(TargetPlayers, out _) && !ballista.GetInt(Backup, out _)));
+        Assert.False(ballista.GetBool(TargetTamed, out _));
+        Assert.True(world.RunUntil(() => world.Logged("restored 1 to native settings")));
+    }
+}
