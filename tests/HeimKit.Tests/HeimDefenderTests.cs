@@ -7,6 +7,7 @@ public class HeimDefenderTests
 {
     static readonly int TargetPlayers = "Turret.m_targetPlayers".GetStableHashCode();
     static readonly int TargetTamed = "Turret.m_targetTamed".GetStableHashCode();
+    static readonly int TamedConfig = "Turret.m_targetTamedConfig".GetStableHashCode();
     static readonly int Backup = "heimkit.ballista.original".GetStableHashCode();
 
     static void Start(TestWorld world) => world.StartCore((host, config, log, players) =>
@@ -77,5 +78,51 @@ public class HeimDefenderTests
         Assert.True(world.RunUntil(() => !ballista.GetBool(TargetPlayers, out _) && !ballista.GetInt(Backup, out _)));
         Assert.False(ballista.GetBool(TargetTamed, out _));
         Assert.True(world.RunUntil(() => world.Logged("restored 1 to native settings")));
+    }
+
+    [Fact]
+    public void WorldOnceManagedIsRestoredAfterRestartWithTheModuleOff()
+    {
+        using var world = new TestWorld();
+        Prefabs();
+        Start(world);
+        Join(world, "Astrid", new Vector3(10, 0, 10));
+        var ballista = Ballista(new Vector3(14, 0, 10));
+        Assert.True(world.RunUntil(() => Spared(ballista)));
+        string marker = Path.Combine(Path.GetDirectoryName(world.ConfigPath)!, "HeimDefender", $"world-{ZNet.instance.GetWorldUID()}.managed");
+        Assert.True(File.Exists(marker));
+
+        // Switched off in the file, then the plugin starts again on the same world.
+        Set(world, "Enabled", false);
+        world.Host.Dispose(); world.World.Dispose(); world.Players.Dispose();
+        Start(world);
+        Assert.True(world.RunUntil(() => !ballista.GetBool(TargetPlayers, out _) && !ballista.GetInt(Backup, out _)));
+    }
+
+    [Fact]
+    public void RestoresEachOriginalFieldAndLeavesOtherBallistasAndBoltsAlone()
+    {
+        using var world = new TestWorld();
+        Prefabs();
+        Start(world);
+        Set(world, "FreeWoodBolts", true); Set(world, "BoltType", 1);
+        Join(world, "Astrid", new Vector3(10, 0, 10));
+        var own = Ballista(new Vector3(14, 0, 10));
+        own.Set(TargetPlayers, true); own.Set(TargetTamed, false);
+        var unbuilt = Ballista(new Vector3(10, 0, 14), creator: 0);
+        var loaded = Ballista(new Vector3(6, 0, 10));
+        loaded.Set(ZDOVars.s_ammo, 5); loaded.Set(ZDOVars.s_ammoType, "TurretBoltWood");
+
+        Assert.True(world.RunUntil(() => Spared(own) && Spared(loaded)));
+        Assert.False(unbuilt.GetBool(TargetPlayers, out _) || unbuilt.GetInt(ZDOVars.s_ammo) != 0);
+        // A magazine holding other bolts is not topped up with the chosen ones.
+        // (It may have fired at the player before it was spared.)
+        Assert.True(loaded.GetInt(ZDOVars.s_ammo) <= 5 && loaded.GetString(ZDOVars.s_ammoType) == "TurretBoltWood");
+
+        Assert.True(world.Host.Reapply("HeimDefender", () => Set(world, "Enabled", false)));
+        Assert.True(world.RunUntil(() => !own.GetInt(Backup, out _)));
+        Assert.True(own.GetBool(TargetPlayers, out var players) && players);
+        Assert.True(own.GetBool(TargetTamed, out var tamed) && !tamed);
+        Assert.False(own.GetBool(TamedConfig, out _));
     }
 }
