@@ -1,0 +1,115 @@
+using HeimKit.Features.TameControls;
+using UnityEngine;
+
+namespace HeimKit.Tests;
+
+public class TameControlsTests
+{
+    static void Start(TestWorld world) => world.StartCore((host, config, log, players) =>
+        host.Register(() => new TameControls(config, log, players), "TameControls", true));
+
+    static void Set(TestWorld world, string key, object value) => world.Config["TameControls", key].BoxedValue = value;
+
+    /// <summary>A tame that is petted (Boar), one that fights (Wolf) and a wild foe.</summary>
+    static void Prefabs()
+    {
+        foreach (var name in new[] { "Boar", "Wolf" })
+            ZNetScene.instance.AddPrefab(ZNetScene.CreatePrefab(name, typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)));
+        var foe = ZNetScene.CreatePrefab("Greydwarf", typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI));
+        foe.GetComponent<Humanoid>().m_health = 1000f;
+        ZNetScene.instance.AddPrefab(foe);
+    }
+
+    static ZDO Creature(string prefab, Vector3 position, bool tamed = true, string follow = "")
+    {
+        var zdo = ZDOMan.instance.CreateNewZDO(position, prefab.GetStableHashCode());
+        zdo.Persistent = true;
+        zdo.Set(ZDOVars.s_tamed, tamed);
+        if (follow.Length > 0) zdo.Set(ZDOVars.s_follow, follow);
+        return zdo;
+    }
+
+    /// <summary>The game client's side as the tests need it: tame messages both ways, the host probe, and the owner's handling of the game's Command.</summary>
+    sealed class Peer
+    {
+        public readonly LoopbackClient Client;
+        public readonly List<TameControlsWire> Replies = [];
+        public int HostAnswers;
+
+        public Peer(TestWorld world, string name, Vector3 position)
+        {
+            Client = world.Join(name, position);
+            Client.Rpc.Register<ZPackage>(TameControlsWire.ToClient, (_, p) => { if (TameControlsWire.Read(p, out var m)) Replies.Add(m); });
+            Client.Rpc.Register<ZPackage>("HeimKit_GameplayHost1", (_, p) => { if (p.Size() == 0) HostAnswers++; });
+            // The owner's copy of a tame follows the commanding player, or stops following him.
+            Client.RoutedRpc.m_objectRpcHandler = data =>
+            {
+                if (data.m_methodHash != "Command".GetStableHashCode()) return;
+                var animal = Client.GetZDO(data.m_targetZDO);
+                string player = Client.GetZDO(new ZPackage(data.m_parameters.GetArray()).ReadZDOID())?.GetString(ZDOVars.s_playerName) ?? "";
+                if (animal != null && animal.IsOwner() && player.Length > 0)
+                    animal.Set(ZDOVars.s_follow, animal.GetString(ZDOVars.s_follow) == player ? "" : player);
+            };
+        }
+
+        public void Send(TameMessage kind, int number = 0, ZDOID animal = default, ZDOID target = default, int value = 0) =>
+            Client.Rpc.Invoke(TameControlsWire.ToHost, new TameControlsWire(kind, number, Client.CharacterID, animal, target, value,
+                ZNet.instance.GetTimeSeconds() + 5).Pack());
+
+        public void Probe() => Client.Rpc.Invoke("HeimKit_GameplayProbe1", new ZPackage());
+
+        public bool Got(TameMessage kind, Func<TameControlsWire, bool>? match = null) => Replies.Exists(m => m.Kind == kind && (match == null || match(m)));
+
+        /// <summary>Says hello and waits for the host's policy.</summary>
+        public void Hello(TestWorld world)
+        {
+            Assert.True(world.RunUntil(() => { if (!Got(TameMessage.Policy)) Send(TameMessage.Hello, 1, value: 1); world.Run(1); return Got(TameMessage.Policy); }));
+        }
+    }
+
+    [Fact]
+    public void HelloIsAnsweredWithPolicyAndDefenseAndSwitchedOffRefusesRequests()
+    {
+        using var world = new TestWorld();
+        Prefabs();
+        Start(world);
+        var peer = new Peer(world, "Astrid", new Vector3(10, 0, 10));
+        var boar = Creature("Boar", new Vector3(12, 0, 10));
+        Assert.True(world.RunUntil(() => { peer.Probe(); world.Run(0.5f); return peer.HostAnswers > 0; }));
+        peer.Hello(world);
+        Assert.True(peer.Got(TameMessage.Policy, m => m.Value == 3));
+        Assert.True(peer.Got(TameMessage.DefensePreference, m => m.Actor.IsNone() && m.Value == 0));
+        // His hello asked for directed-attack defense: every capable client hears of it.
+        Assert.True(world.RunUntil(() => peer.Got(TameMessage.DefensePreference, m => m.Actor == peer.Client.CharacterID && m.Value == 1)));
+
+        Assert.True(world.Host.Reapply("TameControls", () => Set(world, "Enabled", false)));
+        Assert.True(world.RunUntil(() => peer.Got(TameMessage.Policy, m => m.Value == 0)));
+        Assert.True(world.RunUntil(() => peer.Client.GetZDO(boar.m_uid)?.IsOwner() == true));
+        peer.Replies.Clear(); int answers = peer.HostAnswers;
+        peer.Send(TameMessage.Hello, 1, value: 1); peer.Send(TameMessage.PetRequest, 1, boar.m_uid); peer.Probe();
+        world.Run(6);
+        Assert.Empty(peer.Replies);
+        Assert.Equal((answers, ""), (peer.HostAnswers, boar.GetString(ZDOVars.s_follow)));
+    }
+
+    [Fact]
+    public void PetRequestTogglesFollowAndIsConfirmed()
+    {
+        using var world = new TestWorld();
+        Prefabs();
+        Start(world);
+        var peer = new Peer(world, "Astrid", new Vector3(10, 0, 10));
+        var boar = Creature("Boar", new Vector3(12, 0, 10));
+        Assert.True(world.RunUntil(() => peer.Client.GetZDO(boar.m_uid)?.IsOwner() == true));
+        peer.Hello(world);
+
+        peer.Send(TameMessage.PetRequest, 1, boar.m_uid);
+        Assert.True(world.RunUntil(() => peer.Got(TameMessage.PetRequest, m => m.Animal == boar.m_uid && m.Value == 1)));
+        Assert.Equal("Astrid", boar.GetString(ZDOVars.s_follow));
+
+        world.Run(1);
+        peer.Send(TameMessage.PetRequest, 2, boar.m_uid);
+        Assert.True(world.RunUntil(() => peer.Got(TameMessage.PetRequest, m => m.Animal == boar.m_uid && m.Value == 0)));
+        Assert.Equal("", boar.GetString(ZDOVars.s_follow));
+    }
+}
