@@ -5,8 +5,12 @@ namespace HeimKit.Tests;
 
 public class TameControlsTests
 {
-    static void Start(TestWorld world) => world.StartCore((host, config, log, players) =>
-        host.Register(() => new TameControls(config, log, players), "TameControls", true));
+    /// <summary>Joins the module as GameplayModules does; one frame makes the ground.</summary>
+    static void Start(TestWorld world)
+    {
+        world.StartCore((host, config, log, players) => host.Register(() => new TameControls(config, log, players), "TameControls", true));
+        world.Frame();
+    }
 
     static void Set(TestWorld world, string key, object value) => world.Config["TameControls", key].BoxedValue = value;
 
@@ -19,6 +23,9 @@ public class TameControlsTests
         foe.GetComponent<Humanoid>().m_health = 1000f;
         ZNetScene.instance.AddPrefab(foe);
     }
+
+    /// <summary>A point on the ground.</summary>
+    static Vector3 Ground(float x, float z) => new(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0, z)), z);
 
     static ZDO Creature(string prefab, Vector3 position, bool tamed = true, string follow = "")
     {
@@ -73,8 +80,8 @@ public class TameControlsTests
         using var world = new TestWorld();
         Prefabs();
         Start(world);
-        var peer = new Peer(world, "Astrid", new Vector3(10, 0, 10));
-        var boar = Creature("Boar", new Vector3(12, 0, 10));
+        var peer = new Peer(world, "Astrid", Ground(10, 10));
+        var boar = Creature("Boar", Ground(12, 10));
         Assert.True(world.RunUntil(() => { peer.Probe(); world.Run(0.5f); return peer.HostAnswers > 0; }));
         peer.Hello(world);
         Assert.True(peer.Got(TameMessage.Policy, m => m.Value == 3));
@@ -98,8 +105,8 @@ public class TameControlsTests
         using var world = new TestWorld();
         Prefabs();
         Start(world);
-        var peer = new Peer(world, "Astrid", new Vector3(10, 0, 10));
-        var boar = Creature("Boar", new Vector3(12, 0, 10));
+        var peer = new Peer(world, "Astrid", Ground(10, 10));
+        var boar = Creature("Boar", Ground(12, 10));
         Assert.True(world.RunUntil(() => peer.Client.GetZDO(boar.m_uid)?.IsOwner() == true));
         peer.Hello(world);
 
@@ -111,5 +118,39 @@ public class TameControlsTests
         peer.Send(TameMessage.PetRequest, 2, boar.m_uid);
         Assert.True(world.RunUntil(() => peer.Got(TameMessage.PetRequest, m => m.Animal == boar.m_uid && m.Value == 0)));
         Assert.Equal("", boar.GetString(ZDOVars.s_follow));
+    }
+
+    [Fact]
+    public void AttackSendsFollowersAtTheFoeUpToTheGroupLimitAndCancelEndsIt()
+    {
+        using var world = new TestWorld();
+        Prefabs();
+        Start(world);
+        var peer = new Peer(world, "Astrid", Ground(10, 10));
+        // Nine following wolves at 2 to 10 m, a tame that follows somebody else, and a foe.
+        var wolves = Enumerable.Range(1, 9).Select(i => Creature("Wolf", Ground(10 + i, 12), follow: "Astrid")).ToList();
+        var stranger = Creature("Wolf", Ground(10, 8), follow: "Bjorn");
+        var foe = Creature("Greydwarf", Ground(10, 30), tamed: false);
+        Assert.True(world.RunUntil(() => wolves.All(w => w.GetOwner() == peer.Client.UID)));
+        peer.Hello(world);
+
+        peer.Send(TameMessage.Designate, 1, target: foe.m_uid);
+        Assert.True(world.RunUntil(() => peer.Replies.Count(m => m.Kind == TameMessage.Assign) == 8));
+        world.Run(1);
+        var assigned = peer.Replies.Where(m => m.Kind == TameMessage.Assign).ToList();
+        Assert.Equal(8, assigned.Count);
+        Assert.All(assigned, m => Assert.Equal((1, foe.m_uid), (m.Number, m.Target)));
+        // The nearest eight, each once.
+        Assert.Equal(wolves.Take(8).Select(w => w.m_uid).ToHashSet(), assigned.Select(m => m.Animal).ToHashSet());
+
+        foreach (var m in assigned) peer.Send(TameMessage.OwnerAccepted, 1, m.Animal);
+        Assert.True(world.RunUntil(() => peer.Got(TameMessage.Result, m => m.Number == 1 && m.Value == 2)));
+
+        // A second press cancels: the owner is told to recall each wolf, and his recalls end the order.
+        peer.Send(TameMessage.Cancel, 1);
+        Assert.True(world.RunUntil(() => peer.Replies.Count(m => m.Kind == TameMessage.Recall) == 8));
+        foreach (var m in assigned) peer.Send(TameMessage.OwnerSkipped, 1, m.Animal);
+        Assert.True(world.RunUntil(() => peer.Got(TameMessage.Result, m => m.Number == 1 && m.Value == 1)));
+        Assert.Equal("Bjorn", stranger.GetString(ZDOVars.s_follow));
     }
 }
