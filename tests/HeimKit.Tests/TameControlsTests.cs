@@ -59,9 +59,10 @@ public class TameControlsTests
             };
         }
 
-        public void Send(TameMessage kind, int number = 0, ZDOID animal = default, ZDOID target = default, int value = 0) =>
-            Client.Rpc.Invoke(TameControlsWire.ToHost, new TameControlsWire(kind, number, Client.CharacterID, animal, target, value,
-                ZNet.instance.GetTimeSeconds() + 5).Pack());
+        public void Send(TameMessage kind, int number = 0, ZDOID animal = default, ZDOID target = default, int value = 0,
+            ZDOID? actor = null, double expires = 5) =>
+            Client.Rpc.Invoke(TameControlsWire.ToHost, new TameControlsWire(kind, number, actor ?? Client.CharacterID, animal, target, value,
+                ZNet.instance.GetTimeSeconds() + expires).Pack());
 
         public void Probe() => Client.Rpc.Invoke("HeimKit_GameplayProbe1", new ZPackage());
 
@@ -152,5 +153,39 @@ public class TameControlsTests
         foreach (var m in assigned) peer.Send(TameMessage.OwnerSkipped, 1, m.Animal);
         Assert.True(world.RunUntil(() => peer.Got(TameMessage.Result, m => m.Number == 1 && m.Value == 1)));
         Assert.Equal("Bjorn", stranger.GetString(ZDOVars.s_follow));
+    }
+
+    [Fact]
+    public void ForeignStaleAndFarFutureRequestsAreIgnoredAndAnotherPlayersTameIsRefused()
+    {
+        using var world = new TestWorld();
+        Prefabs();
+        Start(world);
+        var peer = new Peer(world, "Astrid", Ground(10, 10));
+        var boar = Creature("Boar", Ground(12, 10));
+        var taken = Creature("Boar", Ground(10, 12), follow: "Bjorn");
+        Assert.True(world.RunUntil(() => peer.Client.GetZDO(boar.m_uid)?.IsOwner() == true));
+        peer.Hello(world);
+
+        // Not for his own character, or valid for more than 10 s: ignored.
+        peer.Send(TameMessage.PetRequest, 1, boar.m_uid, actor: taken.m_uid);
+        peer.Send(TameMessage.PetRequest, 2, boar.m_uid, expires: 20);
+        world.Run(6);
+        Assert.False(peer.Got(TameMessage.PetRequest));
+        Assert.Equal("", boar.GetString(ZDOVars.s_follow));
+
+        peer.Send(TameMessage.PetRequest, 3, taken.m_uid);
+        Assert.True(world.RunUntil(() => world.Logged("This animal has another follower assignment.")));
+        Assert.Contains(peer.Client.ReceivedRouted, d => d.m_methodHash == "Message".GetStableHashCode());
+        world.Run(1);
+
+        peer.Send(TameMessage.PetRequest, 4, boar.m_uid);
+        Assert.True(world.RunUntil(() => peer.Got(TameMessage.PetRequest, m => m.Value == 1)));
+        // A request number already used is not taken again.
+        world.Run(1);
+        peer.Send(TameMessage.PetRequest, 4, boar.m_uid);
+        world.Run(6);
+        Assert.Equal(("Astrid", "Bjorn"), (boar.GetString(ZDOVars.s_follow), taken.GetString(ZDOVars.s_follow)));
+        Assert.Single(peer.Replies, m => m.Kind == TameMessage.PetRequest);
     }
 }
