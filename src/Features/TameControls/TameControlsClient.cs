@@ -194,7 +194,7 @@ internal sealed class TameControlsClient : IDisposable
         // Twice a second, each standalone follower's order is refreshed and combat ticks. A hosted
         // order still unconfirmed 8 seconds after it was sent or cancelled is dropped: one sent at
         // 100.0 is given up at the first pass at or after 108.0.
-        if (now >= _next) { _next = now + .5f; foreach (ZDOID animal in _ownedGroup) _combat?.Touch(character, _active, animal, recall: false); _combat?.Tick(now);
+        if (now >= _next) { _next = now + .5f; foreach (ZDOID animal in _ownedGroup) _combat?.Touch(character, _active, animal, cancel: false); _combat?.Tick(now);
             if (_active != 0 && _pendingUntil > 0 && now >= _pendingUntil) { Cancel(); _active = 0; _pendingUntil = 0; Notice("Attack order unconfirmed."); } }
         KeyCode key = _settings.AttackKey.Value;
         // The key acts only on a fresh press while the player can take input and the key collides
@@ -315,7 +315,7 @@ internal sealed class TameControlsClient : IDisposable
         if (_cancelSent || _active == 0) return;
         Trace("cancel", _active, ZDOID.None); _cancelSent = true;
         // Iterates a copy of the set, so removals during the recalls cannot disturb the loop.
-        if (Standalone) { foreach (ZDOID animal in _ownedGroup.ToArray()) _combat?.Touch(_character, _active, animal, recall: true); _active = 0; Notice("Attack order cancelled."); return; }
+        if (Standalone) { foreach (ZDOID animal in _ownedGroup.ToArray()) _combat?.Touch(_character, _active, animal, cancel: true); _active = 0; Notice("Attack order cancelled."); return; }
         // A hosted cancel restarts the 8-second wait for the host's result.
         _pendingUntil = Time.unscaledTime + 8f;
         Send(new TameControlsWire(TameMessage.Cancel, _active, _character, ZDOID.None, ZDOID.None));
@@ -392,7 +392,7 @@ internal sealed class TameControlsClient : IDisposable
         // recall only when its order was not found.
         if ((message.Kind == TameMessage.Renew && message.Expires >= ZNet.instance.GetTimeSeconds()) || message.Kind == TameMessage.Recall)
         {
-            bool found = _combat?.Touch(message.Actor, message.Number, message.Animal, recall: message.Kind == TameMessage.Recall) == true;
+            bool found = _combat?.Touch(message.Actor, message.Number, message.Animal, cancel: message.Kind == TameMessage.Recall) == true;
             if (message.Kind == TameMessage.Renew || !found) Send(new TameControlsWire(found ? TameMessage.OwnerAccepted : TameMessage.OwnerSkipped, message.Number, message.Actor, message.Animal));
         }
     }
@@ -433,14 +433,14 @@ internal sealed class TameControlsClient : IDisposable
     /// key.
     /// </summary>
     private void Trace(string action, int request, ZDOID animal)
-    { if (_settings.TraceControls.Value && _budget.Reserve(Time.unscaledTime, "orders", 60, immediate: true))
+    { if (_settings.TraceControls.Value && _budget.Reserve(Time.unscaledTime, "orders", 60, countOmitted: true))
         _writer.Write($"[TameControls.client] {action} request={request} actor={_character} animal={animal}"); }
 
     /// <summary>
     /// Combat stages are throttled under a separate combat key of the same budget.
     /// </summary>
     private void TraceCombat(TameControlsCombat.Order order, string stage)
-    { if (_settings.TraceControls.Value && _budget.Reserve(Time.unscaledTime, "combat", 60, immediate: true))
+    { if (_settings.TraceControls.Value && _budget.Reserve(Time.unscaledTime, "combat", 60, countOmitted: true))
         _writer.Write($"[TameControls.client] {stage} request={order.Number} actor={order.Actor} animal={order.Animal} target={order.Target}"); }
 
     /// <summary>

@@ -22,7 +22,7 @@ public partial class Turret : MonoBehaviour
     public List<AmmoType> m_allowedAmmo = new List<AmmoType>();
     public bool m_targetPlayers = true;
     public bool m_targetTamed = true;
-    /// <summary>Whether the tamed-targeting choice was set by configuration rather than by the piece.</summary>
+    /// <summary>Whether tamed creatures are targeted while the ballista is set to trophy targets (ZDO "targets" above 0).</summary>
     public bool m_targetTamedConfig;
 
     ZNetView m_nview;
@@ -66,7 +66,7 @@ public partial class Turret : MonoBehaviour
     {
         if (other == null || other.IsDead() || (other.transform.position - transform.position).sqrMagnitude > m_viewDistance * m_viewDistance) return false;
         if (other.IsPlayer()) return m_targetPlayers;
-        if (other.IsTamed()) return m_targetTamed;
+        if (other.IsTamed()) return m_nview.GetZDO().GetInt(ZDOVars.s_targets, 0) > 0 ? m_targetTamedConfig : m_targetTamed;
         return other.GetFaction() != Character.Faction.AnimalsVeg && other.GetFaction() != Character.Faction.Players;
     }
 
