@@ -1,12 +1,13 @@
 /*
- * The two calls the controller makes into TameControlsClient, for a build without the client
- * (TameControlsClient.cs joins with the client and then replaces this file). A dedicated server
- * starts no client, so there is no local player to defend and no local reply handler: the same
- * answers the client class gives while no instance of it exists.
+ * Stands in for the two members of TameControlsClient.cs that the controller calls, while that
+ * file is out of the build (src/Client/TameControlsClient.Pending.cs holds the panel's two). A
+ * dedicated server starts no client, so there is no local player to defend and no local reply
+ * handler: the same answers the client class gives while no instance of it exists. Leave this
+ * file out when TameControlsClient.cs joins the build.
  */
 namespace HeimKit.Features.TameControls;
 
-internal static class TameControlsClient
+internal static partial class TameControlsClient
 {
     internal static bool LocalDefense(Player player) => false;
 

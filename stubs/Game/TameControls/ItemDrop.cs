@@ -3,17 +3,17 @@ using System;
 
 public partial class ItemDrop
 {
-    public partial class SharedData
-    {
-        public ItemData.AiTarget m_aiTargetType = ItemData.AiTarget.Enemy;
-        /// <summary>The attack made with the item (none for an item that is not a weapon).</summary>
-        public Attack m_attack;
-        public float m_aiAttackRange = 2f;
-    }
-
     public partial class ItemData
     {
         public enum AiTarget { Enemy, FriendHurt, Friends }
+
+        public partial class SharedData
+        {
+            public AiTarget m_aiTargetType = AiTarget.Enemy;
+            /// <summary>The attack made with the item (none for an item that is not a weapon).</summary>
+            public Attack m_attack;
+            public float m_aiAttackRange = 2f;
+        }
     }
 }
 
