@@ -41,10 +41,6 @@ public partial class Turret : MonoBehaviour
     /// <summary>The bolt prefab name loaded, or "" when empty.</summary>
     public string GetAmmoType() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetString(ZDOVars.s_ammoType, m_defaultAmmo != null ? m_defaultAmmo.name : "") : "";
 
-    public int GetAmmo() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().GetInt(ZDOVars.s_ammo, 0) : 0;
-
-    public Character GetTarget() => m_target;
-
     /// <summary>The owner's step: keeps or picks a target, tells everybody about a change, and shoots a loaded bolt when the cooldown is over.</summary>
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void FixedUpdate()
