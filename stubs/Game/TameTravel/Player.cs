@@ -1,4 +1,4 @@
-// Stand-in for the game's Player (travel part): emotes, the profile id, and messages on the local player's screen.
+// Stand-in for the game's Player (travel part): emotes and the profile id.
 using System.Runtime.CompilerServices;
 using UnityEngine;
 
@@ -16,11 +16,5 @@ public partial class Player
         zdo.Set(ZDOVars.s_emote, emote);
         zdo.Set(ZDOVars.s_emoteID, zdo.GetInt(ZDOVars.s_emoteID, 0) + 1);
         return true;
-    }
-
-    /// <summary>A message on the local player's screen.</summary>
-    public void Message(MessageHud.MessageType type, string msg, int amount = 0)
-    {
-        if (this == m_localPlayer && MessageHud.instance != null) MessageHud.instance.ShowMessage(type, msg, amount);
     }
 }

@@ -5,7 +5,7 @@ using UnityEngine;
 public partial class Tameable
 {
     /// <summary>Players may order the creature to follow or stay.</summary>
-    public bool m_commandable = true;
+    public bool m_commandable;
     /// <summary>A summoned creature leaves when the player it follows is farther than this (0: never).</summary>
     public float m_unsummonDistance;
 
