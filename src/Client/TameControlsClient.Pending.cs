@@ -11,7 +11,7 @@ using UnityEngine;
 
 namespace HeimKit.Features.TameControls;
 
-internal static class TameControlsClient
+internal static partial class TameControlsClient
 {
     /// <summary>
     /// Only letters, F1 to F12 and the top-row digits are accepted as shortcut keys.
