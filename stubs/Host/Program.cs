@@ -12,14 +12,14 @@ for (int i = 1; i + 1 < args.Length; i += 2) options[args[i].TrimStart('-')] = a
 string Option(string name, string fallback) => options.TryGetValue(name, out var value) ? value : fallback;
 if (mode is not ("server" or "client" or "hosted"))
 {
-    Console.Error.WriteLine("usage: HeimHost server|client|hosted [--root DIR] [--world NAME] [--port N] [--name PLAYER] [--account ID] [--version 1.0.32] [--seconds N]");
+    System.Console.Error.WriteLine("usage: HeimHost server|client|hosted [--root DIR] [--world NAME] [--port N] [--name PLAYER] [--account ID] [--version 1.0.32] [--seconds N]");
     return 2;
 }
 
 string root = Path.GetFullPath(Option("root", Path.Combine(Environment.CurrentDirectory, "heimhost-" + mode)));
 int port = int.Parse(Option("port", "2456"));
 float seconds = float.Parse(Option("seconds", "0"), System.Globalization.CultureInfo.InvariantCulture);
-if (!GameVersion.TryParse(Option("version", "1.0.32"), out var version)) { Console.Error.WriteLine("bad --version"); return 2; }
+if (!GameVersion.TryParse(Option("version", "1.0.32"), out var version)) { System.Console.Error.WriteLine("bad --version"); return 2; }
 Version.CurrentVersion = version;
 World.SaveRoot = Path.Combine(root, "worlds");
 // The game's executables name the process, and the plug-in picks its role from that name.
@@ -31,6 +31,7 @@ game.AddComponent<ZNetScene>();
 game.AddComponent<ZoneSystem>();
 game.AddComponent<Game>();
 game.AddComponent<EnvMan>();
+game.AddComponent<Minimap>();
 var plugin = Chainloader.Load<HeimKit.Plugin>(new GameObject("BepInEx_Manager"));
 
 string name = Option("name", "Player");
@@ -40,10 +41,10 @@ switch (mode)
     case "client": ZNet.ConnectClient(port, name, Option("account", "Steam_" + Environment.ProcessId)); break;
     case "hosted": ZNet.StartServer(Option("world", "Hosted"), dedicated: false, port: -1, hostPlayerName: name); break;
 }
-Console.WriteLine($"{mode} started; root {root}" + (mode == "hosted" ? "" : $", port {port}") + ". Ctrl+C stops.");
+System.Console.WriteLine($"{mode} started; root {root}" + (mode == "hosted" ? "" : $", port {port}") + ". Ctrl+C stops.");
 
 var stop = false;
-Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
+System.Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
 var clock = System.Diagnostics.Stopwatch.StartNew();
 const float step = 0.02f;
 while (!stop && !Engine.Stopping && (seconds <= 0 || Time.unscaledTime < seconds))
@@ -57,5 +58,5 @@ while (!stop && !Engine.Stopping && (seconds <= 0 || Time.unscaledTime < seconds
 }
 if (plugin != null) UnityEngine.Object.Destroy(plugin);
 if (ZNet.instance != null) ZNet.instance.Shutdown();
-Console.WriteLine(mode + " stopped.");
+System.Console.WriteLine(mode + " stopped.");
 return 0;
