@@ -39,8 +39,32 @@ sealed class TestWorld : IDisposable
         Engine.Reset();
         Paths.Initialize(Path.Combine(Root, "BepInEx"), "valheim_server");
         global::World.SaveRoot = Path.Combine(Root, "worlds");
-        Log.LogEvent += (_, e) => Lines.Add(e.Level + " " + e.Data);
+        _listener = new Recorder(Lines);
+        BepInEx.Logging.Logger.Listeners.Add(_listener);
         if (start) StartServer(worldName);
+    }
+
+    readonly Recorder _listener;
+
+    /// <summary>Keeps every log line of every source (the plug-in's own logger included).</summary>
+    sealed class Recorder(List<string> lines) : ILogListener
+    {
+        public void LogEvent(object sender, LogEventArgs e) { lock (lines) lines.Add(e.Level + " " + e.Data); }
+        public void Dispose() { }
+    }
+
+    public HeimKit.Plugin? Plugin;
+
+    /// <summary>
+    /// Starts the plug-in as the loader does (Awake), before the world loads as in the game; start
+    /// the server afterwards. Frames then run its Update.
+    /// </summary>
+    public HeimKit.Plugin StartPlugin(bool client = false)
+    {
+        Paths.Initialize(Path.Combine(Root, "BepInEx"), client ? "valheim" : "valheim_server");
+        GameVersionParse(GameVersion);
+        Plugin = BepInEx.Bootstrap.Chainloader.Load<HeimKit.Plugin>(new GameObject("BepInEx_Manager"))!;
+        return Plugin;
     }
 
     public string ConfigPath => Path.Combine(Paths.ConfigPath, "heimkit.cfg");
@@ -151,10 +175,12 @@ sealed class TestWorld : IDisposable
         client.GetZDO(client.CharacterID).SetPosition(position);
     }
 
-    public bool Logged(string text) => Lines.Any(l => l.Contains(text));
+    public bool Logged(string text) { lock (Lines) return Lines.Any(l => l.Contains(text)); }
 
     public void Dispose()
     {
+        if (Plugin != null) UnityEngine.Object.Destroy(Plugin);
+        BepInEx.Logging.Logger.Listeners.Remove(_listener);
         Host?.Dispose();
         World?.Dispose();
         Players?.Dispose();
