@@ -15,6 +15,7 @@ internal sealed class ClientHost : IDisposable
     private readonly ControlPanel _panel;
     private readonly ClientTameTravelDiagnostics _travel;
     private readonly ClientInteractionDiagnostics _interactions;
+    private readonly Features.HeimDefender.HeimDefenderClientDiagnostics _defender;
     private readonly ManualLogSource _log;
 
     internal ClientHost(
@@ -28,9 +29,12 @@ internal sealed class ClientHost : IDisposable
         _local = new(configDirectory, version, log);
         _link = new(version, log, _local);
         _modules = new(settings, _link, log);
+        _modules.Register(new ClientModule<Features.SharedMap.SharedMapClient>("SharedMap", false, () => new(settings, _link, log), (module, now) => module.Tick(now)));
+        _modules.Register(new ClientModule<Features.TameControls.TameControlsClient>("TameControls", false, () => new(settings, _link, log), (module, now) => module.Tick(now)));
         _panel = new(owner, settings, _link, version, log);
         _travel = new(settings.TraceTameTravel, log);
         _interactions = new(settings.TraceObjectInteractions, log);
+        _defender = new(settings.TraceHeimDefender, log);
     }
 
     /// <summary>Advances independent local, packet, module, and UI work.</summary>
@@ -52,6 +56,6 @@ internal sealed class ClientHost : IDisposable
     /// <summary>Disposes each client component independently.</summary>
     public void Dispose() =>
         ModuleCleanup.Run(_log, "HeimKit", _travel.Dispose,
-            _interactions.Dispose, _panel.Dispose, _modules.Dispose, _link.Dispose,
+            _interactions.Dispose, _defender.Dispose, _panel.Dispose, _modules.Dispose, _link.Dispose,
             _local.Dispose);
 }

@@ -83,10 +83,12 @@ public partial class Tameable : MonoBehaviour
         if (GetMonsterAI() != null) GetMonsterAI().SetTargetCreature(null);
     }
 
-    /// <summary>A player uses the creature: a tame one is commanded to follow him, or to stop following.</summary>
+    /// <summary>A player uses the creature: a commandable tame is commanded to follow him, or to stop following; another tame is petted.</summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public bool Interact(Humanoid user, bool hold, bool alt)
     {
         if (hold || alt || m_nview == null || !m_nview.IsValid() || !IsTamed() || user == null) return false;
+        if (!m_commandable) { m_lastPetTime = Time.time; return true; }
         m_nview.InvokeRPC("Command", user.GetZDOID(), true);
         return true;
     }

@@ -1,8 +1,12 @@
+using System.Reflection;
 using BepInEx;
 using BepInEx.Logging;
 using HeimKit.Client;
 using HeimKit.Core.Control;
 using HeimKit.Core.Control.Models;
+using HeimKit.Features.SharedMap;
+using HeimKit.Features.SharedMap.Models;
+using HeimKit.Features.TameControls;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -20,6 +24,7 @@ public class ClientTests
     {
         public readonly string Root = Directory.CreateTempSubdirectory("heimkit-client").FullName;
         public readonly ManualLogSource Log = new("HeimKit");
+        public readonly List<string> Lines = [];
         public readonly LoopbackServer Server;
         public readonly GameObject Owner = new("HeimKit");
         public readonly ClientHost? Host;
@@ -35,6 +40,7 @@ public class ClientTests
         {
             Engine.Reset();
             Input.ResetInputAxes();
+            Log.LogEvent += (_, e) => Lines.Add(e.Level + " " + e.Data);
             Paths.Initialize(Path.Combine(Root, "BepInEx"), "valheim");
             global::World.SaveRoot = Path.Combine(Root, "worlds");
             GameVersion.TryParse("1.0.32", out var version);
@@ -53,6 +59,8 @@ public class ClientTests
             Assert.True(hosted || RunUntil(() => Server.IsReady && ZNet.instance.GetConnectionStatus() == ZNet.ConnectionStatus.Connected));
             if (host) Host = new ClientHost(Owner, Paths.ConfigPath, "0.2.4", Log);
             Player = Game.instance.SpawnPlayer(Vector3.zero);
+            // His profile's id, which the game keeps in his character record.
+            Player.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, 1001L);
         }
 
         /// <summary>Sends the current state to the client as the control server pushes it.</summary>
@@ -378,7 +386,7 @@ public class ClientTests
         var settings = new ClientSettings(Paths.ConfigPath);
         using var link = new ClientLink("0.2.4", world.Log);
         using var modules = new ClientModuleHost(settings, link, world.Log);
-        modules.Register(new ClientModule<Recorder>("SharedMap", true, () => new Recorder(), (module, _) => module.Ticks++));
+        modules.Register(new ClientModule<Recorder>("DoorKeeper", true, () => new Recorder(), (module, _) => module.Ticks++));
         modules.Register(new ClientModule<Recorder>("TameControls", false, () => new Recorder(), (module, _) => module.Ticks++));
         for (int i = 0; i < 400 && link.State != LinkState.ClientOnly; i++) { Engine.Frame(0.1f); world.Server.Update(0.1f); link.Tick(Time.unscaledTime); }
         Assert.Equal(LinkState.ClientOnly, link.State);
@@ -474,5 +482,141 @@ public class ClientTests
         entry.Interact(world.Player, false, false);
         world.Run(1);
         Assert.Equal(length, new FileInfo(travel).Length);
+
+        // HeimDefender's trace: a player-built ballista near the player takes a target.
+        world.Click(world.Button("HeimDefender"));
+        world.Click(world.Switch("Debug logging"));
+        ZNetScene.instance.AddPrefab(ZNetScene.CreatePrefab("piece_turret", typeof(Piece), typeof(Turret)));
+        var ballista = ZDOMan.instance.CreateNewZDO(world.Player.transform.position + new Vector3(5, 0, 5), "piece_turret".GetStableHashCode());
+        ballista.Persistent = true;
+        ballista.Set(ZDOVars.s_creator, 42L);
+        string defender = Path.Combine(Paths.BepInExRootPath, "HeimKit-HeimDefender-client.log");
+        Assert.True(world.RunUntil(() => File.Exists(defender), 5));
+        Assert.Contains($"HeimDefender.target: source=client_owner world={ZNet.instance.GetWorldUID()} ballista={ballista.m_uid}", File.ReadAllText(defender));
+        Assert.Contains($"target={world.Player.GetZDOID()} prefab=Player", File.ReadAllText(defender));
+    }
+
+    static SwitchState On(string module, bool value = true) => Switch(module, "Enabled", module, true, value, value ? SwitchStatus.On : SwitchStatus.Off);
+
+    static List<Minimap.PinData> Pins() => (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Minimap.instance)!;
+
+    [Fact]
+    public void SharedMapClientRunsWhileTheServerReportsItOnAndShowsTheServersMarkersAndAnUnconnectedPortal()
+    {
+        using var world = new ClientWorld();
+        // The zones the map's markers are looked up in.
+        Game.instance.gameObject.AddComponent<ZoneSystem>();
+        long uid = ZNet.instance.GetWorldUID(), profile = world.Player.GetPlayerID();
+        var portal = ZDOMan.instance.CreateNewZDO(new Vector3(20, 0, 0), "portal_wood".GetStableHashCode());
+        portal.Persistent = true;
+        portal.Set(ZDOVars.s_creator, 42L);
+        string Key(long owner, string id) => SharedMapPinState.MarkerKey(owner, id);
+        // The server's markers around the player: a portal it saw connected and a copper deposit.
+        SharedMapPersonalMarker[] markers =
+        [
+            new(Key(long.MinValue, SharedMapPortalIdentity.Create(portal.GetPrefab(), 20, 0, 0)), new MapPin(long.MinValue, "Home", 20, 0, 0, 6, false, "")),
+            new(Key(long.MinValue + 1, "copper"), new MapPin(long.MinValue + 1, "Copper", 30, 0, 10, 3, false, "")),
+        ];
+        int queries = 0;
+        world.Server.Rpc.Register<int>(SharedMapPersonalMarkers.PolicyQuery, (rpc, _) =>
+            rpc.Invoke(SharedMapPersonalMarkers.PolicyReply, new ZPackage([.. BitConverter.GetBytes(uid), .. BitConverter.GetBytes(1), .. BitConverter.GetBytes(1023), .. BitConverter.GetBytes(0)])));
+        world.Server.Rpc.Register<int>(SharedMapPersonalMarkers.Query, (rpc, request) =>
+        {
+            queries++;
+            rpc.Invoke(SharedMapPersonalMarkers.Reply, new ZPackage(SharedMapPersonalMarkers.Encode(uid, profile, request, world.Player.transform.position, 200f, [.. markers])));
+        });
+        Minimap.PinData? Pin(long owner) => Pins().SingleOrDefault(pin => pin.m_ownerID == owner);
+
+        // The server reports no SharedMap module: the client asks for nothing.
+        Assert.True(world.RunUntil(() => world.Hellos > 0));
+        world.Run(5);
+        Assert.Equal(0, queries);
+        Assert.Empty(Pins());
+
+        world.State.Switches = [On("SharedMap")];
+        world.Publish();
+        Assert.True(world.RunUntil(() => Pin(long.MinValue + 1) != null && Pin(long.MinValue)?.m_NamePinData?.PinNameText.text == "Home (Unconnected)"));
+        Assert.Equal("Copper", Pin(long.MinValue + 1)!.m_NamePinData.PinNameText.text);
+        Assert.Equal(Color.white, Pin(long.MinValue)!.m_iconElement.color);
+        Assert.NotEqual(Color.white, Pin(long.MinValue + 1)!.m_iconElement.color);
+
+        // Once the portal is connected again, the label and the colour are the game's own.
+        portal.SetConnection(ZDOExtraData.ConnectionType.Portal, ZDOMan.instance.CreateNewZDO(new Vector3(90, 0, 0), portal.GetPrefab()).m_uid);
+        Assert.True(world.RunUntil(() => Pin(long.MinValue)!.m_NamePinData.PinNameText.text == "Home", 10));
+        world.Frame();
+        Assert.NotEqual(Color.white, Pin(long.MinValue)!.m_iconElement.color);
+
+        // The server turns SharedMap off: the markers leave the map and the queries stop.
+        world.State.Switches = [On("SharedMap", false)];
+        world.Publish();
+        Assert.True(world.RunUntil(() => Pin(long.MinValue + 1) == null && Pin(long.MinValue) == null));
+        int asked = queries;
+        world.Run(5);
+        Assert.Equal(asked, queries);
+        // The personal ledger was kept for this world and character.
+        Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, "SharedMap", $"{uid:X16}-{profile:X16}.personal")));
+        Assert.DoesNotContain(world.Lines, line => line.StartsWith("Warning") || line.StartsWith("Error"));
+    }
+
+    [Fact]
+    public void WithoutHeimKitOnTheServerSharedMapMarksWhatThePlayerFindsHimself()
+    {
+        using var world = new ClientWorld { Answer = false };
+        Game.instance.gameObject.AddComponent<ZoneSystem>();
+        var portal = ZDOMan.instance.CreateNewZDO(new Vector3(20, 0, 0), "portal_wood".GetStableHashCode());
+        portal.Persistent = true;
+        portal.Set(ZDOVars.s_creator, 42L);
+        portal.Set(ZDOVars.s_tag, "Home");
+        Assert.True(world.RunUntil(() => Pins().Any(pin => pin.m_name == "Home (Unconnected)"), 60));
+        Assert.Equal(7, world.Hellos);
+    }
+
+    [Fact]
+    public void TameControlsClientSendsAPetRequestWhenThePlayerPetsHisTameWhileTheServerReportsTameControlsOn()
+    {
+        using var world = new ClientWorld();
+        var requests = new List<TameControlsWire>();
+        world.Server.Rpc.Register<ZPackage>("HeimKit_GameplayProbe1", (rpc, _) => rpc.Invoke("HeimKit_GameplayHost1", new ZPackage()));
+        world.Server.Rpc.Register<ZPackage>(TameControlsWire.ToHost, (rpc, package) =>
+        {
+            if (!TameControlsWire.Read(package, out var message)) return;
+            requests.Add(message);
+            // The host allows pet toggles and directed attacks.
+            if (message.Kind == TameMessage.Hello) rpc.Invoke(TameControlsWire.ToClient, new TameControlsWire(TameMessage.Policy, 450, value: 3).Pack());
+        });
+        var prefab = ZNetScene.CreatePrefab("Boar", typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
+        prefab.GetComponent<Character>().m_name = "Boar";
+        ZNetScene.instance.AddPrefab(prefab);
+        var boar = ZNetScene.SpawnObject(prefab, new Vector3(2, 0, 0), Quaternion.identity);
+        var zdo = boar.GetComponent<ZNetView>().GetZDO();
+        zdo.Persistent = true;
+        zdo.Set(ZDOVars.s_tamed, true);
+        bool Pet() { world.Frame(); return boar.GetComponent<Tameable>().Interact(world.Player, false, false); }
+
+        // The server reports no TameControls module: petting is the game's own.
+        Assert.True(world.RunUntil(() => world.Hellos > 0));
+        world.Run(4);
+        Assert.True(Pet());
+        world.Run(1);
+        Assert.Empty(requests);
+
+        world.State.Switches = [On("TameControls")];
+        world.Publish();
+        Assert.True(world.RunUntil(() => requests.Any(m => m.Kind == TameMessage.Hello)));
+        world.Run(1);
+        Assert.True(Pet());
+        Assert.True(world.RunUntil(() => requests.Any(m => m.Kind == TameMessage.PetRequest), 5));
+        var pet = requests.Single(m => m.Kind == TameMessage.PetRequest);
+        Assert.Equal((world.Player.GetZDOID(), zdo.m_uid), (pet.Actor, pet.Animal));
+
+        // The local pet switch stops the requests although the server allows them.
+        world.Press(KeyCode.F7);
+        world.Click(world.Button("Client Settings"));
+        world.Click(world.Button("TameControls"));
+        world.Click(world.Switch("Pet follow toggle"));
+        world.Press(KeyCode.Escape);
+        Assert.True(Pet());
+        world.Run(2);
+        Assert.Single(requests, m => m.Kind == TameMessage.PetRequest);
     }
 }

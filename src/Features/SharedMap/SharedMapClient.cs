@@ -250,7 +250,7 @@ namespace HeimKit.Features.SharedMap
                 // Queries every 2 seconds, or every 10 while a ClientOnly remote host has been
                 // silent for 15 seconds. The ledger is saved at the same cadence.
                 _next = now + (server != null && _link.State == LinkState.ClientOnly && now - _lastHost > 15f ? 10f : 2f);
-                _ledger.Save();
+                _ledger.Save(false);
                 // No query goes out while dead or inside an interior, though the save above still
                 // runs.
                 if (player.IsDead() || Character.InInterior(player.transform.position)) return;

@@ -13,11 +13,8 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using HarmonyLib;
-using HeimKit.Core.Config;
 using HeimKit.Core.Lifecycle;
 using HeimKit.Core.Native;
-using HeimKit.Core.Sync;
-using HeimKit.Core.Utility;
 using HeimKit.Features.SharedMap.Models;
 using UnityEngine;
 
@@ -367,7 +364,7 @@ internal sealed class SharedMapPersonalLedger : IDisposable
         _file.Poll(closing);
         if (!_dirty || _file.Pending) return;
         var bytes = SharedMapPersonalMarkers.Encode(_world, _profile, 0, default, 0, _known.Values.ToList());
-        if (closing) _file.Write(bytes); else _file.Queue(bytes);
+        if (closing) _file.Write(bytes); else _file.Queue(bytes, 0);
         _dirty = false;
     }
 
