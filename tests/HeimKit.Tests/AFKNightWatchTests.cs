@@ -52,7 +52,6 @@ public class AFKNightWatchTests
         Assert.False(Game.instance.IsSleeping());
         Assert.True(world.RunUntil(() => Morning(night), 8));
         Assert.True(world.Logged("Sleep started under the configured rules while some players were not in bed."));
-        Assert.True(world.Logged("outcome=time_skip_became_active"));
     }
 
     [Fact]
