@@ -40,6 +40,7 @@ public partial class ZNetScene : MonoBehaviour
         player.GetComponent<ZNetView>().m_persistent = false;
         AddPrefab(player);
         AddPrefab(CreatePrefab(TerrainComp.PrefabName, typeof(TerrainComp)));
+        GameContent.Register(this);
     }
 
     void OnDestroy()

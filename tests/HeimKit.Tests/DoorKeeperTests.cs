@@ -9,10 +9,6 @@ public class DoorKeeperTests
     static TestWorld Start()
     {
         var world = new TestWorld();
-        var prefab = ZNetScene.CreatePrefab("wood_door", typeof(Piece), typeof(Door));
-        var box = prefab.AddComponent<BoxCollider>();
-        box.size = new Vector3(2, 2, 0.2f);
-        ZNetScene.instance.AddPrefab(prefab);
         world.StartCore((host, config, log, players) =>
             host.Register(() => new DoorKeeper(config, log, players), "DoorKeeper", true));
         return world;

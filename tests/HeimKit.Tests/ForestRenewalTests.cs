@@ -14,14 +14,9 @@ public class ForestRenewalTests
         var world = new TestWorld();
         Directory.CreateDirectory(Path.GetDirectoryName(world.ConfigPath)!);
         File.WriteAllText(world.ConfigPath, "[ForestRenewal]\nChancePercent = 100\nDelaySeconds = 10\n" + settings);
-        var stump = ZNetScene.CreatePrefab("Beech_Stub", typeof(Destructible));
-        var tree = ZNetScene.CreatePrefab("Beech1", typeof(TreeBase));
-        tree.GetComponent<TreeBase>().m_stubPrefab = stump;
-        var sapling = ZNetScene.CreatePrefab("Beech_Sapling", typeof(Plant));
-        sapling.GetComponent<Plant>().m_grownPrefabs = [tree];
         var wall = ZNetScene.CreatePrefab("wood_wall", typeof(Piece));
         wall.AddComponent<BoxCollider>().size = new Vector3(2, 2, 0.2f);
-        foreach (var prefab in new[] { stump, tree, sapling, wall }) ZNetScene.instance.AddPrefab(prefab);
+        ZNetScene.instance.AddPrefab(wall);
         world.StartCore((host, config, log, players) =>
             host.Register(() => new ForestRenewal(config, log, players), "ForestRenewal", true));
         world.Frame();

@@ -15,22 +15,6 @@ public class HeimDefenderTests
 
     static void Set(TestWorld world, string key, object value) => world.Config["HeimDefender", key].BoxedValue = value;
 
-    /// <summary>Bolt prefabs and the player-built ballista that takes them (20 bolts, 1 s between shots).</summary>
-    static void Prefabs()
-    {
-        var bolts = new List<Turret.AmmoType>();
-        foreach (var name in new[] { "TurretBoltWood", "TurretBolt", "TurretBoltFlametal", "TurretBoltBloodgold" })
-        {
-            var bolt = ZNetScene.CreatePrefab(name, typeof(ItemDrop));
-            ZNetScene.instance.AddPrefab(bolt);
-            bolts.Add(new Turret.AmmoType { m_ammo = bolt.GetComponent<ItemDrop>() });
-        }
-        var prefab = ZNetScene.CreatePrefab("piece_turret", typeof(Piece), typeof(Turret));
-        var turret = prefab.GetComponent<Turret>();
-        turret.m_allowedAmmo = bolts; turret.m_maxAmmo = 20; turret.m_attackCooldown = 1f;
-        ZNetScene.instance.AddPrefab(prefab);
-    }
-
     static ZDO Ballista(Vector3 position, long creator = 42L)
     {
         var zdo = ZDOMan.instance.CreateNewZDO(position, "piece_turret".GetStableHashCode());
@@ -54,7 +38,6 @@ public class HeimDefenderTests
     public void BallistaSparesPlayersAndTamesIsRefilledAndRestoredWhenSwitchedOff()
     {
         using var world = new TestWorld();
-        Prefabs();
         Start(world);
         Set(world, "FreeWoodBolts", true); Set(world, "BoltType", 1); Set(world, "BoltsPerReload", 10);
         var client = Join(world, "Astrid", new Vector3(10, 0, 10));
@@ -84,7 +67,6 @@ public class HeimDefenderTests
     public void WorldOnceManagedIsRestoredAfterRestartWithTheModuleOff()
     {
         using var world = new TestWorld();
-        Prefabs();
         Start(world);
         Join(world, "Astrid", new Vector3(10, 0, 10));
         var ballista = Ballista(new Vector3(14, 0, 10));
@@ -103,7 +85,6 @@ public class HeimDefenderTests
     public void RestoresEachOriginalFieldAndLeavesOtherBallistasAndBoltsAlone()
     {
         using var world = new TestWorld();
-        Prefabs();
         Start(world);
         Set(world, "FreeWoodBolts", true); Set(world, "BoltType", 1);
         Join(world, "Astrid", new Vector3(10, 0, 10));

@@ -11,12 +11,6 @@ public class InfiniteTorchesTests
     static TestWorld Start()
     {
         var world = new TestWorld();
-        foreach (var (name, max) in new[] { ("piece_groundtorch", 6f), ("fire_pit", 10f) })
-        {
-            var prefab = ZNetScene.CreatePrefab(name, typeof(Piece), typeof(Fireplace));
-            prefab.GetComponent<Fireplace>().m_maxFuel = max;
-            ZNetScene.instance.AddPrefab(prefab);
-        }
         world.StartCore((host, config, log, players) =>
             host.Register(() => new InfiniteTorches(config, log, players), "InfiniteTorches", true));
         return world;

@@ -9,10 +9,6 @@ public class SeaSalvageTests
     static TestWorld Start()
     {
         var world = new TestWorld();
-        var crate = ZNetScene.CreatePrefab("CargoCrate", typeof(Container), typeof(Floating));
-        crate.GetComponent<Container>().m_width = 2;
-        crate.GetComponent<Container>().m_height = 2;
-        ZNetScene.instance.AddPrefab(crate);
         foreach (var name in new[] { "Wood", "Stone" })
         {
             var prefab = ZNetScene.CreatePrefab(name, typeof(ItemDrop));

@@ -206,10 +206,6 @@ public class SharedMapTests
 
     static void Places(TestWorld world)
     {
-        var copper = ZNetScene.CreatePrefab("MineRock_Copper", typeof(MineRock));
-        Child(copper, "section", Vector3.zero).AddComponent<BoxCollider>();
-        copper.GetComponent<MineRock>().m_dropItems.m_drops.Add(new DropTable.DropData { m_item = new GameObject("CopperOre") });
-        ZNetScene.instance.AddPrefab(copper);
         Location("Crypt2", root =>
         {
             root.GetComponent<Location>().m_hasInterior = true;

@@ -6,7 +6,6 @@ namespace HeimKit.Tests;
 public class StationSupplyTests
 {
     const long Builder = 4242;
-    static readonly string[] SmelterNames = { "smelter", "charcoal_kiln", "blastfurnace", "windmill", "piece_spinningwheel", "eitrrefinery", "piece_FrostKiln" };
 
     /// <summary>A dedicated server with the station, chest, ward and item prefabs, StationSupply joined and one player near the origin.</summary>
     sealed class Site : IDisposable
@@ -17,44 +16,14 @@ public class StationSupplyTests
         public Site(string config = "", bool privateChest = false)
         {
             new GameObject("_Env").AddComponent<EnvMan>();
-            var ore = Item("CopperOre", 30); var coal = Item("Coal", 50); var copper = Item("Copper", 30);
-            Item("Wood", 50); Item("Resin", 50); Item("HoneyMead", 10, ItemDrop.ItemData.ItemType.Consumable);
+            Item("Wood", 50); Item("Resin", 50);
             Item("TrophyBoar", 20, ItemDrop.ItemData.ItemType.Trophy); Item("AxeBronze", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes);
-            foreach (var name in SmelterNames)
-            {
-                var prefab = Prefab(name, typeof(Piece), typeof(Smelter));
-                var smelter = prefab.GetComponent<Smelter>();
-                smelter.m_addOreSwitch = Switch(prefab, new Vector3(0, 1, 1.5f));
-                smelter.m_addWoodSwitch = Switch(prefab, new Vector3(1.5f, 1, 0));
-                smelter.m_fuelItem = coal.GetComponent<ItemDrop>();
-                smelter.m_conversion.Add(new Smelter.ItemConversion { m_from = ore.GetComponent<ItemDrop>(), m_to = copper.GetComponent<ItemDrop>() });
-            }
-            var shield = Prefab("piece_shieldgenerator", typeof(Piece), typeof(ShieldGenerator)).GetComponent<ShieldGenerator>();
-            shield.m_addFuelSwitch = Switch(shield.gameObject, new Vector3(0, 1, 1.5f));
-            shield.m_fuelItems.Add(Item("Bones", 50).GetComponent<ItemDrop>());
-            var fermenter = Prefab("fermenter", typeof(Piece), typeof(BoxCollider), typeof(Fermenter)).GetComponent<Fermenter>();
-            fermenter.m_addSwitch = Switch(fermenter.gameObject, new Vector3(0, 1, 1.5f));
-            fermenter.m_conversion.Add(new Fermenter.ItemConversion { m_from = Item("MeadBase", 10).GetComponent<ItemDrop>(), m_to = ZNetScene.instance.GetPrefab("HoneyMead").GetComponent<ItemDrop>() });
-            var incinerator = Prefab("incinerator", typeof(Piece), typeof(Container), typeof(Incinerator)).GetComponent<Incinerator>();
-            incinerator.m_container = incinerator.GetComponent<Container>();
-            incinerator.m_container.m_rootObjectOverride = incinerator.GetComponent<ZNetView>();
-            incinerator.m_container.m_width = 5; incinerator.m_container.m_height = 4;
-            incinerator.m_incinerateSwitch = Switch(incinerator.gameObject, new Vector3(0, 1, -1));
-            Prefab("piece_chest_wood", typeof(Piece), typeof(Container)).GetComponent<Container>().m_width = 5;
-            Prefab("piece_chest_blackmetal", typeof(Piece), typeof(Container)).GetComponent<Container>().m_privacy = privateChest ? Container.PrivacySetting.Private : Container.PrivacySetting.Public;
-            Prefab("guard_stone", typeof(Piece), typeof(PrivateArea));
+            ZNetScene.instance.GetPrefab("piece_chest_blackmetal").GetComponent<Container>().m_privacy = privateChest ? Container.PrivacySetting.Private : Container.PrivacySetting.Public;
             if (config.Length != 0) { Directory.CreateDirectory(Path.GetDirectoryName(World.ConfigPath)!); File.WriteAllText(World.ConfigPath, "[StationSupply]\n" + config + "\n"); }
             World.StartCore((host, cfg, log, players) => host.Register(() => new StationSupply(cfg, log, players), "StationSupply", true));
             Client = World.Join("Astrid", new Vector3(3, 0, 3));
             // A game client answers the server's pings.
             Client.RoutedRpc.Register<float>("RPC_Ping", (sender, time) => Client.RoutedRpc.InvokeRoutedRPC(sender, "RPC_Pong", time));
-        }
-
-        static GameObject Prefab(string name, params Type[] components)
-        {
-            var prefab = ZNetScene.CreatePrefab(name, components);
-            ZNetScene.instance.AddPrefab(prefab);
-            return prefab;
         }
 
         static GameObject Item(string name, int stack, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material, Skills.SkillType skill = Skills.SkillType.None)
@@ -64,14 +33,6 @@ public class StationSupplyTests
             shared.m_name = name; shared.m_maxStackSize = stack; shared.m_itemType = type; shared.m_skillType = skill;
             ZNetScene.instance.AddPrefab(prefab);
             return prefab;
-        }
-
-        static Switch Switch(GameObject parent, Vector3 local)
-        {
-            var go = new GameObject("switch");
-            go.transform.SetParent(parent.transform, false);
-            go.transform.localPosition = local;
-            return go.AddComponent<Switch>();
         }
 
         /// <summary>A player-built piece at the position (world-space, no rotation).</summary>

@@ -14,11 +14,9 @@ public class TameControlsTests
 
     static void Set(TestWorld world, string key, object value) => world.Config["TameControls", key].BoxedValue = value;
 
-    /// <summary>A tame that is petted (Boar), one that fights (Wolf) and a wild foe.</summary>
+    /// <summary>A wild foe (the tames, Boar and Wolf, are the game's).</summary>
     static void Prefabs()
     {
-        foreach (var name in new[] { "Boar", "Wolf" })
-            ZNetScene.instance.AddPrefab(ZNetScene.CreatePrefab(name, typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable)));
         var foe = ZNetScene.CreatePrefab("Greydwarf", typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI));
         foe.GetComponent<Humanoid>().m_health = 1000f;
         ZNetScene.instance.AddPrefab(foe);

@@ -20,23 +20,6 @@ public class TameTravelTests
         TameTravel? created = null;
         var world = new TestWorld();
         if (WorldGenerator.instance == null) WorldGenerator.Initialize(0);
-        foreach (var name in Creatures)
-        {
-            var prefab = ZNetScene.CreatePrefab(name, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncTransform), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
-            var capsule = prefab.GetComponent<CapsuleCollider>();
-            capsule.center = Vector3.up; capsule.radius = name == "Lox" ? 1.2f : 0.5f; capsule.height = name == "Lox" ? 3f : 2f;
-            ZNetScene.instance.AddPrefab(prefab);
-        }
-        foreach (var name in new[] { "portal_wood", "portal_stone" })
-        {
-            var prefab = ZNetScene.CreatePrefab(name, typeof(TeleportWorld));
-            var trigger = new GameObject("trigger");
-            trigger.transform.SetParent(prefab.transform, false);
-            trigger.AddComponent<TeleportWorldTrigger>();
-            var box = trigger.AddComponent<BoxCollider>();
-            box.isTrigger = true; box.center = new Vector3(0f, 1.5f, 0f); box.size = new Vector3(2f, 3f, 0.5f);
-            ZNetScene.instance.AddPrefab(prefab);
-        }
         new GameObject("_Pathfinding").AddComponent<Pathfinding>();
         if (settings.Length > 0) File.WriteAllText(world.ConfigPath, "[TameTravel]\n" + settings + "\n");
         world.StartCore((host, config, log, players) => host.Register(() => created = new TameTravel(config, log, players), "TameTravel", true));
