@@ -27,11 +27,12 @@ Paths.Initialize(Path.Combine(root, "BepInEx"), mode == "server" ? "valheim_serv
 Chainloader.Initialize();
 
 var game = new GameObject("_GameMain");
-game.AddComponent<ZNetScene>();
-game.AddComponent<ZoneSystem>();
-game.AddComponent<Game>();
-game.AddComponent<EnvMan>();
-game.AddComponent<Minimap>();
+foreach (var type in new[] { typeof(ZNetScene), typeof(ZoneSystem), typeof(Game), typeof(EnvMan), typeof(Minimap) })
+    game.AddComponent(type);
+// A game client also has its menus, hud, camera, chat and console.
+if (mode != "server")
+    foreach (var type in new[] { typeof(Menu), typeof(Hud), typeof(GameCamera), typeof(Chat), typeof(global::Console), typeof(TextInput), typeof(InventoryGui) })
+        game.AddComponent(type);
 var plugin = Chainloader.Load<HeimKit.Plugin>(new GameObject("BepInEx_Manager"));
 
 string name = Option("name", "Player");
@@ -44,11 +45,16 @@ switch (mode)
 System.Console.WriteLine($"{mode} started; root {root}" + (mode == "hosted" ? "" : $", port {port}") + ". Ctrl+C stops.");
 
 var stop = false;
+// Typed lines drive the game's input, so the settings panel can be used from the console:
+// "key F7" presses a key, "click <label>" clicks a shown button or switch, "show" prints the texts shown.
+var typed = new System.Collections.Concurrent.ConcurrentQueue<string>();
+new Thread(() => { for (string? line; (line = System.Console.ReadLine()) != null;) typed.Enqueue(line.Trim()); }) { IsBackground = true }.Start();
 System.Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop = true; };
 var clock = System.Diagnostics.Stopwatch.StartNew();
 const float step = 0.02f;
 while (!stop && !Engine.Stopping && (seconds <= 0 || Time.unscaledTime < seconds))
 {
+    while (typed.TryDequeue(out var line)) Command(line);
     Engine.Frame(step);
     // A client spawns its player once the world is there.
     if (mode != "server" && Player.m_localPlayer == null && ZNet.instance != null && (ZNet.instance.IsServer() || ZNet.instance.GetServerPeer()?.IsReady() == true))
@@ -60,3 +66,21 @@ if (plugin != null) UnityEngine.Object.Destroy(plugin);
 if (ZNet.instance != null) ZNet.instance.Shutdown();
 System.Console.WriteLine(mode + " stopped.");
 return 0;
+
+static void Command(string line)
+{
+    string[] words = line.Split(' ', 2);
+    var shown = UnityEngine.Object.FindObjectsOfType<TMPro.TMP_Text>().Where(t => t.gameObject.activeInHierarchy && t.text.Length > 0);
+    if (words[0] == "key" && words.Length == 2 && Enum.TryParse<KeyCode>(words[1], true, out var key)) Input.TapKey(key);
+    else if (words[0] == "show") foreach (var text in shown) System.Console.WriteLine("  " + text.text);
+    else if (words[0] == "click" && words.Length == 2)
+    {
+        // A control is found by its name, its parent's name (a labelled switch) or the text on it.
+        var control = UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Selectable>().FirstOrDefault(c => c.gameObject.activeInHierarchy &&
+            (c.name == words[1] || c.transform.parent?.name == words[1] || c.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text == words[1])));
+        if (control is UnityEngine.UI.Button button) button.OnSubmit(null!);
+        else if (control is UnityEngine.UI.Toggle toggle) toggle.OnSubmit(null!);
+        else System.Console.WriteLine("no control " + words[1]);
+    }
+    else System.Console.WriteLine("commands: key <KeyCode>, click <label>, show");
+}
