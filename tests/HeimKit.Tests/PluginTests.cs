@@ -35,6 +35,10 @@ public class PluginTests
             Assert.Contains("[" + section + "]", text);
         foreach (var module in Modules) Assert.True(world.Logged(module + ": Enabled."), module);
         Assert.Equal(Modules, ControlProtocol.ModuleNames);
+        // Each update begins one scheduler frame, so a frame's budget covers the module dispatch.
+        var frame = Core.Scheduling.ModuleScheduler.Current.Frame;
+        world.Frame();
+        Assert.Equal(frame + 1, Core.Scheduling.ModuleScheduler.Current.Frame);
 
         UnityEngine.Object.Destroy(world.Plugin!);
         world.Plugin = null;
