@@ -92,7 +92,8 @@ public class StationSupplyTests
     {
         using var site = new Site("DebugMode = true\nFermenters = true");
         var shield = site.Build("piece_shieldgenerator", new Vector3(-6, 0, 0));
-        var bones = site.Chest(new Vector3(-6, 0, 2.5f), items: new[] { ("Bones", 4) });
+        // Unlike the other intakes, the generator takes a chest on any side: this one stands between it and its fuel switch.
+        var bones = site.Chest(new Vector3(-6, 0, 0.9f), items: new[] { ("Bones", 4) });
         var fermenter = site.Build("fermenter", new Vector3(6, 0, 0));
         var roof = new GameObject("roof"); roof.transform.position = new Vector3(6, 4, 0); roof.AddComponent<BoxCollider>().size = new Vector3(8, 0.2f, 8);
         var mead = site.Chest(new Vector3(6, 0, 2.5f), items: new[] { ("MeadBase", 3) });

@@ -116,13 +116,13 @@ internal static class StationSupplyRules
     /// The intake offset is rotated into world space and flattened, so only its horizontal offset
     /// counts. Invalid input is recorded rather than thrown, so Distance can report a reason.
     /// </summary>
-    internal static SupplyPlacement Placement(Vector3 station, Quaternion rotation, Vector3 localIntake, float range, float height)
+    internal static SupplyPlacement Placement(Vector3 station, Quaternion rotation, Vector3 localIntake, float range, float height, bool anySide = false)
     {
         bool valid = PlayerWorldScope.Finite(station) && PlayerWorldScope.Finite(localIntake) && PlayerWorldScope.Finite(range) && PlayerWorldScope.Finite(height) &&
             range > 0f && height >= 0f;
         Vector3 intake = rotation * localIntake;
         intake.y = 0f;
-        return new SupplyPlacement(station, intake, range, height, valid);
+        return new SupplyPlacement(station, intake, range, height, valid, anySide);
     }
     internal static float? Distance(in SupplyPlacement placement, Vector3 chest, out string reason)
     {

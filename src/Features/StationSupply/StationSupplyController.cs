@@ -246,7 +246,7 @@ internal sealed class StationSupplyController : IDisposable
     using var timing=_diagnostics.Stage("chest_selection");
     selection=new(){Checked=true};PrepareChests();ZDO satisfying=null;var satisfyingDistance=float.MaxValue;
     var measureThisCandidate=_diagnostics.SelectionReady(now);selection.CountsMeasured=measureThisCandidate;
-    var nearestBlocked=float.MaxValue;var placement=StationSupplyRules.Placement(station.GetPosition(),station.GetRotation(),intake.LocalPoint,_settings.ChestRangeMeters.Value,_settings.ChestHeightToleranceMeters.Value);
+    var nearestBlocked=float.MaxValue;var placement=StationSupplyRules.Placement(station.GetPosition(),station.GetRotation(),intake.LocalPoint,_settings.ChestRangeMeters.Value,_settings.ChestHeightToleranceMeters.Value,intake.AllowChestOnAnySide);
     foreach(var entry in _chests)
     {
       var chest=entry.Record;var rejection=entry.Rejection;

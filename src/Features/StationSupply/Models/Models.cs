@@ -75,12 +75,13 @@ internal readonly struct SupplyPlacement
     internal readonly UnityEngine.Vector3 Station, Anchor, Outward;
     internal readonly float RangeSquared, Height;
     internal readonly bool Valid, HasSide;
-    internal SupplyPlacement(UnityEngine.Vector3 station, UnityEngine.Vector3 anchor, float range, float height, bool valid)
+    internal SupplyPlacement(UnityEngine.Vector3 station, UnityEngine.Vector3 anchor, float range, float height, bool valid, bool anySide = false)
     {
         Station = station; Anchor = anchor; RangeSquared = range * range; Height = height; Valid = valid;
-        // An anchor shorter than 0.25 (squared 0.0625) gives no reliable outward direction. The
-        // side check is then off and Outward stays zero.
-        HasSide = anchor.sqrMagnitude > .0625f; Outward = HasSide ? anchor.normalized : UnityEngine.Vector3.zero;
+        // An anchor shorter than 0.25 (squared 0.0625) gives no reliable outward direction, and an
+        // intake that takes a chest on any side has none. The side check is then off and Outward
+        // stays zero.
+        HasSide = !anySide && anchor.sqrMagnitude > .0625f; Outward = HasSide ? anchor.normalized : UnityEngine.Vector3.zero;
     }
 }
 internal sealed class SupplyStation
