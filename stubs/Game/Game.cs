@@ -47,6 +47,7 @@ public partial class Game : MonoBehaviour
         Player player = ZNetScene.SpawnObject(prefab, spawnPoint, Quaternion.identity).GetComponent<Player>();
         Player.m_localPlayer = player;
         player.SetPlayerName(m_playerName);
+        player.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, GetPlayerProfile().GetPlayerID());
         if (player.GetComponent<PlayerController>() == null) player.gameObject.AddComponent<PlayerController>();
         if (ZNet.instance != null)
         {

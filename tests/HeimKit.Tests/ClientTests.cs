@@ -59,8 +59,6 @@ public class ClientTests
             Assert.True(hosted || RunUntil(() => Server.IsReady && ZNet.instance.GetConnectionStatus() == ZNet.ConnectionStatus.Connected));
             if (host) Host = new ClientHost(Owner, Paths.ConfigPath, "0.2.4", Log);
             Player = Game.instance.SpawnPlayer(Vector3.zero);
-            // His profile's id, which the game keeps in his character record.
-            Player.GetComponent<ZNetView>().GetZDO().Set(ZDOVars.s_playerID, 1001L);
         }
 
         /// <summary>Sends the current state to the client as the control server pushes it.</summary>

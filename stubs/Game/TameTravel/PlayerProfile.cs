@@ -1,4 +1,4 @@
-// Stand-in for the game's PlayerProfile: the local player's saved profile (his name); Game hands it out.
+// Stand-in for the game's PlayerProfile: the local player's saved profile (his name and player id); Game hands it out.
 using UnityEngine;
 
 public partial class PlayerProfile
@@ -8,6 +8,9 @@ public partial class PlayerProfile
     public PlayerProfile(string name) => m_playerName = name;
 
     public string GetName() => m_playerName;
+
+    /// <summary>The profile's player id (a stable number for the name; never 0).</summary>
+    public long GetPlayerID() => ((long)(uint)m_playerName.GetStableHashCode() << 1) | 1L;
 }
 
 public partial class Game
