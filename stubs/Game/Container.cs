@@ -1,4 +1,5 @@
 // Stand-in for the game's Container: an inventory kept in its ZDO; a player asks the owner to open it (or take all, or stack into it) and gets ownership while it is in use.
+using System.Runtime.CompilerServices;
 using UnityEngine;
 
 public partial class Container : MonoBehaviour
@@ -107,17 +108,20 @@ public partial class Container : MonoBehaviour
         return true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_RequestOpen(long uid, long playerID)
     {
         if (!m_nview.IsOwner()) return;
         m_nview.InvokeRPC(uid, "RPC_OpenResponse", Grant(uid));
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public void RPC_OpenResponse(long uid, bool granted)
     {
         if (granted) m_localOpen = true;
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void RPC_RequestTakeAll(long uid, long playerID)
     {
         if (!m_nview.IsOwner()) return;
@@ -132,6 +136,7 @@ public partial class Container : MonoBehaviour
         m_nview.GetZDO().Set(ZDOVars.s_inUse, 0);
     }
 
+    [MethodImpl(MethodImplOptions.NoInlining)]
     void RPC_RequestStack(long uid, long playerID)
     {
         if (!m_nview.IsOwner()) return;
