@@ -54,19 +54,7 @@ public sealed partial class LoopbackServer : IDisposable
             return;
         }
         Peer.m_uid = uid;
-        var reply = new ZPackage();
-        reply.Write(UID);
-        reply.Write(Version.CurrentVersion.ToString());
-        reply.Write(Vector3.zero);
-        reply.Write(HostPlayerName);
-        reply.Write(World.m_name);
-        reply.Write(World.m_uid);
-        reply.Write(0d);
-        SimulationDistance distance = Peer.m_simulationDistance;
-        reply.Write(distance.NearSimulationDistance);
-        reply.Write(distance.DistantSimulationDistance);
-        reply.Write(distance.IsClassic);
-        Rpc.Invoke("PeerInfo", reply);
+        Rpc.Invoke("PeerInfo", ZNet.WriteServerInfo(UID, HostPlayerName, World, 0d, Peer.m_simulationDistance));
         RoutedRpc.AddPeer(Peer);
     }
 

@@ -319,18 +319,7 @@ public partial class ZNet : MonoBehaviour
             peer.m_playerName = playerName;
             peer.m_simulationDistance = m_syncedSimulationDistance;
             peer.m_uid = uid;
-            var reply = new ZPackage();
-            reply.Write(m_sessionID);
-            reply.Write(Version.CurrentVersion.ToString());
-            reply.Write(Vector3.zero);
-            reply.Write(m_playerName);
-            reply.Write(m_world.m_name);
-            reply.Write(m_world.m_uid);
-            reply.Write(m_netTime);
-            reply.Write(m_syncedSimulationDistance.NearSimulationDistance);
-            reply.Write(m_syncedSimulationDistance.DistantSimulationDistance);
-            reply.Write(m_syncedSimulationDistance.IsClassic);
-            peer.m_rpc.Invoke("PeerInfo", reply);
+            peer.m_rpc.Invoke("PeerInfo", WriteServerInfo(m_sessionID, m_playerName, m_world, m_netTime, m_syncedSimulationDistance));
             m_zdoMan.AddPeer(peer);
             m_routedRpc.AddPeer(peer);
             SendPlayerList();
@@ -349,6 +338,19 @@ public partial class ZNet : MonoBehaviour
             m_routedRpc.AddPeer(peer);
             m_connectionStatus = ConnectionStatus.Connected;
         }
+    }
+
+    /// <summary>The server's answer to a client's info: its own info, then the world and the synced simulation distance.</summary>
+    internal static ZPackage WriteServerInfo(long uid, string playerName, World world, double netTime, SimulationDistance distance)
+    {
+        ZPackage pkg = WriteClientInfo(uid, Vector3.zero, playerName);
+        pkg.Write(world.m_name);
+        pkg.Write(world.m_uid);
+        pkg.Write(netTime);
+        pkg.Write(distance.NearSimulationDistance);
+        pkg.Write(distance.DistantSimulationDistance);
+        pkg.Write(distance.IsClassic);
+        return pkg;
     }
 
     internal static void ReadServerInfo(ZPackage pkg, out string worldName, out long worldUid, out double netTime, out SimulationDistance distance)
