@@ -234,16 +234,14 @@ public class CoreNetTests
     public void VerbosePerformanceReportIsWritten()
     {
         using var session = new DiagnosticsSession();
-        using var world = DiagnosticsWorld("[Diagnostics]\nDebugMode = true\nDebugVerbosity = Verbose\n");
+        using var world = new TestWorld(start: false);
+        Directory.CreateDirectory(Path.GetDirectoryName(world.ConfigPath)!);
+        File.WriteAllText(world.ConfigPath, "[Diagnostics]\nDebugMode = true\nDebugVerbosity = Verbose\n");
+        // The plug-in measures its own updates, as the loader starts it; the report covers a 60 s window.
+        world.StartPlugin();
+        world.StartServer();
         world.Join("Astrid", new Vector3(10, 0, 10));
-        // Frames as Plugin.Update measures them; the report covers a 60 s window.
-        for (int frame = 0; frame < 650; frame++)
-        {
-            long started = ServerPerformance.BeginUpdate();
-            world.Frame(0.1f);
-            ServerPerformance.EndUpdate(started, Time.unscaledTime, world.Log, world.Players.Presence.JoinedCount,
-                world.World.FrameRecords, ZNetScene.instance.NrOfInstances(), 0);
-        }
+        world.Run(65);
         var report = Assert.Single(world.Lines, l => l.Contains("HeimKit.timing: Performance window:"));
         Assert.StartsWith("Debug ", report);
         Assert.Contains("scope maxima players/regions/frame records/instances 1/", report);

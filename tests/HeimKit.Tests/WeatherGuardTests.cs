@@ -119,16 +119,18 @@ public class WeatherGuardTests
     }
 
     [Fact]
-    public void TheAdvertisedDebugLevelsAreAccepted()
+    public void TheMediumDebugLevelLeavesOutTheDetailedStartupSettings()
     {
-        using var world = new TestWorld();
-        Directory.CreateDirectory(Paths.ConfigPath);
-        File.WriteAllText(world.ConfigPath, "[WeatherGuard]\nDebugLogLevel = Medium\n");
-        world.StartCore((host, cfg, log, players) =>
-            host.Register(() => new WeatherGuard(cfg, log, players), "WeatherGuard", true));
-        var level = world.Config.Bind("WeatherGuard", "DebugLogLevel", HeimKit.Features.WeatherGuard.Models.DebugLogLevel.Detailed);
-        Assert.Equal(HeimKit.Features.WeatherGuard.Models.DebugLogLevel.Medium, level.Value);
-        Assert.Contains("Medium, Detailed", level.Description.AcceptableValues.ToDescriptionString());
+        foreach (var (level, written) in new[] { ("Medium", false), ("Detailed", true) })
+        {
+            using var world = new TestWorld();
+            Directory.CreateDirectory(Paths.ConfigPath);
+            File.WriteAllText(world.ConfigPath, $"[WeatherGuard]\nDebugMode = true\nDebugLogLevel = {level}\n");
+            world.StartCore((host, cfg, log, players) =>
+                host.Register(() => new WeatherGuard(cfg, log, players), "WeatherGuard", true));
+            world.Run(1);
+            Assert.Equal(written, world.Logged("Loaded settings and processing limits."));
+        }
     }
 
     [Fact]
