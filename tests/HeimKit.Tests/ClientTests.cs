@@ -498,62 +498,50 @@ public class ClientTests
 
     static List<Minimap.PinData> Pins() => (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Minimap.instance)!;
 
-    [Fact]
-    public void SharedMapClientRunsWhileTheServerReportsItOnAndShowsTheServersMarkersAndAnUnconnectedPortal()
+    const string Admin = "Steam_76561197960265729";
+
+    /// <summary>An admin turns a module on or off on the server through the settings panel.</summary>
+    static void Toggle(GameClient client, string module)
     {
-        using var world = new ClientWorld();
-        // The zones the map's markers are looked up in.
-        Game.instance.gameObject.AddComponent<ZoneSystem>();
-        long uid = ZNet.instance.GetWorldUID(), profile = world.Player.GetPlayerID();
-        var portal = ZDOMan.instance.CreateNewZDO(new Vector3(20, 0, 0), "portal_wood".GetStableHashCode());
+        client.Press(KeyCode.F7);
+        client.Click(module);
+        client.Click("Enabled");
+        client.Press(KeyCode.F7);
+    }
+
+    [Fact]
+    public void SharedMapShowsTheServersMarkersAndAnUnconnectedPortalWhileTheServerRunsItsModule()
+    {
+        using var server = new HostServer("[SharedMap]\nEnabled = false\n", Admin);
+        using var client = new GameClient(server, "Astrid", Admin, new Vector3(300, 10, 300));
+        // The player's world: a copper deposit, and a portal named Home whose other end is not built.
+        ZDOMan.instance.CreateNewZDO(new Vector3(280, 10, 300), "MineRock_Copper".GetStableHashCode()).Persistent = true;
+        var portal = ZDOMan.instance.CreateNewZDO(new Vector3(300, 10, 320), "portal_wood".GetStableHashCode());
         portal.Persistent = true;
         portal.Set(ZDOVars.s_creator, 42L);
-        string Key(long owner, string id) => SharedMapPinState.MarkerKey(owner, id);
-        // The server's markers around the player: a portal it saw connected and a copper deposit.
-        SharedMapPersonalMarker[] markers =
-        [
-            new(Key(long.MinValue, SharedMapPortalIdentity.Create(portal.GetPrefab(), 20, 0, 0)), new MapPin(long.MinValue, "Home", 20, 0, 0, 6, false, "")),
-            new(Key(long.MinValue + 1, "copper"), new MapPin(long.MinValue + 1, "Copper", 30, 0, 10, 3, false, "")),
-        ];
-        int queries = 0;
-        world.Server.Rpc.Register<int>(SharedMapPersonalMarkers.PolicyQuery, (rpc, _) =>
-            rpc.Invoke(SharedMapPersonalMarkers.PolicyReply, new ZPackage([.. BitConverter.GetBytes(uid), .. BitConverter.GetBytes(1), .. BitConverter.GetBytes(1023), .. BitConverter.GetBytes(0)])));
-        world.Server.Rpc.Register<int>(SharedMapPersonalMarkers.Query, (rpc, request) =>
-        {
-            queries++;
-            rpc.Invoke(SharedMapPersonalMarkers.Reply, new ZPackage(SharedMapPersonalMarkers.Encode(uid, profile, request, world.Player.transform.position, 200f, [.. markers])));
-        });
-        Minimap.PinData? Pin(long owner) => Pins().SingleOrDefault(pin => pin.m_ownerID == owner);
+        portal.Set(ZDOVars.s_tag, "Home");
+        Minimap.PinData? Pin(string name) => Pins().SingleOrDefault(pin => pin.m_NamePinData?.PinNameText.text.StartsWith(name) == true);
 
-        // The server reports no SharedMap module: the client asks for nothing.
-        Assert.True(world.RunUntil(() => world.Hellos > 0));
-        world.Run(5);
-        Assert.Equal(0, queries);
+        // The server runs no SharedMap: the client shows nothing of it.
+        client.Run(5);
         Assert.Empty(Pins());
 
-        world.State.Switches = [On("SharedMap")];
-        world.Publish();
-        Assert.True(world.RunUntil(() => Pin(long.MinValue + 1) != null && Pin(long.MinValue)?.m_NamePinData?.PinNameText.text == "Home (Unconnected)"));
-        Assert.Equal("Copper", Pin(long.MinValue + 1)!.m_NamePinData.PinNameText.text);
-        Assert.Equal(Color.white, Pin(long.MinValue)!.m_iconElement.color);
-        Assert.NotEqual(Color.white, Pin(long.MinValue + 1)!.m_iconElement.color);
-
-        // Once the portal is connected again, the label and the colour are the game's own.
+        Toggle(client, "SharedMap");
+        Assert.True(client.RunUntil(() => Pin("Copper") != null && Pin("Home (Unconnected)") != null, 60), server.ToString());
+        Assert.Equal(Color.white, Pin("Home")!.m_iconElement.color);
+        Assert.NotEqual(Color.white, Pin("Copper")!.m_iconElement.color);
+        // Once the portal is connected, the label and the colour are the game's own.
         portal.SetConnection(ZDOExtraData.ConnectionType.Portal, ZDOMan.instance.CreateNewZDO(new Vector3(90, 0, 0), portal.GetPrefab()).m_uid);
-        Assert.True(world.RunUntil(() => Pin(long.MinValue)!.m_NamePinData.PinNameText.text == "Home", 10));
-        world.Frame();
-        Assert.NotEqual(Color.white, Pin(long.MinValue)!.m_iconElement.color);
+        Assert.True(client.RunUntil(() => Pin("Home")?.m_NamePinData.PinNameText.text == "Home", 10));
+        client.Run(0.1f);
+        Assert.NotEqual(Color.white, Pin("Home")!.m_iconElement.color);
 
-        // The server turns SharedMap off: the markers leave the map and the queries stop.
-        world.State.Switches = [On("SharedMap", false)];
-        world.Publish();
-        Assert.True(world.RunUntil(() => Pin(long.MinValue + 1) == null && Pin(long.MinValue) == null));
-        int asked = queries;
-        world.Run(5);
-        Assert.Equal(asked, queries);
+        // The admin turns SharedMap off: its markers leave the map.
+        Toggle(client, "SharedMap");
+        Assert.True(client.RunUntil(() => Pins().Count == 0, 10));
         // The personal ledger was kept for this world and character.
-        Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, "SharedMap", $"{uid:X16}-{profile:X16}.personal")));
-        Assert.DoesNotContain(world.Lines, line => line.StartsWith("Warning") || line.StartsWith("Error"));
+        Assert.True(File.Exists(Path.Combine(Paths.ConfigPath, "SharedMap", $"{ZNet.instance.GetWorldUID():X16}-{Player.m_localPlayer.GetPlayerID():X16}.personal")));
+        Assert.DoesNotContain(client.World.Lines, line => line.StartsWith("Warning") || line.StartsWith("Error"));
     }
 
     [Fact]
