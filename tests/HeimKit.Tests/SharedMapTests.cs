@@ -167,9 +167,16 @@ public class SharedMapTests
     {
         var old = new SharedMapExploration(Size, 12f, 100f, 0.5f);
         old.Reveal(-600, -600);
-        using var world = Start(before: _ => Table(new Vector3(-600, 10, -600)).Set(ZDOVars.s_data, TableData(old)));
+        // A second table's map field cannot be read: the import skips it, warns and keeps the module on.
+        using var world = Start(before: _ =>
+        {
+            Table(new Vector3(-600, 10, -600)).Set(ZDOVars.s_data, TableData(old));
+            Table(new Vector3(-300, 10, -600)).Set(ZDOVars.s_data, new byte[] { 1, 2, 3, 4 });
+        });
         Assert.True(world.RunUntil(() => File.Exists(Store(world, ".map")), 120), "the first-run import did not finish");
-        Assert.True(world.Logged("from 1 of 1 existing cartography tables"), string.Join("\n", world.Lines));
+        Assert.True(world.Logged("from 1 of 2 existing cartography tables"), string.Join("\n", world.Lines));
+        Assert.True(world.Logged("First-run import skipped 1 invalid table map payloads"));
+        Assert.True(world.Host.Modules.Single(m => m.Name == "SharedMap").IsActive);
         Join(world, "Astrid", new Vector3(300, 10, 300));
         var table = Table(new Vector3(300, 10, 320));
         Assert.True(world.RunUntil(() => Explored(table.GetByteArray(ZDOVars.s_data)).IsExplored(-600, -600), 300));

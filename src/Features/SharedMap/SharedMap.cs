@@ -576,7 +576,7 @@ internal sealed class SharedMapBootstrap
             // invalid.
             if (data == null || data.Length == 0) continue;
             try { SharedMapTableData.Import(_map, data); Imported++; }
-            catch (Exception error) when (error is IOException or DecoderFallbackException or ArgumentException) { Invalid++; }
+            catch (Exception error) when (error is IOException or InvalidDataException or DecoderFallbackException or ArgumentException) { Invalid++; }
         }
         return _finishedScan && _cursor == _batch.Count;
     }
