@@ -246,26 +246,31 @@ public class TameTravelTests
     [Fact]
     public void FollowingSavedByAnEarlierSessionIsClearedWhenTheWorldLoads()
     {
-        using var world = World();
-        var stale = Tame("Wolf", Ground(13, 10), "Bjorn");
-        stale.Set(TameTravelFollowState.OwnerKey, "Bjorn");
-        stale.Set(TameTravelFollowState.SessionKey, "an earlier session");
-        var current = Tame("Boar", Ground(14, 10), "Bjorn");
-        current.Set(TameTravelFollowState.OwnerKey, "Bjorn");
-        current.Set(TameTravelFollowState.SessionKey, TameTravelFollowState.Session);
-        world.Net.SaveWorld(true);
-        var scene = ZNetScene.instance.gameObject;
-        world.Net.Shutdown();
-        UnityEngine.Object.Destroy(scene);
-        world.Frame();
-
+        // An earlier run saved the world while its tames followed and was then killed: nothing ran after the save.
+        string root;
+        ZDOID stale, current;
+        using (var earlier = new TestWorld())
+        {
+            root = earlier.Root;
+            var wolf = Tame("Wolf", new Vector3(13, 10, 10), "Bjorn");
+            wolf.Set(TameTravelFollowState.OwnerKey, "Bjorn");
+            wolf.Set(TameTravelFollowState.SessionKey, "an earlier session");
+            var boar = Tame("Boar", new Vector3(14, 10, 10), "Bjorn");
+            boar.Set(TameTravelFollowState.OwnerKey, "Bjorn");
+            boar.Set(TameTravelFollowState.SessionKey, TameTravelFollowState.Session);
+            (stale, current) = (wolf.m_uid, boar.m_uid);
+            earlier.Net.SaveWorld(true);
+        }
+        // The next start as the Plugin makes it: the core first, the world loaded, then the modules.
+        using var world = new TestWorld(start: false, root: root);
+        world.StartCore((host, config, log, players) => host.Register(() => new TameTravel(config, log, players), "TameTravel", true), startup: true);
         world.StartServer();
         world.Run(1);
-        var wolf = ZDOMan.instance.GetZDO(stale.m_uid);
-        Assert.Equal("", wolf.GetString(ZDOVars.s_follow));
-        Assert.True(wolf.GetBool(ZDOVars.s_patrol));
-        Assert.Equal("Bjorn", ZDOMan.instance.GetZDO(current.m_uid).GetString(ZDOVars.s_follow));
-        Assert.True(world.Logged("Cleared stale following on 1 animal(s) loaded from disk."));
+        var record = ZDOMan.instance.GetZDO(stale);
+        Assert.Equal("", record.GetString(ZDOVars.s_follow));
+        Assert.True(record.GetBool(ZDOVars.s_patrol));
+        Assert.Equal("Bjorn", ZDOMan.instance.GetZDO(current).GetString(ZDOVars.s_follow));
+        Assert.True(world.Logged("Cleared stale following on 1 animal(s) loaded from disk."), string.Join("\n", world.Lines));
     }
 
     [Fact]
