@@ -18,6 +18,8 @@ public partial class Tameable : MonoBehaviour
     Character m_character;
     MonsterAI m_monsterAI;
     float m_tamingTimer;
+    /// <summary>Whether this copy, as the owner, has taken the follow target from the ZDO.</summary>
+    bool m_followTaken;
 
     void Awake()
     {
@@ -33,7 +35,7 @@ public partial class Tameable : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Update()
     {
-        if (m_nview == null || !m_nview.IsOwner()) return;
+        if (m_nview == null || !m_nview.IsOwner()) { m_followTaken = false; return; }
         UpdateFollow();
         m_tamingTimer += Time.deltaTime;
         if (m_tamingTimer >= TamingInterval)
@@ -111,15 +113,21 @@ public partial class Tameable : MonoBehaviour
         }
     }
 
-    /// <summary>The follow target is the player named in the ZDO, while he is here.</summary>
+    /// <summary>
+    /// When the owner gains the creature, and while it follows nobody, the follow target is the player named in the ZDO (while
+    /// he is here); after that the owner keeps the player it follows and saves his name into the ZDO.
+    /// </summary>
     void UpdateFollow()
     {
         MonsterAI ai = GetMonsterAI();
         if (ai == null || !IsTamed()) return;
         string name = m_nview.GetZDO().GetString(ZDOVars.s_follow, "");
         GameObject current = ai.GetFollowTarget();
-        if (name.Length == 0) { if (current != null) ai.SetFollowTarget(null); return; }
         Player following = current != null ? current.GetComponent<Player>() : null;
+        bool taken = m_followTaken;
+        m_followTaken = true;
+        if (taken && following != null) { if (following.GetPlayerName() != name) m_nview.GetZDO().Set(ZDOVars.s_follow, following.GetPlayerName()); return; }
+        if (name.Length == 0) { if (current != null) ai.SetFollowTarget(null); return; }
         if (following != null && following.GetPlayerName() == name) return;
         GameObject found = null;
         foreach (Player player in Player.GetAllPlayers())
