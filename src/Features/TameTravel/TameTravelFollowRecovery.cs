@@ -28,7 +28,7 @@ internal sealed class TameTravelFollowRecovery : IDisposable {
                 _hooks.Patch(AccessTools.Method(typeof(ZDO), method, new[] { typeof(ZPackage), typeof(Version.World) }) ?? throw new MissingMethodException(nameof(ZDO), method), postfix: new HarmonyMethod(typeof(TameTravelFollowRecovery), nameof(Loaded)));
             _hooks.Patch(AccessTools.Method(typeof(ZDOMan), "PrepareSave") ?? throw new MissingMethodException(nameof(ZDOMan), "PrepareSave"), prefix: new HarmonyMethod(typeof(TameTravelFollowRecovery), nameof(Saving)));
             // The Plugin starts the modules once the world is loaded: the records already loaded pass the same rule here.
-            if (!playerHosted && ZDOMan.instance is { } world) foreach (var prefab in new[] { "Wolf", "Boar", "Lox", "Asksvin", "Hen", "Moose" }) { var loaded = new List<ZDO>(); for (int sector = 0; !world.GetAllZDOsWithPrefabIterative(prefab, loaded, ref sector);) { } loaded.ForEach(Loaded); }
+            if (!playerHosted && ZDOMan.instance is { } world) foreach (var prefab in HeimKit.Core.Native.TameOrders.Adults) { var loaded = new List<ZDO>(); for (int sector = 0; !world.GetAllZDOsWithPrefabIterative(prefab, loaded, ref sector);) { } loaded.ForEach(Loaded); }
         } catch {
             _current = null;
             _hooks.UnpatchSelf();
