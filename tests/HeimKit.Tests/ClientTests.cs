@@ -558,51 +558,39 @@ public class ClientTests
     }
 
     [Fact]
-    public void TameControlsClientSendsAPetRequestWhenThePlayerPetsHisTameWhileTheServerReportsTameControlsOn()
+    public void PettingHisTameMakesItFollowThePlayerThroughTheServersTameControls()
     {
-        using var world = new ClientWorld();
-        var requests = new List<TameControlsWire>();
-        world.Server.Rpc.Register<ZPackage>("HeimKit_GameplayProbe1", (rpc, _) => rpc.Invoke("HeimKit_GameplayHost1", new ZPackage()));
-        world.Server.Rpc.Register<ZPackage>(TameControlsWire.ToHost, (rpc, package) =>
-        {
-            if (!TameControlsWire.Read(package, out var message)) return;
-            requests.Add(message);
-            // The host allows pet toggles and directed attacks.
-            if (message.Kind == TameMessage.Hello) rpc.Invoke(TameControlsWire.ToClient, new TameControlsWire(TameMessage.Policy, 450, value: 3).Pack());
-        });
-        var prefab = ZNetScene.CreatePrefab("Boar", typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
-        prefab.GetComponent<Character>().m_name = "Boar";
-        ZNetScene.instance.AddPrefab(prefab);
-        var boar = ZNetScene.SpawnObject(prefab, new Vector3(2, 0, 0), Quaternion.identity);
-        var zdo = boar.GetComponent<ZNetView>().GetZDO();
-        zdo.Persistent = true;
-        zdo.Set(ZDOVars.s_tamed, true);
-        bool Pet() { world.Frame(); return boar.GetComponent<Tameable>().Interact(world.Player, false, false); }
+        using var server = new HostServer("[TameControls]\nEnabled = false\n", Admin);
+        using var client = new GameClient(server, "Astrid", Admin, new Vector3(10, 0, 10));
+        var boar = ZDOMan.instance.CreateNewZDO(new Vector3(12, 0, 10), "Boar".GetStableHashCode());
+        boar.Persistent = true;
+        boar.Set(ZDOVars.s_tamed, true);
+        string Follow() => boar.GetString(ZDOVars.s_follow);
+        bool Pet() => UnityEngine.Object.FindObjectsOfType<Tameable>().Single(t => t.GetComponent<ZNetView>()?.GetZDO() == boar)
+            .Interact(Player.m_localPlayer, false, false);
 
-        // The server reports no TameControls module: petting is the game's own.
-        Assert.True(world.RunUntil(() => world.Hellos > 0));
-        world.Run(4);
+        // The server runs no TameControls: petting is the game's own.
+        client.Run(4);
         Assert.True(Pet());
-        world.Run(1);
-        Assert.Empty(requests);
+        client.Run(3);
+        Assert.Equal("", Follow());
 
-        world.State.Switches = [On("TameControls")];
-        world.Publish();
-        Assert.True(world.RunUntil(() => requests.Any(m => m.Kind == TameMessage.Hello)));
-        world.Run(1);
+        Toggle(client, "TameControls");
+        client.Run(4);
         Assert.True(Pet());
-        Assert.True(world.RunUntil(() => requests.Any(m => m.Kind == TameMessage.PetRequest), 5));
-        var pet = requests.Single(m => m.Kind == TameMessage.PetRequest);
-        Assert.Equal((world.Player.GetZDOID(), zdo.m_uid), (pet.Actor, pet.Animal));
+        Assert.True(client.RunUntil(() => Follow() == "Astrid", 10), server.ToString());
+        client.Run(5);
+        Assert.Equal("Astrid", Follow());
+        Assert.False(server.Logged("was not confirmed"), server.ToString());
 
         // The local pet switch stops the requests although the server allows them.
-        world.Press(KeyCode.F7);
-        world.Click(world.Button("Client Settings"));
-        world.Click(world.Button("TameControls"));
-        world.Click(world.Switch("Pet follow toggle"));
-        world.Press(KeyCode.Escape);
+        client.Press(KeyCode.F7);
+        client.Click("Client Settings");
+        client.Click("TameControls");
+        client.Click("Pet follow toggle");
+        client.Press(KeyCode.Escape);
         Assert.True(Pet());
-        world.Run(2);
-        Assert.Single(requests, m => m.Kind == TameMessage.PetRequest);
+        client.Run(3);
+        Assert.Equal("Astrid", Follow());
     }
 }

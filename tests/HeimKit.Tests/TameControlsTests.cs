@@ -1,6 +1,4 @@
-using System.Reflection;
 using HeimKit.Features.TameControls;
-using HeimKit.Features.TameTravel;
 using UnityEngine;
 
 namespace HeimKit.Tests;
@@ -153,40 +151,6 @@ public class TameControlsTests
         foreach (var m in assigned) peer.Send(TameMessage.OwnerSkipped, 1, m.Animal);
         Assert.True(world.RunUntil(() => peer.Got(TameMessage.Result, m => m.Number == 1 && m.Value == 1)));
         Assert.Equal("Bjorn", stranger.GetString(ZDOVars.s_follow));
-    }
-
-    /// <summary>
-    /// The player's game for a tame he owns: the scene's instance of the tame made on his copy of the record, so the game's
-    /// tame runs as its owner there, and the calls routed to it arrive there.
-    /// </summary>
-    static GameObject OwnersInstance(LoopbackClient client, ZDOID animal)
-    {
-        var tame = (GameObject)typeof(ZNetScene).GetMethod("CreateObject", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(ZNetScene.instance, [client.GetZDO(animal)])!;
-        client.RoutedRpc.m_objectRpcHandler = data => { if (data.m_targetZDO == animal) tame.GetComponent<ZNetView>().HandleRoutedRPC(data); };
-        return tame;
-    }
-
-    [Fact]
-    public void AFirstPetHandedToTameTravelMakesTheTameFollow()
-    {
-        using var world = new TestWorld();
-        world.StartCore((host, config, log, players) =>
-        {
-            host.Register(() => new TameTravel(config, log, players), "TameTravel", true);
-            host.Register(() => new TameControls(config, log, players), "TameControls", true);
-        });
-        world.Frame();
-        var peer = new Peer(world, "Astrid", Ground(10, 10));
-        var boar = Creature("Boar", Ground(12, 10));
-        Assert.True(world.RunUntil(() => peer.Client.GetZDO(boar.m_uid)?.IsOwner() == true));
-        var tame = OwnersInstance(peer.Client, boar.m_uid);
-        peer.Hello(world);
-
-        // TameTravel marks the server's copy before the toggle reaches the owner.
-        peer.Send(TameMessage.PetRequest, 1, boar.m_uid);
-        Assert.True(world.RunUntil(() => peer.Got(TameMessage.PetRequest, m => m.Value == 1), 8), string.Join("\n", world.Lines));
-        Assert.Equal("Astrid", boar.GetString(ZDOVars.s_follow));
-        Assert.Equal(peer.Client.CharacterID, tame.GetComponent<MonsterAI>().GetFollowTarget()?.GetComponent<ZNetView>().GetZDO().m_uid);
     }
 
     [Fact]
