@@ -19,6 +19,7 @@ public partial class Humanoid : Character
         base.Awake();
         if (m_nview == null || m_nview.GetZDO() == null) return;
         m_inventory = new Inventory("Inventory", m_inventoryWidth, m_inventoryHeight);
+        GiveDefaultItems();
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]

@@ -1,4 +1,4 @@
-// Stand-in for the game's Player: the player character (name, bed, teleport) driven by SetControls, and the local player's reference position.
+// Stand-in for the game's Player: the player character (name, bed, teleport, messages sent to him) driven by SetControls, and the local player's reference position.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -24,6 +24,7 @@ public partial class Player : Humanoid
         if (m_nview == null || m_nview.GetZDO() == null) return;
         s_players.Add(this);
         m_nview.Register<Vector3, Quaternion, bool>("RPC_TeleportTo", RPC_TeleportTo);
+        m_nview.Register<int, string, int>("Message", RPC_Message);
     }
 
     protected override void OnDestroy()
@@ -39,6 +40,9 @@ public partial class Player : Humanoid
         if (m_nview.IsOwner() && m_teleporting) UpdateTeleport(Time.deltaTime);
         if (this == m_localPlayer && ZNet.instance != null) ZNet.instance.SetReferencePosition(transform.position);
     }
+
+    /// <summary>A message sent to this player's character (by the server), shown as Character.Message shows it.</summary>
+    void RPC_Message(long sender, int type, string msg, int amount) => Message((MessageHud.MessageType)type, msg, amount);
 
     public static List<Player> GetAllPlayers() => s_players;
 

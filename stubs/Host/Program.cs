@@ -26,16 +26,11 @@ World.SaveRoot = Path.Combine(root, "worlds");
 Paths.Initialize(Path.Combine(root, "BepInEx"), mode == "server" ? "valheim_server" : "valheim");
 Chainloader.Initialize();
 
-var game = new GameObject("_GameMain");
-foreach (var type in new[] { typeof(ZNetScene), typeof(ZoneSystem), typeof(Game), typeof(EnvMan), typeof(Minimap) })
-    game.AddComponent(type);
-// A game client also has its menus, hud, camera, chat and console.
-if (mode != "server")
-    foreach (var type in new[] { typeof(Menu), typeof(Hud), typeof(GameCamera), typeof(Chat), typeof(global::Console), typeof(TextInput), typeof(InventoryGui) })
-        game.AddComponent(type);
+string name = Option("name", "Player");
+// The game's main scene; a game client also has its input, menus, hud, camera, chat and console.
+GameScene.Create(dedicated: mode == "server", playerName: name);
 var plugin = Chainloader.Load<HeimKit.Plugin>(new GameObject("BepInEx_Manager"));
 
-string name = Option("name", "Player");
 switch (mode)
 {
     case "server": ZNet.StartServer(Option("world", "Dedicated"), dedicated: true, port: port); break;
@@ -56,9 +51,9 @@ while (!stop && !Engine.Stopping && (seconds <= 0 || Time.unscaledTime < seconds
 {
     while (typed.TryDequeue(out var line)) Command(line);
     Engine.Frame(step);
-    // A client spawns its player once the world is there.
+    // A client spawns its player on the ground once the world is there.
     if (mode != "server" && Player.m_localPlayer == null && ZNet.instance != null && (ZNet.instance.IsServer() || ZNet.instance.GetServerPeer()?.IsReady() == true))
-        Game.instance.SpawnPlayer(new Vector3(0, 0, 0));
+        Game.instance.SpawnPlayer(new Vector3(0, ZoneSystem.instance.GetGroundHeight(Vector3.zero), 0));
     var ahead = Time.unscaledTime - (float)clock.Elapsed.TotalSeconds;
     if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
 }

@@ -15,7 +15,6 @@ public class AFKNightWatchTests
         var world = new TestWorld();
         Directory.CreateDirectory(Paths.ConfigPath);
         File.WriteAllText(world.ConfigPath, config);
-        new GameObject("_Env").AddComponent<EnvMan>();
         world.StartCore((host, cfg, log, players) =>
             host.Register(() => new AFKNightWatch(cfg, log, players), "AFKNightWatch", true));
         world.Net.SetNetTime(EnvMan.instance.m_dayLengthSec * 0.8);

@@ -35,13 +35,12 @@ public class AFKRaidWatchTests
         }
     }
 
-    /// <summary>The raid schedule: a roll every 6 s that always hits, for one 30 m raid.</summary>
+    /// <summary>The scene's raid schedule, set to roll every 6 s and always hit.</summary>
     static RandEventSystem Raids()
     {
-        var events = new GameObject("_Events").AddComponent<RandEventSystem>();
+        var events = RandEventSystem.instance;
         events.m_eventIntervalMin = 0.1f;
         events.m_eventChance = 100f;
-        events.m_events.Add(new RandomEvent { m_name = "army_test", m_eventRange = 30f });
         return events;
     }
 

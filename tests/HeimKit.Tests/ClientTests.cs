@@ -45,10 +45,7 @@ public class ClientTests
             global::World.SaveRoot = Path.Combine(Root, "worlds");
             GameVersion.TryParse("1.0.32", out var version);
             global::Version.CurrentVersion = version;
-            var game = new GameObject("_GameMain");
-            foreach (var type in new[] { typeof(ZNetScene), typeof(Game), typeof(Menu), typeof(Hud), typeof(GameCamera), typeof(Chat),
-                typeof(global::Console), typeof(TextInput), typeof(Minimap), typeof(InventoryGui) })
-                game.AddComponent(type);
+            GameScene.Create(dedicated: false, playerName: "Astrid");
             Server = new LoopbackServer("Midgard", "Steam_76561197960265729");
             Server.RoutedRpc.Register<ZPackage>(ControlProtocol.Hello, (_, _) => { Hellos++; if (Answer) Publish(); });
             Server.RoutedRpc.Register<ZPackage>(ControlProtocol.Set, (_, set) => Sets.Add(set));
@@ -449,6 +446,7 @@ public class ClientTests
         var container = ZNetScene.SpawnObject(chest, new Vector3(2, 0, 0), Quaternion.identity).GetComponent<Container>();
         var entry = new GameObject("Crypt door").AddComponent<Teleport>();
         var exit = new GameObject("Crypt inside").AddComponent<Teleport>();
+        entry.transform.position = new Vector3(0, ZoneSystem.instance.GetGroundHeight(Vector3.zero) + 1, 0);
         exit.transform.position = new Vector3(0, 5000, 0);
         (entry.m_targetPoint, exit.m_targetPoint) = (exit, entry);
         string interactions = Path.Combine(Paths.BepInExRootPath, "HeimKit-interactions.log"), travel = Path.Combine(Paths.BepInExRootPath, "HeimKit-tametravel.log");
@@ -502,8 +500,6 @@ public class ClientTests
     public void SharedMapClientRunsWhileTheServerReportsItOnAndShowsTheServersMarkersAndAnUnconnectedPortal()
     {
         using var world = new ClientWorld();
-        // The zones the map's markers are looked up in.
-        Game.instance.gameObject.AddComponent<ZoneSystem>();
         long uid = ZNet.instance.GetWorldUID(), profile = world.Player.GetPlayerID();
         var portal = ZDOMan.instance.CreateNewZDO(new Vector3(20, 0, 0), "portal_wood".GetStableHashCode());
         portal.Persistent = true;
@@ -560,7 +556,6 @@ public class ClientTests
     public void WithoutHeimKitOnTheServerSharedMapMarksWhatThePlayerFindsHimself()
     {
         using var world = new ClientWorld { Answer = false };
-        Game.instance.gameObject.AddComponent<ZoneSystem>();
         var portal = ZDOMan.instance.CreateNewZDO(new Vector3(20, 0, 0), "portal_wood".GetStableHashCode());
         portal.Persistent = true;
         portal.Set(ZDOVars.s_creator, 42L);

@@ -235,6 +235,7 @@ public class CoreNetTests
     {
         using var session = new DiagnosticsSession();
         using var world = DiagnosticsWorld("[Diagnostics]\nDebugMode = true\nDebugVerbosity = Verbose\n");
+        RandEventSystem.instance.m_eventChance = 0f; // no raid in the window
         world.Join("Astrid", new Vector3(10, 0, 10));
         // Frames as Plugin.Update measures them; the report covers a 60 s window.
         for (int frame = 0; frame < 650; frame++)

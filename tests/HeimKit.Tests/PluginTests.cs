@@ -179,10 +179,7 @@ public class PluginTests
         using var world = new TestWorld(start: false);
         UnityEngine.Input.ResetInputAxes();
         world.StartPlugin(client: true);
-        var game = new UnityEngine.GameObject("_GameMain");
-        foreach (var type in new[] { typeof(ZNetScene), typeof(ZoneSystem), typeof(Game), typeof(Menu), typeof(Hud), typeof(GameCamera),
-            typeof(Chat), typeof(global::Console), typeof(TextInput), typeof(Minimap), typeof(InventoryGui) })
-            game.AddComponent(type);
+        GameScene.Create(dedicated: false, playerName: "Astrid");
         ZNet.StartServer("Midgard", dedicated: false, hostPlayerName: "Astrid");
         Game.instance.SpawnPlayer(UnityEngine.Vector3.zero);
         Assert.True(world.RunUntil(() => world.Logged("AFKNightWatch: Enabled."), 10));

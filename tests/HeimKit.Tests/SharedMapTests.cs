@@ -14,7 +14,9 @@ public class SharedMapTests
     static TestWorld Start(string settings = "", Action<TestWorld>? before = null)
     {
         var world = new TestWorld();
-        var map = new GameObject("_Minimap").AddComponent<Minimap>();
+        // No raid pauses the module's work.
+        RandEventSystem.instance.m_eventChance = 0f;
+        var map = Minimap.instance;
         map.m_textureSize = Size; map.m_exploreInterval = 0.5f;
         before?.Invoke(world);
         Directory.CreateDirectory(Path.GetDirectoryName(world.ConfigPath)!);

@@ -15,7 +15,6 @@ public class StationSupplyTests
 
         public Site(string config = "", bool privateChest = false)
         {
-            new GameObject("_Env").AddComponent<EnvMan>();
             Item("Wood", 50); Item("Resin", 50);
             Item("TrophyBoar", 20, ItemDrop.ItemData.ItemType.Trophy); Item("AxeBronze", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon, Skills.SkillType.Axes);
             ZNetScene.instance.GetPrefab("piece_chest_blackmetal").GetComponent<Container>().m_privacy = privateChest ? Container.PrivacySetting.Private : Container.PrivacySetting.Public;

@@ -20,7 +20,6 @@ public class TameTravelTests
         TameTravel? created = null;
         var world = new TestWorld();
         if (WorldGenerator.instance == null) WorldGenerator.Initialize(0);
-        new GameObject("_Pathfinding").AddComponent<Pathfinding>();
         if (settings.Length > 0) File.WriteAllText(world.ConfigPath, "[TameTravel]\n" + settings + "\n");
         world.StartCore((host, config, log, players) => host.Register(() => created = new TameTravel(config, log, players), "TameTravel", true));
         module = created!;

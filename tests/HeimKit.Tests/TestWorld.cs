@@ -72,10 +72,7 @@ sealed class TestWorld : IDisposable
     public void StartServer(string worldName = "test")
     {
         GameVersionParse(GameVersion);
-        var scene = new GameObject("_Scene");
-        scene.AddComponent<ZNetScene>();
-        scene.AddComponent<ZoneSystem>();
-        scene.AddComponent<Game>();
+        GameScene.Create(dedicated: true);
         Net = ZNet.StartServer(worldName);
     }
 

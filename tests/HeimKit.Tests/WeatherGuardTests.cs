@@ -10,16 +10,15 @@ public class WeatherGuardTests
 {
     const string Wall = "wood_wall";
 
-    /// <summary>A raining world with a joined player, a wear updater and the module joined as GameplayModules joins it.</summary>
+    /// <summary>A raining world with a joined player and the module joined as GameplayModules joins it.</summary>
     static (TestWorld World, LoopbackClient Client) Rain(string config = "")
     {
         var world = new TestWorld();
         Directory.CreateDirectory(Paths.ConfigPath);
         File.WriteAllText(world.ConfigPath, config);
-        var env = new GameObject("_Env");
-        env.AddComponent<EnvMan>();
-        env.AddComponent<WearNTearUpdater>();
         EnvMan.instance.SetForceEnvironment("Rain");
+        // No raid suspends the protection.
+        RandEventSystem.instance.m_eventChance = 0f;
         var prefab = ZNetScene.CreatePrefab(Wall, typeof(global::Piece), typeof(WearNTear));
         prefab.GetComponent<global::Piece>().m_category = global::Piece.PieceCategory.BuildingWorkbench;
         ZNetScene.instance.AddPrefab(prefab);
@@ -99,7 +98,6 @@ public class WeatherGuardTests
     {
         var world = new TestWorld();
         using var _ = world;
-        new GameObject("_Env").AddComponent<WearNTearUpdater>();
         world.StartCore((host, cfg, log, players) =>
             host.Register(() => new WeatherGuard(cfg, log, players), "WeatherGuard", true));
         string request = Path.Combine(Paths.ConfigPath, WeatherGuardCoverageRequests.FileName);

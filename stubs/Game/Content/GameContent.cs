@@ -1,5 +1,5 @@
 // Stand-in for the game's content: the prefabs its scene registers at start, as far as the project looks them up by name
-// (doors, lights, saplings, the cargo crate, tames, portals, stations, chests, wards, the ballista and its bolts, a copper
+// (doors, lights, saplings, the cargo crate, tames with their attacks, portals, stations, chests, wards, the ballista and its bolts, a copper
 // deposit) with the items they name. Fields the stand-in does not set keep the component's own defaults.
 using System;
 using UnityEngine;
@@ -59,6 +59,13 @@ public static class GameContent
             GameObject animal = Prefab(name, typeof(Rigidbody), typeof(CapsuleCollider), typeof(ZSyncTransform), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
             CapsuleCollider capsule = animal.GetComponent<CapsuleCollider>();
             capsule.center = Vector3.up; capsule.radius = name == "Lox" ? 1.2f : 0.5f; capsule.height = name == "Lox" ? 3f : 2f;
+            // Players order the wolf, lox, asksvin and skeleton to follow or stay; the boar, hen and moose are petted.
+            animal.GetComponent<Tameable>().m_commandable = name is "Wolf" or "Lox" or "Asksvin" or "Skeleton_Friendly";
+            // All but the boar and the hen fight, with an attack of their own against enemies.
+            if (name is "Boar" or "Hen") continue;
+            ItemDrop attack = Item(name + "_attack", 1, ItemDrop.ItemData.ItemType.OneHandedWeapon);
+            attack.m_itemData.m_shared.m_attack.m_attackAnimation = "attack";
+            animal.GetComponent<Humanoid>().m_defaultItems = new[] { attack.gameObject };
         }
         foreach (string name in new[] { "portal_wood", "portal_stone" })
         {

@@ -1,4 +1,4 @@
-// Stand-in for the game's ZoneSystem ground queries: the ground (height, normal, heightmap) under a point, the floor found by a downward ray.
+// Stand-in for the game's ZoneSystem ground queries: the ground (height, normal, heightmap) under a point, the floor found by a downward ray, and the lava on the ground (Heightmap.GetLava).
 using UnityEngine;
 
 public partial class ZoneSystem
@@ -32,6 +32,6 @@ public partial class Heightmap
 {
     public enum BiomeArea { Edge = 1, Median = 2, Everything = 3 }
 
-    /// <summary>How much of the ground at the point is lava (0 to 1); this stand-in's terrain has none.</summary>
-    public float GetLava(Vector3 worldPos) => 0f;
+    /// <summary>How much of the ground at the point is lava (0 to 1): the paint mask's lava channel there.</summary>
+    public float GetLava(Vector3 worldPos) => GetPaintMask(worldPos).a;
 }
