@@ -492,6 +492,41 @@ public class ClientTests
         Assert.Contains($"target={world.Player.GetZDOID()} prefab=Player", File.ReadAllText(defender));
     }
 
+    [Fact]
+    public void TheOwnerOfATameCarriesOutTheHostsAttackOrderWithTheTamesOwnAttack()
+    {
+        using var world = new ClientWorld();
+        var replies = new List<TameControlsWire>();
+        world.Server.Rpc.Register<ZPackage>("HeimKit_GameplayProbe1", (rpc, _) => rpc.Invoke("HeimKit_GameplayHost1", new ZPackage()));
+        world.Server.Rpc.Register<ZPackage>(TameControlsWire.ToHost, (rpc, package) =>
+        {
+            if (!TameControlsWire.Read(package, out var message)) return;
+            replies.Add(message);
+            if (message.Kind == TameMessage.Hello) rpc.Invoke(TameControlsWire.ToClient, new TameControlsWire(TameMessage.Policy, 450, value: 3).Pack());
+        });
+        var foe = ZNetScene.CreatePrefab("Greydwarf", typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI));
+        foe.GetComponent<Humanoid>().m_health = 1000f;
+        ZNetScene.instance.AddPrefab(foe);
+        Vector3 Ground(float x, float z) => new(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0, z)), z);
+        world.Player.transform.position = Ground(0, 0);
+        // The player's own wolf (the game's) follows him; a foe stands 40 m away, beyond what the wolf notices by itself.
+        var wolf = ZNetScene.SpawnObject(ZNetScene.instance.GetPrefab("Wolf"), Ground(3, 0), Quaternion.identity).GetComponent<ZNetView>().GetZDO();
+        wolf.Persistent = true;
+        wolf.Set(ZDOVars.s_tamed, true);
+        wolf.Set(ZDOVars.s_follow, "Astrid");
+        var enemy = ZNetScene.SpawnObject(foe, Ground(0, 40), Quaternion.identity).GetComponent<Character>();
+        world.State.Switches = [On("TameControls")];
+        world.Publish();
+        Assert.True(world.RunUntil(() => replies.Any(m => m.Kind == TameMessage.Hello)));
+        world.Run(1);
+
+        // The host assigns the wolf to the foe the player designated: the owner takes the order and the wolf attacks.
+        world.Server.Rpc.Invoke(TameControlsWire.ToClient, new TameControlsWire(TameMessage.Assign, 1, world.Player.GetZDOID(), wolf.m_uid,
+            enemy.GetZDOID(), 0, ZNet.instance.GetTimeSeconds() + 5).Pack());
+        Assert.True(world.RunUntil(() => replies.Any(m => m.Kind == TameMessage.OwnerAccepted && m.Animal == wolf.m_uid), 5));
+        Assert.True(world.RunUntil(() => enemy.GetHealth() < 1000f, 20));
+    }
+
     static SwitchState On(string module, bool value = true) => Switch(module, "Enabled", module, true, value, value ? SwitchStatus.On : SwitchStatus.Off);
 
     static List<Minimap.PinData> Pins() => (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Minimap.instance)!;
