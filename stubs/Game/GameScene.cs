@@ -17,6 +17,7 @@ public static class GameScene
         // The raids the schedule can roll: one in the meadows, one in the black forest.
         RandEventSystem.instance.m_events.Add(new RandomEvent { m_name = "raid_meadows", m_biome = Heightmap.Biome.Meadows });
         RandEventSystem.instance.m_events.Add(new RandomEvent { m_name = "raid_blackforest", m_biome = Heightmap.Biome.BlackForest });
+        // Only a game client has the game's input.
         ZInput.instance = dedicated ? null : new ZInput();
         if (!dedicated)
             foreach (var type in new[] { typeof(Menu), typeof(Hud), typeof(MessageHud), typeof(GameCamera), typeof(Chat), typeof(Console), typeof(TextInput), typeof(InventoryGui) })

@@ -492,18 +492,25 @@ public class ClientTests
         Assert.Contains($"target={world.Player.GetZDOID()} prefab=Player", File.ReadAllText(defender));
     }
 
-    [Fact]
-    public void TheOwnerOfATameCarriesOutTheHostsAttackOrderWithTheTamesOwnAttack()
+    /// <summary>The server stand-in answers as a TameControls host that allows pet toggles and directed attacks; returns what the client sends it.</summary>
+    static List<TameControlsWire> TameHost(ClientWorld world)
     {
-        using var world = new ClientWorld();
-        var replies = new List<TameControlsWire>();
+        var requests = new List<TameControlsWire>();
         world.Server.Rpc.Register<ZPackage>("HeimKit_GameplayProbe1", (rpc, _) => rpc.Invoke("HeimKit_GameplayHost1", new ZPackage()));
         world.Server.Rpc.Register<ZPackage>(TameControlsWire.ToHost, (rpc, package) =>
         {
             if (!TameControlsWire.Read(package, out var message)) return;
-            replies.Add(message);
+            requests.Add(message);
             if (message.Kind == TameMessage.Hello) rpc.Invoke(TameControlsWire.ToClient, new TameControlsWire(TameMessage.Policy, 450, value: 3).Pack());
         });
+        return requests;
+    }
+
+    [Fact]
+    public void TheOwnerOfATameCarriesOutTheHostsAttackOrderWithTheTamesOwnAttack()
+    {
+        using var world = new ClientWorld();
+        var replies = TameHost(world);
         var foe = ZNetScene.CreatePrefab("Greydwarf", typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI));
         foe.GetComponent<Humanoid>().m_health = 1000f;
         ZNetScene.instance.AddPrefab(foe);
@@ -603,15 +610,7 @@ public class ClientTests
     public void TameControlsClientSendsAPetRequestWhenThePlayerPetsHisTameWhileTheServerReportsTameControlsOn()
     {
         using var world = new ClientWorld();
-        var requests = new List<TameControlsWire>();
-        world.Server.Rpc.Register<ZPackage>("HeimKit_GameplayProbe1", (rpc, _) => rpc.Invoke("HeimKit_GameplayHost1", new ZPackage()));
-        world.Server.Rpc.Register<ZPackage>(TameControlsWire.ToHost, (rpc, package) =>
-        {
-            if (!TameControlsWire.Read(package, out var message)) return;
-            requests.Add(message);
-            // The host allows pet toggles and directed attacks.
-            if (message.Kind == TameMessage.Hello) rpc.Invoke(TameControlsWire.ToClient, new TameControlsWire(TameMessage.Policy, 450, value: 3).Pack());
-        });
+        var requests = TameHost(world);
         var prefab = ZNetScene.CreatePrefab("Boar", typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
         prefab.GetComponent<Character>().m_name = "Boar";
         ZNetScene.instance.AddPrefab(prefab);
