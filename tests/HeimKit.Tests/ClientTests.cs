@@ -45,10 +45,7 @@ public class ClientTests
             global::World.SaveRoot = Path.Combine(Root, "worlds");
             GameVersion.TryParse("1.0.32", out var version);
             global::Version.CurrentVersion = version;
-            var game = new GameObject("_GameMain");
-            foreach (var type in new[] { typeof(ZNetScene), typeof(Game), typeof(Menu), typeof(Hud), typeof(GameCamera), typeof(Chat),
-                typeof(global::Console), typeof(TextInput), typeof(Minimap), typeof(InventoryGui) })
-                game.AddComponent(type);
+            GameScene.Create(dedicated: false, playerName: "Astrid");
             Server = new LoopbackServer("Midgard", "Steam_76561197960265729");
             Server.RoutedRpc.Register<ZPackage>(ControlProtocol.Hello, (_, _) => { Hellos++; if (Answer) Publish(); });
             Server.RoutedRpc.Register<ZPackage>(ControlProtocol.Set, (_, set) => Sets.Add(set));
@@ -449,6 +446,7 @@ public class ClientTests
         var container = ZNetScene.SpawnObject(chest, new Vector3(2, 0, 0), Quaternion.identity).GetComponent<Container>();
         var entry = new GameObject("Crypt door").AddComponent<Teleport>();
         var exit = new GameObject("Crypt inside").AddComponent<Teleport>();
+        entry.transform.position = new Vector3(0, ZoneSystem.instance.GetGroundHeight(Vector3.zero) + 1, 0);
         exit.transform.position = new Vector3(0, 5000, 0);
         (entry.m_targetPoint, exit.m_targetPoint) = (exit, entry);
         string interactions = Path.Combine(Paths.BepInExRootPath, "HeimKit-interactions.log"), travel = Path.Combine(Paths.BepInExRootPath, "HeimKit-tametravel.log");
@@ -494,6 +492,48 @@ public class ClientTests
         Assert.Contains($"target={world.Player.GetZDOID()} prefab=Player", File.ReadAllText(defender));
     }
 
+    /// <summary>The server stand-in answers as a TameControls host that allows pet toggles and directed attacks; returns what the client sends it.</summary>
+    static List<TameControlsWire> TameHost(ClientWorld world)
+    {
+        var requests = new List<TameControlsWire>();
+        world.Server.Rpc.Register<ZPackage>("HeimKit_GameplayProbe1", (rpc, _) => rpc.Invoke("HeimKit_GameplayHost1", new ZPackage()));
+        world.Server.Rpc.Register<ZPackage>(TameControlsWire.ToHost, (rpc, package) =>
+        {
+            if (!TameControlsWire.Read(package, out var message)) return;
+            requests.Add(message);
+            if (message.Kind == TameMessage.Hello) rpc.Invoke(TameControlsWire.ToClient, new TameControlsWire(TameMessage.Policy, 450, value: 3).Pack());
+        });
+        return requests;
+    }
+
+    [Fact]
+    public void TheOwnerOfATameCarriesOutTheHostsAttackOrderWithTheTamesOwnAttack()
+    {
+        using var world = new ClientWorld();
+        var replies = TameHost(world);
+        var foe = ZNetScene.CreatePrefab("Greydwarf", typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI));
+        foe.GetComponent<Humanoid>().m_health = 1000f;
+        ZNetScene.instance.AddPrefab(foe);
+        Vector3 Ground(float x, float z) => new(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0, z)), z);
+        world.Player.transform.position = Ground(0, 0);
+        // The player's own wolf (the game's) follows him; a foe stands 40 m away, beyond what the wolf notices by itself.
+        var wolf = ZNetScene.SpawnObject(ZNetScene.instance.GetPrefab("Wolf"), Ground(3, 0), Quaternion.identity).GetComponent<ZNetView>().GetZDO();
+        wolf.Persistent = true;
+        wolf.Set(ZDOVars.s_tamed, true);
+        wolf.Set(ZDOVars.s_follow, "Astrid");
+        var enemy = ZNetScene.SpawnObject(foe, Ground(0, 40), Quaternion.identity).GetComponent<Character>();
+        world.State.Switches = [On("TameControls")];
+        world.Publish();
+        Assert.True(world.RunUntil(() => replies.Any(m => m.Kind == TameMessage.Hello)));
+        world.Run(1);
+
+        // The host assigns the wolf to the foe the player designated: the owner takes the order and the wolf attacks.
+        world.Server.Rpc.Invoke(TameControlsWire.ToClient, new TameControlsWire(TameMessage.Assign, 1, world.Player.GetZDOID(), wolf.m_uid,
+            enemy.GetZDOID(), 0, ZNet.instance.GetTimeSeconds() + 5).Pack());
+        Assert.True(world.RunUntil(() => replies.Any(m => m.Kind == TameMessage.OwnerAccepted && m.Animal == wolf.m_uid), 5));
+        Assert.True(world.RunUntil(() => enemy.GetHealth() < 1000f, 20));
+    }
+
     static SwitchState On(string module, bool value = true) => Switch(module, "Enabled", module, true, value, value ? SwitchStatus.On : SwitchStatus.Off);
 
     static List<Minimap.PinData> Pins() => (List<Minimap.PinData>)typeof(Minimap).GetField("m_pins", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Minimap.instance)!;
@@ -502,8 +542,6 @@ public class ClientTests
     public void SharedMapClientRunsWhileTheServerReportsItOnAndShowsTheServersMarkersAndAnUnconnectedPortal()
     {
         using var world = new ClientWorld();
-        // The zones the map's markers are looked up in.
-        Game.instance.gameObject.AddComponent<ZoneSystem>();
         long uid = ZNet.instance.GetWorldUID(), profile = world.Player.GetPlayerID();
         var portal = ZDOMan.instance.CreateNewZDO(new Vector3(20, 0, 0), "portal_wood".GetStableHashCode());
         portal.Persistent = true;
@@ -560,7 +598,6 @@ public class ClientTests
     public void WithoutHeimKitOnTheServerSharedMapMarksWhatThePlayerFindsHimself()
     {
         using var world = new ClientWorld { Answer = false };
-        Game.instance.gameObject.AddComponent<ZoneSystem>();
         var portal = ZDOMan.instance.CreateNewZDO(new Vector3(20, 0, 0), "portal_wood".GetStableHashCode());
         portal.Persistent = true;
         portal.Set(ZDOVars.s_creator, 42L);
@@ -573,15 +610,7 @@ public class ClientTests
     public void TameControlsClientSendsAPetRequestWhenThePlayerPetsHisTameWhileTheServerReportsTameControlsOn()
     {
         using var world = new ClientWorld();
-        var requests = new List<TameControlsWire>();
-        world.Server.Rpc.Register<ZPackage>("HeimKit_GameplayProbe1", (rpc, _) => rpc.Invoke("HeimKit_GameplayHost1", new ZPackage()));
-        world.Server.Rpc.Register<ZPackage>(TameControlsWire.ToHost, (rpc, package) =>
-        {
-            if (!TameControlsWire.Read(package, out var message)) return;
-            requests.Add(message);
-            // The host allows pet toggles and directed attacks.
-            if (message.Kind == TameMessage.Hello) rpc.Invoke(TameControlsWire.ToClient, new TameControlsWire(TameMessage.Policy, 450, value: 3).Pack());
-        });
+        var requests = TameHost(world);
         var prefab = ZNetScene.CreatePrefab("Boar", typeof(CapsuleCollider), typeof(Humanoid), typeof(MonsterAI), typeof(Tameable));
         prefab.GetComponent<Character>().m_name = "Boar";
         ZNetScene.instance.AddPrefab(prefab);

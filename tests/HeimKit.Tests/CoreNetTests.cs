@@ -240,6 +240,7 @@ public class CoreNetTests
         // The plug-in measures its own updates, as the loader starts it; the report covers a 60 s window.
         world.StartPlugin();
         world.StartServer();
+        RandEventSystem.instance.m_eventChance = 0f; // no raid in the window
         world.Join("Astrid", new Vector3(10, 0, 10));
         world.Run(65);
         var report = Assert.Single(world.Lines, l => l.Contains("HeimKit.timing: Performance window:"));
