@@ -45,10 +45,7 @@ public class ClientTests
             global::World.SaveRoot = Path.Combine(Root, "worlds");
             GameVersion.TryParse("1.0.32", out var version);
             global::Version.CurrentVersion = version;
-            var game = new GameObject("_GameMain");
-            foreach (var type in new[] { typeof(ZNetScene), typeof(Game), typeof(Menu), typeof(Hud), typeof(GameCamera), typeof(Chat),
-                typeof(global::Console), typeof(TextInput), typeof(Minimap), typeof(InventoryGui) })
-                game.AddComponent(type);
+            GameScene.Create(dedicated: false, playerName: "Astrid");
             Server = new LoopbackServer("Midgard", "Steam_76561197960265729");
             Server.RoutedRpc.Register<ZPackage>(ControlProtocol.Hello, (_, _) => { Hellos++; if (Answer) Publish(); });
             Server.RoutedRpc.Register<ZPackage>(ControlProtocol.Set, (_, set) => Sets.Add(set));
@@ -449,6 +446,7 @@ public class ClientTests
         var container = ZNetScene.SpawnObject(chest, new Vector3(2, 0, 0), Quaternion.identity).GetComponent<Container>();
         var entry = new GameObject("Crypt door").AddComponent<Teleport>();
         var exit = new GameObject("Crypt inside").AddComponent<Teleport>();
+        entry.transform.position = new Vector3(0, ZoneSystem.instance.GetGroundHeight(Vector3.zero) + 1, 0);
         exit.transform.position = new Vector3(0, 5000, 0);
         (entry.m_targetPoint, exit.m_targetPoint) = (exit, entry);
         string interactions = Path.Combine(Paths.BepInExRootPath, "HeimKit-interactions.log"), travel = Path.Combine(Paths.BepInExRootPath, "HeimKit-tametravel.log");
@@ -513,7 +511,7 @@ public class ClientTests
     public void SharedMapShowsTheServersMarkersAndAnUnconnectedPortalWhileTheServerRunsItsModule()
     {
         using var server = new HostServer("[SharedMap]\nEnabled = false\n", Admin);
-        using var client = new GameClient(server, "Astrid", Admin, new Vector3(300, 10, 300));
+        using var client = new GameClient(server, "Astrid", Admin, 300, 300);
         // The player's world: a copper deposit, and a portal named Home whose other end is not built.
         ZDOMan.instance.CreateNewZDO(new Vector3(280, 10, 300), "MineRock_Copper".GetStableHashCode()).Persistent = true;
         var portal = ZDOMan.instance.CreateNewZDO(new Vector3(300, 10, 320), "portal_wood".GetStableHashCode());
@@ -548,7 +546,6 @@ public class ClientTests
     public void WithoutHeimKitOnTheServerSharedMapMarksWhatThePlayerFindsHimself()
     {
         using var world = new ClientWorld { Answer = false };
-        Game.instance.gameObject.AddComponent<ZoneSystem>();
         var portal = ZDOMan.instance.CreateNewZDO(new Vector3(20, 0, 0), "portal_wood".GetStableHashCode());
         portal.Persistent = true;
         portal.Set(ZDOVars.s_creator, 42L);
@@ -560,9 +557,9 @@ public class ClientTests
     [Fact]
     public void PettingHisTameMakesItFollowThePlayerThroughTheServersTameControls()
     {
-        using var server = new HostServer("[TameControls]\nEnabled = false\n", Admin);
-        using var client = new GameClient(server, "Astrid", Admin, new Vector3(10, 0, 10));
-        var boar = ZDOMan.instance.CreateNewZDO(new Vector3(12, 0, 10), "Boar".GetStableHashCode());
+        using var server = new HostServer("[SharedMap]\nEnabled = false\n[TameControls]\nEnabled = false\n", Admin);
+        using var client = new GameClient(server, "Astrid", Admin, 10, 10);
+        var boar = ZDOMan.instance.CreateNewZDO(GameClient.Ground(12, 10), "Boar".GetStableHashCode());
         boar.Persistent = true;
         boar.Set(ZDOVars.s_tamed, true);
         string Follow() => boar.GetString(ZDOVars.s_follow);
@@ -592,5 +589,32 @@ public class ClientTests
         Assert.True(Pet());
         client.Run(3);
         Assert.Equal("Astrid", Follow());
+    }
+
+    [Fact]
+    public void HisTamesAttackTheFoeThePlayerAimsAtWithTheAttackKey()
+    {
+        using var server = new HostServer("[SharedMap]\nEnabled = false\n");
+        using var client = new GameClient(server, "Astrid", Admin);
+        // The player's own wolf follows him; a wild wolf stands 40 m away, beyond what his wolf notices by itself.
+        var wolf = ZDOMan.instance.CreateNewZDO(GameClient.Ground(3, 0), "Wolf".GetStableHashCode());
+        wolf.Persistent = true;
+        wolf.Set(ZDOVars.s_tamed, true);
+        wolf.Set(ZDOVars.s_follow, "Astrid");
+        var foe = ZDOMan.instance.CreateNewZDO(GameClient.Ground(0, 40), "Wolf".GetStableHashCode());
+        foe.Persistent = true;
+        float Health() => foe.GetFloat(ZDOVars.s_health, float.NaN);
+        Assert.True(client.RunUntil(() => ZNetScene.instance.FindInstance(foe) != null && ZNetScene.instance.FindInstance(wolf) != null, 10));
+        client.Run(4);
+        float before = Health();
+
+        // He aims at the wild wolf and presses the attack key (Y): the server sends his wolf, which attacks.
+        var camera = GameCamera.instance.transform;
+        camera.position = Player.m_localPlayer.transform.position + Vector3.up * 2f;
+        camera.rotation = Quaternion.LookRotation(ZNetScene.instance.FindInstance(foe).GetComponent<Character>().GetCenterPoint() - camera.position);
+        client.Press(KeyCode.Y);
+        Assert.True(client.RunUntil(() => Health() < before, 20), server.ToString());
+        // The server's feedback shows on his screen.
+        Assert.Contains("1 of 1 nearby follower(s) accepted the attack order.", MessageHud.instance.m_messageText.text);
     }
 }

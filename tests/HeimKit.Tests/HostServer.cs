@@ -55,35 +55,36 @@ sealed class HostServer : IDisposable
 /// <summary>
 /// A game client in this process as the host example starts one: the game's scene, the plug-in
 /// loaded by the loader stand-in (which starts ClientHost), a connection over TCP to the server,
-/// and the player spawned once the world is there. Frames run in real time, as the server's do.
+/// and the player spawned on the ground once the world is there. Frames run in real time, as the server's do.
 /// </summary>
 sealed class GameClient : IDisposable
 {
     public readonly TestWorld World = new(start: false);
     readonly Stopwatch _clock = Stopwatch.StartNew();
-    readonly Vector3 _spawn;
+    readonly float _x, _z;
 
-    public GameClient(HostServer server, string name, string account, Vector3 spawn)
+    /// <summary>The player spawns on the ground at (x, z).</summary>
+    public GameClient(HostServer server, string name, string account, float x = 0, float z = 0)
     {
-        _spawn = spawn;
+        (_x, _z) = (x, z);
         Input.ResetInputAxes();
         World.StartPlugin(client: true);
-        var game = new GameObject("_GameMain");
-        foreach (var type in new[] { typeof(ZNetScene), typeof(ZoneSystem), typeof(Game), typeof(EnvMan), typeof(Minimap), typeof(Menu), typeof(Hud),
-            typeof(GameCamera), typeof(Chat), typeof(global::Console), typeof(TextInput), typeof(InventoryGui) })
-            game.AddComponent(type);
-        Game.instance.m_playerName = name;
+        GameScene.Create(dedicated: false, playerName: name);
         ZNet.ConnectClient(server.Port, name, account);
         Assert.True(RunUntil(() => Player.m_localPlayer != null, 20), "the player did not spawn");
+        // The server's features act once it counts the player as joined.
+        Assert.True(RunUntil(() => server.Logged("Players have joined the world"), 30), server.ToString());
     }
 
     public void Frame()
     {
         Engine.Frame(0.02f);
-        if (Player.m_localPlayer == null && ZNet.instance.GetServerPeer()?.IsReady() == true) Game.instance.SpawnPlayer(_spawn);
+        if (Player.m_localPlayer == null && ZNet.instance.GetServerPeer()?.IsReady() == true) Game.instance.SpawnPlayer(Ground(_x, _z));
         var ahead = Time.unscaledTime - (float)_clock.Elapsed.TotalSeconds;
         if (ahead > 0) Thread.Sleep(TimeSpan.FromSeconds(ahead));
     }
+
+    public static Vector3 Ground(float x, float z) => new(x, ZoneSystem.instance.GetGroundHeight(new Vector3(x, 0, z)), z);
 
     /// <summary>Runs frames until the condition holds, at most the given seconds.</summary>
     public bool RunUntil(Func<bool> condition, float seconds)
