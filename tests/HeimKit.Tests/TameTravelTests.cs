@@ -38,11 +38,13 @@ public class TameTravelTests
         public LoopbackClient Client = null!;
         readonly Dictionary<ZDOID, string> _follow = new();
 
-        public void Command(ZDOID animal)
+        /// <summary>The Command order of the player whose character is given: the tame follows him, or stops following him.</summary>
+        public void Command(ZDOID animal, ZDOID character)
         {
             var zdo = Client.GetZDO(animal);
-            if (zdo == null || !zdo.IsOwner()) return;
-            _follow[animal] = Follow(zdo) == Client.PlayerName ? "" : Client.PlayerName;
+            if (zdo == null || !zdo.IsOwner() || Client.GetZDO(character) is not { } player) return;
+            string name = player.GetString(ZDOVars.s_playerName);
+            _follow[animal] = Follow(zdo) == name ? "" : name;
             Update();
         }
 
@@ -76,7 +78,7 @@ public class TameTravelTests
         client.RoutedRpc.Register<float>("RPC_Ping", (sender, nonce) => client.InvokeRoutedRPC(sender, "RPC_Pong", nonce));
         client.RoutedRpc.m_objectRpcHandler = data =>
         {
-            if (data.m_methodHash == "Command".GetStableHashCode()) game.Command(data.m_targetZDO);
+            if (data.m_methodHash == "Command".GetStableHashCode()) { data.m_parameters.SetPos(0); game.Command(data.m_targetZDO, data.m_parameters.ReadZDOID()); }
         };
         world.Run(1);
         return client;
@@ -180,6 +182,19 @@ public class TameTravelTests
     }
 
     static Vector3 Exit(ZDO destination) => destination.GetPosition() + destination.GetRotation() * Vector3.forward + Vector3.up;
+
+    [Fact]
+    public void ANativeCommandToACommandableTameIsMirroredAsAFollowOrder()
+    {
+        using var world = World();
+        var owner = Join(world, "Bjorn", Ground(10, 10));
+        var wolf = Tame("Wolf", Ground(12, 10));
+        Assert.True(world.RunUntil(() => wolf.GetOwner() == owner.UID, 10));
+        var commander = Join(world, "Astrid", Ground(16, 10));
+        // Astrid uses the wolf: the game sends the Command to its owner's game, through the server.
+        commander.InvokeRoutedRPC(owner.UID, wolf.m_uid, "Command", commander.CharacterID, true);
+        Assert.True(world.RunUntil(() => wolf.GetString(ZDOVars.s_follow) == "Astrid" && Told(commander, "Wolf is following"), 10), Dump(world, commander));
+    }
 
     [Fact]
     public void PortalTravelBringsFollowingTamesToTheExit()
