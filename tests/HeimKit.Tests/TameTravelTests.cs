@@ -275,9 +275,9 @@ public class TameTravelTests
             (stale, current) = (wolf.m_uid, boar.m_uid);
             earlier.Net.SaveWorld(true);
         }
-        // The next start as the Plugin makes it: the core first, the world loaded, then the modules.
+        // The next start as the loader and the game make it: the plug-in first, the world loaded, then the modules.
         using var world = new TestWorld(start: false, root: root);
-        world.StartCore((host, config, log, players) => host.Register(() => new TameTravel(config, log, players), "TameTravel", true), startup: true);
+        world.StartPlugin();
         world.StartServer();
         world.Run(1);
         var record = ZDOMan.instance.GetZDO(stale);
