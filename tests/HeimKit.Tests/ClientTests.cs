@@ -6,7 +6,6 @@ using HeimKit.Core.Control;
 using HeimKit.Core.Control.Models;
 using HeimKit.Features.SharedMap;
 using HeimKit.Features.SharedMap.Models;
-using HeimKit.Features.TameControls;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
