@@ -517,7 +517,9 @@ public class ClientTests
         portal.Persistent = true;
         portal.Set(ZDOVars.s_creator, 42L);
         portal.Set(ZDOVars.s_tag, "Home");
-        Minimap.PinData? Pin(string name) => Pins().SingleOrDefault(pin => pin.m_NamePinData?.PinNameText.text.StartsWith(name) == true);
+        // The one pin whose label starts so, or null while there is none or, for the second that a local sighting and the
+        // server's last delivery disagree, more than one.
+        Minimap.PinData? Pin(string name) => Pins().Where(pin => pin.m_NamePinData?.PinNameText.text.StartsWith(name) == true).ToList() is [var one] ? one : null;
 
         // The server runs no SharedMap: the client shows nothing of it.
         client.Run(5);
