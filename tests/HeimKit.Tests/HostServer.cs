@@ -74,6 +74,10 @@ sealed class GameClient : IDisposable
         Assert.True(RunUntil(() => Player.m_localPlayer != null, 20), "the player did not spawn");
         // The server's features act once it counts the player as joined.
         Assert.True(RunUntil(() => server.Logged("Players have joined the world"), 30), server.ToString());
+        // HeimKit's client acts once its settings panel shows the server connected.
+        Press(KeyCode.F7);
+        Assert.True(RunUntil(() => World.Plugin!.GetComponentsInChildren<TMPro.TMP_Text>().Any(t => t.text.Contains("Connected")), 40), "HeimKit's client did not connect");
+        Press(KeyCode.F7);
     }
 
     public void Frame()
