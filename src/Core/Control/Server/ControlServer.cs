@@ -275,6 +275,9 @@ namespace HeimKit.Core.Control.Server
             RefreshCatalog(true);
             if (knownRevision == _revision && !_localClient.Refresh)
                 return null;
+            if (_dirty)
+                foreach (var client in _clients.Values)
+                    if (client.Protocol == ControlProtocol.Version) client.Refresh = true;
             _dirty = false;
             _localClient.Refresh = false;
             return new ControlSnapshot
