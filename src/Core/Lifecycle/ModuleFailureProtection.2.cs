@@ -132,6 +132,8 @@ internal sealed class ModuleFailureProtection : IDisposable
                 // half-attached.
                 _guard.Dispose();
                 _guard = null;
+                _identity = null;
+                _backup = null;
                 throw;
             }
         }
