@@ -109,7 +109,18 @@ internal sealed class ModuleFailureProtection : System.IDisposable
 				}
 				if (saved)
 				{
-					Save();
+					try
+					{
+						Save();
+					}
+					catch (System.Exception exception)
+					{
+						if (_persistenceError == null)
+						{
+							_persistenceError = exception;
+						}
+						throw;
+					}
 				}
 				DiagnosticLog.Write(_logger, "HeimKit",
 					"Loaded persistent feature protection for world " + identity.WorldUid +
@@ -124,6 +135,8 @@ internal sealed class ModuleFailureProtection : System.IDisposable
 				// Releases the lock so a later attach can open it again.
 				_guard.Dispose();
 				_guard = null;
+				_identity = null;
+				_backup = null;
 				throw;
 			}
 		}
