@@ -40,8 +40,9 @@ internal sealed class SnapshotFile
 			return false;
 		}
 		// Rethrows any exception from the background write on the polling thread.
-		_pending.GetAwaiter().GetResult();
+		var pending = _pending;
 		_pending = null;
+		pending.GetAwaiter().GetResult();
 		// The generation counts as complete only once its write has finished.
 		CompletedGeneration = _writing;
 		return true;

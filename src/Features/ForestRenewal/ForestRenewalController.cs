@@ -315,8 +315,9 @@ namespace HeimKit.Features.ForestRenewal
         private void PollSave(float now)
         {
             if (_write == null || !_write.IsCompleted) return;
-            double milliseconds = _write.GetAwaiter().GetResult();
+            var write = _write;
             _write = null;
+            double milliseconds = write.GetAwaiter().GetResult();
             // The durable revision advances only after the write finishes, to the revision
             // captured when it started.
             _durableRevision = _writingRevision;
