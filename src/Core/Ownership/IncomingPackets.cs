@@ -42,7 +42,7 @@ namespace HeimKit.Core.Ownership
         /// True unless the current data message was scanned without error and holds none of the
         /// current handler's retained ids; a handler may skip its own filtering only in that case.
         /// </summary>
-        internal static bool NeedsDataFilter => _current == null || _current.Channel.IsRouted || !_current.Inspected || _current.ScanFailed || _current.Matches[_current.Index];
+        internal static bool NeedsDataFilter => _current == null || _current.Channel.IsRouted || !_current.Inspected || _current.ScanFailed || !_current.Filters[_current.Index] || _current.Matches[_current.Index];
         /// <summary>
         /// True only while a message is being handled and rpc is the connection it arrived on.
         /// </summary>
