@@ -526,7 +526,7 @@ internal sealed class WorldObjectProvider : IDisposable
     if (result.Count >= resultLimit) yield break;
     if (selection.Broad)
     {
-      foreach (var scanning in CollectBroadIds(selection, centre, new(radius, 0, classic), result, resultLimit))
+      foreach (var scanning in CollectBroadIds(selection, centre, new(radius, 0, classic), result, resultLimit, includeDistant))
         yield return scanning;
       yield break;
     }
@@ -558,7 +558,7 @@ internal sealed class WorldObjectProvider : IDisposable
   }
 
   private IEnumerable<bool> CollectBroadIds(CandidateSubscription selection, Vector3 centre,
-      SimulationDistance distance, List<ZDOID> result, int resultLimit)
+      SimulationDistance distance, List<ZDOID> result, int resultLimit, bool includeDistant)
   {
     var world = ZDOMan.instance;
     var plan = new List<(Vector2s Cell, bool Near)>();
@@ -568,6 +568,7 @@ internal sealed class WorldObjectProvider : IDisposable
     {
       if (!Ready || !_leases.Contains(selection) || _presence.HasJoinedPlayers != true ||
           !ReferenceEquals(world, ZDOMan.instance)) break;
+      if (!planned.Near && !includeDistant) continue;
       NativeCell(planned.Cell, default, records, null);
       foreach (var record in records)
         if (IncludeBroadRecord(record, planned.Near))
