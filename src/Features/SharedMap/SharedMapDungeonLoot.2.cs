@@ -282,6 +282,7 @@ internal sealed class SharedMapDungeonLoot
             {
                 Unknown(_targets[claimant], now, "ambiguous_pickup_membership");
                 Unknown(target, now, "ambiguous_pickup_membership");
+                _claims[z.m_uid] = key;
                 return;
             }
             // New claims stop at MaximumRecords; an existing claim can still be refreshed.

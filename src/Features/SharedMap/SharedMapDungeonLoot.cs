@@ -214,7 +214,7 @@ namespace HeimKit.Features.SharedMap
                 if (result != 1 || !_matchedSites.Add(site)) { Unknown(target, now, "ambiguous_pickup_site"); return; }
                 // A pickup already counted by another dungeon makes both dungeons unknown rather
                 // than counting it twice.
-                if (_claims.TryGetValue(value.m_uid, out string claimed) && claimed != id) { Unknown(_targets[claimed], now, "ambiguous_pickup_membership"); Unknown(target, now, "ambiguous_pickup_membership"); return; }
+                if (_claims.TryGetValue(value.m_uid, out string claimed) && claimed != id) { Unknown(_targets[claimed], now, "ambiguous_pickup_membership"); Unknown(target, now, "ambiguous_pickup_membership"); _claims[value.m_uid] = id; return; }
                 if (_claims.Count >= 65536 && !_claims.ContainsKey(value.m_uid)) { Unknown(target, now, "pickup_identity_limit"); return; }
                 _claims[value.m_uid] = id; total++; if (value.GetBool(ZDOVars.s_picked)) picked++;
             }
