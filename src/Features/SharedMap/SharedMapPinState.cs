@@ -190,6 +190,8 @@ public sealed class SharedMapPinState
             {
                 // Managed pins never create state here; they must already be known.
                 if (Managed(pin.Owner)) continue;
+                // A name longer than Load accepts is not stored, so the saved file stays readable.
+                if (Encoding.UTF8.GetByteCount(pin.Name) > 4096) continue;
                 if (_states.Count >= Maximum)
                     throw new InvalidDataException("Shared pin-state limit exceeded.");
                 state = new State(Copy(pin, pin.X, pin.Z, false), false);
@@ -213,9 +215,9 @@ public sealed class SharedMapPinState
         if (key == null) return Copy(pin, pin.X, pin.Z, false);
         if (!_states.TryGetValue(key, out State? state))
         {
-            // A resolved pin with no state and no check sharing is passed through unchecked, and
-            // no state is recorded.
-            if (markerIdentity == null && !shareChecks)
+            // A resolved pin with no state and no check sharing, or with a name longer than Load
+            // accepts, is passed through unchecked, and no state is recorded.
+            if (markerIdentity == null && !shareChecks || Encoding.UTF8.GetByteCount(pin.Name) > 4096)
                 return Copy(pin, pin.X, pin.Z, false);
             if (_states.Count >= Maximum)
                 throw new InvalidDataException("Shared pin-state limit exceeded.");
