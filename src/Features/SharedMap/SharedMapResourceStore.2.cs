@@ -123,6 +123,8 @@ namespace HeimKit.Features.SharedMap
             else if (depleted.HasValue && deposit.Depleted != depleted.Value)
             {
                 deposit.Depleted = depleted.Value;
+                if (!depleted.Value && !progress.HasValue)
+                    deposit.Progress = null;
                 _revision++;
             }
             if (kind == ResourceKind.Silver && silverDiscovered && !deposit.SilverDiscovered)
