@@ -260,6 +260,20 @@ public class SharedMapTests
     }
 
     [Fact]
+    public void ADepositSeenLiveAgainAfterItWasMinedOutIsSavedLoadably()
+    {
+        var directory = Directory.CreateTempSubdirectory("heimkit-resources").FullName;
+        var store = new SharedMapResourceStore(directory, 255);
+        store.Observe(ResourceKind.Copper, 10, 0, 10, false, true, new MiningProgress(2, 4));
+        store.Observe(ResourceKind.Copper, 10, 0, 10, true, false);
+        store.Observe(ResourceKind.Copper, 10, 0, 10, false, false);
+        store.Save();
+        var loaded = new SharedMapResourceStore(directory, 255);
+        Assert.True(loaded.Load());
+        Assert.False(Assert.Single(loaded.Deposits).Depleted);
+    }
+
+    [Fact]
     public void PinAdministrationFindsRemovesAndAllows()
     {
         using var world = Ready();

@@ -123,6 +123,12 @@ namespace HeimKit.Features.SharedMap {
                 existing.Progress = new MiningProgress(0, existing.Progress.Value.TotalSections);
                 _revision++;
             }
+            // The same rule in reverse: zero sections remaining means depleted. A deposit seen as
+            // not depleted drops its stale progress; otherwise the zero progress marks it depleted.
+            if (!existing.Depleted && existing.Progress.HasValue && existing.Progress.Value.RemainingSections == 0) {
+                if (depleted == false) existing.Progress = null; else existing.Depleted = true;
+                _revision++;
+            }
             return existing;
         }
         internal ResourceDeposit AddPillar(float x, float y, float z) {
