@@ -79,9 +79,9 @@ namespace UnityEngine
 
         internal static Vector3 ClosestOnSegment(Vector3 a, Vector3 b, Vector3 p)
         {
-            Vector3 ab = b - a; float len = Vector3.Dot(ab, ab);
-            if (len < 1e-12f) return a;
-            return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / len);
+            Vector3 ab = b - a; float lengthSq = Vector3.Dot(ab, ab);
+            if (lengthSq < 1e-12f) return a;
+            return a + ab * Mathf.Clamp01(Vector3.Dot(p - a, ab) / lengthSq);
         }
 
         /// <summary>Ray against a sphere; outside starts only.</summary>

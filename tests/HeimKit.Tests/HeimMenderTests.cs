@@ -43,7 +43,7 @@ public class HeimMenderTests
         owner.ReceivedRouted.Any(r => r.m_methodHash == Repair && r.m_targetZDO == piece.m_uid);
 
     static void Chat(LoopbackClient client, string text) => client.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage",
-        client.Position, 2, client.PlayerName, client.HostName, text);
+        client.Position, (int)Talker.Type.Shout, client.PlayerName, client.HostName, text);
 
     [Fact]
     public void DamagedPiecesNearAPlayerAreRepairedUnlessAHostileIsNear()

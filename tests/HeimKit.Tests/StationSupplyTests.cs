@@ -25,11 +25,11 @@ public class StationSupplyTests
             Client.RoutedRpc.Register<float>("RPC_Ping", (sender, time) => Client.RoutedRpc.InvokeRoutedRPC(sender, "RPC_Pong", time));
         }
 
-        static GameObject Item(string name, int stack, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material, Skills.SkillType skill = Skills.SkillType.None)
+        static GameObject Item(string name, int maxStackSize, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material, Skills.SkillType skill = Skills.SkillType.None)
         {
             var prefab = ZNetScene.CreatePrefab(name, typeof(ItemDrop));
             var shared = prefab.GetComponent<ItemDrop>().m_itemData.m_shared;
-            shared.m_name = name; shared.m_maxStackSize = stack; shared.m_itemType = type; shared.m_skillType = skill;
+            shared.m_name = name; shared.m_maxStackSize = maxStackSize; shared.m_itemType = type; shared.m_skillType = skill;
             ZNetScene.instance.AddPrefab(prefab);
             return prefab;
         }

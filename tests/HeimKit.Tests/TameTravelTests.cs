@@ -94,7 +94,7 @@ public class TameTravelTests
     }
 
     static void Say(LoopbackClient client, string text) =>
-        client.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage", client.Position, 1, client.PlayerName, "1", text);
+        client.InvokeRoutedRPC(ZRoutedRpc.Everybody, "ChatMessage", client.Position, (int)Talker.Type.Normal, client.PlayerName, "1", text);
 
     /// <summary>The TameTravel messages the player was sent.</summary>
     static List<string> Messages(LoopbackClient client) => client.ReceivedRouted

@@ -62,7 +62,7 @@ sealed class TestWorld : IDisposable
     public HeimKit.Plugin StartPlugin(bool client = false)
     {
         Paths.Initialize(Path.Combine(Root, "BepInEx"), client ? "valheim" : "valheim_server");
-        GameVersionParse(GameVersion);
+        SetGameVersion(GameVersion);
         Plugin = BepInEx.Bootstrap.Chainloader.Load<HeimKit.Plugin>(new GameObject("BepInEx_Manager"))!;
         return Plugin;
     }
@@ -71,12 +71,12 @@ sealed class TestWorld : IDisposable
 
     public void StartServer(string worldName = "test")
     {
-        GameVersionParse(GameVersion);
+        SetGameVersion(GameVersion);
         GameScene.Create(dedicated: true);
         Net = ZNet.StartServer(worldName);
     }
 
-    static void GameVersionParse(string text)
+    static void SetGameVersion(string text)
     {
         global::GameVersion.TryParse(text, out var version);
         global::Version.CurrentVersion = version;

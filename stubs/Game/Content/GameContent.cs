@@ -15,12 +15,12 @@ public static class GameContent
             scene.AddPrefab(prefab);
             return prefab;
         }
-        ItemDrop Item(string name, int stack = 0, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
+        ItemDrop Item(string name, int maxStackSize = 0, ItemDrop.ItemData.ItemType type = ItemDrop.ItemData.ItemType.Material)
         {
             ItemDrop item = Prefab(name, typeof(ItemDrop)).GetComponent<ItemDrop>();
-            if (stack == 0) return item;
+            if (maxStackSize == 0) return item;
             ItemDrop.ItemData.SharedData shared = item.m_itemData.m_shared;
-            shared.m_name = name; shared.m_maxStackSize = stack; shared.m_itemType = type;
+            shared.m_name = name; shared.m_maxStackSize = maxStackSize; shared.m_itemType = type;
             return item;
         }
         Switch Lever(GameObject parent, Vector3 local)

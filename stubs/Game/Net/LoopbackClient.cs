@@ -76,8 +76,7 @@ public sealed partial class LoopbackClient : IDisposable
     /// <summary>A new record of this client (it owns it); sent to the server on the next pass.</summary>
     public ZDO CreateZDO(Vector3 position, int prefab)
     {
-        ZDO zdo = ZDOMan.CreateNewZDO(position, prefab);
-        return zdo;
+        return ZDOMan.CreateNewZDO(position, prefab);
     }
 
     public ZDO GetZDO(ZDOID id) => ZDOMan.GetZDO(id);

@@ -358,9 +358,9 @@ public partial class ZDOMan
         ZDOPeer peer = FindPeer(rpc);
         if (peer == null) return;
         float time = Time.time;
-        int sectors = pkg.ReadInt();
-        if (sectors < 0 || sectors * 12 > pkg.Size() - pkg.GetPos()) throw new System.IO.InvalidDataException("Invalid sector count.");
-        for (int i = 0; i < sectors; i++)
+        int leftCount = pkg.ReadInt();
+        if (leftCount < 0 || leftCount * 12 > pkg.Size() - pkg.GetPos()) throw new System.IO.InvalidDataException("Invalid sector count.");
+        for (int i = 0; i < leftCount; i++)
         {
             ZDO left = GetZDO(pkg.ReadZDOID());
             // Only a client lets go of records; the server keeps the world.

@@ -109,8 +109,7 @@ public partial class ZNet : MonoBehaviour
         string hostPlayerName = "", bool chunkedSave = false, long sessionID = 0L)
     {
         if (instance != null) throw new InvalidOperationException("A network session is already running.");
-        World world = World.LoadOrCreate(worldName, chunkedSave);
-        m_world = world;
+        m_world = World.LoadOrCreate(worldName, chunkedSave);
         m_openServer = openServer;
         ZNet net = new GameObject("_ZNet").AddComponent<ZNet>();
         net.InitServer(dedicated, port, hostPlayerName ?? "", sessionID);

@@ -75,8 +75,7 @@ public partial class ZRoutedRpc
 
     private void Add(string name, Delegate f, Type[] types)
     {
-        int hash = name.GetStableHashCode();
-        m_functions[hash] = new Method(name, f, types);
+        m_functions[name.GetStableHashCode()] = new Method(name, f, types);
     }
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters) =>
@@ -94,9 +93,7 @@ public partial class ZRoutedRpc
             m_targetZDO = targetZDO,
             m_methodHash = methodName.GetStableHashCode()
         };
-        ZPackage parameterPackage = data.m_parameters;
-        ZRpc.Serialize(parameters, ref parameterPackage);
-        data.m_parameters = parameterPackage;
+        ZRpc.Serialize(parameters, ref data.m_parameters);
         data.m_parameters.SetPos(0);
         if (targetPeerID != m_id) RouteRPC(data);
         if (targetPeerID == m_id || targetPeerID == Everybody) HandleRoutedRPC(data);
