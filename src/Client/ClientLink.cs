@@ -239,15 +239,15 @@ internal sealed class ClientLink : IDisposable
             }
             return;
         }
-        AcceptSnapshot(snapshot, snapshot.Protocol == 2 ? LinkState.Connected : LinkState.VersionMismatch);
+        AcceptSnapshot(snapshot, snapshot.Protocol == ControlProtocol.Version ? LinkState.Connected : LinkState.VersionMismatch);
     }
 
     private void AcceptSnapshot(ControlSnapshot snapshot, LinkState state)
     {
-        // Stale revisions are dropped only under protocol 2. Other protocols carry no request
+        // Stale revisions are dropped only under the current protocol. Other protocols carry no request
         // tracking, so any pending request ends.
-        if (snapshot.Protocol == 2 && Snapshot != null && snapshot.Revision < Snapshot.Revision) return;
-        if (snapshot.Protocol != 2) _request = 0;
+        if (snapshot.Protocol == ControlProtocol.Version && Snapshot != null && snapshot.Revision < Snapshot.Revision) return;
+        if (snapshot.Protocol != ControlProtocol.Version) _request = 0;
         Snapshot = snapshot;
         // A result applies only to the request id we sent. The deadline is extended once, on the
         // first Pending, and any final result ends the request.

@@ -12,7 +12,6 @@ using UnityEngine;
 using UnityEngine.UI;
 using HeimKit.Core.Control;
 using ModerationRow = HeimKit.Core.Control.ModerationRow;
-using ScopedRow = HeimKit.Core.Control.ModerationRow;
 
 namespace HeimKit.Client;
 
@@ -102,7 +101,7 @@ public sealed partial class ControlPanelView {
             return;
         }
 
-        ScopedRow[] rows = Moderation
+        ModerationRow[] rows = Moderation
             .Where(row => row.Group == _group).ToArray();
         // Index of the last page, never below zero. For example, 33 rows give (33 - 1) / 16 = 2,
         // so pages 0 to 2; zero rows give page 0.

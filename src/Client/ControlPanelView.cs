@@ -19,7 +19,6 @@ using Valheim.SettingsGui;
 using TMPro;
 using ModerationRow = HeimKit.Core.Control.ModerationRow;
 using RosterGroup = HeimKit.Core.Control.RosterGroup;
-using ScopedRow = HeimKit.Core.Control.ModerationRow;
 using SwitchState = HeimKit.Core.Control.Models.SwitchState;
 using NumericSettingState = HeimKit.Core.Control.Models.NumericSettingState;
 using SwitchStatus = HeimKit.Core.Control.Models.SwitchStatus;
@@ -741,17 +740,15 @@ public sealed partial class ControlPanelView : MonoBehaviour {
         } else {
             if (row.Entry is {} topState) AddSwitchRow(_content, topState, row.Feedback);
             foreach (var option in row.Options) {
-                var optionState = option;
-                var inserted = AddSwitchRow(_content, optionState.Entry, optionState.Feedback);
+                var inserted = AddSwitchRow(_content, option.Entry, option.Feedback);
                 // Only in the single-column layout is HeimDefender's BoltType dropdown placed on
                 // the line returned for the FreeWoodBolts switch.
                 if (row.Name == "HeimDefender" &&
-                    optionState.Entry.Definition.Key == "FreeWoodBolts") {
-                    foreach (var boltPicker in row.Numbers) {
-                        var numericState = boltPicker;
-                        if (numericState.Entry.Key == "BoltType")
-                            AddBoltDropdown(inserted, numericState.Entry,
-                                numericState.Feedback,
+                    option.Entry.Definition.Key == "FreeWoodBolts") {
+                    foreach (var number in row.Numbers) {
+                        if (number.Entry.Key == "BoltType")
+                            AddBoltDropdown(inserted, number.Entry,
+                                number.Feedback,
                                 row.Entry is not {
                                     // True unless the master entry's reason is failure protection.
                                     // A missing master also gives true.
@@ -761,12 +758,11 @@ public sealed partial class ControlPanelView : MonoBehaviour {
             }
         }
         foreach (var number in row.Numbers) {
-            var numericState = number;
             // HeimDefender's BoltType is never drawn as a numeric line. It appears only as the
             // dropdown beside FreeWoodBolts.
             if (row.Name != "HeimDefender" ||
-                numericState.Entry.Key != "BoltType")
-                AddNumber(numericState.Entry, numericState.Feedback,
+                number.Entry.Key != "BoltType")
+                AddNumber(number.Entry, number.Feedback,
                     row.Entry is not { Reason: UnavailableReason.FailureProtection });
         }
     }
@@ -1375,14 +1371,14 @@ public sealed partial class ControlPanelView : MonoBehaviour {
         }
         foreach (var corner in new[] {
             Vector2.zero, Vector2.up, Vector2.right, Vector2.one }) {
-            var bar = Rect("Bronze corner", panel);
-            bar.pivot = bar.anchorMin = bar.anchorMax = corner;
-            bar.sizeDelta = new Vector2(22, 22);
-            bar.anchoredPosition = Vector2.zero;
-            var bevel = bar.gameObject.AddComponent<ControlPanelBevel>();
+            var plate = Rect("Bronze corner", panel);
+            plate.pivot = plate.anchorMin = plate.anchorMax = corner;
+            plate.sizeDelta = new Vector2(22, 22);
+            plate.anchoredPosition = Vector2.zero;
+            var bevel = plate.gameObject.AddComponent<ControlPanelBevel>();
             bevel.Surface = ControlPanelBevel.Finish.Hammered;
             bevel.raycastTarget = false;
-            var stud = Rect("Corner stud", bar);
+            var stud = Rect("Corner stud", plate);
             stud.pivot = stud.anchorMin = stud.anchorMax =
                 new Vector2(.5f, .5f);
             stud.anchoredPosition = Vector2.zero;
@@ -1392,16 +1388,16 @@ public sealed partial class ControlPanelView : MonoBehaviour {
     }
 
     /// <summary>
-    /// height selects the edge as a 0-to-1 anchor. The 8-high rail extends up from a bottom edge
-    /// (0) or down from any other edge. The insets lengthen or shorten its ends.
+    /// edge is a 0-to-1 anchor. The 8-high rail extends up from a bottom edge (0) or down from any
+    /// other edge. The insets lengthen or shorten its ends.
     /// </summary>
-    void AddRail(RectTransform panel, float height, float left,
+    void AddRail(RectTransform panel, float edge, float left,
         float right, float leftInset, float rightInset) {
         var rail = Rect("Hammered bronze rail", panel);
-        rail.anchorMin = new Vector2(left, height);
-        rail.anchorMax = new Vector2(right, height);
-        rail.offsetMin = new Vector2(leftInset, height == 0 ? 0 : -8);
-        rail.offsetMax = new Vector2(rightInset, height == 0 ? 8 : 0);
+        rail.anchorMin = new Vector2(left, edge);
+        rail.anchorMax = new Vector2(right, edge);
+        rail.offsetMin = new Vector2(leftInset, edge == 0 ? 0 : -8);
+        rail.offsetMax = new Vector2(rightInset, edge == 0 ? 8 : 0);
         PaintTrim(rail, 0, 204, 480, 12);
     }
 

@@ -97,17 +97,17 @@ internal sealed class ModuleFailureProtection : System.IDisposable
 				}
 				_identity = identity;
 				_backup = backup;
-				var saved = false;
+				var added = false;
 				foreach (var value in run)
 				{
 					if (!_failures.ContainsKey(value.Name))
 					{
 						LinkBackup(value);
 						_failures.Add(value.Name, value);
-						saved = true;
+						added = true;
 					}
 				}
-				if (saved)
+				if (added)
 				{
 					try
 					{

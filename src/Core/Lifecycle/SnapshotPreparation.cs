@@ -149,9 +149,9 @@ internal sealed class SnapshotPreparation
 	{
 		// The capture runs on the caller's thread and is measured; the file write runs in the
 		// background. A null preparation skips the measurement.
-		using var value = preparation?._work.Begin(now);
+		using var operation = preparation?._work.Begin(now);
 		var data = capture();
-		value?.Count(1, data.Length);
+		operation?.Count(1, data.Length);
 		file.Queue(data, generation);
 	}
 }

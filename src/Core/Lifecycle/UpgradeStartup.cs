@@ -80,10 +80,10 @@ internal sealed class UpgradeStartup : IDisposable
 
     private void BackupWorld()
     {
-        var active = ZNet.instance;
+        var net = ZNet.instance;
         var world = ZNet.World;
         // Exceptions thrown here reach the catch in Capture and end in Block.
-        if (active == null || !active.IsServer() || !active.IsDedicated() || world == null) throw new InvalidOperationException("No selected dedicated-server world is available for backup.");
+        if (net == null || !net.IsServer() || !net.IsDedicated() || world == null) throw new InvalidOperationException("No selected dedicated-server world is available for backup.");
         if (world.m_fileSource != FileHelpers.FileSource.Local) throw new NotSupportedException("Startup backup requires local dedicated-server world storage.");
         var identity = Identify(world);
         var version = identity.HeimKitVersion;
@@ -122,9 +122,9 @@ internal sealed class UpgradeStartup : IDisposable
     internal bool PrepareFailureProtection(ModuleFailureProtection protection)
     {
         if (!Ready) return false;
-        var active = ZNet.instance;
+        var net = ZNet.instance;
         var world = ZNet.World;
-        if (active == null || !active.IsServer() || !active.IsDedicated() || world == null) return false;
+        if (net == null || !net.IsServer() || !net.IsDedicated() || world == null) return false;
         // Protection is tied to the world seen first. A different world object afterwards is an
         // error, not a re-attach.
         if (_selectedWorld != null && !ReferenceEquals(_selectedWorld, world)) throw new InvalidOperationException("The selected world changed after startup protection was established.");

@@ -586,12 +586,12 @@ namespace HeimKit.Core.Control.Server
 
         private ModerationRow[] CurrentRoster()
         {
-            var active = ZNet.instance.Banned;
+            var banned = ZNet.instance.Banned;
             // The roster is rebuilt only when player history changed or the ban list differs from
             // the copy kept here. The cached encoding is then dropped.
-            if (_historyRevision != _players.History.Revision || !active.SequenceEqual(_bans))
+            if (_historyRevision != _players.History.Revision || !banned.SequenceEqual(_bans))
             {
-                _bans = active.ToArray();
+                _bans = banned.ToArray();
                 _roster = _players.History.Rows()
                     .Concat(_bans.Select(id => new ModerationRow(RosterGroup.Banned, id, "")))
                     .OrderBy(row => row.Group).ThenBy(row => row.Name, StringComparer.OrdinalIgnoreCase)
