@@ -317,7 +317,7 @@ internal sealed class SharedMapController : IDisposable
     _diagnostics = new(logger, settings.DebugLogging, () => settings.PinDebugNameFilter.Value);
     // A pin state is created from the store directory and world id when none is passed in.
     _pinState = pinState ?? new(module.StoreDirectory, ZNet.instance.GetWorldUID(),
-      (key, pin, owner) => _diagnostics.PinStateChanged(key, pin, owner));
+      (key, pin, reason) => _diagnostics.PinStateChanged(key, pin, reason));
     _diagnostics.ProgressReady(settings.DungeonLootProgress.Value, settings.SharePinCheckmarks.Value, settings.AllowPlayerMapWrites.Value);
     if (settings.ResourceMarkerSync.Value && resourceStore is not null && resourceRefresh is not null)
       _resources = new(_manager, resourceStore, resourceRefresh, exploration, settings, _diagnostics, Fail, presence, routedMessages ?? throw new InvalidOperationException("SharedMap resource discovery requires shared player message observations."));
@@ -757,11 +757,11 @@ internal sealed class SharedMapController : IDisposable
       removedDeaths = 0;
       return previous;
     }
-    SharedMapTableData.ValidatedTable accepted = null;
-    // If previous is malformed, its import is skipped and accepted stays null, so no previous pins
+    SharedMapTableData.ValidatedTable previousTable = null;
+    // If previous is malformed, its import is skipped and previousTable stays null, so no previous pins
     // are passed to Accept below.
     if (previous is not null && !Equal(previous, incoming))
-      try { int before = _exploration.ExploredPixels; accepted = SharedMapTableData.Decode(_exploration.Size, previous); SharedMapTableData.ImportValidated(_exploration, accepted); _tablePixels += _exploration.ExploredPixels - before; }
+      try { int before = _exploration.ExploredPixels; previousTable = SharedMapTableData.Decode(_exploration.Size, previous); SharedMapTableData.ImportValidated(_exploration, previousTable); _tablePixels += _exploration.ExploredPixels - before; }
       catch (Exception error) when (PayloadError(error)) { }
     try
     {
@@ -770,13 +770,13 @@ internal sealed class SharedMapController : IDisposable
       var value = MergeTable(incoming, out removedDeaths, decoded, table => exportedAccepted = table) ?? incoming;
       if (!Equal(incoming, previous))
       {
-        var before = SharedMapTableData.ReadValidatedPins(_exploration.Size, decoded, false);
-        IReadOnlyList<MapPin> accepted2;
-        try { accepted2 = SharedMapTableData.ReadValidatedPins(_exploration.Size, accepted, false); }
-        catch (Exception error) when (PayloadError(error)) { accepted2 = []; }
+        var incomingPins = SharedMapTableData.ReadValidatedPins(_exploration.Size, decoded, false);
+        IReadOnlyList<MapPin> previousPins;
+        try { previousPins = SharedMapTableData.ReadValidatedPins(_exploration.Size, previousTable, false); }
+        catch (Exception error) when (PayloadError(error)) { previousPins = []; }
         // Accept compares incoming pins with the previously stored ones and returns how many
         // checkmark changes it observed.
-        int observed = _pinState.Accept(before, accepted2, _settings.SharePinCheckmarks.Value);
+        int observed = _pinState.Accept(incomingPins, previousPins, _settings.SharePinCheckmarks.Value);
         if (_batchDepth > 0) _acceptedChecks += observed;
         else _diagnostics.CheckmarksAccepted(observed);
         // Merged again so pin state changes made by Accept reach the output. The first result is
@@ -821,15 +821,15 @@ internal sealed class SharedMapController : IDisposable
       SharedMapPatches.Write(table, normalized);
     // Read again after the writes to get the final stored bytes for the diffs and the change
     // check.
-    byte[] lifecycle = table.GetByteArray(ZDOVars.s_data);
+    byte[] stored = table.GetByteArray(ZDOVars.s_data);
     _diagnostics.PinChanges(_exploration.Size, table.m_uid, table.DataRevision, snapshot.Previous,
       value, "received_update",
       snapshot.SenderPeer, snapshot.SenderName, null, null, false, _module?.DeferPinDiagnostics(table.GetPosition()) == true);
     _diagnostics.PinChanges(_exploration.Size, table.m_uid, table.DataRevision, value,
-      lifecycle, "server_normalization", snapshot.SenderPeer, snapshot.SenderName, null, null, false,
+      stored, "server_normalization", snapshot.SenderPeer, snapshot.SenderName, null, null, false,
       _module?.DeferPinDiagnostics(table.GetPosition()) == true);
     // Counted as a change only when the final bytes differ from what was stored before the write.
-    if (!Equal(snapshot.Previous, lifecycle))
+    if (!Equal(snapshot.Previous, stored))
       RecordChange(table.m_uid, removed, "accepted_client_update", table.DataRevision);
   }
 

@@ -70,7 +70,7 @@ namespace HeimKit.Features.SharedMap
         /// Host policy version that _policy or the running _policyWork was built from, compared by
         /// value with LocalPolicyVersion to detect changes.
         /// </summary>
-        private (long World, long Store, int Revision, int Lifecycle, object Aliases, object Exclusions, object Selection) _policyVersion;
+        private (long RemovalRevision, long PinRevision, int RetiredSpawners, int Categories, object PortalAliases, object ResourceAliases, object HiddenPublications) _policyVersion;
         private IEnumerator<bool> _policyWork;
         /// <summary>
         /// Counts completed cell rebuilds; read only by debug logging.
@@ -233,7 +233,7 @@ namespace HeimKit.Features.SharedMap
                 hashes.Add(hash);
                 yield return true;
             }
-            var aliases = new List<(string Id, string Name)>();
+            var aliases = new List<(string Id, string Anchor)>();
             foreach (var alias in _host.LocalAliases())
             {
                 aliases.Add(alias);
@@ -262,7 +262,7 @@ namespace HeimKit.Features.SharedMap
             foreach (var alias in aliases)
             {
                 SharedMapTableKeys.Encode(alias.Id, data, offset);
-                SharedMapTableKeys.Encode(alias.Name, data, offset + 32);
+                SharedMapTableKeys.Encode(alias.Anchor, data, offset + 32);
                 offset += 64;
                 yield return true;
             }

@@ -476,14 +476,14 @@ internal static class SharedMapPersonalMarkers
         float x = r.ReadSingle(), y = r.ReadSingle(), z = r.ReadSingle();
         // The checked flag is read as a raw byte so values other than 0 or 1 are rejected rather
         // than treated as true.
-        int icon = r.ReadInt32(); byte ice = r.ReadByte();
+        int icon = r.ReadInt32(); byte checkedByte = r.ReadByte();
         // Rejects bad IDs, names over 4096 characters, unmanaged owners, non-finite positions,
         // icons outside 1, 2, 3 and 6, and bad flag bytes.
         if (!SharedMapPinRemovals.ValidId(id) || name.Length > 4096
             || !SharedMapTableData.ManagedOwner(owner)
             || !SharedMapDungeonPrefab.Finite(new(x, y, z)) || icon is not (1 or 2 or 3 or 6)
-            || ice > 1) throw new InvalidDataException("Invalid managed pin.");
-        return new(id, new(owner, name, x, y, z, icon, ice == 1, string.Empty))
+            || checkedByte > 1) throw new InvalidDataException("Invalid managed pin.");
+        return new(id, new(owner, name, x, y, z, icon, checkedByte == 1, string.Empty))
         { TableOnly = r.ReadBoolean(), Adopted = r.ReadBoolean() };
     }
     internal static byte[] Encode(long world, long character, int request, Vector3 centre,

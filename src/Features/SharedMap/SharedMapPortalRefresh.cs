@@ -127,14 +127,14 @@ public sealed class SharedMapPortalRefresh(string directory, long world, Action<
         if (file.Length < 52 || file.Length > 20971520) throw new InvalidDataException("Invalid portal refresh state length.");
         var data = r.ReadBytes((int)file.Length - 32); var checksum = r.ReadBytes(32);
         using var sha = SHA256.Create(); if (!sha.ComputeHash(data).SequenceEqual(checksum)) throw new InvalidDataException("Portal refresh state checksum mismatch.");
-        using var stream = new BinaryReader(new MemoryStream(data, false), new UTF8Encoding(false, true));
-        if (stream.ReadUInt32() != Magic || stream.ReadInt32() != 1 || stream.ReadInt64() != _world) throw new InvalidDataException("Unsupported portal refresh state format or world.");
-        var count = stream.ReadInt32(); if (count < 0 || count > 4096) throw new InvalidDataException("Invalid portal refresh state count.");
+        using var reader = new BinaryReader(new MemoryStream(data, false), new UTF8Encoding(false, true));
+        if (reader.ReadUInt32() != Magic || reader.ReadInt32() != 1 || reader.ReadInt64() != _world) throw new InvalidDataException("Unsupported portal refresh state format or world.");
+        var count = reader.ReadInt32(); if (count < 0 || count > 4096) throw new InvalidDataException("Invalid portal refresh state count.");
         var states = new Dictionary<string, PortalRefreshState>(StringComparer.Ordinal);
-        for (var i = 0; i < count; i++) { var id = ReadString(stream, 256); var name = ReadString(stream, 4096); var slot = stream.ReadInt32(); var x = stream.ReadSingle(); var z = stream.ReadSingle(); if (id.Length == 0 || states.ContainsKey(id) || slot < 0 || slot >= Slots.Length || !SharedMapExploration.Finite(x) || !SharedMapExploration.Finite(z)) throw new InvalidDataException("Invalid portal refresh record."); states.Add(id, new PortalRefreshState(name, slot, x, z)); }
+        for (var i = 0; i < count; i++) { var id = ReadString(reader, 256); var name = ReadString(reader, 4096); var slot = reader.ReadInt32(); var x = reader.ReadSingle(); var z = reader.ReadSingle(); if (id.Length == 0 || states.ContainsKey(id) || slot < 0 || slot >= Slots.Length || !SharedMapExploration.Finite(x) || !SharedMapExploration.Finite(z)) throw new InvalidDataException("Invalid portal refresh record."); states.Add(id, new PortalRefreshState(name, slot, x, z)); }
         // Saved and current revision both reset, so a state just loaded is not written back until
         // it changes.
-        if (stream.BaseStream.Position != stream.BaseStream.Length) throw new InvalidDataException("Trailing portal refresh data."); _states = states; _revision = _savedRevision = 0; return true;
+        if (reader.BaseStream.Position != reader.BaseStream.Length) throw new InvalidDataException("Trailing portal refresh data."); _states = states; _revision = _savedRevision = 0; return true;
     }
     /// <summary>
     /// Reads the 7-bit length prefix that BinaryWriter.Write(string) produces; a fifth byte may

@@ -599,17 +599,17 @@ public static class SharedMapTableData
         // Obsolete are dropped and counted further down.
         var suppressed = new SharedMapDungeonPins(dungeons);
         dungeons = suppressed.Markers;
-        int exactDeaths = 0;
+        int obsoletePins = 0;
         // Markers that removePin rejects, in the pin form GenerateMarkers would build, are
         // filtered out early. The portal name lookup and the version 1 empty test then see only
         // surviving markers.
         portals = portals.Where(p => removePin?.Invoke(new MapPin(PortalPinOwner(p), p.Name, p.X, p.Y, p.Z, 6, false)) != true).ToArray();
         resources = resources.Where(p => removePin?.Invoke(new MapPin(ResourceOwner, p.Name, p.X, p.Y, p.Z, 3, false)) != true).ToArray();
         dungeons = dungeons.Where(p => removePin?.Invoke(new MapPin(DungeonOwner, p.Name, p.X, p.Y, p.Z, 2, false)) != true).ToArray();
-        using var raw_ = new BinaryReader(new MemoryStream(raw, false), new UTF8Encoding(false, true));
-        int version = raw_.ReadInt32();
-        raw_.BaseStream.Position = 8 + count;
-        int total = version >= 2 ? raw_.ReadInt32() : 0;
+        using var reader = new BinaryReader(new MemoryStream(raw, false), new UTF8Encoding(false, true));
+        int version = reader.ReadInt32();
+        reader.BaseStream.Position = 8 + count;
+        int total = version >= 2 ? reader.ReadInt32() : 0;
         using var body = new MemoryStream();
         using var writer = new BinaryWriter(body, Encoding.UTF8, leaveOpen:true);
         int kept = 0;
@@ -623,16 +623,16 @@ public static class SharedMapTableData
                 yield return true;
             // The start offset is recorded so kept pins can be copied byte for byte rather than
             // re-encoded.
-            int start = (int)raw_.BaseStream.Position;
-            var owner = raw_.ReadInt64();
-            var name = raw_.ReadString();
-            var pin = new MapPin(owner, name, raw_.ReadSingle(), raw_.ReadSingle(), raw_.ReadSingle(), raw_.ReadInt32(), raw_.ReadBoolean(),
-                version >= 3 ? raw_.ReadString() : "");
+            int start = (int)reader.BaseStream.Position;
+            var owner = reader.ReadInt64();
+            var name = reader.ReadString();
+            var pin = new MapPin(owner, name, reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadInt32(), reader.ReadBoolean(),
+                version >= 3 ? reader.ReadString() : "");
             // Managed pins are always dropped here, because fresh copies are generated below.
             if (removePin?.Invoke(new MapPin(owner, name, pin.X, pin.Y, pin.Z, pin.Icon, false)) == true || ManagedOwner(owner)) continue;
             // With managePortalIcons set, every stored pin using icon 6 is discarded.
             if (managePortalIcons && pin.Icon == 6) continue;
-            if (suppressed.Obsolete(pin)) { exactDeaths++; continue; }
+            if (suppressed.Obsolete(pin)) { obsoletePins++; continue; }
             // A stored pin sharing a portal marker's name is reported to matchingPreservedPin,
             // whether or not it is then dropped.
             if (sourcePortals.TryGetValue(name, out var preserved))
@@ -647,7 +647,7 @@ public static class SharedMapTableData
             }
             // Without a publisher, the pin's original bytes are copied unchanged.
             if (publication == null)
-                body.Write(raw, start, (int)raw_.BaseStream.Position - start);
+                body.Write(raw, start, (int)reader.BaseStream.Position - start);
             else
             {
                 var input = new MapPin(owner, name, pin.X, pin.Y, pin.Z, pin.Icon, pin.Checked, pin.Author);
@@ -658,7 +658,7 @@ public static class SharedMapTableData
                 // Preserve round-trip bytes for a no-op publisher while still notifying it of the observation.
                 if (published.Owner == input.Owner && published.Name == input.Name && published.X == input.X && published.Y == input.Y &&
                     published.Z == input.Z && published.Icon == input.Icon && published.Checked == input.Checked && published.Author == input.Author)
-                    body.Write(raw, start, (int)raw_.BaseStream.Position - start);
+                    body.Write(raw, start, (int)reader.BaseStream.Position - start);
                 else
                     WritePin(writer, version, published);
             }
@@ -716,7 +716,7 @@ public static class SharedMapTableData
         Buffer.BlockCopy(merged.GetBuffer(), 0, final, 8 + count, (int)merged.Length);
         // The cleanup callback runs only after the table is fully built. It receives the
         // suppressed dungeon count and the number of stored pins dropped as obsolete.
-        dungeonCleanup?.Invoke(suppressed.Suppressed, exactDeaths);
+        dungeonCleanup?.Invoke(suppressed.Suppressed, obsoletePins);
         work.Raw = final;
     }
 
@@ -864,8 +864,8 @@ public static class SharedMapTableData
         // The finally block has already returned the pooled buffer, so validation works only on
         // raw.
         work.Stage = "table_validate_slice";
-        foreach (bool ignored in ValidateSteps(raw, count, work))
-            yield return ignored;
+        foreach (bool step in ValidateSteps(raw, count, work))
+            yield return step;
         // OriginalRaw keeps the decompressed bytes, death pins included, beside the cleaned Raw.
         work.Decoded = new ValidatedTable(work.Raw!, work.RemovedDeaths, raw);
     }
