@@ -152,7 +152,7 @@ namespace HeimKit.Features.SharedMap
                 // A prefab that Read cannot parse is left out and not retried, because the cursor
                 // has already moved on.
                 if (!_resources.TryReuse(hash, out _) &&
-                    SharedMapResourcePrefab.Read(source.Prefab, source.Kind, source.Debit, source.Sap) is { } prefab)
+                    SharedMapResourcePrefab.Read(source.Prefab, source.Kind, source.Drop, source.Successor) is { } prefab)
                     _resources.Add(prefab.Hash, prefab);
             }
             // A running scan always continues; only starting a new one waits for the cooldown.
@@ -240,7 +240,7 @@ namespace HeimKit.Features.SharedMap
             var map = new Dictionary<string, SharedMapPersonalMarker>();
             var portals = new List<MapMarker>();
             var deposits = new List<ResourceDeposit>();
-            var sapSources = new Dictionary<int, string>();
+            var depositSources = new Dictionary<int, string>();
             var seen = new HashSet<ZDOID>();
             var world = ZDOMan.instance;
             // Zones are taken from a square reaching radius plus 128 on x and z; exact distance
@@ -406,10 +406,10 @@ namespace HeimKit.Features.SharedMap
                                     continue;
                                 string source = ResourceSource(resource.Kind, point.x, point.y, point.z);
                                 // Ordinals start at 1; Group reports a cluster's identity as an
-                                // ordinal, which sapSources turns back into the position-based
+                                // ordinal, which depositSources turns back into the position-based
                                 // source id.
                                 int ordinal = deposits.Count + 1;
-                                sapSources.Add(ordinal, source);
+                                depositSources.Add(ordinal, source);
                                 deposits.Add(new ResourceDeposit(
                                     ordinal,
                                     resource.Kind,
@@ -463,7 +463,7 @@ namespace HeimKit.Features.SharedMap
                 Observe(
                     long.MinValue + 1,
                     Minimap.PinType.Icon3,
-                    sapSources[int.Parse(cluster.Identity, CultureInfo.InvariantCulture)],
+                    depositSources[int.Parse(cluster.Identity, CultureInfo.InvariantCulture)],
                     cluster.Name,
                     new Vector3(cluster.X, cluster.Y, cluster.Z));
             }

@@ -33,24 +33,24 @@ public static class SharedMapResourceClusters
         // and pillarVerified returns true, so no delegate means no pillars, and silver takes part
         // only once SilverDiscovered is set. The pairing predicate refuses different kinds and any
         // ancient root or flametal pillar pair.
-        var points = SharedMapMarkerClusters.Group(
+        var groups = SharedMapMarkerClusters.Group(
             sorted.Where(d => d.Kind != ResourceKind.SoftTissue && (d.Kind != ResourceKind.FlametalPillar || (!d.Depleted && pillarVerified?.Invoke(d) == true)) && (d.Kind != ResourceKind.Silver || d.SilverDiscovered)),
             distance,
             d => d.X,
             d => d.Z,
             (a, b) => a.Kind == b.Kind && a.Kind != ResourceKind.AncientRoot && a.Kind != ResourceKind.FlametalPillar);
         // Only soft tissue that is not depleted looks for an owner.
-        ResourceDeposit[] roots = sorted.Where(d => d.Kind == ResourceKind.SoftTissue && !d.Depleted).ToArray();
-        var indexedRoots = new Dictionary<(int X, int Z), List<ResourceDeposit>>();
+        ResourceDeposit[] softTissues = sorted.Where(d => d.Kind == ResourceKind.SoftTissue && !d.Depleted).ToArray();
+        var skullsByCell = new Dictionary<(int X, int Z), List<ResourceDeposit>>();
         // The index is built only when there is soft tissue to look up.
-        if (roots.Length > 0)
+        if (softTissues.Length > 0)
         {
             // Every deposit with a Skull box, of any kind, is registered in each 32-unit cell its
             // box overlaps; e.g. MinX -5 and MaxX 40 span cells -1 to 1. A point then only needs
             // its own cell checked.
-            foreach (ResourceDeposit root in sorted)
+            foreach (ResourceDeposit skullOwner in sorted)
             {
-                if (root.Skull is not { } skull)
+                if (skullOwner.Skull is not { } skull)
                 {
                     continue;
                 }
@@ -58,11 +58,11 @@ public static class SharedMapResourceClusters
                 {
                     for (int z = Cell(skull.MinZ); z <= Cell(skull.MaxZ); z++)
                     {
-                        if (!indexedRoots.TryGetValue((x, z), out var indexedCandidates))
+                        if (!skullsByCell.TryGetValue((x, z), out var indexedCandidates))
                         {
-                            indexedRoots.Add((x, z), indexedCandidates = new());
+                            skullsByCell.Add((x, z), indexedCandidates = new());
                         }
-                        indexedCandidates.Add(root);
+                        indexedCandidates.Add(skullOwner);
                     }
                 }
             }
@@ -71,7 +71,7 @@ public static class SharedMapResourceClusters
         // clustered deposit to its cluster id; both are filled only when membership is given.
         var matchedRoot = new Dictionary<int, int>(); var clusterRoot = new Dictionary<int, int>();
         // soleRoot keeps, per owner, the first matched soft tissue, which has the lowest identity
-        // because roots follows the sorted order.
+        // because softTissues follows the sorted order.
         var soleRoot = new Dictionary<int, ResourceDeposit>();
         var markers = new List<MapMarker>();
         static void Add(List<MapMarker> markers, string name, float x, float y, float z, int id)
@@ -84,12 +84,12 @@ public static class SharedMapResourceClusters
             // The marker id is the identity written with invariant culture.
             markers.Add(new(name, x, y, z, id.ToString(System.Globalization.CultureInfo.InvariantCulture), false));
         }
-        foreach (ResourceDeposit resource in roots)
+        foreach (ResourceDeposit resource in softTissues)
         {
             ResourceDeposit? owner = null;
             bool ambiguous = false;
             // Only boxes registered in the soft tissue's own cell can contain it.
-            if (indexedRoots.TryGetValue((Cell(resource.X), Cell(resource.Z)), out var indexedCandidates))
+            if (skullsByCell.TryGetValue((Cell(resource.X), Cell(resource.Z)), out var indexedCandidates))
             {
                 foreach (ResourceDeposit candidate in indexedCandidates)
                 {
@@ -125,7 +125,7 @@ public static class SharedMapResourceClusters
                 Add(markers, "(ST)", resource.X, resource.Y, resource.Z, resource.Identity);
             }
         }
-        foreach (var group in points)
+        foreach (var group in groups)
         {
             // Among all members that own matched soft tissue, the lowest soft-tissue identity
             // wins, so the marker position does not depend on member order.
@@ -185,7 +185,7 @@ public static class SharedMapResourceClusters
         // clustered or its group was skipped, no membership call is made for it.
         if (membership != null)
         {
-            foreach (ResourceDeposit resource in roots)
+            foreach (ResourceDeposit resource in softTissues)
             {
                 if (matchedRoot.TryGetValue(resource.Identity, out int rootIdentity) &&
                     clusterRoot.TryGetValue(rootIdentity, out int resourceCluster))

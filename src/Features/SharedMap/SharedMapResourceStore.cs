@@ -261,25 +261,25 @@ namespace HeimKit.Features.SharedMap {
         internal bool Clean => _revision == _savedRevision && _snapshotFile?.Pending != true;
         internal SnapshotPreparation Preparation { get; set; }
         public bool SaveIfDue(float now, float interval) {
-            bool observedFinal = Persistence.Poll(false);
+            bool completed = Persistence.Poll(false);
             // A finished background write reports the revision it captured, which can be older
             // than the current one.
-            if (observedFinal) _savedRevision = Persistence.CompletedGeneration;
+            if (completed) _savedRevision = Persistence.CompletedGeneration;
             // No further write is queued while one is in flight.
-            if (Persistence.Pending) return observedFinal;
+            if (Persistence.Pending) return completed;
             bool due = Preparation == null
                 ? interval <= 0f || _nextSave.Ready(now)
                 : Preparation.Ready(_nextSave, now, interval, _revision != _savedRevision);
-            if (!due) return observedFinal;
+            if (!due) return completed;
             _nextSave.Postpone(now, interval);
             if (_revision != _savedRevision)
                 SnapshotPreparation.Queue(Preparation, now, Persistence, Snapshot, _revision);
-            return observedFinal;
+            return completed;
         }
         public bool Save() {
-            bool observedFinal = Persistence.Poll(true);
-            if (observedFinal) _savedRevision = Persistence.CompletedGeneration;
-            if (_revision == _savedRevision) return observedFinal;
+            bool completed = Persistence.Poll(true);
+            if (completed) _savedRevision = Persistence.CompletedGeneration;
+            if (_revision == _savedRevision) return completed;
             long saving = _revision;
             Persistence.Write(Snapshot());
             _savedRevision = saving;
@@ -288,14 +288,14 @@ namespace HeimKit.Features.SharedMap {
         byte[] Snapshot() {
                 using (var stream = new MemoryStream())
                 using (var writer = new BinaryWriter(stream, Encoding.UTF8, true)) {
-                    bool progress = _deposits.Any(d => d.Kind == ResourceKind.AncientRoot);
+                    bool hasRoots = _deposits.Any(d => d.Kind == ResourceKind.AncientRoot);
                     bool pillars = _pillars.Count > 0;
                     bool skulls = pillars || _deposits.Any(d => d.Skull.HasValue || d.Kind == ResourceKind.SoftTissue);
                     writer.Write(Magic);
                     // Writes the lowest version that can hold the data: 6 when pillars exist, 5
                     // when any skull is recorded or any SoftTissue deposit exists, 4 when an
                     // AncientRoot is present, otherwise 3.
-                    writer.Write(pillars ? 6 : skulls ? 5 : progress ? 4 : 3);
+                    writer.Write(pillars ? 6 : skulls ? 5 : hasRoots ? 4 : 3);
                     writer.Write(_world);
                     writer.Write(_deposits.Count);
                     foreach (var d in _deposits) {
@@ -310,7 +310,7 @@ namespace HeimKit.Features.SharedMap {
                         writer.Write(d.SilverDiscovered);
                         // From version 4 on, every record carries sap, with -1 meaning none, so
                         // record sizes stay fixed.
-                        if (progress || skulls) writer.Write(d.SapPercent ?? -1);
+                        if (hasRoots || skulls) writer.Write(d.SapPercent ?? -1);
                         if (skulls) {
                             writer.Write(d.Skull.HasValue);
                             // Records without a skull still write six zero floats, so every

@@ -22,8 +22,8 @@ internal sealed class SharedMapResources : IDisposable
     internal static readonly (
         string Prefab,
         ResourceKind Kind,
-        string Debit,
-        string Sap
+        string Drop,
+        string Successor
     )[] Catalog =
     [
         ( "rock4_copper", ResourceKind.Copper, "CopperOre", "rock4_copper_frac" ),
@@ -400,7 +400,7 @@ internal sealed class SharedMapResources : IDisposable
             batch?.Count( 1, 0 );
             var definition = Catalog[_catalogCursor++];
             var prefab = SharedMapResourcePrefab.Read( definition.Prefab, definition.Kind,
-                definition.Debit, definition.Sap );
+                definition.Drop, definition.Successor );
             if ( prefab == null )
             {
                 _unsupported.Add( definition.Prefab );
@@ -480,7 +480,7 @@ internal sealed class SharedMapResources : IDisposable
             || _distance       != _settings.ResourceClusterDistanceMeters.Value
             || _removeDepleted != _settings.ResourceRemoveDepleted.Value )
         {
-            var sw = Stopwatch.GetTimestamp();
+            var started = Stopwatch.GetTimestamp();
             var aliases = new Dictionary<string, string>();
             var proposed = SharedMapResourceClusters.Group( _store.Deposits,
                 _settings.ResourceClusterDistanceMeters.Value,
@@ -492,7 +492,7 @@ internal sealed class SharedMapResources : IDisposable
             _markers = _refresh.Apply( proposed );
             if ( !SharedMapPersonalMarkers.SameAliases( Aliases, aliases ) ) Aliases = aliases;
             _markerPillarRevision = _pillars.Revision;
-            _diagnostics.ResourceRefresh( sw, _store.Deposits.Count, _markers.Count );
+            _diagnostics.ResourceRefresh( started, _store.Deposits.Count, _markers.Count );
             _markerRevision    = _store.Revision;
             _distance          = _settings.ResourceClusterDistanceMeters.Value;
             _removeDepleted    = _settings.ResourceRemoveDepleted.Value;

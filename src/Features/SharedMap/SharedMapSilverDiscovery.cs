@@ -31,8 +31,8 @@ internal sealed class SharedMapSilverDiscovery : IDisposable {
     /// that moment until 3 seconds after it. A stamp later than now (clock reset) is treated as
     /// stale.
     /// </summary>
-    private readonly Dictionary<long, (ZDOID RoutedActor, float Expires)> _recent = new();
-    private readonly Queue<(ZDOID Actor, Vector3 Point, ZDOID Target, float Expires)> _localImpacts = new();
+    private readonly Dictionary<long, (ZDOID RoutedActor, float Seen)> _recent = new();
+    private readonly Queue<(ZDOID Actor, Vector3 Point, ZDOID Target, float Seen)> _localImpacts = new();
     public SharedMapSilverDiscovery(ZDOMan world, IPlayerPresence presence,
         PlayerRoutedMessages messages, Action<Vector3, ZDOID> impact, Action<Exception> failed) {
         _world = world; _presence = presence; _messages = messages;
@@ -98,26 +98,26 @@ internal sealed class SharedMapSilverDiscovery : IDisposable {
             && method != StringExtensionMethods.GetStableHashCode("RPC_Damage")
             && method != StringExtensionMethods.GetStableHashCode("Hit")) return;
         if (!Actor(peer, out ZDO actor, out Vector3 position, out string animation)) return;
-        if (!RoutedActivityReader.TryReadParameters(packet, peer.m_uid, out ZDOID republished, out _, out ZPackage parameters) || parameters == null) return;
+        if (!RoutedActivityReader.TryReadParameters(packet, peer.m_uid, out ZDOID targetId, out _, out ZPackage parameters) || parameters == null) return;
 
         // Malformed packets end in one of the caught exception types and are dropped without an
         // impact.
         try {
         if (method == StringExtensionMethods.GetStableHashCode("SetTrigger")) {
             string trigger = parameters.ReadString();
-            if (republished != peer.m_characterID || trigger.Length > 128 || parameters.GetPos() != parameters.Size()
+            if (targetId != peer.m_characterID || trigger.Length > 128 || parameters.GetPos() != parameters.Size()
                 || !AttackTrigger(trigger, animation)) return;
             // Capped at 4096 peers. When full, stale or future stamps are pruned first. If it is
             // still full, only peers already present are refreshed and new ones are skipped.
             if (_recent.Count >= 4096) {
-                foreach (var key in _recent.Where(p => Time.unscaledTime < p.Value.Expires || Time.unscaledTime - p.Value.Expires > 3f).Select(p => p.Key).ToArray())
+                foreach (var key in _recent.Where(p => Time.unscaledTime < p.Value.Seen || Time.unscaledTime - p.Value.Seen > 3f).Select(p => p.Key).ToArray())
                     _recent.Remove(key);
             }
             if (_recent.Count < 4096 || _recent.ContainsKey(peer.m_uid))
                 _recent[peer.m_uid] = (peer.m_characterID, Time.unscaledTime);
             return;
         }
-        ZDO terrain = _world.GetZDO(republished);
+        ZDO terrain = _world.GetZDO(targetId);
         if (terrain == null || !terrain.IsValid()) { return; }
         if (method == StringExtensionMethods.GetStableHashCode("RPC_ApplyOperation")) {
             if (terrain.GetPrefab() != TerrainPrefab) return;
@@ -139,7 +139,7 @@ internal sealed class SharedMapSilverDiscovery : IDisposable {
         if (remainingBytes == 4) { if (parameters.ReadInt() < 0) return; }
         else if (remainingBytes != 0) { return; }
         if (MiningHit(hit, peer.m_characterID, position))
-            _impact(hit.m_point, republished);
+            _impact(hit.m_point, targetId);
         } catch (Exception exception) when (exception is IOException or InvalidDataException or ArgumentException or FormatException) {
         }
     }
@@ -190,7 +190,7 @@ internal sealed class SharedMapSilverDiscovery : IDisposable {
         // than 3 seconds, are discarded without reporting.
         for (int budget = 4; budget > 0 && _localImpacts.Count > 0; budget--) {
             var observed = _localImpacts.Dequeue();
-            if (observed.Actor != actor.Character || now < observed.Expires || now - observed.Expires > 3f) continue;
+            if (observed.Actor != actor.Character || now < observed.Seen || now - observed.Seen > 3f) continue;
             _impact(observed.Point, observed.Target);
         }
     }
@@ -205,7 +205,7 @@ internal sealed class SharedMapSilverDiscovery : IDisposable {
         for (int i = 0; i < _presence.Peers.Count; i++) {
             ZNetPeer peer = _presence.Peers[i];
             if (_recent.TryGetValue(peer.m_uid, out var recent) && recent.RoutedActor == peer.m_characterID
-                && now >= recent.Expires && now - recent.Expires <= 3f && Actor(peer, out _, out Vector3 actorPosition, out _) && Near(actorPosition, point)
+                && now >= recent.Seen && now - recent.Seen <= 3f && Actor(peer, out _, out Vector3 actorPosition, out _) && Near(actorPosition, point)
                 && ++unique > 1) return false;
         }
         return unique == 1;

@@ -56,11 +56,11 @@ public sealed class SharedMapStore
 
     public bool SaveIfDue(float now, float interval)
     {
-        bool restored = Poll();
-        if (Persistence.Pending) return restored;
+        bool completed = Poll();
+        if (Persistence.Pending) return completed;
         if (Preparation is { } preparation
             ? !preparation.Ready(_nextSave, now, interval, _savedPixels != _map.ExploredPixels)
-            : interval > 0f && !_nextSave.Ready(now)) return restored;
+            : interval > 0f && !_nextSave.Ready(now)) return completed;
         // The timer moves on even when nothing changed, so unchanged ticks do not retry every
         // frame.
         _nextSave.Postpone(now, interval);
@@ -69,7 +69,7 @@ public sealed class SharedMapStore
             var exploredPixels = _map.ExploredPixels;
             SnapshotPreparation.Queue(Preparation, now, Persistence, Snapshot, exploredPixels);
         }
-        return restored;
+        return completed;
     }
 
     private bool Poll(bool wait = false)
@@ -82,9 +82,9 @@ public sealed class SharedMapStore
     }
     public bool Save(bool initialize = false)
     {
-        bool restored = Poll(true);
+        bool completed = Poll(true);
         // Passing initialize writes the file even when nothing changed.
-        if (!initialize && _savedPixels == _map.ExploredPixels) return restored;
+        if (!initialize && _savedPixels == _map.ExploredPixels) return completed;
         // This is captured before the snapshot, so pixels added during the write stay unsaved and
         // are written next time.
         int exploredPixels = _map.ExploredPixels;
