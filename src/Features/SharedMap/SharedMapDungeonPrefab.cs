@@ -51,21 +51,21 @@ sealed class SharedMapDungeonPrefab
         }
         Label = label;
 
-        var interior = PrefabRegistry.Component<Location>(prefab);
-        if (interior == null || !interior.m_hasInterior)
+        var location = PrefabRegistry.Component<Location>(prefab);
+        if (location == null || !location.m_hasInterior)
         {
             throw new InvalidDataException("Dungeon has no native interior metadata.");
         }
-        CustomInterior = interior.m_useCustomInteriorTransform && interior.m_interiorTransform != null && interior.m_generator != null;
-        CustomInteriorShift = CustomInterior ? interior.m_interiorTransform.localPosition + interior.m_generator.transform.localPosition : Vector3.zero;
+        CustomInterior = location.m_useCustomInteriorTransform && location.m_interiorTransform != null && location.m_generator != null;
+        CustomInteriorShift = CustomInterior ? location.m_interiorTransform.localPosition + location.m_generator.transform.localPosition : Vector3.zero;
         if (CustomInterior)
         {
             // Y comes from the interior transform alone, e.g. interior (5, 4000, 2) plus generator
             // (1, 3, 1) gives (6, 4000, 3).
-            CustomInteriorShift = new Vector3(CustomInteriorShift.x, interior.m_interiorTransform.localPosition.y, CustomInteriorShift.z);
+            CustomInteriorShift = new Vector3(CustomInteriorShift.x, location.m_interiorTransform.localPosition.y, CustomInteriorShift.z);
         }
-        Pickups = SharedMapDungeonLoot.Points(prefab, CustomInterior ? interior.m_interiorTransform : null);
-        CustomPickups = CustomInterior ? SharedMapDungeonLoot.Points(interior.m_interiorTransform.gameObject, null) : [];
+        Pickups = SharedMapDungeonLoot.Points(prefab, CustomInterior ? location.m_interiorTransform : null);
+        CustomPickups = CustomInterior ? SharedMapDungeonLoot.Points(location.m_interiorTransform.gameObject, null) : [];
         GeneratorPoints = PrefabRegistry.Children<DungeonGenerator>(prefab, true)
             .Select(g => (Utils.GetPrefabName(g.gameObject).GetStableHashCode(), Quaternion.Inverse(prefab.transform.rotation) * (g.transform.position - prefab.transform.position)))
             .ToArray();
@@ -96,19 +96,19 @@ sealed class SharedMapDungeonPrefab
             // The walk up to the root rejects the gateway if any object is inactive or holds a
             // missing script or another enabled behaviour; only the entrance and the Location
             // itself are exempt.
-            var inactiveDynamic = true;
+            var staticGateway = true;
             for (var t = enter.transform; t != null; t = t.parent)
             {
                 if (!t.gameObject.activeSelf)
                 {
-                    inactiveDynamic = false;
+                    staticGateway = false;
                     break;
                 }
                 foreach (var behaviour in PrefabRegistry.Components<MonoBehaviour>(t))
                 {
-                    if (behaviour == null || (behaviour != enter && behaviour != interior && behaviour.enabled))
+                    if (behaviour == null || (behaviour != enter && behaviour != location && behaviour.enabled))
                     {
-                        inactiveDynamic = false;
+                        staticGateway = false;
                     }
                 }
                 if (t == root)
@@ -119,7 +119,7 @@ sealed class SharedMapDungeonPrefab
                 // entrance, e.g. "0/3/1"; the root adds none.
                 ancestors.Insert(0, t.GetSiblingIndex().ToString(CultureInfo.InvariantCulture));
             }
-            if (!inactiveDynamic)
+            if (!staticGateway)
             {
                 continue;
             }

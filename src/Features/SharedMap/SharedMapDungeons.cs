@@ -245,10 +245,10 @@ namespace HeimKit.Features.SharedMap
                 for (int take = 0; take < 256 && _scanCursor < _scan.Count && _pending.Count < 32768 && (batch?.Take() ?? true); take++)
                     Enqueue(_scan[_scanCursor++], null);
             }
-            for (int mat = 0; mat < 256 && _pending.Count > 0 && (batch?.Take() ?? true); mat++)
+            for (int drained = 0; drained < 256 && _pending.Count > 0 && (batch?.Take() ?? true); drained++)
             {
                 // After the first item, stop once the frame budget is spent; the rest waits for the next tick.
-                if (mat > 0 && !ModuleScheduler.Current.HasBudget) break;
+                if (drained > 0 && !ModuleScheduler.Current.HasBudget) break;
                 (SharedMapDungeonPrefab prefab, DungeonGateway gateway, UnityEngine.Vector3 root, Quaternion pose, UnityEngine.Vector3? origin) = _pending.Dequeue();
                 // World position of the gateway is the template offset rotated by the placement
                 // and added to the root.

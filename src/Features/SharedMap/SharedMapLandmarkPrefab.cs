@@ -166,8 +166,8 @@ internal sealed class SharedMapLandmarkPrefab {
   /// </summary>
   private static bool OwnedByRoot(Transform root, Transform part, ZNetView view) {
     for (var item = part; item != null; item = item.parent) {
-      var view2 = PrefabRegistry.Component<ZNetView>(item);
-      if (view2 != null) return view2 == view;
+      var nearestView = PrefabRegistry.Component<ZNetView>(item);
+      if (nearestView != null) return nearestView == view;
       if (item == root) return false;
     }
     return false;
@@ -197,10 +197,10 @@ internal sealed class SharedMapLandmarkPrefab {
     var transforms = new HashSet<Transform>();
     void add(Behaviour source, IEnumerable<GameObject> creatures) {
       if (!source.enabled || !Active(prefab.transform, source.transform, false) || !transforms.Add(source.transform)) return;
-      var sources = creatures.Where(c => c != null).ToArray();
+      var creaturePrefabs = creatures.Where(c => c != null).ToArray();
       // Null creature entries are dropped. If none remain, or any remaining entry has neither
       // Character nor Fish, the source is skipped.
-      if (sources.Length == 0 || sources.Any(c => PrefabRegistry.Component<Character>(c) == null && PrefabRegistry.Component<Fish>(c) == null)) return;
+      if (creaturePrefabs.Length == 0 || creaturePrefabs.Any(c => PrefabRegistry.Component<Character>(c) == null && PrefabRegistry.Component<Fish>(c) == null)) return;
       var local = Offset(prefab.transform, source.transform);
       // A label is rejected if it contains "$" or exceeds 128 UTF-8 bytes.
       if (label.Contains("$") || System.Text.Encoding.UTF8.GetByteCount(label) > 128
