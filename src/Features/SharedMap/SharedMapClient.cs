@@ -284,8 +284,7 @@ namespace HeimKit.Features.SharedMap
             if (!__result || s == null || s._failed || !ReferenceEquals(character, s._player)) return;
             try
             {
-                SharedMapClient owner = s;
-                (owner._local ??= new SharedMapLocalDiscovery()).Entered(__instance);
+                (s._local ??= new SharedMapLocalDiscovery()).Entered(__instance);
             }
             catch (Exception error)
             {

@@ -166,7 +166,7 @@ internal sealed class SharedMapSilverDiscovery : IDisposable {
         if (localZdo == null || !NativeCharacterHealth.IsAlive(localZdo) || !Pickaxe(localZdo, out string animation)) return;
         ZDO terrain = _world.GetZDO(target);
         if (terrain == null || !terrain.IsValid()) return;
-        Vector3 position = ((Component)Player.m_localPlayer).transform.position;
+        Vector3 position = Player.m_localPlayer.transform.position;
         if (!Finite(position) || Character.InInterior(position)) return;
 
         Vector3 point;

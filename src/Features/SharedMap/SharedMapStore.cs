@@ -66,8 +66,7 @@ public sealed class SharedMapStore
         _nextSave.Postpone(now, interval);
         if (_savedPixels != _map.ExploredPixels)
         {
-            var exploredPixels = _map.ExploredPixels;
-            SnapshotPreparation.Queue(Preparation, now, Persistence, Snapshot, exploredPixels);
+            SnapshotPreparation.Queue(Preparation, now, Persistence, Snapshot, _map.ExploredPixels);
         }
         return completed;
     }

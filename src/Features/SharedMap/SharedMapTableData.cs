@@ -461,9 +461,8 @@ public static class SharedMapTableData
             var owner = reader.ReadInt64(); var name = reader.ReadString();
             // C# evaluates arguments left to right, so the three positions, icon, flag and author
             // are read in their stored order.
-            var pin = new MapPin(owner, name, reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadInt32(), reader.ReadBoolean(),
-                version >= 3 ? reader.ReadString() : "");
-            pins.Add(pin);
+            pins.Add(new MapPin(owner, name, reader.ReadSingle(), reader.ReadSingle(), reader.ReadSingle(), reader.ReadInt32(), reader.ReadBoolean(),
+                version >= 3 ? reader.ReadString() : ""));
         }
         return pins;
     }
