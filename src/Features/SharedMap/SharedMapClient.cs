@@ -36,8 +36,8 @@ namespace HeimKit.Features.SharedMap
         /// AcceptPolicy repeats the MaxPolicyBytes check, so policies from the local host path are
         /// bounded too.
         /// </summary>
-        private const int MaxPolicyBytes = 10092564;
-        private const int MaxDeliveryBytes = 3145728;
+        private const int MaxPolicyBytes = SharedMapPersonalMarkers.PolicyBytes;
+        private const int MaxDeliveryBytes = SharedMapPersonalMarkers.Bytes;
         private const string SharedMapModule = "SharedMap";
         private readonly ClientSettings _settings;
         private readonly ClientLink _link;
@@ -226,7 +226,7 @@ namespace HeimKit.Features.SharedMap
                                 // Shared rows already covered by an alias or a
                                 // group anchor are skipped.
                                 long owner = SharedMapTableData.CanonicalOwner(row.Pin.Owner);
-                                if (owner == long.MinValue && (_aliases.ContainsKey(row.Id) ||
+                                if (owner == SharedMapTableData.PortalOwner && (_aliases.ContainsKey(row.Id) ||
                                     _groupAnchors.Contains(row.Id))) continue;
                                 if (_aliases.TryGetValue(row.Id, out string anchor))
                                     local[anchor] = new SharedMapPersonalMarker(anchor, row.Pin);

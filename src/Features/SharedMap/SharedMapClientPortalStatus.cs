@@ -25,7 +25,7 @@ namespace HeimKit.Features.SharedMap
         /// <summary>
         /// Pin owner id that Tick treats as already showing the disconnected state.
         /// </summary>
-        private const long DisconnectedOwner = -9223372036854775802L;
+        private const long DisconnectedOwner = SharedMapTableData.UnconnectedPortalOwner;
         /// <summary>
         /// Set by Redraw after any label or status change.
         /// </summary>
@@ -43,7 +43,7 @@ namespace HeimKit.Features.SharedMap
         {
             // A portal pin is an Icon4 pin whose canonical owner is the shared owner
             // long.MinValue.
-            return pin.m_type == Minimap.PinType.Icon4 && SharedMapTableData.CanonicalOwner(pin.m_ownerID) == long.MinValue;
+            return pin.m_type == Minimap.PinType.Icon4 && SharedMapTableData.CanonicalOwner(pin.m_ownerID) == SharedMapTableData.PortalOwner;
         }
 
         internal void BeginIndex()
@@ -169,7 +169,7 @@ namespace HeimKit.Features.SharedMap
                     {
                         // The identity is recomputed only when the source changed.
                         string identity = SharedMapPortalIdentity.Create(prefab, zdoPosition.x, zdoPosition.y, zdoPosition.z);
-                        if (SharedMapPinState.MarkerKey(long.MinValue, identity) != entry.Key) continue;
+                        if (SharedMapPinState.MarkerKey(SharedMapTableData.PortalOwner, identity) != entry.Key) continue;
                         entry.Prefab = prefab; entry.Source = zdoPosition;
                     }
                     if (match != null && match.m_uid != zdo.m_uid) return null;

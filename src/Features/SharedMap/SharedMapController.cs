@@ -201,10 +201,10 @@ internal sealed class SharedMapController : IDisposable
   internal IEnumerable<(string, string)> LocalAliases()
   {
     foreach (var alias in _portals.Aliases)
-      yield return (SharedMapPinState.MarkerKey(long.MinValue, alias.Key), SharedMapPinState.MarkerKey(long.MinValue, alias.Value));
+      yield return (SharedMapPinState.MarkerKey(SharedMapTableData.PortalOwner, alias.Key), SharedMapPinState.MarkerKey(SharedMapTableData.PortalOwner, alias.Value));
     if (_resources is not null)
       foreach (var alias in _resources.Aliases)
-        yield return (SharedMapPinState.MarkerKey(unchecked(long.MinValue + 1), alias.Key), SharedMapPinState.MarkerKey(unchecked(long.MinValue + 1), alias.Value));
+        yield return (SharedMapPinState.MarkerKey(SharedMapTableData.ResourceOwner, alias.Key), SharedMapPinState.MarkerKey(SharedMapTableData.ResourceOwner, alias.Value));
   }
 
   /// <summary>
@@ -223,7 +223,7 @@ internal sealed class SharedMapController : IDisposable
     }
     if (_personalSpawners is not null)
       foreach (string rule in _personalSpawners.RetiredIds)
-        yield return SharedMapPinState.MarkerKey(unchecked(long.MinValue + 4), rule);
+        yield return SharedMapPinState.MarkerKey(SharedMapTableData.SpawnerOwner, rule);
   }
 
   /// <summary>
@@ -251,7 +251,7 @@ internal sealed class SharedMapController : IDisposable
     foreach (bool work in SharedMapTableData.GenerateMarkers(state.Portals, state.Resources, new SharedMapDungeonPins(state.Dungeons).Markers, state.Runestones, state.Spawners, state.Structures, _pinAdministration.Removals.Contains, PublishPin, rows, state.HideDistance, (pin, id) => ids.Add(pin, id)))
       yield return work;
     // Over 8192 rows it throws before anything is added to result.
-    if (rows.Count > 8192) throw new InvalidDataException("Too many personal marker publications.");
+    if (rows.Count > SharedMapPersonalMarkers.Maximum) throw new InvalidDataException("Too many personal marker publications.");
     int count = 0;
     foreach (var pin in rows)
     {
@@ -264,7 +264,7 @@ internal sealed class SharedMapController : IDisposable
     // dungeon (+2) families against them.
     var visible = new HashSet<(long, string)>(rows.Select(pin => (pin.Owner, ids[pin])));
     var hidden = new HashSet<string>();
-    foreach (var family in new[] { (unchecked(long.MinValue + 1), state.Resources), (unchecked(long.MinValue + 2), state.Dungeons) })
+    foreach (var family in new[] { (SharedMapTableData.ResourceOwner, state.Resources), (SharedMapTableData.DungeonOwner, state.Dungeons) })
       foreach (var marker in family.Item2)
       {
         if ((count++ & 15) == 0) yield return true;
@@ -626,7 +626,7 @@ internal sealed class SharedMapController : IDisposable
       if (_reconciled.TryGetValue(table.m_uid, out var prior) && Equal(candidate, prior.Payload) && inputs.Same(prior.Inputs))
         return;
       // Payloads over 2 MiB are reported as invalid and never decoded.
-      if (candidate is not null && candidate.Length > 2 * 1024 * 1024)
+      if (candidate is not null && candidate.Length > SharedMapTableData.MaximumCompressedBytes)
       {
         _diagnostics.InvalidTables(now, 1, false);
         return;

@@ -78,7 +78,7 @@ namespace HeimKit.Features.SharedMap
             if (sources + pins == 0 || !DiagnosticsEnabled || !_budget.Reserve(UnityEngine.Time.unscaledTime, "dungeon_pin_cleanup", 6)) return;
             if (DiagnosticLog.DebugAvailable(_logger, "SharedMap"))
                 DiagnosticLog.Write(_logger, "SharedMap", SharedMapLogTopics.Dungeons,
-                    "Prepared cleanup of obsolete dungeon publications.", new (string, object)[] { ("nearby_sources_suppressed", sources), ("obsolete_uploaded_pins", pins), ("duplicate_distance_m", 10f), ("client_read_confirmed", false) }, LogLevel.Debug);
+                    "Prepared cleanup of obsolete dungeon publications.", new (string, object)[] { ("nearby_sources_suppressed", sources), ("obsolete_uploaded_pins", pins), ("duplicate_distance_m", SharedMapDungeonPins.DuplicateDistanceMeters), ("client_read_confirmed", false) }, LogLevel.Debug);
         }
 
         public void LandmarkCatalog(int runestones, int spawners, int structures, IReadOnlyList<string> unavailable, bool runestonesEnabled, bool spawnersEnabled, SharedMapSettings settings, int spawnerCandidates, string spawnerRejections)
@@ -527,7 +527,7 @@ namespace HeimKit.Features.SharedMap
             if (!DiagnosticsEnabled || !NewResult(_dungeonLayouts, gateway, (bytes, rooms, valid, reason)) || !_budget.Reserve(now, "dungeon_layout", 6)) return;
             if (DiagnosticLog.DebugAvailable(_logger, "SharedMap"))
                 DiagnosticLog.Write(_logger, "SharedMap", SharedMapLogTopics.Dungeons, Dungeon(location) + " layout " + (valid ? "is ready" : "was rejected") + " — " + reason.Replace('_', ' ') + ".", new LogField[] { ("location", (object)location), ("gateway", (object)gateway), ("pos", (object)position),
-                    DiagnosticLog.FieldAlways("layout_bytes", bytes), DiagnosticLog.FieldAlways("room_count", rooms), ("expected_layout_bytes", (object)(4L + rooms * 28L)),
+                    DiagnosticLog.FieldAlways("layout_bytes", bytes), DiagnosticLog.FieldAlways("room_count", rooms), ("expected_layout_bytes", (object)(4L + rooms * (long)SharedMapDungeonLayout.RoomBytes)),
                     DiagnosticLog.FieldAlways("layout_valid", valid), ("reason", (object)reason) }, LogLevel.Debug);
         }
         public void DungeonLootResults(int count)

@@ -117,9 +117,9 @@ namespace HeimKit.Features.SharedMap
                 return new List<SharedMapPersonalMarker>
                 {
                     new SharedMapPersonalMarker(
-                        SharedMapPinState.MarkerKey(long.MinValue + 2, key),
+                        SharedMapPinState.MarkerKey(SharedMapTableData.DungeonOwner, key),
                         new MapPin(
-                            long.MinValue + 2,
+                            SharedMapTableData.DungeonOwner,
                             dungeon.Label,
                             doorway.x,
                             doorway.y,
@@ -256,7 +256,7 @@ namespace HeimKit.Features.SharedMap
                 if (Character.InInterior(point) || !SharedMapDungeonPrefab.Finite(point) || !SharedMapPersonalMarkers.Nearby(centre, point, radius))
                     return;
                 string key = SharedMapPinState.MarkerKey(owner, id);
-                if (map.Count < 8192)
+                if (map.Count < SharedMapPersonalMarkers.Maximum)
                     map[key] = new SharedMapPersonalMarker(key, new MapPin(
                         owner,
                         label,
@@ -289,8 +289,8 @@ namespace HeimKit.Features.SharedMap
                 foreach (var point in meta.Points)
                 {
                     bool shared = SharedMapLandmarkPrefab.StructureLabel(meta.Name) != null;
-                    long owner = spawner ? long.MinValue + 4 :
-                        shared ? long.MinValue + 5 : long.MinValue + 3;
+                    long owner = spawner ? SharedMapTableData.SpawnerOwner :
+                        shared ? SharedMapTableData.StructureOwner : SharedMapTableData.RunestoneOwner;
                     string identity = SharedMapLandmarkStore.SourceIdentity(
                         meta.Name,
                         position.x,
@@ -309,8 +309,8 @@ namespace HeimKit.Features.SharedMap
             // Grouping callback recording which group marker stands for each member portal.
             void MapAlias(MapMarker member, string group)
             {
-                PortalAliases[SharedMapPinState.MarkerKey(long.MinValue, member.Identity)] =
-                    SharedMapPinState.MarkerKey(long.MinValue, group);
+                PortalAliases[SharedMapPinState.MarkerKey(SharedMapTableData.PortalOwner, member.Identity)] =
+                    SharedMapPinState.MarkerKey(SharedMapTableData.PortalOwner, group);
             }
             for (int x = first.x; x <= last.x; x++)
             {
@@ -367,7 +367,7 @@ namespace HeimKit.Features.SharedMap
                                     {
                                         Vector3 doorway = point + entry.GetRotation() * gateway.Offset;
                                         Observe(
-                                            long.MinValue + 2,
+                                            SharedMapTableData.DungeonOwner,
                                             Minimap.PinType.Icon2,
                                             SharedMapDungeonIdentity.Create(
                                                 dungeon.Name,
@@ -461,7 +461,7 @@ namespace HeimKit.Features.SharedMap
             foreach (MapMarker cluster in SharedMapResourceClusters.Group(deposits, 0f, true, null, _ => true, null))
             {
                 Observe(
-                    long.MinValue + 1,
+                    SharedMapTableData.ResourceOwner,
                     Minimap.PinType.Icon3,
                     depositSources[int.Parse(cluster.Identity, CultureInfo.InvariantCulture)],
                     cluster.Name,

@@ -243,7 +243,7 @@ namespace HeimKit.Features.SharedMap
             // array. Example: 10 hashes and 3 aliases give 20 + 320 + 192 = 532 bytes.
             var data = new byte[20 + checked(hashes.Count * 32 + aliases.Count * 64)];
             // Throwing here reaches Tick's handler and stops delivery.
-            if (data.Length > 10_092_564)
+            if (data.Length > SharedMapPersonalMarkers.PolicyBytes)
             {
                 throw new InvalidOperationException("Personal marker exclusions exceed the supported host limits.");
             }

@@ -347,7 +347,7 @@ internal sealed class SharedMapPersonalLedger : IDisposable
             else if (!_overlay.ContainsKey(e.Key)) _overlay.Add(e.Key, Add(pin, false));
             // Unadopted entries with owner long.MinValue are indexed against the saved portal pin
             // at their shape or else their overlay. Entries with neither are left out.
-            if (SharedMapTableData.CanonicalOwner(pin.Owner) == long.MinValue
+            if (SharedMapTableData.CanonicalOwner(pin.Owner) == SharedMapTableData.PortalOwner
                 && !m.Adopted && (duplicateLocation.TryGetValue(Shape(pin), out var source)
                 || _overlay.TryGetValue(e.Key, out source)))
                 PortalStatus.Index(e.Key, source);
@@ -438,12 +438,12 @@ internal static class SharedMapPersonalMarkers
     /// </summary>
     internal static int Category(MapPin pin) => pin.Owner switch
     {
-        long.MinValue or long.MinValue + 6 => Category("PortalMarkerSync"),
-        long.MinValue + 1 => Category("ResourceMarkerSync"),
-        long.MinValue + 2 => Category("DungeonMarkerSync"),
-        long.MinValue + 3 => Category("RunestoneMarkerSync"),
-        long.MinValue + 4 => Category("SpawnerMarkerSync"),
-        long.MinValue + 5 => Category(pin.Name switch
+        SharedMapTableData.PortalOwner or SharedMapTableData.UnconnectedPortalOwner => Category("PortalMarkerSync"),
+        SharedMapTableData.ResourceOwner => Category("ResourceMarkerSync"),
+        SharedMapTableData.DungeonOwner => Category("DungeonMarkerSync"),
+        SharedMapTableData.RunestoneOwner => Category("RunestoneMarkerSync"),
+        SharedMapTableData.SpawnerOwner => Category("SpawnerMarkerSync"),
+        SharedMapTableData.StructureOwner => Category(pin.Name switch
         {
             "Dvergr Guard Tower" => "DvergrGuardTowerMarkerSync",
             "Dvergr Lighthouse" => "DvergrLighthouseMarkerSync",

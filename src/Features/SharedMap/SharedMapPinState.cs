@@ -242,15 +242,15 @@ public sealed class SharedMapPinState
             // are the ones that were added. Reindexing after the update records the new
             // identities.
             Index(key, state, false);
-            // The slot advances only when the published check flag flips or the owner equals that
-            // one value. It stops at the first offset whose spot lies more than 1.1 units (1.21
+            // The slot advances only when the published check flag flips or the owner is the
+            // dungeon owner. It stops at the first offset whose spot lies more than 1.1 units (1.21
             // squared) from the old published spot. Old spot (100,50) at slot 0 with an unchanged
             // source gives slot 1 at (102,50): 2² = 4 > 1.21, so one step is enough. The loop
             // tries at most the nine slots.
             for (int attempts = 0;
                  attempts < SharedMapPinState.Slots.Length
                      && (checkedToPublish != state.Source.Checked
-                         || semantic.Owner == long.MinValue + 2);
+                         || semantic.Owner == SharedMapTableData.DungeonOwner);
                  attempts++)
             {
                 state.Slot = (state.Slot + 1) % SharedMapPinState.Slots.Length;

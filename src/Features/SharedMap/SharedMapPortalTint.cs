@@ -50,7 +50,7 @@ internal static class SharedMapPortalTint
         var display = SharedMapClient.DisplayPortalStatus(pin);
         // When DisplayPortalStatus gives null, comparing the pin's m_ownerID with a fixed value
         // decides instead. A false result keeps the native colour.
-        if (!(display ?? pin.m_ownerID == -9223372036854775802L)) return native;
+        if (!(display ?? pin.m_ownerID == SharedMapTableData.UnconnectedPortalOwner)) return native;
         return new Color(1f, 1f, 1f, native.a);
     }
 }

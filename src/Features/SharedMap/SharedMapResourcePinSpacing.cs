@@ -17,7 +17,7 @@ public static class SharedMapResourcePinSpacing
     /// Only pins with this owner are ever removed, and they are never bucketed as managed pins even
     /// if ManagedOwner would accept them.
     /// </summary>
-    private const long CompatibleSentinelOwner = long.MinValue + 1;
+    private const long CompatibleSentinelOwner = SharedMapTableData.ResourceOwner;
 
     public static int Apply(List<MapPin> publications, float distance)
     {

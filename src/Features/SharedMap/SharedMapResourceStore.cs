@@ -210,14 +210,14 @@ namespace HeimKit.Features.SharedMap {
                             int total = version >= 2 ? body.ReadInt32() : 0;
                             byte silver = version >= 3 ? body.ReadByte() : (byte)0;
                             int sap = version >= 4 ? body.ReadInt32() : -1;
-                            if (sap < -1 || sap > 100 || (kind != 6 && sap != -1))
+                            if (sap < -1 || sap > 100 || (kind != (int)ResourceKind.AncientRoot && sap != -1))
                                 throw new InvalidDataException("Invalid root sap percentage.");
-                            if (silver > 1 || (kind != 2 && silver != 0))
+                            if (silver > 1 || (kind != (int)ResourceKind.Silver && silver != 0))
                                 throw new InvalidDataException("Invalid Silver discovery evidence.");
                             // Identities must run 1, 2, 3 in file order, as Observe and AddPillar
                             // assign them. Kind 8 is accepted only from version 6 files, which
                             // Snapshot writes whenever a pillar exists.
-                            if ((version < 6 && kind == 8) || id != i + 1 || !Enum.IsDefined(typeof(ResourceKind), kind) ||
+                            if ((version < 6 && kind == (int)ResourceKind.FlametalPillar) || id != i + 1 || !Enum.IsDefined(typeof(ResourceKind), kind) ||
                                 !ValidPosition(x, y, z) || depleted > 1)
                                 throw new InvalidDataException("Invalid resource discovery record.");
                             // Remaining -1 with total 0 means no progress was recorded, which is
