@@ -394,17 +394,17 @@ public static class DiagnosticLog
     /// </summary>
     private static void Quoted(StringBuilder builder, string value)
     {
-        var plain = value.Length == 0;
+        var needsQuotes = value.Length == 0;
         foreach (var character in value)
         {
             if (char.IsWhiteSpace(character) || character == '"' ||
                 character is '=' or '\\' || char.IsControl(character))
             {
-                plain = true;
+                needsQuotes = true;
                 break;
             }
         }
-        if (!plain) { builder.Append(value); return; }
+        if (!needsQuotes) { builder.Append(value); return; }
 
         builder.Append('"');
         foreach (var escaped in value)

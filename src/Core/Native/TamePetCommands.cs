@@ -114,11 +114,11 @@ internal sealed class TamePetCommands : IDisposable
             // different actor, loses its binding.
             if (!TameOrders.Eligible(animal) || _actor(binding.Peer)?.m_uid != binding.Actor)
             { _pending.Remove(id); _bindings.Remove(id); continue; }
-            string now2 = animal.GetString(ZDOVars.s_follow, "");
+            string followName = animal.GetString(ZDOVars.s_follow, "");
             // A confirmed binding is dropped once the follow name differs from the expected one;
             // otherwise it is queued for another check.
-            if (!binding.Pending) { if (now2 != binding.Expected) _bindings.Remove(id); else _inspection.Enqueue((id, binding)); continue; }
-            bool expected = now2 == binding.Expected;
+            if (!binding.Pending) { if (followName != binding.Expected) _bindings.Remove(id); else _inspection.Enqueue((id, binding)); continue; }
+            bool expected = followName == binding.Expected;
             // A pending order waits until the expected name appears or the deadline passes.
             if (!expected && now < binding.Deadline) continue;
             _pending.Remove(id); binding.Pending = false;
@@ -129,7 +129,7 @@ internal sealed class TamePetCommands : IDisposable
             {
                 // Confirmed reports following only when the animal ended up with a follow name, so
                 // a confirmed stop reports false.
-                if (expected) Confirmed(binding.Peer, binding.Actor, id, now2.Length != 0);
+                if (expected) Confirmed(binding.Peer, binding.Actor, id, followName.Length != 0);
                 else _feedback(binding.Peer, binding.Actor, "Pet order unconfirmed.");
             }
         }
