@@ -27,10 +27,10 @@ public sealed class PlayerActivityNotices
         foreach (var old in prior)
         {
             // A peer stays AFK only while the same session is still known, alive and idle.
-            current.TryGetValue(old.Key,out var now); if (now != null && now.Session==old.Value.Session && now.Known && now.Alive && now.Idle) continue; _idle.Remove(old.Key);
+            current.TryGetValue(old.Key,out var view); if (view != null && view.Session==old.Value.Session && view.Known && view.Alive && view.Idle) continue; _idle.Remove(old.Key);
             // The checks go in order, so a disconnect or session change is reported before death
             // or a bed.
-            var why = now == null ? "disconnected or no longer observed" : now.Session != old.Value.Session ? "player session changed" : !now.Known ? "player data unavailable" : !now.Alive ? "player died" : now.InBed ? "entered a bed" : now.Reason == "join_or_observation_grace" ? "activity tracking restarted" : "activity detected";
+            var why = view == null ? "disconnected or no longer observed" : view.Session != old.Value.Session ? "player session changed" : !view.Known ? "player data unavailable" : !view.Alive ? "player died" : view.InBed ? "entered a bed" : view.Reason == "join_or_observation_grace" ? "activity tracking restarted" : "activity detected";
             Write(old.Key, old.Value.Name, "left AFK status (" + why + ")", afk, joinedCount);
         }
         // A peer already idle has its session and name refreshed without a new notice.

@@ -65,7 +65,7 @@ namespace HeimKit.Core.Players
         private ZDOMan _world;
         private readonly ManualLogSource _logger;
         private readonly IPlayerPresence _presence;
-        private readonly Dictionary<long,(ZDOID Bed,float Time)> _containers=new Dictionary<long,(ZDOID,float)>();
+        private readonly Dictionary<long,(ZDOID Container,float Time)> _containers=new Dictionary<long,(ZDOID,float)>();
         private readonly List<PlayerActivityObservation> _actors=new List<PlayerActivityObservation>();
         private readonly Dictionary<long,PlayerActivityObservation> _actorPool =new Dictionary<long,PlayerActivityObservation>();
         private readonly HashSet<long> _connected=new HashSet<long>();
@@ -303,8 +303,8 @@ namespace HeimKit.Core.Players
             foreach(PlayerActivityObservation actor in actors){
                 // The player stays busy while the recorded object is owned by them and marked in
                 // use, or for 10 seconds after the request; after that the entry is dropped.
-                if(_containers.TryGetValue(actor.Peer,out var container)){ZDO bed=ZDOMan.instance.GetZDO(container.Bed);
-                    if(bed!=null&&bed.GetOwner()==actor.Peer&&bed.GetInt(ZDOVars.s_inUse)!=0)actor.Busy=true;
+                if(_containers.TryGetValue(actor.Peer,out var container)){ZDO opened=ZDOMan.instance.GetZDO(container.Container);
+                    if(opened!=null&&opened.GetOwner()==actor.Peer&&opened.GetInt(ZDOVars.s_inUse)!=0)actor.Busy=true;
                     else if(now-container.Time<10f&&now>=container.Time)actor.Busy=true;
                     else _containers.Remove(actor.Peer);
                 }
@@ -423,11 +423,11 @@ namespace HeimKit.Core.Players
                 // The character object must exist and be owned by the peer the message came from,
                 // which ties the signal to that connection.
                 if(character==null||!character.IsValid()||character.GetOwner()!=peer.m_uid)return;
-                if (!RoutedActivityReader.TryRead(packet, peer.m_uid, out ZDOID sender, out int rpcHash)
+                if (!RoutedActivityReader.TryRead(packet, peer.m_uid, out ZDOID target, out int rpcHash)
                     || !RoutedActivityReader.IsActivity(rpcHash)) return;
                 // A trigger counts only when it targets the sender's own character, so triggers
                 // aimed at other objects do not mark the player active.
-                if(rpcHash=="SetTrigger".GetStableHashCode()&&sender!=peer.m_characterID)
+                if(rpcHash=="SetTrigger".GetStableHashCode()&&target!=peer.m_characterID)
                     return;
                 service.Hooks.Hit("authenticated_activity_signals");
                 service._tracker.Signal(peer.m_uid,Time.unscaledTime,RoutedActivityReader.ActivityName(rpcHash));
@@ -436,8 +436,8 @@ namespace HeimKit.Core.Players
                 if(service.Reliable)service.ReportAFK(Time.unscaledTime);
                 // Remembers the object a player asked to open so later samples can keep them busy;
                 // the 4096 cap bounds the map between prunings.
-                if(rpcHash=="RPC_RequestOpen".GetStableHashCode()&&sender!=ZDOID.None&&service._containers.Count<4096)
-                    service._containers[peer.m_uid]=(sender,Time.unscaledTime);
+                if(rpcHash=="RPC_RequestOpen".GetStableHashCode()&&target!=ZDOID.None&&service._containers.Count<4096)
+                    service._containers[peer.m_uid]=(target,Time.unscaledTime);
             }
             catch (Exception error)
             {
