@@ -31,11 +31,9 @@ static class NativeIdentity
 
     static int Format(ZDOID id, Span<char> buffer)
     {
-        var user = id.UserID;
-        user.TryFormat(buffer, out var userLength, default, CultureInfo.CurrentCulture);
+        id.UserID.TryFormat(buffer, out var userLength, default, CultureInfo.CurrentCulture);
         buffer[userLength++] = ':';
-        var local = id.ID;
-        local.TryFormat(buffer[userLength..], out var idLength, default, CultureInfo.CurrentCulture);
+        id.ID.TryFormat(buffer[userLength..], out var idLength, default, CultureInfo.CurrentCulture);
         return userLength + idLength;
     }
 }

@@ -156,9 +156,9 @@ internal static class NativeInventory
             else { next = (byte[])bytes.Clone(); next[offset] = (byte)(stack - 1); next[offset + 1] = (byte)((stack - 1) >> 8); }
             // ItemBytes is cut from the unedited input, so it describes the item as it was before
             // this withdrawal.
-            var item2 = new InventoryWithdrawal { ItemBytes = CanonicalItem(bytes, best, end), Bytes = next, Prefab = prefab, Cheated = cheated, OriginalStack = stack };
+            var withdrawal = new InventoryWithdrawal { ItemBytes = CanonicalItem(bytes, best, end), Bytes = next, Prefab = prefab, Cheated = cheated, OriginalStack = stack };
             evidence.Status = "resource_selected";
-            return item2;
+            return withdrawal;
         }
         catch (IOException) { return null; }
         catch (ArgumentException) { return null; }
@@ -251,12 +251,12 @@ internal static class NativeInventory
     {
         byte flags = bytes[start + 7];
         bool stacked = (flags & 8) != 0;
-        int variant = start + 8 + ((flags & 4) != 0 ? 2 : 0);
+        int countOffset = start + 8 + ((flags & 4) != 0 ? 2 : 0);
         var canonical = new byte[end - start - (stacked ? 2 : 0)];
         if (stacked)
         {
-            Buffer.BlockCopy(bytes, start, canonical, 0, variant - start);
-            Buffer.BlockCopy(bytes, variant + 2, canonical, variant - start, end - variant - 2);
+            Buffer.BlockCopy(bytes, start, canonical, 0, countOffset - start);
+            Buffer.BlockCopy(bytes, countOffset + 2, canonical, countOffset - start, end - countOffset - 2);
         } else Buffer.BlockCopy(bytes, start, canonical, 0, canonical.Length);
         canonical[4] = 0; canonical[5] = 0; canonical[7] = (byte)(flags & ~8);
         return canonical;
@@ -272,13 +272,13 @@ internal static class NativeInventory
     {
         byte flags = bytes[start + 7];
         bool stacked = (flags & 8) != 0;
-        int variant = 8 + ((flags & 4) != 0 ? 2 : 0);
-        int model = variant + (stacked ? 2 : 0);
+        int countOffset = 8 + ((flags & 4) != 0 ? 2 : 0);
+        int tailOffset = countOffset + (stacked ? 2 : 0);
         return end - start - (stacked ? 2 : 0) == canonical.Length && canonical[4] == 0 && canonical[5] == 0 &&
                canonical[6] == bytes[start + 6] && canonical[7] == (flags & ~8) &&
                bytes.AsSpan(start, 4).SequenceEqual(canonical.AsSpan(0, 4)) &&
-               bytes.AsSpan(start + 8, variant - 8).SequenceEqual(canonical.AsSpan(8, variant - 8)) &&
-               bytes.AsSpan(start + model, end - start - model).SequenceEqual(canonical.AsSpan(variant));
+               bytes.AsSpan(start + 8, countOffset - 8).SequenceEqual(canonical.AsSpan(8, countOffset - 8)) &&
+               bytes.AsSpan(start + tailOffset, end - start - tailOffset).SequenceEqual(canonical.AsSpan(countOffset));
     }
 
     /// <summary>
