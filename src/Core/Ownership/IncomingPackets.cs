@@ -151,15 +151,15 @@ namespace HeimKit.Core.Ownership
                 Invocation invocation = handler.Rent(); context.Calls[context.Count++] = invocation;
                 context.Index = i;
                 if (handler.Disposed) { continue; }
-                // owner keeps the original package so its position is restored even if the handler
+                // original keeps the original package so its position is restored even if the handler
                 // swaps in another one; a swap resets the cursor and drops the cached header, so
                 // TryHeader then refers to the new package.
-                ZPackage owner = packet; int start = owner.GetPos();
+                ZPackage original = packet; int start = original.GetPos();
                 // A false return, or an exception from a handler that affects the original, skips
                 // the game's own method.
                 try { if (!invocation.Before(context, ref packet)) { allow = false; } }
                 catch (Exception error) { handler.Fail(error); if (handler.AffectsOriginal) { allow = false; } }
-                finally { owner.SetPos(start); if (!ReferenceEquals(context.Packet, packet)) { context.Packet = packet; context.Cursor = packet.GetPos(); context.HeaderRead = false; context.HeaderError = null; context.Header = default; } }
+                finally { original.SetPos(start); if (!ReferenceEquals(context.Packet, packet)) { context.Packet = packet; context.Cursor = packet.GetPos(); context.HeaderRead = false; context.HeaderError = null; context.Header = default; } }
             }
             return allow;
         }
@@ -173,9 +173,9 @@ namespace HeimKit.Core.Ownership
             if (__state == null) { return; }
             for (int i = 0; i < __state.Count; i++)
             {
-                Invocation handler = __state.Calls[i];
-                try { handler.After(); }
-                catch (Exception error) { handler.Handler.Fail(error); }
+                Invocation invocation = __state.Calls[i];
+                try { invocation.After(); }
+                catch (Exception error) { invocation.Handler.Fail(error); }
             }
         }
 
@@ -191,9 +191,9 @@ namespace HeimKit.Core.Ownership
             {
                 for (int i = 0; i < __state.Count; i++)
                 {
-                    Invocation handler = __state.Calls[i];
-                    try { __exception = handler.Finally(__exception); }
-                    catch (Exception error) { handler.Handler.Fail(error); }
+                    Invocation invocation = __state.Calls[i];
+                    try { __exception = invocation.Finally(__exception); }
+                    catch (Exception error) { invocation.Handler.Fail(error); }
                 }
                 return __exception;
             }

@@ -26,18 +26,18 @@ internal sealed class ObjectAuthority : IDisposable {
   /// Matches the exact parameter list and throws when nothing matches, so a missing target fails
   /// construction instead of being skipped.
   /// </summary>
-  internal static MethodInfo nm(Type type, string name, params Type[] parameters) =>
+  internal static MethodInfo FindMethod(Type type, string name, params Type[] parameters) =>
     type.GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Static, null, parameters, null) ??
     throw new MissingMethodException(type.Name, name);
   /// <summary>
   /// Each entry pairs a native method with the name of the handler in this class that is patched in
   /// as its prefix.
   /// </summary>
-  internal static (MethodInfo L, string P)[] NativePatches() => [
-    (nm(typeof(ZDO), nameof(ZDO.SetOwner), [typeof(long)]), nameof(Owner)),
-    (nm(typeof(ZNetScene), "CreateObjects", [typeof(List<ZDO>), typeof(List<ZDO>)]), nameof(Instances)),
-    (nm(typeof(ZNetScene), "RemoveObjects", [typeof(List<ZDO>), typeof(List<ZDO>)]), nameof(Instances)),
-    (nm(typeof(ZNetScene), nameof(ZNetScene.OutsideActiveArea), [typeof(Vector3)]), nameof(ActiveArea))
+  internal static (MethodInfo Method, string Prefix)[] NativePatches() => [
+    (FindMethod(typeof(ZDO), nameof(ZDO.SetOwner), [typeof(long)]), nameof(Owner)),
+    (FindMethod(typeof(ZNetScene), "CreateObjects", [typeof(List<ZDO>), typeof(List<ZDO>)]), nameof(Instances)),
+    (FindMethod(typeof(ZNetScene), "RemoveObjects", [typeof(List<ZDO>), typeof(List<ZDO>)]), nameof(Instances)),
+    (FindMethod(typeof(ZNetScene), nameof(ZNetScene.OutsideActiveArea), [typeof(Vector3)]), nameof(ActiveArea))
   ];
   private readonly Dictionary<ZDOID, ZDO> _records = [];
   private readonly Dictionary<(int, int, int), HashSet<ZDOID>> _points = [];
@@ -65,7 +65,7 @@ internal sealed class ObjectAuthority : IDisposable {
       try {
         _data = IncomingPackets.RegisterData<byte>(DataPacket, retained: Protected, failed: DataFailed, affectsOriginal: true, filtering: HasDataRecords);
         _routed = IncomingPackets.RegisterRouted<byte>(RoutedPacket, failed: RoutedFailed, affectsOriginal: true);
-        foreach (var patch in NativePatches()) Hooks.Patch(patch.L, new(typeof(ObjectAuthority), patch.P));
+        foreach (var patch in NativePatches()) Hooks.Patch(patch.Method, new(typeof(ObjectAuthority), patch.Prefix));
       } catch {
         try { _data?.Dispose(); } finally { _data = null; _routed?.Dispose(); _routed = null; Hooks.UnpatchSelf(); }
         throw;
@@ -127,16 +127,16 @@ internal sealed class ObjectAuthority : IDisposable {
     var z = auth?._world.GetZDO(id);
     if (z == null) return;
     uint dataMax = Math.Max(z.DataRevision, data);
-    ushort max = Math.Max(z.OwnerRevision, owner);
+    ushort ownerMax = Math.Max(z.OwnerRevision, owner);
     // Adding one at the maximum would wrap. The error is reported and then thrown, and Data
     // rejects the packet.
-    if (dataMax == uint.MaxValue || max == ushort.MaxValue) {
+    if (dataMax == uint.MaxValue || ownerMax == ushort.MaxValue) {
       Exception error = new InvalidOperationException("Network revision exhausted."); auth._failed(error); throw error;
     }
     z.DataRevision = dataMax + 1;
-    z.OwnerRevision = (ushort)(max + 1); auth._world.ForceSendZDO(id);
+    z.OwnerRevision = (ushort)(ownerMax + 1); auth._world.ForceSendZDO(id);
   }
-  private static readonly Dictionary<string, (float, int)> PacketIncidents = [];
+  private static readonly Dictionary<string, (float Next, int Suppressed)> PacketIncidents = [];
   private static bool HasDataRecords() => HasRecords;
   private static void DataFailed(Exception error) => RejectPacket("zdo_data", error);
   private static void RoutedFailed(Exception error) => RejectPacket("routed", error);
@@ -226,13 +226,13 @@ internal sealed class ObjectAuthority : IDisposable {
     PacketIncidents.TryGetValue(operation, out var incident);
     // Logs at most once per operation every 60 seconds and counts the suppressed failures in
     // between. The full exception is attached only to the first entry.
-    if (now < incident.Item1) { PacketIncidents[operation] = (incident.Item1, incident.Item2 + 1); return; }
+    if (now < incident.Next) { PacketIncidents[operation] = (incident.Next, incident.Suppressed + 1); return; }
     var log = Consumers.Count == 0 ? null : Consumers[0]._log;
     if (log != null) DiagnosticLog.Write(log, "HeimKit", CoreLogTopics.Lifecycle,
       "Rejected protected-object network data; other packets remain active.",
       new (string, object)[] { ("operation", operation), ("error_type", error.GetType().FullName),
-      ("repeats_suppressed", incident.Item2) }, LogLevel.Error, false,
-      incident.Item1 == 0 ? error : null);
+      ("repeats_suppressed", incident.Suppressed) }, LogLevel.Error, false,
+      incident.Next == 0 ? error : null);
     PacketIncidents[operation] = (now + 60f, 0);
   }
   public void Dispose() {

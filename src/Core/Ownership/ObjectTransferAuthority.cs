@@ -185,8 +185,8 @@ internal sealed class ObjectTransferAuthority : IDisposable {
         => _leases.TryGetValue(id, out OwnershipLease lease) && lease.FollowControl
             && lease.Phase == OwnershipLease.FollowRunning;
 
-    public bool Holds(OwnershipLease t)
-        => _leases.TryGetValue(t.Id, out OwnershipLease owned) && ReferenceEquals(owned, t);
+    public bool Holds(OwnershipLease lease)
+        => _leases.TryGetValue(lease.Id, out OwnershipLease owned) && ReferenceEquals(owned, lease);
 
     public bool Acquire(OwnershipLease transfer, float now,
                         bool allowDisconnectedOwner = false)
@@ -306,23 +306,23 @@ internal sealed class ObjectTransferAuthority : IDisposable {
         return nonce;
     }
 
-    public void RequestSourceState(OwnershipLease t, float now) {
-        if (t.PreviousPeer == null || !CanSend(t.PreviousPeer)) return;
+    public void RequestSourceState(OwnershipLease lease, float now) {
+        if (lease.PreviousPeer == null || !CanSend(lease.PreviousPeer)) return;
         ServerPerformance.SourceRequests.Add(0);
-        CheckRevisions(t.Record.DataRevision, t.Record.OwnerRevision);
+        CheckRevisions(lease.Record.DataRevision, lease.Record.OwnerRevision);
         // The bump makes this request newer than any earlier one. Data only commits a source echo
         // whose owner revision is at least this value.
-        t.Record.OwnerRevision++;
-        t.SourceOwnerRevision = t.Record.OwnerRevision;
-        t.SourceStateObserved = false;
-        t.SourceEchoTime = 0f;
+        lease.Record.OwnerRevision++;
+        lease.SourceOwnerRevision = lease.Record.OwnerRevision;
+        lease.SourceStateObserved = false;
+        lease.SourceEchoTime = 0f;
         // The wire revision passed here is 0.
-        Send(t.PreviousPeer, t.Record, 0);
-        ZRoutedRpc.instance.InvokeRoutedRPC(t.PreviousPeer.m_uid, "RequestZDO",
-            t.Id);
+        Send(lease.PreviousPeer, lease.Record, 0);
+        ZRoutedRpc.instance.InvokeRoutedRPC(lease.PreviousPeer.m_uid, "RequestZDO",
+            lease.Id);
         // Every acquisition gets a backstop even when a client already cached
         // state. Its client echo, not its absence, is authoritative.
-        t.Barrier = SendBarrier(t.PreviousPeer, null, now);
+        lease.Barrier = SendBarrier(lease.PreviousPeer, null, now);
     }
 
     public void ObservePong(ZNetPeer peer, float nonce) {
@@ -478,18 +478,18 @@ internal sealed class ObjectTransferAuthority : IDisposable {
         }
     }
 
-    public void RunFollow(OwnershipLease t) {
-        if (!t.FollowControl || !_leases.TryGetValue(t.Id, out var owned)
-            || !ReferenceEquals(t, owned))
+    public void RunFollow(OwnershipLease lease) {
+        if (!lease.FollowControl || !_leases.TryGetValue(lease.Id, out var owned)
+            || !ReferenceEquals(lease, owned))
             throw new InvalidOperationException("Following lease is no longer held.");
-        t.Phase = OwnershipLease.FollowRunning;
-        RestoreBody(t.Record);
+        lease.Phase = OwnershipLease.FollowRunning;
+        RestoreBody(lease.Record);
     }
 
-    public void PauseFollow(OwnershipLease t) {
-        if (!t.FollowControl || !_leases.ContainsKey(t.Id)) return;
-        t.Phase = OwnershipLease.FollowPaused;
-        Freeze(t.Record);
+    public void PauseFollow(OwnershipLease lease) {
+        if (!lease.FollowControl || !_leases.ContainsKey(lease.Id)) return;
+        lease.Phase = OwnershipLease.FollowPaused;
+        Freeze(lease.Record);
     }
 
     private void Freeze(ZDO z) {
@@ -509,31 +509,31 @@ internal sealed class ObjectTransferAuthority : IDisposable {
         body.useGravity = false;
     }
 
-    public void Handoff(OwnershipLease t) {
-        CheckRevisions(t.Record.DataRevision, t.Record.OwnerRevision);
+    public void Handoff(OwnershipLease lease) {
+        CheckRevisions(lease.Record.DataRevision, lease.Record.OwnerRevision);
         // Phase must reach Destination before SetOwner. Only then does the Owner prefix pass the
         // destination uid through for a plain lease. For static or follow leases the prefix still
         // rewrites this call to the server session.
-        t.Phase = OwnershipLease.Destination;
-        t.Record.SetOwner(t.DestinationPeer.m_uid);
+        lease.Phase = OwnershipLease.Destination;
+        lease.Record.SetOwner(lease.DestinationPeer.m_uid);
         // This state was just assigned by the server, so callbacks caused by
         // that assignment are part of the baseline rather than destination
         // evidence. Require newer facts before terminal completion.
-        t.PublishedOwnerRevision = t.Record.OwnerRevision;
-        t.PublishedRevision = t.Record.DataRevision;
-        RestoreBody(t.Record);
-        _world.ForceSendZDO(t.Id);
-        Send(t.DestinationPeer, t.Record);
+        lease.PublishedOwnerRevision = lease.Record.OwnerRevision;
+        lease.PublishedRevision = lease.Record.DataRevision;
+        RestoreBody(lease.Record);
+        _world.ForceSendZDO(lease.Id);
+        Send(lease.DestinationPeer, lease.Record);
     }
 
-    public void RefreshDestination(OwnershipLease t, float now) {
-        if (t.Phase != OwnershipLease.Destination || t.OwnerObserved
-            || now < t.NextDestinationSend || t.DestinationRetries >= 3) return;
-        t.NextDestinationSend = now + 2f;
-        t.DestinationRetries++;
-        Send(t.DestinationPeer, t.Record);
+    public void RefreshDestination(OwnershipLease lease, float now) {
+        if (lease.Phase != OwnershipLease.Destination || lease.OwnerObserved
+            || now < lease.NextDestinationSend || lease.DestinationRetries >= 3) return;
+        lease.NextDestinationSend = now + 2f;
+        lease.DestinationRetries++;
+        Send(lease.DestinationPeer, lease.Record);
         ZRoutedRpc.instance.InvokeRoutedRPC(
-            t.DestinationPeer.m_uid, "RequestZDO", t.Id);
+            lease.DestinationPeer.m_uid, "RequestZDO", lease.Id);
     }
 
     private void RestoreBody(ZDO z) {
@@ -806,9 +806,9 @@ internal sealed class ObjectTransferAuthority : IDisposable {
 
     // Satisfy relatively ordered source sends only after their complete
     // HeimKit/native packet has deserialized on a ready table.
-    private static void DataApplied(List<(OwnershipLease Lease, bool Source, uint Revision)> __state) {
-        if (__state == null) return;
-        foreach ((OwnershipLease lease, bool source, uint revision) in __state) {
+    private static void DataApplied(List<(OwnershipLease Lease, bool Source, uint Revision)> committed) {
+        if (committed == null) return;
+        foreach ((OwnershipLease lease, bool source, uint revision) in committed) {
             ZDO record = lease.Record;
             if (!record.IsValid() || record.m_uid != lease.Id) continue;
             if (source) {

@@ -202,8 +202,8 @@ static class ZdoPackets
                     break;
                 if (++records > MaximumRecords)
                     throw new InvalidDataException("Too many ZDO records.");
-                var owner = original.ReadUShort();
-                var data = original.ReadUInt();
+                var ownerRevision = original.ReadUShort();
+                var dataRevision = original.ReadUInt();
                 original.ReadLong();
                 original.ReadVector3();
                 var length = original.ReadInt();
@@ -216,7 +216,7 @@ static class ZdoPackets
                 {
                     blocked++;
                     (omitted ??= new()).Add((recordStart, original.GetPos() - recordStart));
-                    (removed ??= new()).Add((id, data, owner));
+                    (removed ??= new()).Add((id, dataRevision, ownerRevision));
                 }
             }
 
