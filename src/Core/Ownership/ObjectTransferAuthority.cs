@@ -670,12 +670,12 @@ internal sealed class ObjectTransferAuthority : IDisposable {
             if (!IncomingPackets.NeedsDataFilter) return true;
             // The cap is 2 MiB (2,097,152 bytes). The sector and record counts below are each
             // capped at 32,768.
-            if (pkg.Size() > 2097152)
+            if (pkg.Size() > ZdoPackets.MaximumPacketBytes)
                 throw new InvalidDataException("Oversized ZDO packet.");
             ZPackage filtered = new();
             List<ZDOID> absentSectors = new();
             int sectors = pkg.ReadInt();
-            if (sectors is < 0 or > 32768)
+            if (sectors is < 0 or > ZdoPackets.MaximumRecords)
                 throw new InvalidDataException("Invalid sector count.");
             for (int i = 0; i < sectors; i++) {
                 ZDOID id = pkg.ReadZDOID();
@@ -693,7 +693,7 @@ internal sealed class ObjectTransferAuthority : IDisposable {
             while (true) {
                 ZDOID id = pkg.ReadZDOID();
                 if (id.IsNone()) break;
-                if (++records > 32768)
+                if (++records > ZdoPackets.MaximumRecords)
                     throw new InvalidDataException("Too many ZDO records.");
                 ushort ownerRevision = pkg.ReadUShort();
                 uint updated = pkg.ReadUInt();
@@ -776,7 +776,7 @@ internal sealed class ObjectTransferAuthority : IDisposable {
                         || ownerRevision > primary.OwnerRevision) {
                         CheckRevisions(
                             Math.Max(revision, primary.DataRevision),
-                            (ushort)Math.Max(ownerRevision,
+                            Math.Max(ownerRevision,
                                 primary.OwnerRevision));
                         // Local revisions are set one past the larger side, so the server copy
                         // wins over the dropped remote state. For example, remote data 40 against
