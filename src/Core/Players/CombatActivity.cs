@@ -37,7 +37,7 @@ namespace HeimKit.Core.Players
         /// id at receipt, and the target; the byte value is unused, so repeated hits on one target
         /// collapse to one entry, and Tick clears the queue in its finally block.
         /// </summary>
-        private readonly Dictionary<(ZNetPeer, ZDOID, ZDOID), byte> _pending =
+        private readonly Dictionary<(ZNetPeer Peer, ZDOID Character, ZDOID Target), byte> _pending =
             new Dictionary<(ZNetPeer, ZDOID, ZDOID), byte>();
         private readonly ReplicatedBattleTargets _replicated = new ReplicatedBattleTargets();
         private readonly IPlayerPresence _presence;
@@ -143,14 +143,14 @@ namespace HeimKit.Core.Players
                         // Matches by reference against the current peer list; a peer that left or
                         // is not ready leaves live false, and the entry is skipped.
                         for (int i = 0; i < peers.Count; i++)
-                            if (ReferenceEquals(peers[i], item.Item1)) { live = peers[i].IsReady(); break; }
-                        if (!live || item.Item1.m_characterID != item.Item2) continue;
-                        var attacker = _world.GetZDO(item.Item2);
-                        var victim = _world.GetZDO(item.Item3);
+                            if (ReferenceEquals(peers[i], item.Peer)) { live = peers[i].IsReady(); break; }
+                        if (!live || item.Peer.m_characterID != item.Character) continue;
+                        var attacker = _world.GetZDO(item.Character);
+                        var victim = _world.GetZDO(item.Target);
                         // Counts the hit only if the attacker object exists, is owned by the same
                         // peer, is alive, and is within 128 units of a valid victim.
                         if (attacker == null || victim == null || !attacker.IsValid() ||
-                            !victim.IsValid() || attacker.GetOwner() != item.Item1.m_uid ||
+                            !victim.IsValid() || attacker.GetOwner() != item.Peer.m_uid ||
                             !NativeCharacterHealth.IsAlive(attacker) ||
                             !Nearby(attacker.GetPosition(), victim.GetPosition())) continue;
                         // Only victims whose prefab carries a Character count; its boss flag is
@@ -160,7 +160,7 @@ namespace HeimKit.Core.Players
                         if (target == null) continue;
                         ModuleScheduler.Current.Combat.Observe(now, target.m_boss);
                         observed = true;
-                        _context?.Damage(now, item.Item1, victim, target is Player, target.m_boss,
+                        _context?.Damage(now, item.Peer, victim, target is Player, target.m_boss,
                             attacker.GetPosition());
                     }
                 }

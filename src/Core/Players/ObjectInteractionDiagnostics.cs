@@ -37,13 +37,13 @@ namespace HeimKit.Core.Players
         /// Keyed by requester session, target object and operation name; at most 128 entries,
         /// enforced in Observe.
         /// </summary>
-        private readonly Dictionary<(long, ZDOID, string), Pending> _pending =
+        private readonly Dictionary<(long Requester, ZDOID Target, string Operation), Pending> _pending =
             new Dictionary<(long, ZDOID, string), Pending>();
         /// <summary>
         /// Reusable buffer for expired keys, because entries cannot be removed while the dictionary
         /// is being enumerated.
         /// </summary>
-        private readonly List<(long, ZDOID, string)> _expired =
+        private readonly List<(long Requester, ZDOID Target, string Operation)> _expired =
             new List<(long, ZDOID, string)>();
         private readonly DiagnosticBudget _budget = new DiagnosticBudget();
         private readonly IPlayerPresence _presence;
@@ -180,7 +180,7 @@ namespace HeimKit.Core.Players
             };
         }
 
-        private void Report((long, ZDOID, string) key, Pending p, string result, float now)
+        private void Report((long Requester, ZDOID Target, string Operation) key, Pending p, string result, float now)
         {
             // Also covers dedicated-server diagnostics for an operation handled by their own client.
             if ((p.Recipient == ZDOMan.GetSessionID() || p.Recipient == 0) &&
@@ -198,12 +198,12 @@ namespace HeimKit.Core.Players
                     routine ? 3 : 24, false))
                 return;
             DiagnosticLog.Write(_log, "HeimKit", new LogTopic("interaction"),
-                key.Item3 + " " + result + " for object " + key.Item2, (LogField[])
+                key.Operation + " " + result + " for object " + key.Target, (LogField[])
                 [
-                    ("requester", key.Item1), DiagnosticLog.FieldAlways("recipient", p.Recipient),
+                    ("requester", key.Requester), DiagnosticLog.FieldAlways("recipient", p.Recipient),
                     DiagnosticLog.FieldAlways("owner_at_request", p.Owner),
                     ("position", p.Position),
-                    DiagnosticLog.FieldAlways("owner_at_sample", _world?.GetZDO(key.Item2)?.GetOwner()),
+                    DiagnosticLog.FieldAlways("owner_at_sample", _world?.GetZDO(key.Target)?.GetOwner()),
                     ("attempts", p.Attempts), DiagnosticLog.FieldAlways("since_first_ms", (long)((now - p.First) * 1000f)),
                     DiagnosticLog.FieldAlways("since_last_ms", (long)((now - p.Last) * 1000f))
                 ], LogLevel.Debug);

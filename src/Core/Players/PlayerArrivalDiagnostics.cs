@@ -253,7 +253,7 @@ internal sealed class PlayerArrivalDiagnostics : IDisposable {
     if (reason != null) {
       Close(state, now, "superseded_by_arrival");
       if (_windows.Count < 64) {
-        var pair = new Window {
+        var window = new Window {
           Id = ++_id,
           Session = state.Session,
           Peer = peer.m_uid,
@@ -265,8 +265,8 @@ internal sealed class PlayerArrivalDiagnostics : IDisposable {
           Started = now,
           Gap = state.Positioned ? gap : -1
         };
-        _windows.Add(pair);
-        state.Active = pair;
+        _windows.Add(window);
+        state.Active = window;
       } else _omitted++;
     }
     state.Actor = actor;

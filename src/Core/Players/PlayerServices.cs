@@ -42,10 +42,10 @@ public sealed class PlayerServices : IDisposable
         Connections = new PlayerConnectionNotices(logger) { History = History };
         Presence = new PlayerPresence(connections: Connections, playerHosted: playerHosted);
         Events = new PlayerPresenceEvents(logger);
-        var activity = new PlayerActivitySettings(config, logger);
-        _debug = activity.DebugLogging;
+        var settings = new PlayerActivitySettings(config, logger);
+        _debug = settings.DebugLogging;
         _logger = logger;
-        Activity = new PlayerActivityService(activity.Options(), logger,
+        Activity = new PlayerActivityService(settings.Options(), logger,
             Presence, null, null, null, _debug, RoutedMessages);
         Context = new PlayerContextDiagnostics(Presence, RoutedMessages, _debug, logger);
         Arrivals = new PlayerArrivalDiagnostics(Presence, _debug, logger,
