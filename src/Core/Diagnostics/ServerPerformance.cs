@@ -263,14 +263,14 @@ internal static class ServerPerformance
         var gen2 = GC.CollectionCount(2);
         if (DiagnosticsSettings.VerboseEnabled)
         {
-            var sampled = SampleProcess(out var cpu, out var managed);
+            var sampled = SampleProcess(out var cpu, out var workingSet);
             // A window with no players, no stalls and no guard fallbacks is not logged.
             if ((_playersMax > 0 || _stalls > 0 || guard_fallbacks.Calls > 0) &&
                 DiagnosticLog.DebugAvailable(log, "HeimKit", true, 1))
             {
                 var host = sampled ? " Process CPU " + F(cpu) + " ms." : "";
                 // Shifting by 20 turns bytes into MiB, so 52,428,800 bytes becomes 50.
-                if (managed > 0) host += " Working set " + (managed >> 20) + " MiB.";
+                if (workingSet > 0) host += " Working set " + (workingSet >> 20) + " MiB.";
                 DiagnosticLog.Write(log, "HeimKit", CoreLogTopics.Timing, "Performance window: " + _updates +
                     " updates; update interval max " + F(_gapMax) +
                     " ms, intervals >=250 ms " + _stalls + "; measured HeimKit avg/max " +

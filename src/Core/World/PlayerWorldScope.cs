@@ -133,13 +133,13 @@ sealed class PlayerWorldScope : IDisposable
         if (!ReferenceEquals(this, WorldObjectProvider.Current.Scope))
         {
             WorldObjectProvider.Current.SamplePlayers();
-            var provider = WorldObjectProvider.Current.Scope;
-            if (!provider._actorsReliable) { UnavailableReason = provider.UnavailableReason ?? "player_positions_unavailable"; return false; }
-            foreach (var pair in provider._current)
+            var providerScope = WorldObjectProvider.Current.Scope;
+            if (!providerScope._actorsReliable) { UnavailableReason = providerScope.UnavailableReason ?? "player_positions_unavailable"; return false; }
+            foreach (var pair in providerScope._current)
             {
                 Positions.Add(pair.Value);
                 current[pair.Key] = pair.Value;
-                if (_previous.TryGetValue(pair.Key, out var a)) _segments.Add((a, pair.Value));
+                if (_previous.TryGetValue(pair.Key, out var before)) _segments.Add((before, pair.Value));
             }
             _previous.Clear();
             foreach (var pair in current) _previous[pair.Key] = pair.Value;

@@ -79,8 +79,8 @@ internal sealed class TerrainContext : IDisposable
         {
             try
             {
-                foreach (string instances in new[] { "CreateObjects", "RemoveObjects" })
-                    Hooks.Patch(AccessTools.Method(typeof(ZNetScene), instances), prefix: new HarmonyMethod(typeof(TerrainContext), nameof(Instances)));
+                foreach (string method in new[] { "CreateObjects", "RemoveObjects" })
+                    Hooks.Patch(AccessTools.Method(typeof(ZNetScene), method), prefix: new HarmonyMethod(typeof(TerrainContext), nameof(Instances)));
                 Hooks.Patch(Accessors.CreateNear, prefix: new HarmonyMethod(typeof(TerrainContext), nameof(FilterNear)));
                 Hooks.Patch(Accessors.CreateDistant, prefix: new HarmonyMethod(typeof(TerrainContext), nameof(FilterDistant)));
             }

@@ -366,7 +366,7 @@ internal sealed class WorldObjectProvider : IDisposable
       var oldest = _cycleOrder.RemoveOldest();
       var evicted = _cycle[oldest];
       foreach (var record in evicted)
-        if (_rawLocations.TryGetValue(record.m_uid, out var owner) && owner == oldest)
+        if (_rawLocations.TryGetValue(record.m_uid, out var cachedSector) && cachedSector == oldest)
         {
           _rawLocations.Remove(record.m_uid);
           _rawObjects.Remove(record.m_uid);
@@ -451,15 +451,15 @@ internal sealed class WorldObjectProvider : IDisposable
     var valid = current is not null && current.IsValid() && current.m_uid == id;
     if (!valid)
       foreach (var selection in _leases) selection.Remove(id);
-    if (_rawLocations.TryGetValue(id, out var owner) && _cycle.TryGetValue(owner, out var evicted))
+    if (_rawLocations.TryGetValue(id, out var cachedSector) && _cycle.TryGetValue(cachedSector, out var cachedRecords))
     {
       // Same sector and same object: the cell is still correct, and only the derived views are
       // stale.
-      if (valid && current!.GetSector() == owner && _rawObjects.TryGetValue(id, out var raw) &&
+      if (valid && current!.GetSector() == cachedSector && _rawObjects.TryGetValue(id, out var raw) &&
           ReferenceEquals(raw, current)) { ClearViews(); return; }
       if (_rawObjects.TryGetValue(id, out var old))
-        for (var index = 0; index < evicted.Count; index++)
-          if (ReferenceEquals(evicted[index], old)) { evicted.RemoveAt(index); break; }
+        for (var index = 0; index < cachedRecords.Count; index++)
+          if (ReferenceEquals(cachedRecords[index], old)) { cachedRecords.RemoveAt(index); break; }
     }
     _rawLocations.Remove(id);
     _rawObjects.Remove(id);
