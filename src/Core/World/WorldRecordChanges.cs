@@ -74,7 +74,7 @@ namespace HeimKit.Core.World
             if(Consumers.Count==0||__instance==null||__instance.m_uid.IsNone())return;
             // At most 131072 distinct ids are held. Re-adding an id already pending is a no-op, so
             // only a new id beyond the cap sets overflow.
-            if(Pending.Count<131072||Pending.Contains(__instance.m_uid))Pending.Add(__instance.m_uid);
+            if(Pending.Count<WorldCandidateIndex.Capacity||Pending.Contains(__instance.m_uid))Pending.Add(__instance.m_uid);
             else _overflow=true;
         }
     }
