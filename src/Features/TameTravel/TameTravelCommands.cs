@@ -124,8 +124,8 @@ internal sealed class TameTravelCommands
             _settings.CommandRangeMeters.Value * _settings.CommandRangeMeters.Value) return;
         // The commandable flag comes from the animal prefab's Tameable component and is false when
         // the prefab has none.
-        var commandable = PrefabRegistry.Component<Tameable>(_rules.Prefab(animal));
-        if (TameTravelCommandRules.ExplicitNativeToggle(message, commandable != null && commandable.m_commandable))
+        var tameable = PrefabRegistry.Component<Tameable>(_rules.Prefab(animal));
+        if (TameTravelCommandRules.ExplicitNativeToggle(message, tameable != null && tameable.m_commandable))
             ObserveToggle(actor, animal, now);
     }
 

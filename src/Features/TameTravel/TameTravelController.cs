@@ -186,14 +186,14 @@ internal sealed class TameTravelController:IDisposable
       sample.Position=current.Position;sample.Time=current.Time;
       continue;
      }
-     var stale=now-current.Time;var drain=current.Time-sample.Time;
+     var age=now-current.Time;var gap=current.Time-sample.Time;
      var moved=(current.Position-sample.Position).sqrMagnitude;
-     var sourceRejection=TameTravelTraversalRules.SourceRejection(stale,drain,moved);
+     var sourceRejection=TameTravelTraversalRules.SourceRejection(age,gap,moved);
      // After a sample gap, and only if time did not run backwards, the crossing is tested at the
      // current point alone rather than along the segment.
      var pointOnly=sourceRejection=="source_sample_gap"&&current.Time>=sample.Time;
      if(sourceRejection!=null&&_diagnostics.SelectionEnabled&&_diagnostics.TraversalReady(actor,"source_observation",sourceRejection,null,null,false))
-       _diagnostics.Traversal(actor,"source_observation",sourceRejection,null,null,null,false,true,_diagnostics.VerboseAfterNormalEnabled?new (string,object)[]{("before",sample.Position),("after",current.Position),("gap_s",drain),("age_s",stale),("fresh_point_only",pointOnly)}:null);
+       _diagnostics.Traversal(actor,"source_observation",sourceRejection,null,null,null,false,true,_diagnostics.VerboseAfterNormalEnabled?new (string,object)[]{("before",sample.Position),("after",current.Position),("gap_s",gap),("age_s",age),("fresh_point_only",pointOnly)}:null);
      if(sourceRejection==null||pointOnly)
      {
       // Entry is blocked until the cooldown set by Complete or Cancel has passed.
@@ -301,7 +301,7 @@ internal sealed class TameTravelController:IDisposable
     _diagnostics.Traversal(sample.Traveller,"source_entry","scope_over_capacity",null,null,null,false,false,null);
    return;
   }
-  var supported=0;var crossings=0;var paired=0;var candidates=0;ZDO only=null,destination=null,match=null;
+  var supported=0;var crossings=0;var paired=0;var candidates=0;ZDO only=null,source=null,match=null;
   foreach(var z in records)
   {
    // The portal a journey just ended at is ignored while the current point still counts as
@@ -318,7 +318,7 @@ internal sealed class TameTravelController:IDisposable
    if(TameTravelRules.Portal(z)==null)continue;
    supported++;
    if(!TameTravelRules.Crossed(z,actor,pointOnly?current:sample.Position,current))continue;
-   crossings++;destination=z;
+   crossings++;source=z;
    if(PortalPairRejection(z,out _)==null)
    {
     paired++;match=z;
@@ -327,7 +327,7 @@ internal sealed class TameTravelController:IDisposable
   // One paired crossing wins even if unpaired portals were also crossed. With no paired crossing,
   // exactly one crossing must exist. For example, two crossings with one paired uses the paired
   // portal; two paired crossings is reported as ambiguous.
-  if(paired==1)destination=match;
+  if(paired==1)source=match;
   else if(paired>1||crossings!=1)
   {
    if(_diagnostics.SelectionEnabled)
@@ -338,7 +338,6 @@ internal sealed class TameTravelController:IDisposable
    }
    return;
   }
-  var source=destination;
   var rejection=PortalPairRejection(source,out var pairedDestination);
   if(rejection!=null)
    _diagnostics.PortalPair(sample.Traveller,source,pairedDestination,rejection);
@@ -466,14 +465,14 @@ internal sealed class TameTravelController:IDisposable
   var j=sample.Journey;
   if(!Pair(j)||j.Character!=sample.Traveller.Character||j.Name!=sample.Traveller.Name){Cancel(sample,now,"pair_or_actor_changed",p);return;}
   // The arrival zone uses the same 3 m / 4 m box as ResolvePortal.
-  var r=p-j.Exit;var exit=new Vector2(r.x,r.z).sqrMagnitude<=9f&&Math.Abs(r.y)<=4f;
+  var r=p-j.Exit;var atExit=new Vector2(r.x,r.z).sqrMagnitude<=9f&&Math.Abs(r.y)<=4f;
   if(j.Arrived<0)
   {
    // Every update enforces the travel window. Only fresh owner points may register arrival.
    if(now-j.Entered>_settings.TravelWindowSeconds.Value)
    {Cancel(sample,now,"arrival_timeout",p);return;}
    if(!fresh)return;
-   var arrivalRejection=TameTravelTraversalRules.ArrivalRejection(exit,observedAt-j.Entered,(p-j.SourcePosition).sqrMagnitude);
+   var arrivalRejection=TameTravelTraversalRules.ArrivalRejection(atExit,observedAt-j.Entered,(p-j.SourcePosition).sqrMagnitude);
    // An early sighting keeps the journey waiting rather than cancelling it.
    if(arrivalRejection=="arrival_too_early")
    {
@@ -486,7 +485,7 @@ internal sealed class TameTravelController:IDisposable
     Cancel(sample,now,arrivalRejection,p);
     return;
    }
-   if(exit)
+   if(atExit)
    {
     // Arrival is stamped with the observation time, not the tick time.
     j.Arrived=observedAt;

@@ -235,20 +235,20 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
         float distance, float range, string reason)
     {
         if (!DiagnosticsEnabled || !_selection.Reserve(_clock(), "selection", 8, true)) return;
-        var health = animal.GetFloat(ZDOVars.s_health, out var savedHealth);
+        var healthSaved = animal.GetFloat(ZDOVars.s_health, out var health);
         DiagnosticLog.Write(_log, "TameTravel", TameTravelLogTopics.Command,
             $"Animal {animal.m_uid} for {peer.Name}: {Reason(reason)}.",
             new (string, object)[]
             {
                 ("peer", peer.Owner), ("command", order), ("animal", animal.m_uid), ("prefab", animal.GetPrefab()),
-                ("distance_m", distance), ("range_m", range), ("health", health ? savedHealth : null),
+                ("distance_m", distance), ("range_m", range), ("health", healthSaved ? health : null),
                 ("owner", animal.GetOwner())
             }, LogLevel.Debug);
         if (VerboseEnabled) DiagnosticLog.Write(_log, "TameTravel", TameTravelLogTopics.Command,
             $"Selection evidence for animal {animal.m_uid}.",
             new LogField[]
             {
-                DiagnosticLog.FieldAlways("health_saved", health),
+                DiagnosticLog.FieldAlways("health_saved", healthSaved),
                 DiagnosticLog.FieldAlways("tamed", animal.GetBool(ZDOVars.s_tamed, false)), ("following", animal.GetString(ZDOVars.s_follow, ""))
             },
             LogLevel.Debug, verbose: true);
@@ -344,14 +344,14 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
         if (!Sample()) return;
         // Owner is read only when the record is still valid and is the same animal as the
         // transfer, so a reused or stale record does not report the wrong owner.
-        var record = t.Record != null && t.Record.IsValid() && t.Record.m_uid == t.Id;
+        var sameRecord = t.Record != null && t.Record.IsValid() && t.Record.m_uid == t.Id;
         DiagnosticLog.Write(_log, "TameTravel", TameTravelLogTopics.Follow,
             $"Follow spacing for {t.Journey.Name}'s animal {t.Id}: {Reason(state)}.",
             new (string, object)[]
             {
                 ("animal", t.Id), ("phase", t.Phase),
                 ("distance_m", distance), ("stop_m", stop), ("resume_m", resume),
-                ("owner", record ? (long?)t.Record.GetOwner() : null),
+                ("owner", sameRecord ? (long?)t.Record.GetOwner() : null),
                 ("previous_owner", t.PreviousOwner),
                 ("source_state_observed", t.SourceStateObserved)
             }, LogLevel.Debug);
@@ -371,14 +371,14 @@ internal sealed class TameTravelDiagnostics : FeatureDiagnostics
     public void FollowingEnded(AnimalTransfer t, string reason)
     {
         if (!TravelSample()) return;
-        var record = t.Record != null && t.Record.IsValid() && t.Record.m_uid == t.Id;
+        var sameRecord = t.Record != null && t.Record.IsValid() && t.Record.m_uid == t.Id;
         DiagnosticLog.Write(_log, "TameTravel", TameTravelLogTopics.Follow,
             $"Follow spacing for {t.Journey.Name}'s animal {t.Id} ended: {Reason(reason)}.",
             new (string, object)[]
             {
                 ("animal", t.Id), ("reason", reason), ("phase", t.Phase),
                 ("peer", t.Journey.Traveller.Owner),
-                ("owner", record ? (long?)t.Record.GetOwner() : null),
+                ("owner", sameRecord ? (long?)t.Record.GetOwner() : null),
                 ("omitted", _traversal.TakeOmitted())
             }, LogLevel.Debug);
     }

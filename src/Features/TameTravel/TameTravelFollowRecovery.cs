@@ -35,15 +35,15 @@ internal sealed class TameTravelFollowRecovery : IDisposable {
             throw;
         }
     }
-    static void Saving(ZDOMan __instance) { var owner = _current; if (owner is not null && (!owner._playerHosted || ReferenceEquals(owner._localWorld, __instance))) TameTravelFollowState.PrepareSave(__instance); }
+    static void Saving(ZDOMan __instance) { var recovery = _current; if (recovery is not null && (!recovery._playerHosted || ReferenceEquals(recovery._localWorld, __instance))) TameTravelFollowState.PrepareSave(__instance); }
     static void Loaded(ZDO __instance) {
-        var owner = _current;
+        var recovery = _current;
         // Only persistent, tamed, living animals with a zero s_user value are considered.
-        if (owner is null || !__instance.Persistent || !__instance.GetBool(ZDOVars.s_tamed) || __instance.GetBool(ZDOVars.s_dead) || __instance.GetLong(ZDOVars.s_user) != 0) return;
+        if (recovery is null || !__instance.Persistent || !__instance.GetBool(ZDOVars.s_tamed) || __instance.GetBool(ZDOVars.s_dead) || __instance.GetLong(ZDOVars.s_user) != 0) return;
         if (!TameTravelFollowState.Recoverable(__instance.GetPrefab(), __instance.GetString(ZDOVars.s_follow), __instance.GetString(TameTravelFollowState.OwnerKey), __instance.GetString(TameTravelFollowState.SessionKey))) return;
         // A complete durable owner is unfinished spacing; cleanup here is ownerless.
         TameTravelFollowState.ClearSaved(__instance);
-        Interlocked.Increment(ref owner._cleared);
+        Interlocked.Increment(ref recovery._cleared);
     }
     internal void Report() {
         // Exchanging the count back to zero reports each cleared animal exactly once.

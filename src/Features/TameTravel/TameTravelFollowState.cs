@@ -48,9 +48,9 @@ internal static class TameTravelFollowState {
     /// that still has follow set.
     /// </summary>
     internal static bool Recoverable(int prefab, string follow, string owner, string session) {
-        var heimrai = prefab == Wolf;
-        foreach (var value in Legacy) heimrai |= value == prefab;
-        if (!heimrai) return false;
+        var supportedPrefab = prefab == Wolf;
+        foreach (var value in Legacy) supportedPrefab |= value == prefab;
+        if (!supportedPrefab) return false;
         if (owner.Length > 0) return session != Session && (follow.Length == 0 || follow == owner);
         if (session.Length > 0 || follow.Length == 0 || prefab == Wolf) return false;
         foreach (var value in Legacy) if (value == prefab) return true;

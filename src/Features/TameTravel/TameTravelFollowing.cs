@@ -55,7 +55,7 @@ internal sealed class TameTravelFollowing : IDisposable {
     /// <summary>
     /// An acquired session counts as changing owners until its lease reaches phase 5.
     /// </summary>
-    public bool ChangingOwners(ZDOID id) => _sessions.TryGetValue(id, out var s) && s.Acquired && s.Lease.Phase != 5;
+    public bool ChangingOwners(ZDOID id) => _sessions.TryGetValue(id, out var s) && s.Acquired && s.Lease.Phase != OwnershipLease.FollowRunning;
     internal static MethodInfo NativeMethod(string name, params Type[] parameters) =>
         typeof(BaseAI).GetMethod(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, parameters, null) ?? throw new MissingMethodException(nameof(BaseAI), name);
     public TameTravelFollowing(TameTravelRules rules, TameTravelSettings settings, ObjectTransferAuthority authority, TameTravelDiagnostics diagnostics, ManualLogSource log, Action<Exception> fail) {
@@ -85,7 +85,7 @@ internal sealed class TameTravelFollowing : IDisposable {
         if (order != TameOrder.Follow) {
             // A running phase-5 follower is not stopped here. The stop time is recorded, and Tick
             // ends the session if it is still pending after 6 s.
-            if (_sessions.TryGetValue(animal.m_uid, out var current) && current.Acquired && current.Lease.Phase == 5 && _authority.Holds(current.Lease))
+            if (_sessions.TryGetValue(animal.m_uid, out var current) && current.Acquired && current.Lease.Phase == OwnershipLease.FollowRunning && _authority.Holds(current.Lease))
                 current.StopRequested = Time.unscaledTime;
             else Stop(animal.m_uid, "stay_or_wait");
             return;
@@ -193,10 +193,10 @@ internal sealed class TameTravelFollowing : IDisposable {
             var lease = state.Lease;
             // A context is usable only if it was prepared within 3 s and the animal has moved less
             // than 16 m since then. After 10 s unusable, the session is stopped.
-            if (state.Acquired && lease.Phase == 0 && now - lease.PhaseTime > 10f) Stop(item.Key, "source_drain_timeout", true);
+            if (state.Acquired && lease.Phase == OwnershipLease.Draining && now - lease.PhaseTime > 10f) Stop(item.Key, "source_drain_timeout", true);
             else if (!(now - state.ContextAt <= 3f && (lease.Record.GetPosition() - state.ContextPosition).sqrMagnitude <= 16f * 16f)) {
                 if (state.UnreadySince < 0f) state.UnreadySince = now;
-                if (state.Acquired && lease.Phase == 5) {
+                if (state.Acquired && lease.Phase == OwnershipLease.FollowRunning) {
                     _authority.PauseFollow(lease);
                     _diagnostics.Following(lease, "context_paused", 0f, state.StopDistance, state.ResumeDistance);
                 }
@@ -208,7 +208,7 @@ internal sealed class TameTravelFollowing : IDisposable {
                     state.Acquired = true;
                     lease.PhaseTime = now;
                 }
-                if (lease.Phase == 0) {
+                if (lease.Phase == OwnershipLease.Draining) {
                     // Phase 0 must finish within 10 s and needs a ready previous peer. Source
                     // state is re-requested once an echoed barrier has waited 2 s without it.
                     if (now - lease.PhaseTime > 10f || lease.PreviousPeer is null || !lease.PreviousPeer.IsReady()) { Stop(item.Key, "source_drain_timeout", true); continue; }
@@ -222,12 +222,12 @@ internal sealed class TameTravelFollowing : IDisposable {
                 }
                 // Binds the native follow target to the player's instance and halts current
                 // movement. It then marks follow as running and pushes the transform at once.
-                if (lease.Phase is 1 or 6) {
+                if (lease.Phase is 1 or OwnershipLease.FollowPaused) {
                     var znv = ZNetScene.instance.FindInstance(lease.Record);
-                    var me = ZNetScene.instance.FindInstance(lease.Journey.Character);
+                    var character = ZNetScene.instance.FindInstance(lease.Journey.Character);
                     var ai = znv == null ? null : znv.GetComponent<MonsterAI>();
-                    if (ai == null || me == null) { Stop(item.Key, "instance_unavailable", true); continue; }
-                    ai.SetFollowTarget(me);
+                    if (ai == null || character == null) { Stop(item.Key, "instance_unavailable", true); continue; }
+                    ai.SetFollowTarget(character);
                     ai.StopMoving();
                     _authority.RunFollow(lease);
                     znv.GetComponent<ZSyncTransform>().SyncNow();
@@ -249,10 +249,10 @@ internal sealed class TameTravelFollowing : IDisposable {
     static bool Follow(BaseAI __instance, GameObject go, float dt) {
         // This patch is process-singleton; ignore it after disposal in case a
         // replacement plugin instance loads before all Harmony cleanup is run.
-        var owner = _current;
-        if (owner?._disposed != false || owner._sessions.Count == 0) return true;
-        try { return owner.Apply(__instance, go, dt); }
-        catch (Exception error) { owner._fail(error); return false; }
+        var following = _current;
+        if (following?._disposed != false || following._sessions.Count == 0) return true;
+        try { return following.Apply(__instance, go, dt); }
+        catch (Exception error) { following._fail(error); return false; }
     }
     bool Apply(BaseAI ai, GameObject target, float dt) {
         var zdo = ai.GetComponent<ZNetView>()?.GetZDO();
@@ -268,15 +268,15 @@ internal sealed class TameTravelFollowing : IDisposable {
         try {
             var offset = target.transform.position - ai.transform.position;
             // Only horizontal distance counts; height differences never stop or resume an animal.
-            var distance = offset.x * offset.x + offset.z * offset.z;
+            var distanceSquared = offset.x * offset.x + offset.z * offset.z;
             // Hysteresis: a stopped animal stays put until it is farther than the resume distance.
-            var resume = TameTravelFollowRules.Stopped(session.Stopped, distance, session.StopDistance, session.ResumeDistance);
-            if (resume != session.Stopped) {
-                session.Stopped = resume;
-                _diagnostics.Following(session.Lease, resume ? "stopped" : "resumed", Mathf.Sqrt(distance), session.StopDistance, session.ResumeDistance);
+            var stopped = TameTravelFollowRules.Stopped(session.Stopped, distanceSquared, session.StopDistance, session.ResumeDistance);
+            if (stopped != session.Stopped) {
+                session.Stopped = stopped;
+                _diagnostics.Following(session.Lease, stopped ? "stopped" : "resumed", Mathf.Sqrt(distanceSquared), session.StopDistance, session.ResumeDistance);
             }
-            if (resume) ai.StopMoving();
-            else _moveTo(ai, dt, target.transform.position, session.StopDistance, distance > Math.Max(10, session.ResumeDistance + 3) * Math.Max(10, session.ResumeDistance + 3));
+            if (stopped) ai.StopMoving();
+            else _moveTo(ai, dt, target.transform.position, session.StopDistance, distanceSquared > Math.Max(10, session.ResumeDistance + 3) * Math.Max(10, session.ResumeDistance + 3));
             return false;
         } finally { _diagnostics.EndFollowing(started, _sessions.Count); }
     }

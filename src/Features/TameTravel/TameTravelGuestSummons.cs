@@ -177,7 +177,7 @@ namespace HeimKit.Features.TameTravel
                 // under a held lease stop following and return to phase 1 for placement.
                 if (localDelta.sqrMagnitude <= 2.25f) {
                 foreach (AnimalTransfer transfer in trip.Animals)
-                    if (transfer.Phase == 5 && _authority.Holds(transfer)) {
+                    if (transfer.Phase == OwnershipLease.FollowRunning && _authority.Holds(transfer)) {
                         _authority.PauseFollow(transfer);
                         transfer.FollowControl = false;
                         transfer.Phase = 1;
@@ -377,7 +377,7 @@ namespace HeimKit.Features.TameTravel
                             ? "follow_eligibility_changed" : !transfer.Moved && !NearSource(transfer.Record, trip.Gate.Source) ? "left_source_range" : null;
                     if (reason != null) { Release(trip, i, reason); continue; }
                     if (!transfer.Moved) _context.Include(transfer.Record, now);
-                    if (transfer.Phase == 0) {
+                    if (transfer.Phase == OwnershipLease.Draining) {
                         // Draining the source must finish within 6 s while the previous peer stays
                         // ready.
                         if (transfer.PreviousPeer == null || !transfer.PreviousPeer.IsReady() || now - transfer.Started > 6f) { Release(trip, i, "source_drain_incomplete"); continue; }
@@ -397,17 +397,17 @@ namespace HeimKit.Features.TameTravel
                     }
                     // On the once-per-second source scan, a transfer in phase 5 is released when
                     // the area around the player is not ready. Otherwise it waits.
-                    if (transfer.Phase == 5 && scan && ((floor ?? (floor = FloorWait(trip, position, now) == null)).Value ? false : true))
+                    if (transfer.Phase == OwnershipLease.FollowRunning && scan && ((floor ?? (floor = FloorWait(trip, position, now) == null)).Value ? false : true))
                         Release(trip, i, "source_context_unavailable");
-                    else if (transfer.Phase == 5 && scan) continue;
+                    else if (transfer.Phase == OwnershipLease.FollowRunning && scan) continue;
                     else if (transfer.Phase == 1 && !trip.SawExit && !trip.Traveller.IsLocal)
                     {
                         bool ready = (floor ?? (floor = FloorWait(trip, position, now) == null)).Value;
                         var instance = ZNetScene.instance.FindInstance(transfer.Record);
-                        var owner = ZNetScene.instance.FindInstance(trip.Character);
+                        var character = ZNetScene.instance.FindInstance(trip.Character);
                         var ai = instance == null ? null : instance.GetComponent<MonsterAI>();
-                        if (ready && owner != null && ai != null && (ai.GetFollowTarget() == null || ai.GetFollowTarget() == owner)) {
-                            ai.SetFollowTarget(owner);
+                        if (ready && character != null && ai != null && (ai.GetFollowTarget() == null || ai.GetFollowTarget() == character)) {
+                            ai.SetFollowTarget(character);
                             transfer.FollowControl = true;
                             _authority.RunFollow(transfer);
                             continue;
@@ -458,7 +458,7 @@ namespace HeimKit.Features.TameTravel
                         transfer.PhaseTime = now;
                     }
                     if (transfer.Phase == 2 && _authority.Echoed(transfer.Barrier) && now - transfer.PhaseTime >= 0.5f) _authority.Handoff(transfer);
-                    if (transfer.Phase == 3) {
+                    if (transfer.Phase == OwnershipLease.Destination) {
                         if (transfer.OwnerObserved) Release(trip, i, "handoff_complete");
                         else _authority.RefreshDestination(transfer, now);
                     }

@@ -96,16 +96,16 @@ namespace HeimKit.Features.TameTravel
         /// </summary>
         private static bool OutdoorContextRecord(ZDO record, Vector3 exit)
         {
-            PrefabRegistry levels = PrefabRegistry.Current;
+            PrefabRegistry registry = PrefabRegistry.Current;
             int stableHash = record.GetPrefab();
-            GameObject prefab = levels.Prefab(stableHash);
+            GameObject prefab = registry.Prefab(stableHash);
             if (!prefab) return true;
             Vector3 horizontal = record.GetPosition() - exit;
-            if (TerrainContext.WithinTerrainArea(horizontal, 56f) && TerrainContext.IsTerrainPrefab(prefab)) return true;
-            if (!PrefabRegistry.Component<Character>(prefab) && !levels.Solid(stableHash)) return false;
-            Bounds? bounds = levels.Bounds(prefab);
+            if (TerrainContext.WithinTerrainArea(horizontal, TameTravelPlacementRules.ContextRadius) && TerrainContext.IsTerrainPrefab(prefab)) return true;
+            if (!PrefabRegistry.Component<Character>(prefab) && !registry.Solid(stableHash)) return false;
+            Bounds? bounds = registry.Bounds(prefab);
             if (!bounds.HasValue || !TameTravelRules.Scale(record, out Vector3 scale)) return true;
-            float range = 56f + (bounds.Value.center.magnitude + bounds.Value.extents.magnitude) * scale.x;
+            float range = TameTravelPlacementRules.ContextRadius + (bounds.Value.center.magnitude + bounds.Value.extents.magnitude) * scale.x;
             return horizontal.x * horizontal.x + horizontal.z * horizontal.z <= range * range;
         }
 
@@ -123,7 +123,7 @@ namespace HeimKit.Features.TameTravel
                 // over capacity.
                 index ??= TameTravelRules.Nearby(t.Journey.Exit, OutdoorContextRecord);
                 if (index is null) { WaitReason = "destination_scope_over_capacity"; return false; }
-                if (!_context.Prepare(t.Journey.Exit, index, now, 56f))
+                if (!_context.Prepare(t.Journey.Exit, index, now, TameTravelPlacementRules.ContextRadius))
                 {
                     WaitReason = _context.WaitReason ?? "destination_terrain_unready";
                     BlockingObject = _context.WaitObject;
@@ -197,9 +197,9 @@ namespace HeimKit.Features.TameTravel
             Func<Vector3, Vector3, bool> clearPath = _clearProbe;
             int walkout = 0;
             int walkoutAttempts = 0;
-            ZDO receipt = ZDOMan.instance.GetZDO(t.Journey.Character);
-            if (receipt is null) { WaitReason = "traveller_unavailable"; return false; }
-            Vector3 traveller = t.Journey.Traveller.Position(receipt);
+            ZDO travellerRecord = ZDOMan.instance.GetZDO(t.Journey.Character);
+            if (travellerRecord is null) { WaitReason = "traveller_unavailable"; return false; }
+            Vector3 traveller = t.Journey.Traveller.Position(travellerRecord);
             // The cursor restarts only when the traveller has moved more than 1 m from the anchor
             // (squared distance over 1).
             if (!t.PlacementAnchor.HasValue || (traveller - t.PlacementAnchor.Value).sqrMagnitude > 1f)
@@ -214,10 +214,10 @@ namespace HeimKit.Features.TameTravel
             int candidates = TameTravelPlacementRules.CandidateCount(horizontalReach);
             // The candidate count depends on horizontalReach, so the stored cursor is wrapped
             // again. Each call resumes after the last candidate tried in the previous call.
-            int offered = t.PlacementCursor % candidates;
-            for (int age = 0; age < 64; age++)
+            int start = t.PlacementCursor % candidates;
+            for (int step = 0; step < TameTravelPlacementRules.MaximumCandidatesPerPass; step++)
             {
-                int candidateIndex = (offered + age) % candidates;
+                int candidateIndex = (start + step) % candidates;
                 // The cursor moves past this candidate before probing; a deferral below sets it
                 // back so the same candidate is retried first on the next call.
                 t.PlacementCursor = (candidateIndex + 1) % candidates;
@@ -265,10 +265,10 @@ namespace HeimKit.Features.TameTravel
                     if (Physics.CheckBox(ground.Value + t.Journey.DestinationRotation * placementBody.center, placementBody.extents, t.Journey.DestinationRotation, _obstacles, QueryTriggerInteraction.Ignore))
                     { if (!evidence) continue; Reject(t, "lox_body_obstructed"); continue; }
                 }
-                if (lox || _access.Reachable(receipt.GetPosition(), placement, out route))
+                if (lox || _access.Reachable(travellerRecord.GetPosition(), placement, out route))
                 {
                     position = ground.Value;
-                    t.PlacementTraveller = receipt.GetPosition();
+                    t.PlacementTraveller = travellerRecord.GetPosition();
                     WaitReason = "placed";
                     return true;
                 }
@@ -369,7 +369,7 @@ namespace HeimKit.Features.TameTravel
             if (overhead != null) { Name(_probeTransfer.PlacementSurfaceBlocks, overhead + ":building_overhead"); return Rejected("building_overhead"); }
             Vector3 offset;
             Vector3 walkout = p - _probeTransfer.Journey.Exit;
-            if (walkout.sqrMagnitude > 56f * 56f) return Rejected("walkout_range");
+            if (walkout.sqrMagnitude > TameTravelPlacementRules.ContextRadius * TameTravelPlacementRules.ContextRadius) return Rejected("walkout_range");
             // Offsets are unit length, with the diagonals at 1/√2 per axis, so all nine support
             // samples lie on a circle of the horizontal extent.
             foreach (Vector3 q in FootprintOffsets)

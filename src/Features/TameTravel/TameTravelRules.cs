@@ -116,18 +116,18 @@ internal sealed class TameTravelRules
 		var triggers = HeimKit.Core.Prefabs.PrefabRegistry.Children<TeleportWorldTrigger>(prefab, true);
 		// Exactly one trigger child is required.
 		if (triggers.Length != 1) return false;
-		var box2 = HeimKit.Core.Prefabs.PrefabRegistry.Component<BoxCollider>(triggers[0]);
+		var triggerBox = HeimKit.Core.Prefabs.PrefabRegistry.Component<BoxCollider>(triggers[0]);
 		var capsule = HeimKit.Core.Prefabs.PrefabRegistry.Component<CapsuleCollider>(HeimKit.Core.Prefabs.PrefabRegistry.Current.Prefab(actor.GetPrefab()));
 		// The portal needs a trigger box and the animal capsule must stand along Y.
-		if (box2 == null || !box2.isTrigger || capsule == null || capsule.direction != 1) return false;
+		if (triggerBox == null || !triggerBox.isTrigger || capsule == null || capsule.direction != 1) return false;
 		// Convert each trigger corner into portal-local space before building the bounds.
-		var localCenter = prefab.transform.InverseTransformPoint(box2.transform.TransformPoint(box2.center));
+		var localCenter = prefab.transform.InverseTransformPoint(triggerBox.transform.TransformPoint(triggerBox.center));
 		// Bit 0 of i picks the x sign, bit 1 the y sign and bit 2 the z sign. Each corner passes
 		// through the trigger's transform and then the portal's inverse, so a rotated trigger
 		// yields a box that encloses it.
 		box = new Bounds(localCenter, Vector3.zero);
-		var half = box2.size * .5f;
-		for (var i = 0; i < 8; i++) box.Encapsulate(prefab.transform.InverseTransformPoint(box2.transform.TransformPoint(box2.center + new Vector3(((i & 1) == 0) ? -half.x : half.x, ((i & 2) == 0) ? -half.y : half.y, ((i & 4) == 0) ? -half.z : half.z))));
+		var half = triggerBox.size * .5f;
+		for (var i = 0; i < 8; i++) box.Encapsulate(prefab.transform.InverseTransformPoint(triggerBox.transform.TransformPoint(triggerBox.center + new Vector3(((i & 1) == 0) ? -half.x : half.x, ((i & 2) == 0) ? -half.y : half.y, ((i & 4) == 0) ? -half.z : half.z))));
 		// The box is shifted by the capsule centre so it can be compared against actor root
 		// positions.
 		box.center -= capsule.center;

@@ -25,7 +25,7 @@ internal sealed class TameTravelStops
       internal float Started, ResetAt;
       internal bool Reset, Complete;
       internal string Name = "";
-      internal readonly List<(ZNetPeer Peer, float Deadline)> Echoes = new List<(ZNetPeer, float)>();
+      internal readonly List<(ZNetPeer Peer, float Barrier)> Echoes = new List<(ZNetPeer, float)>();
    }
    private readonly ObjectTransferAuthority _authority;
    private readonly TameTravelFollowing _following;
@@ -125,12 +125,12 @@ internal sealed class TameTravelStops
          }
          // At least half a second passes after the reset even when no clients need an echo.
          bool echoed = now - stop.ResetAt >= 0.5f;
-         foreach ((ZNetPeer peer, float revision) in stop.Echoes)
+         foreach ((ZNetPeer peer, float barrier) in stop.Echoes)
          {
             bool live = false;
             foreach (ZNetPeer current in _presence.Peers) if (current == peer && current.IsReady()) { live = true; break; }
             // Clients that disconnected or stopped being ready no longer block completion.
-            if (live && !_authority.Echoed(revision)) { echoed = false; break; }
+            if (live && !_authority.Echoed(barrier)) { echoed = false; break; }
          }
          // If a follow value reappeared, completion waits, up to the 12-second deadline.
          if (echoed && lease.Record.GetString(ZDOVars.s_follow, "").Length == 0)
