@@ -20,9 +20,9 @@ internal static class StationSupplyContainerTransfer
     {
         // The reason starts as success, and each failed check overwrites it.
         reason="resource_transferred";
-        ZDO source=transaction.Chest.Record,destinationOwner=transaction.Station.Record;
+        ZDO source=transaction.Chest.Record,destinationRecord=transaction.Station.Record;
         byte[]? sourceCurrent=source.GetByteArray(ZDOVars.s_items,null);
-        byte[]? destinationCurrent=destinationOwner.GetByteArray(ZDOVars.s_items,null);
+        byte[]? destinationCurrent=destinationRecord.GetByteArray(ZDOVars.s_items,null);
         // A missing chest array counts as changed, but a station with no array may still match a
         // null snapshot through Same.
         if(sourceCurrent is null||!originalSource.AsSpan().SequenceEqual(sourceCurrent))
@@ -30,13 +30,13 @@ internal static class StationSupplyContainerTransfer
         if(!Same(originalDestination,destinationCurrent))
         {reason="destination_inventory_changed";return false;}
         // One record on both sides would make the second write overwrite the first.
-        if(ReferenceEquals(source,destinationOwner)||source.m_uid==destinationOwner.m_uid)
+        if(ReferenceEquals(source,destinationRecord)||source.m_uid==destinationRecord.m_uid)
         {reason="source_equals_destination";return false;}
         try
         {
             // Both records are written before either reload runs.
             source.Set(ZDOVars.s_items,sourceBytes);
-            destinationOwner.Set(ZDOVars.s_items,destination);
+            destinationRecord.Set(ZDOVars.s_items,destination);
             reloadSource?.Invoke();
             reloadDestination?.Invoke();
             return true;
@@ -46,7 +46,7 @@ internal static class StationSupplyContainerTransfer
             // A station that had no array gets an empty inventory here, and that placeholder is
             // removed in the finally block below.
             source.Set(ZDOVars.s_items,originalSource);
-            destinationOwner.Set(ZDOVars.s_items,originalDestination??NativeInventory.Empty());
+            destinationRecord.Set(ZDOVars.s_items,originalDestination??NativeInventory.Empty());
             try
             {
                 // The nested finally runs the station reload even when the chest reload throws.
@@ -63,8 +63,8 @@ internal static class StationSupplyContainerTransfer
             {
                 // Once the placeholder array is removed, the revision is bumped and the sector is
                 // marked dirty so the removal is treated as a change.
-                if(originalDestination is null&&destinationOwner.RemoveByteArray(ZDOVars.s_items))
-                {destinationOwner.DataRevision++;ZDOMan.instance.SetDirtySector(destinationOwner);}
+                if(originalDestination is null&&destinationRecord.RemoveByteArray(ZDOVars.s_items))
+                {destinationRecord.DataRevision++;ZDOMan.instance.SetDirtySector(destinationRecord);}
             }
             throw;
         }

@@ -62,17 +62,17 @@ internal sealed class StationSupplyController : IDisposable
   {
     // Only requests from this session are handled here. Remote players' requests arrive through
     // Observe.
-    var module=_local;if(module==null||uid!=ZDOMan.GetSessionID())return;
+    var controller=_local;if(controller==null||uid!=ZDOMan.GetSessionID())return;
     if(!__instance.TryGetComponent(out ZNetView view)||!view.IsValid())return;var record=view.GetZDO();
     // Only configured chests and stations whose first intake is the disposal machine are tracked
     // for manual use.
-    if(!module._prefabs.Chests.ContainsKey(record.GetPrefab())&&(!module._prefabs.Stations.TryGetValue(record.GetPrefab(),out var station)||station.Intakes[0].Kind!=SupplyKind.Obliterator))return;
-    var time=Time.unscaledTime;module._manual.Observe(record.m_uid,time);if(__originalMethod.Name=="RPC_RequestOpen")module.ObserveChestOpen(record,uid,time);
+    if(!controller._prefabs.Chests.ContainsKey(record.GetPrefab())&&(!controller._prefabs.Stations.TryGetValue(record.GetPrefab(),out var station)||station.Intakes[0].Kind!=SupplyKind.Obliterator))return;
+    var time=Time.unscaledTime;controller._manual.Observe(record.m_uid,time);if(__originalMethod.Name=="RPC_RequestOpen")controller.ObserveChestOpen(record,uid,time);
   }
   private static void LocalLeverRequest(Incinerator __instance,long uid)
   {
-    var module=_local;if(module==null||uid!=ZDOMan.GetSessionID())return;
-    if(__instance.TryGetComponent(out ZNetView view)&&view.IsValid())module._obliterator?.Observe(view.GetZDO().m_uid,"RPC_RequestIncinerate".GetStableHashCode(),Time.unscaledTime);
+    var controller=_local;if(controller==null||uid!=ZDOMan.GetSessionID())return;
+    if(__instance.TryGetComponent(out ZNetView view)&&view.IsValid())controller._obliterator?.Observe(view.GetZDO().m_uid,"RPC_RequestIncinerate".GetStableHashCode(),Time.unscaledTime);
   }
 
   public void Tick(float now)
@@ -168,12 +168,12 @@ internal sealed class StationSupplyController : IDisposable
         if(bytes==null||bytes.Length<=6){var reason=bytes==null?"source_inventory_unavailable":
           bytes.Length==6&&bytes[0]==110&&bytes[1]==0&&bytes[2]==0&&bytes[3]==0&&bytes[4]==0&&bytes[5]==0?"selected_chest_empty":"invalid_source_inventory";if(StationSupplyDiagnostics.Actionable(reason)){_counts.Failures++;using(_diagnostics.Stage("diagnostics"))_diagnostics.PreflightIncident(now,definition.Name,station.m_uid,intake.Kind,chest.m_uid,reason);}Evidence(now,reason,station,intake,chest,selection);continue;}
         if(_inputHistory.TryGet(chest,intake,out var history)){Evidence(now,history.Status,station,intake,chest,selection,inventory:history);continue;}
-        var preStation=_authority.Preflight(station,out var stationCode);
-        var preChest=_authority.Preflight(chest,out var chestCode);
-        var state=RetryState(station,chest,preStation,preChest);
+        var stationReady=_authority.Preflight(station,out var stationCode);
+        var chestReady=_authority.Preflight(chest,out var chestCode);
+        var state=RetryState(station,chest,stationReady,chestReady);
         // Backoff is keyed by station, intake and chest together with the current ownership state.
         if(!_retry.Ready(station.m_uid,intake,chest.m_uid,state,now,out var until)){HeimKit.Core.Diagnostics.ServerPerformance.RetryDeferrals.Add(0);Evidence(now,"ownership_retry_backoff",station,intake,chest,selection,remaining:until);continue;}
-        if(!preStation||!preChest){_retry.Failed(station.m_uid,intake,chest.m_uid,state,now);Evidence(now,!preStation?"station_ownership_unavailable":"chest_ownership_unavailable",station,intake,chest,selection,detail:!preStation?stationCode:chestCode);continue;}
+        if(!stationReady||!chestReady){_retry.Failed(station.m_uid,intake,chest.m_uid,state,now);Evidence(now,!stationReady?"station_ownership_unavailable":"chest_ownership_unavailable",station,intake,chest,selection,detail:!stationReady?stationCode:chestCode);continue;}
         var transaction=new SupplyTransaction{Station=new(station),Chest=new(chest),Definition=definition,Intake=intake,StationPosition=station.GetPosition(),StationRotation=station.GetRotation(),ChestPosition=chest.GetPosition(),Started=now,Selection=selection,Stage="ownership_acquisition"};
         // The chest always takes part in manual request handling. The station does only when it is
         // the disposal machine.
@@ -482,16 +482,16 @@ internal sealed class StationSupplyController : IDisposable
       using var timing=_diagnostics.Stage("diagnostics");
       // Lease wait reasons are attached only to draining evidence. Selection details are attached
       // only to selection outcomes.
-      var transferSuccess=reason=="draining_native_state";
+      var draining=reason=="draining_native_state";
       var candidateEvidence=reason=="no_chest_at_intake"||reason=="selected_chest_changed";
-      if(!_diagnostics.Begin(now,reason,station?.m_uid??default,intake?.Kind,chest?.m_uid??default,transferSuccess?transaction?.StationWait:null,transferSuccess?transaction?.ChestWait:null,candidateEvidence?selection.Rejection:null,candidateEvidence?selection.NearestRejected?.m_uid??default:default,candidateEvidence?selection.Selected?.m_uid??default:default,terminal))return;
+      if(!_diagnostics.Begin(now,reason,station?.m_uid??default,intake?.Kind,chest?.m_uid??default,draining?transaction?.StationWait:null,draining?transaction?.ChestWait:null,candidateEvidence?selection.Rejection:null,candidateEvidence?selection.NearestRejected?.m_uid??default:default,candidateEvidence?selection.Selected?.m_uid??default:default,terminal))return;
       var definition=station!=null&&_prefabs.Stations.TryGetValue(station.GetPrefab(),out var foundDefinition)?foundDefinition:null;
       _diagnostics.Evidence(now,reason,definition?.Name,station,intake,chest,station?.GetRotation()??default,selection,transaction?.Inventory??inventory,transaction,detail,remaining,_scope,terminal);
   }
   internal LogFields FailureContext()
   {
     var active=_currentTransaction??(_active.Count==0?null:_active[0]);if(active==null)return default;
-    var ownership=new StringBuilder();foreach(var lease in _active){if(ownership.Length!=0)ownership.Append("; ");ownership.Append(lease.Station.Id).Append('/').Append(lease.Intake.Kind).Append('/').Append(lease.Chest.Id).Append(" stage=").Append(lease.Stage).Append(" committed=").Append(lease.Committed);}
+    var ownership=new StringBuilder();foreach(var transaction in _active){if(ownership.Length!=0)ownership.Append("; ");ownership.Append(transaction.Station.Id).Append('/').Append(transaction.Intake.Kind).Append('/').Append(transaction.Chest.Id).Append(" stage=").Append(transaction.Stage).Append(" committed=").Append(transaction.Committed);}
     return new LogField[]{DiagnosticLog.Field("station",active.Station.Id),DiagnosticLog.Field("intake",active.Intake.Kind),DiagnosticLog.Field("chest",active.Chest.Id),DiagnosticLog.Field("stage",active.Stage),DiagnosticLog.FieldAlways("committed",active.Committed),DiagnosticLog.Field("active_transactions",ownership.ToString())};
   }
   private void EndAll(float now,string reason)

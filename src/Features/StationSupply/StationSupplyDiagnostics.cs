@@ -278,8 +278,7 @@ internal sealed class StationSupplyDiagnostics : FeatureDiagnostics
         // Rotating the intake's local point by the station rotation gives its world-space offset
         // from the station. Zeroing y keeps the anchor horizontal, so height is reported
         // separately against the station itself.
-        var requestedOffset = station is null || intake is null ? Vector3.zero : rotation * intake.LocalPoint;
-        var anchor = requestedOffset;
+        var anchor = station is null || intake is null ? Vector3.zero : rotation * intake.LocalPoint;
         anchor.y = 0f;
         if (fullScopeSelection && reason == "selected_chest_changed" && selection.Selected is not null)
         {

@@ -13,7 +13,7 @@ namespace HeimKit.Features.StationSupply
     internal sealed class StationSupplyIntakeOrder
     {
         internal const int Capacity = 1024;
-        private readonly Dictionary<ZDOID, (ZDO Readback, int Prefab, int Intakes, int Next)> _entries =
+        private readonly Dictionary<ZDOID, (ZDO Station, int Prefab, int Intakes, int Next)> _entries =
             new Dictionary<ZDOID, (ZDO, int, int, int)>();
         private readonly AccessOrder<ZDOID> _order = new AccessOrder<ZDOID>();
         internal int Count => _entries.Count;
@@ -38,7 +38,7 @@ namespace HeimKit.Features.StationSupply
             {
                 // The saved rotation is kept only for the same ZDO object, prefab and intake
                 // count. Any change restarts at 0.
-                if (ReferenceEquals(old.Readback, station) && old.Prefab == prefab && old.Intakes == intakes) { start = old.Next; }
+                if (ReferenceEquals(old.Station, station) && old.Prefab == prefab && old.Intakes == intakes) { start = old.Next; }
                 _order.Touch(station.m_uid);
             }
             else
