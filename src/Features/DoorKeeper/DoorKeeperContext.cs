@@ -66,13 +66,13 @@ namespace HeimKit.Features.DoorKeeper
                 {
                     // Only static structure counts: pieces, colliders or terrain edits, never
                     // characters or dropped items.
-                    bool characteristic = PrefabRegistry.Component<Character>(candidatePrefab) == null &&
+                    bool structural = PrefabRegistry.Component<Character>(candidatePrefab) == null &&
                         PrefabRegistry.Component<ItemDrop>(candidatePrefab) == null &&
                         (PrefabRegistry.Component<Piece>(candidatePrefab) != null ||
                          PrefabRegistry.Children<Collider>(candidatePrefab, true).Length != 0 ||
                          PrefabRegistry.Component<TerrainComp>(candidatePrefab) != null ||
                          PrefabRegistry.Component<TerrainModifier>(candidatePrefab) != null);
-                    metadata = (characteristic, characteristic
+                    metadata = (structural, structural
                         ? PrefabRegistry.Current.Bounds(candidatePrefab) : null);
                     if (_definitions.Count < 4096)
                         _definitions[candidate.GetPrefab()] = metadata;

@@ -118,7 +118,7 @@ internal sealed class DoorKeeperController : IDisposable {
       foreach (var id in _expired) _doors.Remove(id);
       // Scanning starts at a rotating cursor so one blocked door cannot starve the others.
       // Example: 5 records with cursor 7 start at index 2.
-      int closed = 0, eligible = 0, delayed = 0, scan = _scope.Records.Count == 0 ? 0 : _contextCursor % _scope.Records.Count;
+      int closed = 0, occupied = 0, delayed = 0, scan = _scope.Records.Count == 0 ? 0 : _contextCursor % _scope.Records.Count;
       bool readyContext = false, contextFresh = true;
       for (int attempt = 0; attempt < _scope.Records.Count; attempt++) {
         var index = (scan + attempt) % _scope.Records.Count;
@@ -141,7 +141,7 @@ internal sealed class DoorKeeperController : IDisposable {
         observed.Seen = now; observed.State = state; _doors[zdo.m_uid] = observed;
         if (now - observed.FirstOpen < _settings.CloseDelaySeconds.Value) { delayed++; continue; }
         // This counter holds doors blocked by a nearby player and is reported as "occupied".
-        if (_clearance.Occupied(_scope, zdo, _settings.ClearanceMeters.Value)) { eligible++; continue; }
+        if (_clearance.Occupied(_scope, zdo, _settings.ClearanceMeters.Value)) { occupied++; continue; }
         // Only the first door past its delay and clearance gets a context attempt each pass. The
         // cursor then moves past it.
         if (readyContext) continue;
@@ -163,7 +163,7 @@ internal sealed class DoorKeeperController : IDisposable {
       if (closed > 0) HeimKit.Core.Diagnostics.DiagnosticLog.Write(_log, nameof(DoorKeeper), closed == 1 ? "Closed one door." : $"Closed {closed} doors.", LogLevel.Info);
       _diagnostics.Result(now, closed, _closed, _doors.Count);
       _diagnostics.Scan(now, _scope.Records.Count, _doors.Count, delayed,
-          eligible, contextFresh, _context.WaitReason, _context.WaitObject);
+          occupied, contextFresh, _context.WaitReason, _context.WaitObject);
     }
   }
   private void ReleaseAll() { foreach (var id in _doors.Keys) _authority?.Release(id); _doors.Clear(); }
