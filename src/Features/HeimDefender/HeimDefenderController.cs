@@ -226,13 +226,13 @@ internal sealed class HeimDefenderController : IDisposable
         // The stock before Fill is kept so the trace can report bolts added. Example: previous
         // stock 12 and target stock 40 log added=28.
         int previousAmmo = record.GetInt(ZDOVars.s_ammo);
-        string refilled = HeimDefenderBallistaPolicy.RefillStatus(record, _settings, _prefab, out int capacity, out int stock, out double interval);
-        if (refilled == "due")
+        string refillStatus = HeimDefenderBallistaPolicy.RefillStatus(record, _settings, _prefab, out int capacity, out int batch, out double interval);
+        if (refillStatus == "due")
         {
             string ammoPrefab = _settings.SelectedAmmo;
-            HeimDefenderBallistaPolicy.Fill(record, ammoPrefab, stock, interval);
+            HeimDefenderBallistaPolicy.Fill(record, ammoPrefab, batch, interval);
             Trace("magazine_refilled", "ballista=" + lease.Id + " previous_owner=" + lease.PreviousOwner + " previous_stock=" + previousAmmo +
-                " added=" + (stock - previousAmmo) + " stock=" + record.GetInt(ZDOVars.s_ammo) + " ammo_type=" + ammoPrefab +
+                " added=" + (batch - previousAmmo) + " stock=" + record.GetInt(ZDOVars.s_ammo) + " ammo_type=" + ammoPrefab +
                 " capacity=" + capacity + " interval_seconds=" + interval);
         }
         // A refill alone needs no client resets: the record is pushed to peers and the lease ends
@@ -259,7 +259,7 @@ internal sealed class HeimDefenderController : IDisposable
         // branch for their echoes.
         ZDOMan.instance.ForceSendZDO(lease.Id);
         Trace("policy_applied", "ballista=" + lease.Id + " previous_owner=" + lease.PreviousOwner + " revision=" + lease.Record.DataRevision +
-            " targets_filtered=" + _settings.Enabled.Value + " refill=" + refilled + " stock=" + lease.Record.GetInt(ZDOVars.s_ammo) +
+            " targets_filtered=" + _settings.Enabled.Value + " refill=" + refillStatus + " stock=" + lease.Record.GetInt(ZDOVars.s_ammo) +
             " refresh_peers=" + lease.Refresh.Count);
     }
 
