@@ -40,8 +40,7 @@ public sealed class SeaSalvage : IServerModule, IModuleSwitches, IModuleIdle
 
     public SeaSalvage(ConfigFile config, ManualLogSource logger, PlayerServices players)
     {
-        string directory = Path.GetDirectoryName(config.ConfigFilePath);
-        _directory = Path.Combine(directory, "HeimKit", nameof(SeaSalvage));
+        _directory = Path.Combine(Path.GetDirectoryName(config.ConfigFilePath), "HeimKit", nameof(SeaSalvage));
         _logger = logger;
         _compatibility = GameVersionCompatibility.Resolve(config, logger);
         _settings = new SeaSalvageSettings(config, logger);

@@ -104,8 +104,8 @@ internal sealed class SeaSalvageController : System.IDisposable
             }
         }
         // Counts the raw item-data bytes moved. For example, sources of 40 and 60 bytes give 100.
-        int dropped = 0; foreach (var source in _group) dropped += source.Original.Length;
-        operation.Count(1, dropped);
+        int bytes = 0; foreach (var source in _group) bytes += source.Original.Length;
+        operation.Count(1, bytes);
         // A failed group returns 0 and is not retried this pass. Its sources stay unconsumed, so a
         // later scan can find them again.
         int count = Transfer(_group); _transferred += count; _passTransferred += count;
@@ -126,12 +126,12 @@ internal sealed class SeaSalvageController : System.IDisposable
         var found = _ready; found.Clear(); int prepared = 0, candidates = 0, shared = 0, players = 0, settling = 0, terrain = 0, depth = 0, invalid = 0;
         // The pass starts at the saved cursor so a pass cut short resumes where it stopped. For
         // example, 10 ids and cursor 23 start at index 3.
-        int total = _ids.Count == 0 ? 0 : _scanCursor % _ids.Count;
+        int start = _ids.Count == 0 ? 0 : _scanCursor % _ids.Count;
         for (int offset = 0; offset < _ids.Count; offset++)
         {
             // Time advances between ticks, so it is re-read after every yield.
             if (offset % 16 == 0) yield return true; now = _now;
-            int scan = (total + offset) % _ids.Count; var id = _ids[scan]; _scanCursor = (scan + 1) % _ids.Count;
+            int index = (start + offset) % _ids.Count; var id = _ids[index]; _scanCursor = (index + 1) % _ids.Count;
             if (!_visited.Add(id)) continue; var z = _world.GetZDO(id); if (z == null || z.m_uid != id) continue;
             if (found.Count >= _settings.MaxItemsPerPass.Value || _held.Count >= 256) break;
             if (!z.IsValid() || z.GetBool(Consumed, false) || z.GetBool(ZDOVars.s_piece, false) || !_scope.InRange(z.GetPosition(), _settings.ScanRangeMeters.Value)) continue;
@@ -152,14 +152,14 @@ internal sealed class SeaSalvageController : System.IDisposable
             observation.Seen = now; if (now - observation.Since < _settings.DelaySeconds.Value) { settling++; continue; }
             // At most four settled items per pass get terrain and decode work. The fifth stops the
             // pass, and the cursor stays on it.
-            if (++prepared > 4) { _scanCursor = scan; break; }
+            if (++prepared > 4) { _scanCursor = index; break; }
             using (PerformanceStages.Measure("SeaSalvage", "depth_context"))
                 if (!_scope.ContextReady() || !_terrain.Prepare(position, _scope.Context!, now)) { terrain++; continue; }
             var heightmap = Heightmap.FindHeightmap(position); if (heightmap == null || heightmap.IsLava(position)) continue;
             // Depth below the liquid surface. For example, liquid at 30 and an item at 24 give 6
             // m.
-            float liquid = Floating.GetLiquidLevel(position); float drop = liquid - position.y;
-            if (!PlayerWorldScope.Finite(liquid) || liquid <= -9999f || drop < _settings.MinimumDepthMeters.Value || drop > _settings.MaximumDepthMeters.Value) { depth++; continue; }
+            float liquid = Floating.GetLiquidLevel(position); float submersion = liquid - position.y;
+            if (!PlayerWorldScope.Finite(liquid) || liquid <= -9999f || submersion < _settings.MinimumDepthMeters.Value || submersion > _settings.MaximumDepthMeters.Value) { depth++; continue; }
             // The data must decode fully, to the same prefab. Read errors count as invalid, while
             // other mismatches skip silently.
             ItemDrop.ItemData decoded; using (PerformanceStages.Measure("SeaSalvage", "item_decode", 1L, data.Length)) { decoded = item.m_itemData.Clone(); var read = new ZPackage(data); var version = (Version.Item)read.ReadByte(); int prefab; try { prefab = ItemDrop.ItemData.Load(read, decoded, version); } catch (System.IO.IOException) { invalid++; continue; } catch (System.ArgumentException) { invalid++; continue; } if (prefab != z.GetPrefab() || read.GetPos() != read.Size() || (data[8] & 0x40) == 0) continue; }
