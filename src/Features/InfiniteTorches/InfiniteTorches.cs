@@ -1,4 +1,3 @@
-// Requirement owner: ENB-001.
 namespace HeimKit.Features.InfiniteTorches;
 
 using System;

@@ -1,4 +1,3 @@
-// Requirement owner: SS-001.
 namespace HeimKit.Features.SeaSalvage;
 
 using System;
