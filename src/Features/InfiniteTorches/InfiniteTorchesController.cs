@@ -72,7 +72,6 @@ internal sealed class InfiniteTorchesController : IDisposable
 
     public void Tick(float now)
     {
-        var net = ZNet.instance;
         var myScene = ZNetScene.instance;
         var syncWorld = ZDOMan.instance;
         var routed = ZRoutedRpc.instance;
@@ -197,8 +196,8 @@ internal sealed class InfiniteTorchesController : IDisposable
                 if (z != null && z.IsValid() && z.m_uid == id &&
                     _torches.ContainsKey(z.GetPrefab()) &&
                     _seen.Add(id) &&
-                    _owners.TryGetValue(z.GetOwner(), out var config) &&
-                    WorldObjectProvider.Current.WithinNear(config.Position, config.Area, config.PublicModeration, z.GetPosition()))
+                    _owners.TryGetValue(z.GetOwner(), out var scope) &&
+                    WorldObjectProvider.Current.WithinNear(scope.Position, scope.Area, scope.PublicModeration, z.GetPosition()))
                 {
                     _candidates.Add(z);
                 }
