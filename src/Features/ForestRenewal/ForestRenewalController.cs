@@ -124,7 +124,7 @@ namespace HeimKit.Features.ForestRenewal
                     if (_placement?.Decision == existing && ReferenceEquals(_placement.Stump, source))
                     {
                         _placement.Stump = null;
-                        _placement.PendingState = 0;
+                        _placement.PendingState = StatePending;
                     }
                     // A standing stump that was posted for replacement and is now removed becomes
                     // an ordinary pending renewal at its cleared spot.
@@ -245,7 +245,7 @@ namespace HeimKit.Features.ForestRenewal
             }
             Flush();
             if (placedThisTick > 0) DiagnosticLog.Write(_log, nameof(ForestRenewal), placedThisTick == 1 ? "Placed one tree sapling." : $"Placed {placedThisTick} tree saplings.", LogLevel.Info);
-            if (_capacityWarning && _store.Records.Count < 16384 && PendingWork < _settings.MaxPending.Value)
+            if (_capacityWarning && _store.Records.Count < ForestRenewalStore.Capacity && PendingWork < _settings.MaxPending.Value)
             {
                 _capacityWarning = false;
                 DiagnosticLog.Write(_log, nameof(ForestRenewal), "Pending renewal capacity is available again.", LogLevel.Info);
@@ -261,7 +261,7 @@ namespace HeimKit.Features.ForestRenewal
         {
             // The ledger is capped at 16384 records; the warning is logged once and cleared in
             // Tick when room returns.
-            if (_store.Records.Count >= 16384 || PendingWork >= _settings.MaxPending.Value)
+            if (_store.Records.Count >= ForestRenewalStore.Capacity || PendingWork >= _settings.MaxPending.Value)
             {
                 if (!_capacityWarning)
                 {
