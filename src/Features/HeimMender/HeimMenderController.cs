@@ -707,7 +707,7 @@ namespace HeimKit.Features.HeimMender
 
                 // The same id held by a different object instance means the piece was replaced.
                 // Drop the entry; the next scan re-observes it from scratch.
-                if ((object)observation.Record != entity)
+                if (observation.Record != entity)
                 {
                     _observations.Remove(entity.m_uid);
                     continue;
