@@ -177,7 +177,7 @@ namespace HeimKit.Features.WeatherGuard
  private readonly Func<ZoneSystem, Vector3, bool> _createZones = NativeAccess.Method<Func<ZoneSystem, Vector3, bool>>(typeof(ZoneSystem), "CreateLocalZones", new[] { typeof(Vector3) });
  private readonly AccessTools.FieldRef<Piece, long> _creator = NativeAccess.Field<Piece, long>("m_creator");
  private readonly AccessTools.FieldRef<Piece, int> _creatorIndex = NativeAccess.Field<Piece, int>("m_creatorPlatformUserIDIndex");
- private readonly PrefabCatalog<(string Name,bool Structural,bool Static,bool NoRoofWear,float StoredHealth,bool Terrain,bool Container)> _eligibility =
+ private readonly PrefabCatalog<(string Name,bool Structural,bool Static,bool NoRoofWear,float StoredHealth,bool BuildingCategory,bool Container)> _eligibility =
  PrefabRegistry.Current.Catalog<(string,bool,bool,bool,float,bool,bool)>("WeatherGuardController._eligibility");
  private readonly Dictionary<string,long> _decisions = new Dictionary<string,long>();
  private IEnumerator<bool> _processing;
@@ -344,8 +344,7 @@ foreach (var prefab in _excludedPrefabs)
   RainEvidence history;
   if (_diagnostics.DebugEnabled && view != null && view.IsValid() && _rainEvidence.TryGetValue(view.GetZDO().m_uid, out history)) UpdateRain(view.GetZDO(), wear, history);
   if (observation == null) return;
-  var view2 = wear.GetComponent<ZNetView>();
-  _diagnostics.Wear(observation, view2 == null || !view2.IsValid() ? (float?)null : view2.GetZDO().GetFloat(ZDOVars.s_health, wear.m_health), error != null, error);
+  _diagnostics.Wear(observation, view == null || !view.IsValid() ? (float?)null : view.GetZDO().GetFloat(ZDOVars.s_health, wear.m_health), error != null, error);
  }
  internal WearObservation BeginCommand(WearNTear wear, string method)
  {
@@ -363,8 +362,7 @@ foreach (var prefab in _excludedPrefabs)
   RainEvidence rain;
   if (_diagnostics.DebugEnabled && view != null && view.IsValid() && _rainEvidence.TryGetValue(view.GetZDO().m_uid, out rain)) UpdateRain(view.GetZDO(), wear, rain);
   if (observation == null) return;
-  var view2 = wear.GetComponent<ZNetView>();
-  _diagnostics.Command(observation, view2 == null || !view2.IsValid() ? (float?)null : view2.GetZDO().GetFloat(ZDOVars.s_health, wear.m_health), error != null, error);
+  _diagnostics.Command(observation, view == null || !view.IsValid() ? (float?)null : view.GetZDO().GetFloat(ZDOVars.s_health, wear.m_health), error != null, error);
  }
  internal void SupportPass(WearNTear wear)
  {
@@ -427,7 +425,7 @@ foreach (var prefab in _excludedPrefabs)
  (history.Eligibility != "eligible" ? history.Eligibility :
  (!TerrainReady(zdo, ZoneSystem.instance) ? "waiting_terrain" :
  (!ContextReady(zdo, ZNetScene.instance, ZoneSystem.instance) ? "waiting_objects" :
- (_protected.Count >= 8192 ? "capacity_limit" : "awaiting_acquisition"))));
+ (_protected.Count >= WeatherGuardRules.MaximumProtected ? "capacity_limit" : "awaiting_acquisition"))));
   int changeId = _shield(wear);
   history.Fields = new Dictionary<string,object> {
  { "native_rain_wet", _rainWet(wear) },
@@ -481,7 +479,7 @@ foreach (var prefab in _excludedPrefabs)
   if (!_diagnostics.LogWorldCreatedItems) yield break;
   // At most 12 roof probes run per pass. The cursor persists across passes, so successive passes
   // move round-robin through the near list.
-  for (int probes = 0, visited = 0; visited < _near.Count && probes < 12; visited++)
+  for (int probes = 0, visited = 0; visited < _near.Count && probes < WeatherGuardExposureTracking.ProbeLimitPerScan; visited++)
   {
    if ((visited & 31) == 0) yield return true;
    // The near list can change during a yield. The empty check and the modulo keep the cursor in
@@ -529,7 +527,7 @@ foreach (var prefab in _excludedPrefabs)
   // Exposure data is kept only for pieces still eligible and near. Managed status requires
   // protection plus a live instance owned by this server.
   _exposure.Retain(_eligibleExposure, managed);
-  for (int probes = 0, visited = 0; visited < _probeIds.Count && probes < 12; visited++)
+  for (int probes = 0, visited = 0; visited < _probeIds.Count && probes < WeatherGuardExposureTracking.ProbeLimitPerScan; visited++)
   {
    // Yields before every probe, so each step does at most one roof check.
    yield return true;
@@ -742,7 +740,7 @@ foreach (var prefab in _excludedPrefabs)
    var protectedOwned = loaded && context && Protects(zdo.m_uid) && instance.IsOwner();
    var blocker = !terrain ? "waiting_terrain" :
  (!context ? "waiting_objects" :
- (_protected.Count >= 8192 ? "capacity_limit" : "waiting_server_ownership"));
+ (_protected.Count >= WeatherGuardRules.MaximumProtected ? "capacity_limit" : "waiting_server_ownership"));
    snapshot.Add(reason, protectedOwned, loaded, blocker);
   }
   return snapshot;
@@ -763,7 +761,7 @@ foreach (var prefab in _excludedPrefabs)
  (ZNetScene.instance.FindInstance(zdo) == null ? "waiting_instance" :
  (!TerrainReady(zdo, ZoneSystem.instance) ? "waiting_terrain" :
  (!ContextReady(zdo, ZNetScene.instance, ZoneSystem.instance) ? "waiting_objects" :
- (_protected.Count >= 8192 ? "capacity_limit" : "awaiting_acquisition")))));
+ (_protected.Count >= WeatherGuardRules.MaximumProtected ? "capacity_limit" : "awaiting_acquisition")))));
 		  yield return new ProtectionObservation { Identity = Identity(zdo), Protected = protectedPiece,
  RainProtection = _protectRain, UnderwaterProtection = _protectUnderwater,
  Reason = currentReason, Origin = worldCreated ? "world_created" : "player_built" };
@@ -772,13 +770,13 @@ foreach (var prefab in _excludedPrefabs)
  private string Eligibility(ZDO zdo, ZNetScene scene)
  {
   if (!zdo.IsValid()) return "invalid world data";
-  var prefabHashCode = zdo.GetPrefab(); (string Name,bool Structural,bool Static,bool NoRoofWear,float StoredHealth,bool Terrain,bool Container) facts;
+  var prefabHashCode = zdo.GetPrefab(); (string Name,bool Structural,bool Static,bool NoRoofWear,float StoredHealth,bool BuildingCategory,bool Container) facts;
   if (!_eligibility.TryGetValue(prefabHashCode, out facts))
   {
    var prefab = PrefabRegistry.Current.Prefab(prefabHashCode);
    if (prefab == null) return "missing prefab";
    var piece = PrefabRegistry.Component<Piece>(prefab); var wear = PrefabRegistry.Component<WearNTear>(prefab);
-   // A prefab counts as structural only with both a Piece and a WearNTear. The Terrain flag is set
+   // A prefab counts as structural only with both a Piece and a WearNTear. The BuildingCategory flag is set
    // for workbench, stonecutter and feast categories.
    facts = (prefab.name, piece != null && wear != null,
  wear != null && wear.m_staticPosition, wear != null && wear.m_noRoofWear,
@@ -793,7 +791,7 @@ foreach (var prefab in _excludedPrefabs)
   if (!facts.Structural) return "not a wear piece";
   // When the record stores no health, the prefab's maximum health is used as the stored value.
   var reason = WeatherGuardRules.SelectionReason(WeatherGuardRules.Exclusion(zdo.GetLong(ZDOVars.s_creator, 0L), zdo.Persistent,
- facts.Static, facts.NoRoofWear, zdo.GetFloat(ZDOVars.s_health, facts.StoredHealth), facts.Terrain, facts.Container), facts.Name, _excludedPrefabs,
+ facts.Static, facts.NoRoofWear, zdo.GetFloat(ZDOVars.s_health, facts.StoredHealth), facts.BuildingCategory, facts.Container), facts.Name, _excludedPrefabs,
  _protectRain, _protectUnderwater);
   return reason;
  }
@@ -1068,13 +1066,13 @@ foreach (var prefab in _excludedPrefabs)
    if (_regions.Contains(zone)) continue;
    // At most 8 player zones are scanned per cycle. Each further zone is skipped and the scope is
    // marked limited.
-   if (_regions.Count >= 8) { scopeLimited = true; continue; }
+   if (_regions.Count >= WeatherGuardRules.MaximumRegions) { scopeLimited = true; continue; }
    _scratch.Clear(); _farScratch.Clear();
    WorldObjectProvider.Current.For("WeatherGuard")
     .Query(zone, ZNet.instance.GetSyncedSimulationDistance(), _scratch, _farScratch);
    // A zone whose query would push the combined near and distant records past 32768 is skipped
    // whole rather than partly added.
-   if (_near.Count + _distant.Count + _scratch.Count + _farScratch.Count > 32768)
+   if (_near.Count + _distant.Count + _scratch.Count + _farScratch.Count > WeatherGuardRules.MaximumObjects)
    { scopeLimited = true; continue; }
    _regions.Add(zone); _positions.Add(position);
    foreach (var zdo in _scratch) if (_nearIds.Add(zdo.m_uid)) _near.Add(zdo);
@@ -1168,7 +1166,7 @@ foreach (var prefab in _excludedPrefabs)
     _eligible++; _eligiblePieces.Add(zdo); // observe later only while inside the near set
     if (!_protected.ContainsKey(zdo.m_uid))
     {
-     if (_protected.Count >= 8192) scopeLimited = true;
+     if (_protected.Count >= WeatherGuardRules.MaximumProtected) scopeLimited = true;
      else if (!_playerHosted || zdo.GetOwner() == ServerId)
      {
       bool instance = scene.FindInstance(zdo) != null; bool terrain = TerrainReady(zdo, zones);

@@ -138,9 +138,9 @@ public sealed class WeatherGuardDiagnostics : FeatureDiagnostics, IDisposable
                     ("excluded_prefabs", settings.ExcludedPrefabs.Value),
                     ("debug_log_level", settings.DebugLogLevel.Value),
                     DiagnosticLog.FieldAlways("log_world_created_items", settings.LogWorldCreatedItems.Value),
-                    ("maximum_regions", 8),
-                    ("maximum_objects", 32768),
-                    ("maximum_protected", 8192)
+                    ("maximum_regions", WeatherGuardRules.MaximumRegions),
+                    ("maximum_objects", WeatherGuardRules.MaximumObjects),
+                    ("maximum_protected", WeatherGuardRules.MaximumProtected)
                 });
         }
 
@@ -157,7 +157,7 @@ public sealed class WeatherGuardDiagnostics : FeatureDiagnostics, IDisposable
                 "Additional evidence for the loaded settings and processing limits.",
                 new (string, object?)[]
                 {
-                    ("roof_check_max_age_s", 30),
+                    ("roof_check_max_age_s", WeatherGuardExposureTracking.MaximumObservationAgeSeconds),
                     ("roof_probe_limit_per_scan", WeatherGuardDiagnostics.MediumSampleLimit),
                     ("native_wet_timer_threshold_game_s", 60),
                     ("native_weather_damage_percent", 5),

@@ -58,7 +58,7 @@ namespace HeimKit.Features.WeatherGuard
             // An entry stamped at 100 is fresh for now values 100 through 130, but not at 131 or
             // at 99.
             var fresh = _observed.Values.Where(item => now >= item.At && now - item.At <= MaximumObservationAgeSeconds).ToArray();
-            var result = new Dictionary<string, object?>
+            return new Dictionary<string, object?>
             {
                 ["roof_sample_size"] = fresh.Length,
                 ["roof_unchecked_or_stale"] = Math.Max(0, eligible - fresh.Length),
@@ -71,7 +71,6 @@ namespace HeimKit.Features.WeatherGuard
                 ["roof_sample_biomes"] = string.Join(",", fresh.GroupBy(item => item.Biome).OrderBy(group => group.Key).Select(group => group.Key + ":" + group.Count())),
                 ["roof_sample_oldest_check_age_s"] = fresh.Length == 0 ? null : fresh.Max(item => now - item.At)
             };
-            return result;
         }
     }
 }
