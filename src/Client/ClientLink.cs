@@ -244,8 +244,8 @@ internal sealed class ClientLink : IDisposable
 
     private void AcceptSnapshot(ControlSnapshot snapshot, LinkState state)
     {
-        // Stale revisions are dropped only under the current protocol. Other protocols carry no request
-        // tracking, so any pending request ends.
+        // Stale revisions are dropped only under the current protocol. Other protocols carry no
+        // request tracking, so any pending request ends.
         if (snapshot.Protocol == ControlProtocol.Version && Snapshot != null && snapshot.Revision < Snapshot.Revision) return;
         if (snapshot.Protocol != ControlProtocol.Version) _request = 0;
         Snapshot = snapshot;

@@ -151,7 +151,7 @@ namespace HeimKit.Core.Ownership
                 Invocation invocation = handler.Rent(); context.Calls[context.Count++] = invocation;
                 context.Index = i;
                 if (handler.Disposed) { continue; }
-                // original keeps the original package so its position is restored even if the handler
+                // original keeps the arrived package so its position is restored even if the handler
                 // swaps in another one; a swap resets the cursor and drops the cached header, so
                 // TryHeader then refers to the new package.
                 ZPackage original = packet; int start = original.GetPos();

@@ -369,7 +369,7 @@ namespace HeimKit.Features.TameTravel
             if (overhead != null) { Name(_probeTransfer.PlacementSurfaceBlocks, overhead + ":building_overhead"); return Rejected("building_overhead"); }
             Vector3 offset;
             Vector3 walkout = p - _probeTransfer.Journey.Exit;
-            if (walkout.sqrMagnitude > TameTravelPlacementRules.ContextRadius * TameTravelPlacementRules.ContextRadius) return Rejected("walkout_range");
+            if (walkout.sqrMagnitude > 56f * 56f) return Rejected("walkout_range");
             // Offsets are unit length, with the diagonals at 1/√2 per axis, so all nine support
             // samples lie on a circle of the horizontal extent.
             foreach (Vector3 q in FootprintOffsets)
