@@ -132,6 +132,16 @@ public class WeatherGuardTests
     }
 
     [Fact]
+    public void TheWeatherMappingReplacesTheWholeWeatherSum()
+    {
+        var code = WeatherGuardPatches.WeatherDamage(HarmonyLib.PatchProcessor.GetOriginalInstructions(
+            HarmonyLib.AccessTools.Method(typeof(WearNTear), nameof(WearNTear.UpdateWear)))).ToList();
+        int call = code.FindIndex(i => i.operand is System.Reflection.MethodInfo { Name: "WeatherContribution" });
+        Assert.Equal(System.Reflection.Emit.OpCodes.Add, code[call - 2].opcode);
+        Assert.StartsWith("stloc", code[call + 1].opcode.Name);
+    }
+
+    [Fact]
     public void WeatherRulesSuppressOnlyProtectedSourcesAndPutTheServerFirst()
     {
         Assert.False(WeatherGuardRules.SuppressWeatherDamage(true, true, false, true, true)); // rain guarded, also under water

@@ -225,7 +225,7 @@ internal sealed class WeatherGuardPatches : IDisposable
         if (additions.Length != 1 || !code.Skip(starts[1]).Take(additions[0] - starts[1])
             .Any(i => i.opcode == OpCodes.Ldc_R4 && object.Equals(i.operand, 60f)))
             throw new MissingMethodException("WeatherGuard timed weather addition does not match audited UpdateWear IL.");
-        code.InsertRange(additions[0] + 1, new[]
+        code.InsertRange(additions[0] + 2, new[]
         {
             new CodeInstruction(OpCodes.Ldarg_0),
             new CodeInstruction(OpCodes.Call, typeof(WeatherGuardPatches)

@@ -356,7 +356,7 @@ internal sealed class WeatherGuardPatches : IDisposable
 
         // Inserted after the add: the sum is on the stack, ldarg.0 pushes the WearNTear, and the
         // call maps them to (native, wear). Its float result is what the following stloc stores.
-        code.InsertRange(timed[0] + 1, [
+        code.InsertRange(timed[0] + 2, [
             new CodeInstruction(OpCodes.Ldarg_0),
             new CodeInstruction(OpCodes.Call, typeof(WeatherGuardPatches).GetMethod(nameof(WeatherContribution), BindingFlags.Static | BindingFlags.NonPublic 
         ))]);
