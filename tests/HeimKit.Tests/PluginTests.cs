@@ -52,6 +52,8 @@ public class PluginTests
     {
         using var world = Server("1.0.40", "[Compatibility]\nAllowUnverifiedVersions = false\n");
         Assert.True(world.Logged("DoorKeeper: DISABLED: unsupported game version 1.0.40; required version 1.0.32"));
+        Assert.True(world.Logged("InfiniteTorches: DISABLED (unsupported"));
+        Assert.False(world.Logged("built-in audited version 1.0.30"));
     }
 
     [Fact]

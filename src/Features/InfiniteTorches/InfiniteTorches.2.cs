@@ -48,7 +48,7 @@ public sealed class InfiniteTorches : IServerModule
         if (!_compatibility.Supports(gameVersion))
         {
             DiagnosticLog.Write(_logger, nameof(InfiniteTorches),
-                $"DISABLED (unsupported Valheim version {gameVersion}; required version {_compatibility.RequiredVersion}; built-in audited version 1.0.21). Configuration requests Enabled = true.",
+                $"DISABLED (unsupported Valheim version {gameVersion}; required version {_compatibility.RequiredVersion}; built-in audited version {GameVersionCompatibility.AuditedVersion}). Configuration requests Enabled = true.",
                 global::BepInEx.Logging.LogLevel.Warning);
             return;
         }

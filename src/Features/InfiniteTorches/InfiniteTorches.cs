@@ -72,7 +72,7 @@ public sealed class InfiniteTorches : IServerModule, IModuleSwitches, IModuleNum
 
         if (!_compatibility.Supports(gameVersion))
         {
-            DiagnosticLog.Write(_logger, "InfiniteTorches", $"DISABLED (unsupported Valheim version {gameVersion}; required version {_compatibility.RequiredVersion}; built-in audited version 1.0.30). Configuration requests Enabled = true.", LogLevel.Warning);
+            DiagnosticLog.Write(_logger, "InfiniteTorches", $"DISABLED (unsupported Valheim version {gameVersion}; required version {_compatibility.RequiredVersion}; built-in audited version {GameVersionCompatibility.AuditedVersion}). Configuration requests Enabled = true.", LogLevel.Warning);
             return;
         }
 

@@ -67,7 +67,7 @@ public sealed class WeatherGuard : IServerModule
         if (!_settings.Enabled.Value) return;
         if (!_compatibility.Supports(gameVersion))
         {
-            DiagnosticLog.Write(_logger, "WeatherGuard", $"DISABLED (unsupported Valheim version {gameVersion}; required version {_compatibility.RequiredVersion}; built-in audited version 1.0.21).", LogLevel.Warning);
+            DiagnosticLog.Write(_logger, "WeatherGuard", $"DISABLED (unsupported Valheim version {gameVersion}; required version {_compatibility.RequiredVersion}; built-in audited version {GameVersionCompatibility.AuditedVersion}).", LogLevel.Warning);
             return;
         }
         IsActive = true;

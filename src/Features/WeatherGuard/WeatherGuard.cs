@@ -116,7 +116,7 @@ namespace HeimKit.Features.WeatherGuard
                 Write(_logger, "WeatherGuard",
                     "DISABLED (unsupported Valheim version " + gameVersion +
                     "; required version " + _compatibility.RequiredVersion +
-                    "; built-in audited version 1.0.30).", LogLevel.Warning);
+                    "; built-in audited version " + GameVersionCompatibility.AuditedVersion + ").", LogLevel.Warning);
                 return;
             }
             // This is set before subscribing, because PresenceChanged ignores events while the
